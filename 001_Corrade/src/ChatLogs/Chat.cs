@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Corrade.Logging;
+
+namespace Corrade.ChatLogs;
+
+/// <summary>
+/// Base class for pluggable chat-log stores, which ChatAssemblies discovers by reflection.
+/// </summary>
+public abstract class Chat : IDisposable
+{
+    private bool _disposedValue;
+
+    /// <summary>
+    /// The arguments are ignored here; subclasses keep whatever they need.
+    /// </summary>
+    protected Chat(
+        Corrade corrade,
+        CorradeConfiguration.CorradeConfiguration configuration,
+        Log log)
+    {
+    }
+
+    public abstract Type Type { get; }
+
+    public void Dispose()
+    {
+        Dispose(true);
+    }
+
+    public abstract Task Append(params object[] args);
+
+    public abstract Task<IEnumerable<string>> Search(CorradeConfiguration.Group group, Regex regex,
+        params object[] args);
+
+    public abstract Task<IEnumerable<string>> Get(CorradeConfiguration.Group group, params object[] args);
+
+    /// <summary>
+    /// The flag makes repeated disposal harmless; overrides release their own resources.
+    /// </summary>
+    protected virtual void Dispose(bool disposing)
+    {
+        if (!_disposedValue)
+        {
+            _disposedValue = true;
+        }
+    }
+}

@@ -1,0 +1,66 @@
+using System.ComponentModel;
+using System.Threading;
+using System.Threading.Tasks;
+using Corrade.Logging;
+using CorradeConfiguration;
+using OpenMetaverse;
+using OpenMetaverse.Types;
+
+namespace Corrade.RLV.Inventory;
+
+/// <summary>
+/// Handles the "attachalloverorreplace" command by passing it on to the "attachall" behaviour
+/// unchanged.
+/// </summary>
+public class AttachAllOverOrReplace : Behaviour
+{
+    private readonly CancellationToken _cancellationToken;
+    private readonly Corrade _corrade;
+    private CorradeConfiguration.CorradeConfiguration _configuration;
+    private Log _log;
+
+    public AttachAllOverOrReplace()
+    {
+    }
+
+    public AttachAllOverOrReplace(
+        Corrade corrade,
+        CorradeConfiguration.CorradeConfiguration configuration,
+        Log log,
+        CancellationToken cancellationToken) : base(corrade, configuration, log, cancellationToken)
+    {
+        _corrade = corrade;
+        _configuration = configuration;
+        _log = log;
+        _cancellationToken = cancellationToken;
+        // Keeps _configuration pointing at the instance that raised the last change; Dispose
+        // detaches the handler.
+        _configuration.PropertyChanged += Configuration_PropertyChanged;
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (_configuration != null)
+        {
+            _configuration.PropertyChanged -= Configuration_PropertyChanged;
+        }
+
+        base.Dispose(disposing);
+    }
+
+    public override string Name => "attachalloverorreplace";
+
+    public override BehaviourCategory Category => BehaviourCategory.Inventory;
+
+    public override async Task Manifest(string message, RLVRule rule, UUID senderID)
+    {
+        // Hands off to "attachall" with the same message, rule and sender, so only the forced form
+        // has any effect.
+        await _corrade.BehaviourAssemblies.Manifest("attachall", message, rule, senderID);
+    }
+
+    private void Configuration_PropertyChanged(object sender, PropertyChangedEventArgs e)
+    {
+        _configuration = (CorradeConfiguration.CorradeConfiguration)sender;
+    }
+}

@@ -1,0 +1,18 @@
+namespace Corrade.Tracking
+{
+    /// <summary>
+    /// Dialog data for one script dialog; Button holds the button labels in order.
+    /// </summary>
+    public class ScriptDialog
+    {
+        public string Message { get; set; }
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
+        public OpenMetaverse.Types.UUID AgentID { get; set; }
+        public int Channel { get; set; }
+        public string Name { get; set; }
+        public OpenMetaverse.Types.UUID Item { get; set; }
+        public string[] Button { get; set; }
+        public OpenMetaverse.Types.UUID ID { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Corrade
+{
+    namespace Servers
+    {
+        namespace UDP
+        {
+            public class UDPMessage
+            {
+                public string Message { get; set; }
+            }
+        }
+    }
+}
