@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Corrade.Audibles;
@@ -22,6 +23,8 @@ using Corrade.Servers.WebSockets;
 using Corrade.Tracking;
 using OpenMetaverse;
 using OpenMetaverse.Types;
+using Corrade.Structures;
+using Strings = Corrade.Properties.Strings;
 
 namespace Corrade
 {
@@ -217,6 +220,21 @@ namespace Corrade
         }
 
         /// <summary>
+        /// Applies an edited configuration file to the running configuration, so every component
+        /// that follows PropertyChanged sees the change.
+        /// </summary>
+        private async void OnConfigurationFileChanged(object sender, ConfigurationFileChangedEventArgs e)
+        {
+            _log.Info(new LogMessage(Strings.Attempting_to_apply_configuration));
+            var (loaded, configuration) =
+                await Serialization.CorradeConfiguration.Extensions.LoadConfigurationFile(
+                    Files.CorradeConfigurationFile, _log);
+            if (!loaded) return;
+            _configuration.Apply(configuration);
+            _log.Info(new LogMessage(Strings.Configuration_applied));
+        }
+
+        /// <summary>
         /// Start Corrade and attempt to keep Corrade connected to the grid.
         /// </summary>
         /// <returns></returns>
@@ -285,6 +303,8 @@ namespace Corrade
             AudibleAssemblies = new AudibleAssemblies(this, _configuration, _log, _cancellationToken);
             TrackedAssemblies = new TrackedAssemblies(this, _configuration, _log, _cancellationToken);
             EventAssemblies = new EventAssemblies(this, _configuration, _log, _cancellationToken);
+            foreach (var configurationFileChanged in EventAssemblies.OfType<ConfigurationFileChanged>())
+                configurationFileChanged.OnConfigurationFileChanged += OnConfigurationFileChanged;
             RLVParser = new RLVParser(this, _configuration, _log);
             Heartbeat = new Heartbeat(this, _log, _cancellationToken);
             // Two separate throttles so teleports and land searches are rate limited independently
@@ -425,8 +445,9 @@ namespace Corrade
                             _log);
                     // The configuration file is reloaded before every relog so edited credentials
                     // or start locations apply without a restart; if loading fails the previous
-                    // configuration stays in use.
-                    if (wasLoaded) _configuration = loaded;
+                    // configuration stays in use. Only what changed is applied, so every component
+                    // is told and an unchanged start location queue keeps its rotation.
+                    if (wasLoaded) _configuration.Apply(loaded);
 
                     // The start location list is a rotating queue: each relog takes the head and
                     // puts it straight back on the tail, so successive attempts cycle through

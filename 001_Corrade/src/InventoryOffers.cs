@@ -88,7 +88,7 @@ namespace Corrade
                 _offers.Clear();
             }
 
-            public override bool TryGet<T>(UUID ID, out T? item)
+            public override bool TryGet<T>(UUID ID, out T item)
             {
                 if (_offers.TryGetValue(ID, out var entry))
                 {

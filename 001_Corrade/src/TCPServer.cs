@@ -20,6 +20,8 @@ using Corrade.Logging;
 using Corrade.Properties;
 using Corrade.Serialization;
 using CorradeConfiguration;
+using Group = CorradeConfiguration.Group;
+using Strings = Corrade.Properties.Strings;
 
 namespace Corrade
 {

@@ -132,7 +132,7 @@ namespace Corrade.Audibles
             // A chat type with no handler is logged as an error and ignored.
             if (!_audibles.TryGetValue(type, out var audible))
             {
-                _log.Error($"{Strings.Assembly_not_found} {type}");
+                _log.Error(new LogMessage(Strings.Assembly_not_found, type));
                 return;
             }
 
@@ -155,7 +155,7 @@ namespace Corrade.Audibles
                     if (audiblesArray[i + 0] is null)
                         continue;
 
-                    _log.Debug($"{Strings.Disposing_assembly} {nameof(Audible)} {audiblesArray[i + 0].GetType().Name}");
+                    _log.Debug(new LogMessage(Strings.Disposing_assembly, nameof(Audible), audiblesArray[i + 0].GetType().Name));
 
                     // Release all resources held by the assembly.
                     audiblesArray[i + 0].Dispose();
@@ -172,7 +172,7 @@ namespace Corrade.Audibles
                 }
                 catch (Exception ex)
                 {
-                    _log.Warn($"{Strings.Errors_encountered_whilst_disposing_object} {ex.Message}");
+                    _log.Warn(new LogMessage(Strings.Errors_encountered_whilst_disposing_object, ex.Message));
                 }
             }
 
@@ -205,7 +205,7 @@ namespace Corrade.Audibles
                     // not counted.
                     if (!_audibles.TryAdd(audibleInstance.Type, audibleInstance))
                     {
-                        _log.Warn($"{Strings.Unable_to_register_assembly} {audibleInstance.Type}");
+                        _log.Warn(new LogMessage(Strings.Unable_to_register_assembly, audibleInstance.Type));
                         if (audibleInstance is IDisposable disposable)
                         {
                             disposable.Dispose();
@@ -219,11 +219,11 @@ namespace Corrade.Audibles
                 }
                 catch (Exception ex)
                 {
-                    _log.Error($"{Strings.Could_not_instantiate_assembly} {type} {ex.Message}", ex);
+                    _log.Error(new LogMessage(Strings.Could_not_instantiate_assembly, type, ex.Message), ex);
                 }
             }
 
-            _log.Info($"{Strings.Registering_audible_assemblies} {Count}");
+            _log.Info(new LogMessage(Strings.Registering_audible_assemblies, Count));
         }
     }
 }

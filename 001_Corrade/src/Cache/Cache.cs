@@ -8,7 +8,6 @@ using System.Xml.Serialization;
 using Corrade.Properties;
 using OpenMetaverse;
 using OpenMetaverse.Types;
-using CorradeConfiguration.Annotations;
 
 #endregion
 
@@ -416,7 +415,7 @@ namespace Corrade.Cache
         ///     Adds a list of Corrade groups to the current groups.
         /// </summary>
         /// <param name="groups">the list of groups to add</param>
-        public bool Add(IEnumerable<Group> groups)
+        public bool Add(IEnumerable<OpenMetaverse.Group> groups)
         {
             var currentGroupCacheObjects = new List<CacheObject<UUID, string, CurrentGroup>>();
             // Each Group becomes a CurrentGroup keyed by its ID and name, and the whole list is
@@ -434,7 +433,7 @@ namespace Corrade.Cache
         ///     Adds a Corrade group to the current groups.
         /// </summary>
         /// <param name="group">the Corrade group to add</param>
-        public bool Add(Group group)
+        public bool Add(OpenMetaverse.Group group)
         {
             // Returns false if the ID or name is already present or either is null.
             return _groupStore.Add(group.ID, group.Name, new CurrentGroup(group.Name, group.ID));

@@ -2,6 +2,7 @@ using System;
 using System.Xml.Serialization;
 using Corrade.Properties;
 using OpenMetaverse.Types;
+using OpenMetaverse;
 
 namespace Corrade.Cache
 {

@@ -314,7 +314,7 @@ namespace Corrade.Cache
                 return;
             }
 
-            (bool retrieveSuccess, Group currentGroup) =
+            (bool retrieveSuccess, OpenMetaverse.Group currentGroup) =
                 await Grid.Services.RequestGroup(_corrade, group.Key, 60000, cancellationToken);
             if (!retrieveSuccess)
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using Corrade.Compatibility.Dotnet;
 using Corrade.Properties;
 using OpenMetaverse;
 using OpenMetaverse.Types;

@@ -15,6 +15,8 @@ using Corrade.Logging;
 using Corrade.Properties;
 using Corrade.Serialization.XML;
 using OpenMetaverse.Types;
+using OpenMetaverse;
+using Strings = Corrade.Properties.Strings;
 
 
 namespace Corrade.Cache
@@ -203,7 +205,7 @@ namespace Corrade.Cache
                 // The notification is only sent after the store holds the region; cancellation,
                 // disposal and null errors during shutdown are ignored.
                 await _corrade.NotificationAssemblies.Execute("cache",
-                    new CacheItemAddedEventArgs(CacheType.Region, region.Id, region.Handle.ToString()));
+                    new CacheItemAddedEventArgs(CacheType.Region, region.Id.ToString(), region.Handle.ToString()));
             }
                 // Fail if other task modifies the task queue.
             catch (OperationCanceledException)
@@ -275,7 +277,7 @@ namespace Corrade.Cache
             try
             {
                 await _corrade.NotificationAssemblies.Execute("cache",
-                    new CacheItemAddedEventArgs(CacheType.Region, region.Id, region.Handle.ToString()));
+                    new CacheItemAddedEventArgs(CacheType.Region, region.Id.ToString(), region.Handle.ToString()));
             }
                 // Fail if other task modifies the task queue.
             catch (OperationCanceledException)
@@ -314,7 +316,7 @@ namespace Corrade.Cache
                 try
                 {
                     await _corrade.NotificationAssemblies.Execute("cache",
-                        new CacheItemAddedEventArgs(CacheType.Region, existingRegion.Id,
+                        new CacheItemAddedEventArgs(CacheType.Region, existingRegion.Id.ToString(),
                             existingRegion.Handle.ToString()));
                 }
                     // Fail if other task modifies the task queue.
@@ -361,10 +363,10 @@ namespace Corrade.Cache
                                 switch (args.Severity)
                                 {
                                     case XmlSeverityType.Error:
-                                        _log.Error($"{Strings.Error_validating_XML} {args.Message}", args.Exception);
+                                        _log.Error(new LogMessage($"{Strings.Error_validating_XML} {args.Message}"), args.Exception);
                                         break;
                                     case XmlSeverityType.Warning:
-                                        _log.Warn($"{Strings.Error_validating_XML} {args.Message}", args.Exception);
+                                        _log.Warn(new LogMessage($"{Strings.Error_validating_XML} {args.Message}"), args.Exception);
                                         break;
                                 }
                             }
@@ -383,7 +385,7 @@ namespace Corrade.Cache
                         break;
                     // A failed read is logged and the cache starts empty.
                     case SerializationFailure<Regions> serializationFailure:
-                        _log.Warn($"{Strings.Unable_to_load_cache} {_cacheFile} {serializationFailure.Exception.Message}");
+                        _log.Warn(new LogMessage($"{Strings.Unable_to_load_cache} {_cacheFile} {serializationFailure.Exception.Message}"));
                         break;
                 }
             }
@@ -391,11 +393,11 @@ namespace Corrade.Cache
             {
                 // A missing file or folder is normal on first run, so it is only logged as
                 // information.
-                _log.Info($"{Strings.Cache_file_does_not_exist} {_cacheFile}");
+                _log.Info(new LogMessage($"{Strings.Cache_file_does_not_exist} {_cacheFile}"));
             }
             catch (Exception ex)
             {
-                _log.Warn($"{Strings.Unable_to_load_cache} {_cacheFile} {ex.Message}");
+                _log.Warn(new LogMessage($"{Strings.Unable_to_load_cache} {_cacheFile} {ex.Message}"));
             }
             finally
             {
@@ -427,7 +429,7 @@ namespace Corrade.Cache
 
                 if (!_cacheFile.CreatePathTo(out Exception fileEx))
                 {
-                    _log.Error($"{Strings.Could_not_create_path_to_file} {_cacheFile} {fileEx.Message}", fileEx);
+                    _log.Error(new LogMessage($"{Strings.Could_not_create_path_to_file} {_cacheFile} {fileEx.Message}"), fileEx);
                     // Rethrown so the catch below logs a warning as well and the finally block
                     // still releases the lock.
                     throw fileEx;
@@ -437,16 +439,16 @@ namespace Corrade.Cache
                 {
                     // On success log and return.
                     case SerializationSuccess<Regions>:
-                        _log.Info($"{Strings.Cache_saved} {_cacheFile}");
+                        _log.Info(new LogMessage($"{Strings.Cache_saved} {_cacheFile}"));
                         break;
                     case SerializationFailure<Regions> failure:
-                        _log.Warn($"{Strings.Unable_to_save_cache} {_cacheFile} {failure.Exception.Message}");
+                        _log.Warn(new LogMessage($"{Strings.Unable_to_save_cache} {_cacheFile} {failure.Exception.Message}"));
                         break;
                 }
             }
             catch (Exception ex)
             {
-                _log.Warn($"{Strings.Unable_to_save_cache} {_cacheFile} {ex.Message}");
+                _log.Warn(new LogMessage($"{Strings.Unable_to_save_cache} {_cacheFile} {ex.Message}"));
             }
             finally
             {

@@ -26,7 +26,7 @@ public class ChatAssemblies : IEnumerable<Chat>, IEnumerator<Chat>, IDisposable
     /// <summary>
     /// Keyed by the concrete Chat subclass type, so at most one store exists per type.
     /// </summary>
-    private readonly ConcurrentDictionary<Type, Chat> _chats = new();
+    private readonly ConcurrentDictionary<System.Type, Chat> _chats = new();
     private int _count;
     private bool _disposing;
 

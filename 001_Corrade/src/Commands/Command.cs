@@ -13,6 +13,8 @@ using Corrade.Properties;
 using Corrade.Serialization;
 using CorradeConfiguration;
 using OpenMetaverse.Types;
+using OpenMetaverse;
+using Group = CorradeConfiguration.Group;
 
 namespace Corrade.Commands
 {

@@ -27,7 +27,7 @@ namespace Corrade.Constants
         // Service name.
         public const string serviceName = @"Corrade";
         public const string clientChannel = @"Corrade";
-        public static readonly string ServiceDescription = Strings.The_libOpenMetaverse_Scripted_Agent;
+        public static readonly string ServiceDescription = Properties.Strings.The_libOpenMetaverse_Scripted_Agent;
         /// <summary>
         /// This pattern is unanchored, so it matches any 40 hex digits inside a longer string.
         /// </summary>

@@ -118,7 +118,7 @@ namespace Corrade.Dialogs
             if (!_dialogs.TryGetValue(type, out dialog))
             {
                 _log.Error(
-                    Strings.Assembly_not_found, type);
+                    new LogMessage(Strings.Assembly_not_found, type));
                 return;
             }
 
@@ -167,7 +167,7 @@ namespace Corrade.Dialogs
                     if (!_dialogs.TryAdd(dialog.Type, dialog))
                     {
                         _log.Warn(
-                            Strings.Unable_to_register_assembly, dialog.Type);
+                            new LogMessage(Strings.Unable_to_register_assembly, dialog.Type));
                         // Dispose of the object to release the resources.
                         dialog.Dispose();
                         return;
@@ -178,12 +178,12 @@ namespace Corrade.Dialogs
                 catch (Exception e)
                 {
                     _log.Error(
-                        Strings.Could_not_instantiate_assembly, type, e.Message, e);
+                        new LogMessage(Strings.Could_not_instantiate_assembly, type, e.Message), e);
                 }
             });
 
             _log.Info(
-                Strings.Registering_dialogs, Count);
+                new LogMessage(Strings.Registering_dialogs, Count));
         }
 
         private void UnloadAssemblies()
@@ -196,8 +196,8 @@ namespace Corrade.Dialogs
                 try
                 {
                     if (dialogs[i] is null) continue;
-                    _log.Debug(Strings.Disposing_assembly, "Dialog",
-                        dialogs[i].GetType().Name);
+                    _log.Debug(new LogMessage(Strings.Disposing_assembly, "Dialog",
+                        dialogs[i].GetType().Name));
                     dialogs[i].Dispose();
                     dialogs[i] = null;
                 }
@@ -213,7 +213,7 @@ namespace Corrade.Dialogs
                 catch (Exception e)
                 {
                     _log.Error(
-                            Strings.Errors_encountered_whilst_disposing_object, e.Message, e);
+                            new LogMessage(Strings.Errors_encountered_whilst_disposing_object, e.Message), e);
                 }
             }
 

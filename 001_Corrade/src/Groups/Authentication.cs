@@ -9,6 +9,9 @@ using Corrade.Grid;
 using Corrade.Logging;
 using Corrade.Properties;
 using OpenMetaverse.Types;
+using Strings = Corrade.Properties.Strings;
+using OpenMetaverse;
+using Group = CorradeConfiguration.Group;
 
 namespace Corrade.Groups;
 

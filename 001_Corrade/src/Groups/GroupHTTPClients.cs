@@ -9,6 +9,7 @@ using Corrade.Clients.HTTP;
 using Corrade.Constants;
 using Corrade.Logging;
 using Corrade.Properties;
+using Strings = Corrade.Properties.Strings;
 
 namespace Corrade.Groups;
 

@@ -62,6 +62,12 @@ namespace Corrade.Notifications
                     return true;
                 }
 
+                // Check if there are existing UDP subscribers.
+                if (_corrade.UDPServer?.HaveNotification(Name) ?? false)
+                {
+                    return true;
+                }
+
                 // Check if there are existing WebSockets clients.
                 if (_corrade.WebSocketsServer?.HaveNotification(Name) ?? false)
                 {

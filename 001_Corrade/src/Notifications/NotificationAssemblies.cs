@@ -126,7 +126,7 @@ namespace Corrade.Notifications
             CorradeConfiguration.Group cfgGroup = null;
             if (string.Equals(notificationType, "group") &&
                 e.Data.TryGetValue("group", out var group) && !_configuration.Groups.TryGet(
-                    (string)group, ref cfgGroup))
+                    (string)group, out cfgGroup))
             {
                 _log.Warn(new LogMessage(Strings.Could_not_retrieve_group, type));
                 return;

@@ -10,6 +10,7 @@ using Corrade.Constants;
 using Corrade.Logging;
 using Corrade.Properties;
 using CorradeConfiguration;
+using Strings = Corrade.Properties.Strings;
 
 namespace Corrade.Notifications;
 

@@ -12,6 +12,7 @@ using CorradeConfiguration;
 using OpenMetaverse;
 using Log = Corrade.Logging.Log;
 using Strings = Corrade.Properties.Strings;
+using Corrade.Structures;
 
 namespace Corrade.RLV;
 

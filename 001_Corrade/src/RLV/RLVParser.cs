@@ -1,5 +1,11 @@
+using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Corrade.Structures;
 using System.Globalization;
+using System.Linq;
+using Corrade.Logging;
 
 namespace Corrade.RLV
 {
@@ -57,7 +63,7 @@ namespace Corrade.RLV
             message = string.Join(",", commands);
 
             // Match the behaviours
-            var match = Constants.RLVRegEx.Match(firstCommand);
+            var match = Constants.RLV.RLVRegEx.Match(firstCommand);
 
             // If we have a match
             if (match.Success)
@@ -80,7 +86,7 @@ namespace Corrade.RLV
         }
 
         // Method to process RLV messages asynchronously
-        public async Task Execute(string message, OpenMetaverse.Types.UUID senderID)
+        public async Task Execute(string message, OpenMetaverse.UUID senderID)
         {
             // Parse is lazy, so add and rem commands take effect as enumeration reaches them,
             // between manifestations of earlier rules. Only rules with other params arrive here.
@@ -108,7 +114,7 @@ namespace Corrade.RLV
         }
 
         // Method to parse RLV messages
-        private IEnumerable<RLVRule> Parse(string message, OpenMetaverse.Types.UUID senderID)
+        private IEnumerable<RLVRule> Parse(string message, OpenMetaverse.UUID senderID)
         {
             // Return if there is no message to Parse
             if (string.IsNullOrEmpty(message))
@@ -129,7 +135,7 @@ namespace Corrade.RLV
             message = string.Join(",", commands);
 
             // Match the behaviours
-            var match = Constants.RLVRegEx.Match(firstCommand);
+            var match = Constants.RLV.RLVRegEx.Match(firstCommand);
 
             // If we have a match
             if (match.Success)

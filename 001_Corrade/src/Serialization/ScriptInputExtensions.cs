@@ -122,7 +122,7 @@ public static class ScriptInputExtensions
             return false;
         }
 
-        var permissions = Grid.Inventory.WasStringToPermissions(x);
+        var permissions = PermissionsSerializer.StringToPermissions(x);
         // Only the next-owner mask of the parsed permissions is kept; the other masks are
         // discarded.
         v = permissions.NextOwnerMask;
@@ -152,7 +152,7 @@ public static class ScriptInputExtensions
             return false;
         }
 
-        v = Grid.Inventory.WasStringToPermissions(x);
+        v = PermissionsSerializer.StringToPermissions(x);
         return true;
     }
 

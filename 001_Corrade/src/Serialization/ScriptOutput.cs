@@ -12,7 +12,7 @@ namespace Corrade.Serialization;
 /// </summary>
 public class ScriptOutput : IDisposable
 {
-    private CorradeConfiguration.CorradeConfiguration _configuration;
+    private global::CorradeConfiguration.CorradeConfiguration _configuration;
 
     public ScriptOutput()
     {
@@ -22,7 +22,7 @@ public class ScriptOutput : IDisposable
     ///     Represents a data response from a script command.
     /// </summary>
     /// <param name="configuration">a Corrade configuration instance</param>
-    public ScriptOutput(CorradeConfiguration.CorradeConfiguration configuration) : this()
+    public ScriptOutput(global::CorradeConfiguration.CorradeConfiguration configuration) : this()
     {
         _configuration = configuration;
         // The subscription keeps this instance reachable from the configuration until Dispose
@@ -40,7 +40,7 @@ public class ScriptOutput : IDisposable
     {
         // The sender replaces the stored configuration, so a later Process call uses the
         // ScriptLanguage of whichever configuration raised the change.
-        _configuration = (CorradeConfiguration.CorradeConfiguration)sender;
+        _configuration = (global::CorradeConfiguration.CorradeConfiguration)sender;
     }
 
     public string Process(IDictionary<string, object> message)

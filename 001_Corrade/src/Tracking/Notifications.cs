@@ -1,5 +1,4 @@
 using Corrade.Serialization;
-using CorradeConfiguration.Annotations;
 using System.Xml.Serialization;
 
 namespace Corrade.Tracking

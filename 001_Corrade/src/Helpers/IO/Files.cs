@@ -6,12 +6,12 @@ using System.Threading.Tasks;
 
 namespace Corrade.Helpers.IO
 {
-    public class Files
+    public static class Files
     {
         /// <summary>
         /// Makes sure the parent directory of the file exists; the file itself is not created.
         /// </summary>
-        public static bool CreatePathTo(string file, out Exception exception)
+        public static bool CreatePathTo(this string file, out Exception exception)
         {
             try
             {

@@ -1,6 +1,6 @@
 using OpenMetaverse;
 
-namespace Renvanor.Serialization
+namespace Corrade.Serialization
 {
     /// <summary>
     /// Text form is five 6-letter segments in the order base, everyone, group, next owner, owner.

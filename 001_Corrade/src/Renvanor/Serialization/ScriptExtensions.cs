@@ -1,8 +1,8 @@
 using System.Linq;
 using System.Reflection;
-using Renvanor.Helpers.Bits;
+using Corrade.Helpers.Bits;
 
-namespace Renvanor.Serialization;
+namespace Corrade.Serialization;
 
 public static class ScriptExtensions
 {
@@ -11,7 +11,7 @@ public static class ScriptExtensions
     /// gives zero. Matched values are OR'd into a 64-bit buffer, then converted to T's underlying
     /// type.
     /// </summary>
-    public static bool GetFlagsEnumValue<T>(string value, out T v) where T : System.Enum
+    public static bool GetFlagsEnumValue<T>(this string value, out T v) where T : System.Enum
     {
         var fields = typeof(T)
             .GetFields(BindingFlags.Public | BindingFlags.Static);
@@ -35,7 +35,7 @@ public static class ScriptExtensions
     /// Matches only a field name, ignoring case; a numeric string finds no field and gives false
     /// with default.
     /// </summary>
-    public static bool GetEnumValue<T>(string value, out T v) where T : System.Enum
+    public static bool GetEnumValue<T>(this string value, out T v) where T : System.Enum
     {
         var fields = typeof(T)
             .GetFields(BindingFlags.Public | BindingFlags.Static);

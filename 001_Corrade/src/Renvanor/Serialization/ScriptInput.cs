@@ -3,34 +3,33 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Net;
-using RenvanorConfiguration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace Renvanor.Serialization;
+namespace Corrade.Serialization;
 
 /// <summary>
 /// Holds the keys and values of one parsed command. TryAdd keeps the first value of a repeated key.
 /// </summary>
 public class ScriptInput : ConcurrentDictionary<string, object>, IDisposable
 {
-    private readonly Renvanor _renvanor;
-    private RenvanorConfiguration.RenvanorConfiguration _configuration;
+    private readonly Corrade _corrade;
+    private global::CorradeConfiguration.CorradeConfiguration _configuration;
 
     public ScriptInput()
     {
     }
 
-    public ScriptInput(RenvanorConfiguration.RenvanorConfiguration configuration) : this()
+    public ScriptInput(global::CorradeConfiguration.CorradeConfiguration configuration) : this()
     {
         _configuration = configuration;
         _configuration.PropertyChanged += Configuration_PropertyChanged;
     }
 
-    public ScriptInput(Renvanor renvanor, RenvanorConfiguration.RenvanorConfiguration configuration) : this(
+    public ScriptInput(Corrade corrade, global::CorradeConfiguration.CorradeConfiguration configuration) : this(
         configuration)
     {
-        _renvanor = renvanor;
+        _corrade = corrade;
     }
 
     public void Dispose()
@@ -40,7 +39,7 @@ public class ScriptInput : ConcurrentDictionary<string, object>, IDisposable
 
     private void Configuration_PropertyChanged(object sender, PropertyChangedEventArgs e)
     {
-        _configuration = (RenvanorConfiguration.RenvanorConfiguration)sender;
+        _configuration = (global::CorradeConfiguration.CorradeConfiguration)sender;
     }
 
     /// <summary>

@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Corrade;
+using log4net;
+using log4net.Appender;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Corrade.Tests;
+
+/// <summary>
+/// Runs the program's own start-up in a fresh directory against the stand-in grid.
+/// </summary>
+public static class Start
+{
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>
+    /// A directory holding the schemas beside the stubs' configuration, with the given password
+    /// and a login URI and HTTP prefix of free ports on this machine.
+    /// </summary>
+    public static string Directory(string password, out int httpPort)
+    {
+        var directory = Path.Combine(Path.GetTempPath(), "corrade-tests", Guid.NewGuid().ToString("N"));
+        System.IO.Directory.CreateDirectory(Path.Combine(directory, "Cache"));
+        foreach (var schema in new[] { "CorradeConfiguration.xsd", "Nucleus.xsd" })
+            File.Copy(Path.Combine(AppContext.BaseDirectory, schema), Path.Combine(directory, schema));
+        foreach (var schema in System.IO.Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Cache"), "*.xsd"))
+            File.Copy(schema, Path.Combine(directory, "Cache", Path.GetFileName(schema)));
+        httpPort = FreePort();
+        var configuration = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
+                "stubs", "CorradeConfiguration.xml"))
+            .Replace("<Password>secret</Password>", $"<Password>{password}</Password>")
+            .Replace("http://127.0.0.1:8002/", $"http://127.0.0.1:{FreePort()}/")
+            .Replace("http://127.0.0.1:8080/", $"http://127.0.0.1:{httpPort}/");
+        File.WriteAllText(Path.Combine(directory, "CorradeConfiguration.xml"), configuration);
+        return directory;
+    }
+
+    public static string[] Lines(string appender)
+    {
+        var memory = LogManager.GetRepository(typeof(Program).Assembly).GetAppenders()
+            .OfType<MemoryAppender>().FirstOrDefault(a => a.Name == appender);
+        return memory?.GetEvents().Select(e => e.RenderedMessage).ToArray() ?? [];
+    }
+
+    public static async Task<bool> Until(Func<bool> condition, int milliseconds = 20000)
+    {
+        for (var waited = 0; waited < milliseconds; waited += 100)
+        {
+            if (condition()) return true;
+            await Task.Delay(100);
+        }
+
+        return condition();
+    }
+}
+
+public class StartTests
+{
+    [Fact]
+    public async Task StartLogsInToTheStandInGridAndStopsOnCancel()
+    {
+        System.IO.Directory.SetCurrentDirectory(Start.Directory("secret", out _));
+        using var cancellation = new CancellationTokenSource();
+        var run = Program.Run(cancellation.Token);
+
+        Assert.True(await Start.Until(() =>
+            Start.Lines("OpenMetaverseSlidingAppender").Any(l => l.Contains("Logged in Corrade Resident"))));
+        Assert.Contains(Start.Lines("CorradeSlidingAppender"), l => l.Contains("Registering commands"));
+
+        cancellation.Cancel();
+        Assert.Equal(0, await run);
+        Assert.Contains(Start.Lines("CorradeSlidingAppender"), l => l.Contains("Service terminated gracefully"));
+    }
+
+    [Fact]
+    public async Task WrongPasswordIsRefusedAndTheRelogLoopCarriesOn()
+    {
+        System.IO.Directory.SetCurrentDirectory(Start.Directory("wrong", out _));
+        using var cancellation = new CancellationTokenSource();
+        var run = Program.Run(cancellation.Token);
+
+        Assert.True(await Start.Until(() =>
+            Start.Lines("CorradeSlidingAppender").Any(l => l.Contains("Failed to login : last"))));
+        Assert.Contains(Start.Lines("OpenMetaverseSlidingAppender"),
+            l => l.Contains("Invalid first name, last name or password"));
+        Assert.False(run.IsCompleted);
+
+        cancellation.Cancel();
+        Assert.Equal(0, await run);
+    }
+}
