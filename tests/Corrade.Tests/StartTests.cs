@@ -32,7 +32,9 @@ public static class Start
     /// A directory holding the schemas beside the stubs' configuration, with the given password
     /// and a login URI and HTTP prefix of free ports on this machine.
     /// </summary>
-    public static string Directory(string password, out int httpPort)
+    public static string Directory(string password, out int httpPort) => Directory(password, out httpPort, out _);
+
+    public static string Directory(string password, out int httpPort, out int gridPort)
     {
         var directory = Path.Combine(Path.GetTempPath(), "corrade-tests", Guid.NewGuid().ToString("N"));
         System.IO.Directory.CreateDirectory(Path.Combine(directory, "Cache"));
@@ -41,10 +43,11 @@ public static class Start
         foreach (var schema in System.IO.Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Cache"), "*.xsd"))
             File.Copy(schema, Path.Combine(directory, "Cache", Path.GetFileName(schema)));
         httpPort = FreePort();
+        gridPort = FreePort();
         var configuration = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
                 "stubs", "CorradeConfiguration.xml"))
             .Replace("<Password>secret</Password>", $"<Password>{password}</Password>")
-            .Replace("http://127.0.0.1:8002/", $"http://127.0.0.1:{FreePort()}/")
+            .Replace("http://127.0.0.1:8002/", $"http://127.0.0.1:{gridPort}/")
             .Replace("http://127.0.0.1:8080/", $"http://127.0.0.1:{httpPort}/");
         File.WriteAllText(Path.Combine(directory, "CorradeConfiguration.xml"), configuration);
         return directory;
