@@ -32,7 +32,7 @@ namespace OpenMetaverse
         Offline
     }
 
-    public class AgentManager : StandInManager
+    public partial class AgentManager : StandInManager
     {
         private readonly GridClient _client;
 

@@ -8,7 +8,7 @@ namespace OpenMetaverse
     /// <summary>
     /// A dictionary that may be read and written from several threads.
     /// </summary>
-    public class LockingDictionary<TKey, TValue> : IEnumerable<KeyValuePair<TKey, TValue>>
+    public partial class LockingDictionary<TKey, TValue> : IEnumerable<KeyValuePair<TKey, TValue>>
     {
         private readonly Dictionary<TKey, TValue> _dictionary = new();
 
@@ -83,7 +83,7 @@ namespace OpenMetaverse
         All = 0x7FFFFFFF
     }
 
-    public struct Permissions : IEquatable<Permissions>
+    public partial struct Permissions : IEquatable<Permissions>
     {
         public PermissionMask BaseMask;
         public PermissionMask EveryoneMask;
@@ -157,7 +157,7 @@ namespace OpenMetaverse
         Object = 2
     }
 
-    public class ChatEventArgs(Simulator simulator, string message, ChatAudible audibleLevel, ChatType type,
+    public partial class ChatEventArgs(Simulator simulator, string message, ChatAudible audibleLevel, ChatType type,
         ChatSourceType sourceType, string fromName, UUID sourceID, UUID ownerID, Vector3 position) : EventArgs
     {
         public Simulator Simulator { get; } = simulator;
@@ -171,7 +171,7 @@ namespace OpenMetaverse
         public Vector3 Position { get; } = position;
     }
 
-    public class InstantMessage
+    public partial class InstantMessage
     {
         public UUID FromAgentID;
         public string FromAgentName;
@@ -187,13 +187,13 @@ namespace OpenMetaverse
         public byte[] BinaryBucket;
     }
 
-    public class InstantMessageEventArgs(InstantMessage im, Simulator simulator) : EventArgs
+    public partial class InstantMessageEventArgs(InstantMessage im, Simulator simulator) : EventArgs
     {
         public InstantMessage IM { get; } = im;
         public Simulator Simulator { get; } = simulator;
     }
 
-    public class EstateTask
+    public partial class EstateTask
     {
         public UUID TaskID;
         public uint TaskLocalID;
@@ -224,7 +224,7 @@ namespace OpenMetaverse
         All = 15
     }
 
-    public class MuteEntry
+    public partial class MuteEntry
     {
         public MuteType Type;
         public UUID ID;
@@ -241,7 +241,7 @@ namespace OpenMetaverse
         CanModifyObjects = 4
     }
 
-    public class FriendInfo
+    public partial class FriendInfo
     {
         public UUID UUID { get; internal set; }
         public string Name { get; internal set; }
@@ -252,14 +252,14 @@ namespace OpenMetaverse
         public bool CanSeeThemOnline => (TheirFriendRights & FriendRights.CanSeeOnline) != 0;
     }
 
-    public class FriendFoundReplyEventArgs(UUID agentID, ulong regionHandle, Vector3 location) : EventArgs
+    public partial class FriendFoundReplyEventArgs(UUID agentID, ulong regionHandle, Vector3 location) : EventArgs
     {
         public UUID AgentID { get; } = agentID;
         public ulong RegionHandle { get; } = regionHandle;
         public Vector3 Location { get; } = location;
     }
 
-    public class Group
+    public partial class Group
     {
         public UUID ID;
         public string Name;
@@ -285,7 +285,7 @@ namespace OpenMetaverse
         }
     }
 
-    public class GroupMember
+    public partial class GroupMember
     {
         public UUID ID;
         public int Contribution;
@@ -300,7 +300,7 @@ namespace OpenMetaverse
         }
     }
 
-    public class InventoryBase
+    public partial class InventoryBase
     {
         public UUID UUID;
         public UUID ParentUUID;
@@ -313,9 +313,9 @@ namespace OpenMetaverse
         }
     }
 
-    public class InventoryFolder(UUID itemID) : InventoryBase(itemID);
+    public partial class InventoryFolder(UUID itemID) : InventoryBase(itemID);
 
-    public class InventoryItem(UUID itemID) : InventoryBase(itemID)
+    public partial class InventoryItem(UUID itemID) : InventoryBase(itemID)
     {
         public UUID AssetUUID;
         public UUID CreatorID;
@@ -323,7 +323,7 @@ namespace OpenMetaverse
         public Permissions Permissions;
     }
 
-    public class InventoryObjectOfferedEventArgs(InstantMessage offer, UUID objectID, bool fromTask, Simulator simulator)
+    public partial class InventoryObjectOfferedEventArgs(InstantMessage offer, UUID objectID, bool fromTask, Simulator simulator)
         : EventArgs
     {
         public bool Accept { get; set; }

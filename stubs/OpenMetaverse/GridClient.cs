@@ -3,7 +3,7 @@ using System.Threading;
 
 namespace OpenMetaverse
 {
-    public class GridClient
+    public partial class GridClient
     {
         public GridClient(CancellationToken cancellationToken)
         {

@@ -6,7 +6,7 @@ using OpenMetaverse.StandIn;
 
 namespace OpenMetaverse
 {
-    public class InventoryStore(InventoryManager manager)
+    public partial class InventoryStore(InventoryManager manager)
     {
         private World World => manager.GridWorld;
         private WorldAgent Agent => manager.GridAgent;
@@ -46,7 +46,7 @@ namespace OpenMetaverse
         }
     }
 
-    public class InventoryManager : StandInManager
+    public partial class InventoryManager : StandInManager
     {
         public InventoryManager(GridClient client) : base(client)
         {

@@ -33,12 +33,12 @@ namespace OpenMetaverse
         }
     }
 
-    public class CurrentGroupsEventArgs(Dictionary<UUID, Group> groups) : EventArgs
+    public partial class CurrentGroupsEventArgs(Dictionary<UUID, Group> groups) : EventArgs
     {
         public Dictionary<UUID, Group> Groups { get; } = groups;
     }
 
-    public class GroupMembersReplyEventArgs(UUID requestID, UUID groupID, Dictionary<UUID, GroupMember> members)
+    public partial class GroupMembersReplyEventArgs(UUID requestID, UUID groupID, Dictionary<UUID, GroupMember> members)
         : EventArgs
     {
         public UUID RequestID { get; } = requestID;
@@ -46,17 +46,17 @@ namespace OpenMetaverse
         public Dictionary<UUID, GroupMember> Members { get; } = members;
     }
 
-    public class GroupProfileEventArgs(Group group) : EventArgs
+    public partial class GroupProfileEventArgs(Group group) : EventArgs
     {
         public Group Group { get; } = group;
     }
 
-    public class GroupNamesEventArgs(Dictionary<UUID, string> groupNames) : EventArgs
+    public partial class GroupNamesEventArgs(Dictionary<UUID, string> groupNames) : EventArgs
     {
         public Dictionary<UUID, string> GroupNames { get; } = groupNames;
     }
 
-    public class GroupManager(GridClient client) : StandInManager(client)
+    public partial class GroupManager(GridClient client) : StandInManager(client)
     {
         public event EventHandler<CurrentGroupsEventArgs> CurrentGroups;
         public event EventHandler<GroupMembersReplyEventArgs> GroupMembersReply;
@@ -106,12 +106,12 @@ namespace OpenMetaverse
         }
     }
 
-    public class UUIDNameReplyEventArgs(Dictionary<UUID, string> names) : EventArgs
+    public partial class UUIDNameReplyEventArgs(Dictionary<UUID, string> names) : EventArgs
     {
         public Dictionary<UUID, string> Names { get; } = names;
     }
 
-    public class AvatarManager(GridClient client) : StandInManager(client)
+    public partial class AvatarManager(GridClient client) : StandInManager(client)
     {
         public event EventHandler<UUIDNameReplyEventArgs> UUIDNameReply;
 
@@ -129,7 +129,7 @@ namespace OpenMetaverse
         }
     }
 
-    public class FriendsManager(GridClient client) : StandInManager(client)
+    public partial class FriendsManager(GridClient client) : StandInManager(client)
     {
         public event EventHandler<FriendFoundReplyEventArgs> FriendFoundReply;
 
@@ -175,7 +175,7 @@ namespace OpenMetaverse
         }
     }
 
-    public struct GridRegion
+    public partial struct GridRegion
     {
         public string Name;
         public ulong RegionHandle;
@@ -184,12 +184,12 @@ namespace OpenMetaverse
         public int Y;
     }
 
-    public class GridRegionEventArgs(GridRegion region) : EventArgs
+    public partial class GridRegionEventArgs(GridRegion region) : EventArgs
     {
         public GridRegion Region { get; } = region;
     }
 
-    public class GridManager(GridClient client) : StandInManager(client)
+    public partial class GridManager(GridClient client) : StandInManager(client)
     {
         public event EventHandler<GridRegionEventArgs> GridRegion;
 

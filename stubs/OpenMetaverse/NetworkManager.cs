@@ -7,7 +7,7 @@ using OpenMetaverse.StandIn;
 
 namespace OpenMetaverse
 {
-    public class LoginParams
+    public partial class LoginParams
     {
         public string FirstName;
         public string LastName;
@@ -29,40 +29,40 @@ namespace OpenMetaverse
         Success
     }
 
-    public class LoginProgressEventArgs(LoginStatus status, string message, string failReason) : EventArgs
+    public partial class LoginProgressEventArgs(LoginStatus status, string message, string failReason) : EventArgs
     {
         public LoginStatus Status { get; } = status;
         public string Message { get; } = message;
         public string FailReason { get; } = failReason;
     }
 
-    public class SimConnectedEventArgs(Simulator simulator) : EventArgs
+    public partial class SimConnectedEventArgs(Simulator simulator) : EventArgs
     {
         public Simulator Simulator { get; } = simulator;
     }
 
-    public class SimDisconnectedEventArgs(Simulator simulator, NetworkManager.DisconnectType reason) : EventArgs
+    public partial class SimDisconnectedEventArgs(Simulator simulator, NetworkManager.DisconnectType reason) : EventArgs
     {
         public Simulator Simulator { get; } = simulator;
         public NetworkManager.DisconnectType Reason { get; } = reason;
     }
 
-    public class EventQueueRunningEventArgs(Simulator simulator) : EventArgs
+    public partial class EventQueueRunningEventArgs(Simulator simulator) : EventArgs
     {
         public Simulator Simulator { get; } = simulator;
     }
 
-    public class EventQueueStoppedEventArgs(Simulator simulator) : EventArgs
+    public partial class EventQueueStoppedEventArgs(Simulator simulator) : EventArgs
     {
         public Simulator Simulator { get; } = simulator;
     }
 
-    public class LoggedOutEventArgs(List<UUID> inventoryItems) : EventArgs
+    public partial class LoggedOutEventArgs(List<UUID> inventoryItems) : EventArgs
     {
         public List<UUID> InventoryItems { get; } = inventoryItems;
     }
 
-    public class NetworkManager
+    public partial class NetworkManager
     {
         public enum DisconnectType
         {

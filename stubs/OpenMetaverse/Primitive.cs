@@ -1,7 +1,7 @@
 // Part of the stand-in for the OpenMetaverse library: objects in a region.
 namespace OpenMetaverse.Primitives
 {
-    public class Primitive
+    public partial class Primitive
     {
         public UUID ID;
         public uint LocalID;

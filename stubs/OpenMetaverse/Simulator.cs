@@ -4,7 +4,7 @@ using OpenMetaverse.StandIn;
 
 namespace OpenMetaverse
 {
-    public class Simulator
+    public partial class Simulator
     {
         internal Simulator(GridClient client, WorldRegion region)
         {

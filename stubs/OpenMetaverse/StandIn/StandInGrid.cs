@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 
 namespace OpenMetaverse.StandIn
 {
-    public class StandInGrid
+    public partial class StandInGrid
     {
         private static readonly ConcurrentDictionary<int, StandInGrid> Grids = new();
 

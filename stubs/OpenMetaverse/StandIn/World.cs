@@ -9,7 +9,7 @@ using System.Text.Json;
 
 namespace OpenMetaverse.StandIn
 {
-    public class World
+    public partial class World
     {
         private readonly HashSet<string> _online = new();
 
@@ -94,7 +94,7 @@ namespace OpenMetaverse.StandIn
         }
     }
 
-    public class WorldAgent
+    public partial class WorldAgent
     {
         public string ID { get; set; }
         public string FirstName { get; set; }
@@ -126,7 +126,7 @@ namespace OpenMetaverse.StandIn
         public UUID Key => UUID.Parse(ID);
     }
 
-    public class WorldGroup
+    public partial class WorldGroup
     {
         public string ID { get; set; }
         public string Name { get; set; }
@@ -224,7 +224,7 @@ namespace OpenMetaverse.StandIn
         public DateTime Time;
     }
 
-    public class WorldRegion
+    public partial class WorldRegion
     {
         public string ID { get; set; }
         public string Name { get; set; }
