@@ -14,24 +14,46 @@ namespace Corrade.Grid;
 public static partial class Services
 {
     /// <summary>
-    /// Sends a request and waits for the first reply the filter accepts; false on timeout.
+    /// Sends a request and waits for the first reply the filter accepts; false on timeout. Replies
+    /// that arrive before the request call returns are held until it has, so the filter can
+    /// compare them with what the request returned.
     /// </summary>
     internal static async Task<(bool, T)> Request<TArgs, T>(Action<EventHandler<TArgs>> subscribe,
         Action<EventHandler<TArgs>> unsubscribe, Action request, Func<TArgs, (bool, T)> accept,
         int millisecondsTimeout, CancellationToken cancellationToken)
     {
         var taskCompletionSource = new TaskCompletionSource<(bool, T)>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var early = new List<TArgs>();
+        var sent = false;
 
-        void Handler(object sender, TArgs args)
+        void Accept(TArgs args)
         {
             var (accepted, value) = accept(args);
             if (accepted) taskCompletionSource.TrySetResult((true, value));
+        }
+
+        void Handler(object sender, TArgs args)
+        {
+            lock (early)
+                if (!sent)
+                {
+                    early.Add(args);
+                    return;
+                }
+
+            Accept(args);
         }
 
         subscribe(Handler);
         try
         {
             request();
+            lock (early)
+            {
+                sent = true;
+                early.ForEach(Accept);
+            }
+
             var timeout = Task.Delay(millisecondsTimeout, cancellationToken);
             return await Task.WhenAny(taskCompletionSource.Task, timeout) == taskCompletionSource.Task
                 ? taskCompletionSource.Task.Result
