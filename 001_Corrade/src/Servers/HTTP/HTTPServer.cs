@@ -118,7 +118,8 @@ namespace Corrade
                         return;
                     }
 
-                    _log.Info(new LogMessage(Strings.Starting_HTTP_server));
+                    _log.Info(new LogMessage(Strings.Starting_HTTP_server,
+                        string.Join(", ", _configuration.Servers.HTTPServer.Prefixes)));
                     var listener = new HttpListener();
                     foreach (var prefix in _configuration.Servers.HTTPServer.Prefixes.Where(prefix =>
                                  !string.IsNullOrWhiteSpace(prefix)))

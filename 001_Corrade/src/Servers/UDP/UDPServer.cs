@@ -47,6 +47,7 @@ namespace Corrade
                 private readonly UTF8Encoding _utf8Encoding = new UTF8Encoding(false);
                 private CorradeConfiguration.CorradeConfiguration _configuration;
                 private bool _disposed;
+                private IPEndPoint _endPoint;
                 private Task _processMessageQueueTask;
                 private Task _processUDPDatagramsTask;
                 private CancellationTokenSource _serverCancellationTokenSource;
@@ -179,13 +180,13 @@ namespace Corrade
                     }
 
                     _udpClient = new UdpClient(new IPEndPoint(ipAddress, _configuration.Servers.UDPServer.Port));
+                    _endPoint = (IPEndPoint)_udpClient.Client.LocalEndPoint;
                     _serverCancellationTokenSource =
                         CancellationTokenSource.CreateLinkedTokenSource(_corradeCancellationToken);
                     DatagramReceived += OnDatagramReceived;
                     _processUDPDatagramsTask = ProcessUDPDatagrams(_udpClient, _serverCancellationTokenSource.Token);
                     _processMessageQueueTask = ProcessMessageQueue(_udpClient, _serverCancellationTokenSource.Token);
-                    _log.Info(new LogMessage(Strings.UDP_server_started, _configuration.Servers.UDPServer.IPAddress,
-                        _configuration.Servers.UDPServer.Port));
+                    _log.Info(new LogMessage(Strings.UDP_server_started, _endPoint.Address, _endPoint.Port));
                 }
 
                 private void Stop()
@@ -215,8 +216,7 @@ namespace Corrade
                     _messageQueue.TryReceiveAll(out _);
                     _clients.Clear();
                     RebuildNotifications();
-                    _log.Info(new LogMessage(Strings.UDP_server_stopped, _configuration.Servers.UDPServer.IPAddress,
-                        _configuration.Servers.UDPServer.Port));
+                    _log.Info(new LogMessage(Strings.UDP_server_stopped, _endPoint?.Address, _endPoint?.Port));
                 }
 
                 private async Task ProcessUDPDatagrams(UdpClient udpClient, CancellationToken cancellationToken)
