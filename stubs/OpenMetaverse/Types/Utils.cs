@@ -6,7 +6,7 @@ using System.Text;
 
 namespace OpenMetaverse.Types;
 
-public static class Utils
+public static partial class Utils
 {
     public static readonly byte[] EmptyBytes = Array.Empty<byte>();
 
