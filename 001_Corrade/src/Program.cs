@@ -70,10 +70,14 @@ public static class Program
             log.Info(new LogMessage(Strings.Welcome_to_Corrade, Constants.Corrade.CorradeVersion));
             Directory.CreateDirectory(Files.StateDirectory);
 
-            var (_, nucleusException) = await new NucleusConfiguration.Configuration()
+            var (nucleusConfiguration, nucleusException) = await new NucleusConfiguration.Configuration()
                 .Load(new FileInfo(Constants.Corrade.nucleusConfiguration));
             if (nucleusException is not null)
                 log.Info(new LogMessage(Strings.Custom_configuration_for_Nucleus_is_not_available_so_defaults_will_be_used));
+            // disposed after Corrade, when Run ends
+            using var nucleus = nucleusConfiguration.Enabled
+                ? new Servers.Nucleus.NucleusServer(nucleusConfiguration, log, cancellationToken)
+                : null;
 
             var (loaded, configuration) =
                 await Serialization.CorradeConfiguration.Extensions.LoadConfigurationFile(

@@ -34,7 +34,13 @@ public static class Start
     /// </summary>
     public static string Directory(string password, out int httpPort) => Directory(password, out httpPort, out _);
 
-    public static string Directory(string password, out int httpPort, out int gridPort)
+    public static string Directory(string password, out int httpPort, out int gridPort) =>
+        Directory(password, out httpPort, out gridPort, out _);
+
+    /// <summary>
+    /// The same, with Nucleus on a free loopback port and the code word "codeword".
+    /// </summary>
+    public static string Directory(string password, out int httpPort, out int gridPort, out int nucleusPort)
     {
         var directory = Path.Combine(Path.GetTempPath(), "corrade-tests", Guid.NewGuid().ToString("N"));
         System.IO.Directory.CreateDirectory(Path.Combine(directory, "Cache"));
@@ -50,6 +56,10 @@ public static class Start
             .Replace("http://127.0.0.1:8002/", $"http://127.0.0.1:{gridPort}/")
             .Replace("http://127.0.0.1:8080/", $"http://127.0.0.1:{httpPort}/");
         File.WriteAllText(Path.Combine(directory, "CorradeConfiguration.xml"), configuration);
+        nucleusPort = FreePort();
+        File.WriteAllText(Path.Combine(directory, "NucleusConfiguration.xml"),
+            "<Configuration xmlns=\"urn:corrade-nucleus-schema\">" +
+            $"<Prefix>http://127.0.0.1:{nucleusPort}/</Prefix><Enabled>true</Enabled><CodeWord>codeword</CodeWord></Configuration>");
         return directory;
     }
 

@@ -43,7 +43,7 @@ namespace Corrade.Servers.Nucleus.Routes
 
         public override async Task Execute(Context args)
         {
-            await using var encodedOutputStream = QValueStreams.EncodedStream(args.Request, args.Response);
+            await using var encodedOutputStream = Helpers.QValueStreams.EncodedStream(args.Request, args.Response);
             var reader = LogManager.GetRepository(Assembly.GetCallingAssembly()) as Hierarchy;
             var appender = reader?.GetAppenders().OfType<SlidingMemoryAppender>().FirstOrDefault(appender => string.Equals(appender.Name, "CorradeSlidingAppender", StringComparison.Ordinal));
             if (appender == null)

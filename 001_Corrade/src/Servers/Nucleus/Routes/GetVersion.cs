@@ -37,7 +37,7 @@ namespace Corrade.Servers.Nucleus.Routes
 
         public override async Task Execute(Context args)
         {
-            await using var encodedOutputStream = QValueStreams.EncodedStream(args.Request, args.Response);
+            await using var encodedOutputStream = Helpers.QValueStreams.EncodedStream(args.Request, args.Response);
             try
             {
                 await using var inputStream = new MemoryStream(Encoding.UTF8.GetBytes(Constants.Corrade.CorradeVersion));
@@ -47,7 +47,7 @@ namespace Corrade.Servers.Nucleus.Routes
             }
             catch (Exception ex)
             {
-                _log.Error(new LogMessage(Strings.Unable_to_read_log_file, ex.Message), ex);
+                _log.Error(new LogMessage(Properties.Strings.Unable_to_read_log_file, ex.Message), ex);
                 args.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
             }
         }

@@ -45,8 +45,8 @@ namespace Corrade.Servers.Nucleus.Routes
 
         public override async Task Execute(Context args)
         {
-            await using var decodedOutputStream = QValueStreams.EncodedStream(args.Request, args.Response);
-            await using var decodedInputStream = QValueStreams.DecodedStream(args.Request, false);
+            await using var decodedOutputStream = Helpers.QValueStreams.EncodedStream(args.Request, args.Response);
+            await using var decodedInputStream = Helpers.QValueStreams.DecodedStream(args.Request, false);
             try
             {
                 _log.Info(new LogMessage(Strings.Attempting_to_apply_configuration));
