@@ -42,6 +42,9 @@ public static class Start
     /// </summary>
     public static string Directory(string password, out int httpPort, out int gridPort, out int nucleusPort)
     {
+        // The logs of a program that ran before are cleared, so a wait sees only the next one's.
+        foreach (var memory in LogManager.GetRepository(typeof(Program).Assembly).GetAppenders().OfType<MemoryAppender>())
+            memory.Clear();
         var directory = Path.Combine(Path.GetTempPath(), "corrade-tests", Guid.NewGuid().ToString("N"));
         System.IO.Directory.CreateDirectory(Path.Combine(directory, "Cache"));
         foreach (var schema in new[] { "CorradeConfiguration.xsd", "Nucleus.xsd" })

@@ -7,7 +7,7 @@ using Corrade.Logging;
 using Corrade.Serialization;
 using OpenMetaverse;
 
-namespace Corrade.Commands.Grid;
+namespace Corrade.Commands.GridCommands;
 
 /// <summary>
 /// Replies as a flat list alternating key and name, one pair per entry the resolver returns.

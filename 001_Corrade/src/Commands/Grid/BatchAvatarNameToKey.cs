@@ -6,7 +6,7 @@ using Corrade.Logging;
 using Corrade.Serialization;
 using OpenMetaverse;
 
-namespace Corrade.Commands.Grid;
+namespace Corrade.Commands.GridCommands;
 
 /// <summary>
 /// Replies as a flat list alternating full name and key, in input order, for resolved names only.

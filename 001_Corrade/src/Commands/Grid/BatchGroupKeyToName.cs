@@ -9,7 +9,7 @@ using Corrade.Grid;
 using Corrade.Serialization;
 using OpenMetaverse.Types;
 
-namespace Corrade.Commands.Grid
+namespace Corrade.Commands.GridCommands
 {
     /// <summary>
     /// Resolves a CSV list of group keys to names with a single resolver call and returns the

@@ -7,7 +7,7 @@ using CorradeConfiguration;
 using Corrade.Grid;
 using Corrade.Serialization;
 
-namespace Corrade.Commands.Grid
+namespace Corrade.Commands.GridCommands
 {
     /// <summary>
     /// Resolves a CSV list of group names to keys one name at a time and returns a flat list

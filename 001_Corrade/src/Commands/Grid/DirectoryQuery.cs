@@ -5,7 +5,7 @@ using Corrade.Logging;
 using Corrade.Serialization;
 using CorradeConfiguration;
 
-namespace Corrade.Commands.Grid;
+namespace Corrade.Commands.GridCommands;
 
 /// <summary>
 /// Performs a directory query.

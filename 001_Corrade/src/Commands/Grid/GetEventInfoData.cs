@@ -7,7 +7,7 @@ using Corrade.Logging;
 using Corrade.Serialization;
 using OpenMetaverse;
 
-namespace Corrade.Commands.Grid
+namespace Corrade.Commands.GridCommands
 {
     /// <summary>
     /// Looks up one scheduled event by number and returns the requested fields as CSV lines.

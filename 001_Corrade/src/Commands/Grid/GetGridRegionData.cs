@@ -5,7 +5,7 @@ using Corrade.Constants;
 using Corrade.Logging;
 using Corrade.Serialization;
 
-namespace Corrade.Commands.Grid
+namespace Corrade.Commands.GridCommands
 {
     /// <summary>
     /// Fetches a grid region's details, by default the current region, and returns the requested

@@ -6,7 +6,7 @@ using Corrade.Logging;
 using CorradeConfiguration;
 using OpenMetaverse;
 
-namespace Corrade.Notifications.Grid
+namespace Corrade.Notifications.GridNotifications
 {
     /// <summary>
     /// Publishes one payload per grid alert, carrying the alert text under "message" beside the

@@ -8,7 +8,7 @@ using CorradeConfiguration;
 using Corrade.Logging;
 using OpenMetaverse;
 
-namespace Corrade.Notifications.Grid
+namespace Corrade.Notifications.GridNotifications
 {
     /// <summary>
     /// Turns a region capability state change into a notification and broadcasts it.

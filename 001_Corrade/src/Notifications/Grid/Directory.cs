@@ -7,7 +7,7 @@ using Corrade.Serialization;
 using CorradeConfiguration;
 using OpenMetaverse;
 
-namespace Corrade.Notifications.Grid
+namespace Corrade.Notifications.GridNotifications
 {
     /// <summary>
     /// Publishes directory search replies, one payload per matched result rather than one per

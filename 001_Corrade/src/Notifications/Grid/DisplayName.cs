@@ -6,7 +6,7 @@ using Corrade.Logging;
 using CorradeConfiguration;
 using OpenMetaverse;
 
-namespace Corrade.Notifications.Grid
+namespace Corrade.Notifications.GridNotifications
 {
     /// <summary>
     /// Publishes display-name changes with both the previous and the new name.

@@ -6,7 +6,7 @@ using Corrade.Logging;
 using CorradeConfiguration;
 using OpenMetaverse;
 
-namespace Corrade.Notifications.Grid
+namespace Corrade.Notifications.GridNotifications
 {
     /// <summary>
     /// Publishes both login progress and logout under the single name "login", told apart by the

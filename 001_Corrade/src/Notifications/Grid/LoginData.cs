@@ -6,7 +6,7 @@ using Corrade.Logging;
 using CorradeConfiguration;
 using OpenMetaverse;
 
-namespace Corrade.Notifications.Grid
+namespace Corrade.Notifications.GridNotifications
 {
     /// <summary>
     /// Publishes selected fields of the login response, once per response received.

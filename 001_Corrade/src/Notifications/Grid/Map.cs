@@ -10,7 +10,7 @@ using CorradeConfiguration;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 
-namespace Corrade.Notifications.Grid
+namespace Corrade.Notifications.GridNotifications
 {
     /// <summary>
     /// Publishes a region's map image as base64 PNG along with its terrain heights.
