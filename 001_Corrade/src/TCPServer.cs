@@ -514,9 +514,9 @@ namespace Corrade
 
                 private async Task ProcessClientCommands(TCPClientBinding tcpClientBinding, TextReader streamReader)
                 {
-                    while (IsConnected(tcpClientBinding.TCPClient))
+                    string line;
+                    while ((line = await streamReader.ReadLineAsync().ConfigureAwait(false)) is not null)
                     {
-                        var line = await streamReader.ReadLineAsync().ConfigureAwait(false);
                         if (string.IsNullOrEmpty(line))
                             continue;
 
@@ -571,22 +571,6 @@ namespace Corrade
                     _listener?.Stop();
                     _log.Info(new LogMessage(Strings.TCP_server_stopped, _configuration.Servers.TCPServer.IPAddress,
                         _configuration.Servers.TCPServer.Port));
-                }
-
-                private static bool IsConnected(TcpClient client)
-                {
-                    if (!client.Connected)
-                        return false;
-
-                    // We're connected so test the socket.
-                    if (client.Client.Poll(0, SelectMode.SelectWrite) && !client.Client.Poll(0, SelectMode.SelectError))
-                    {
-                        var buff = new byte[1];
-                        return client.Client.Receive(buff, SocketFlags.Peek) is not 0;
-                    }
-
-                    // Definitely not connected anymore.
-                    return false;
                 }
             }
         }

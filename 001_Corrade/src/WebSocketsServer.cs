@@ -548,8 +548,12 @@ namespace Corrade
                             try
                             {
                                 await using var messageStream = await webSocketBinding.WebSocket.ReadMessageAsync(cancellationToken);
+                                // the client closed: answer its close before letting go
                                 if (messageStream == null)
+                                {
+                                    await webSocketBinding.WebSocket.CloseAsync();
                                     return;
+                                }
 
                                 await using var memoryStream = new MemoryStream();
                                 await messageStream.CopyToAsync(memoryStream, cancellationToken);

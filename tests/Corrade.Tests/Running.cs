@@ -18,13 +18,17 @@ public sealed class RunningCorrade : IAsyncLifetime
 {
     private readonly CancellationTokenSource _cancellation = new();
     private readonly HttpClient _http = new();
-    private int _gridPort;
-    private int _httpPort;
     private Task<int> _run;
+
+    /// <summary>
+    /// The free ports the program's grid and servers were given.
+    /// </summary>
+    public Start.Ports Ports { get; private set; }
 
     public async Task InitializeAsync()
     {
-        System.IO.Directory.SetCurrentDirectory(Start.Directory("secret", out _httpPort, out _gridPort));
+        System.IO.Directory.SetCurrentDirectory(Start.Configure("secret", out var ports));
+        Ports = ports;
         _run = Program.Run(_cancellation.Token);
         Assert.True(await Start.Until(() =>
             Start.Lines("OpenMetaverseSlidingAppender").Any(l => l.Contains("Logged in Corrade Resident"))));
@@ -46,7 +50,7 @@ public sealed class RunningCorrade : IAsyncLifetime
             .Concat(arguments).Select(pair => new KeyValuePair<string, string>(pair.Item1, pair.Item2));
         try
         {
-            using var response = await _http.PostAsync($"http://127.0.0.1:{_httpPort}/", new FormUrlEncodedContent(form));
+            using var response = await _http.PostAsync($"http://127.0.0.1:{Ports.HTTP}/", new FormUrlEncodedContent(form));
             return (await response.Content.ReadAsStringAsync()).Split('&', StringSplitOptions.RemoveEmptyEntries)
                 .Select(pair => pair.Split('=', 2))
                 .ToDictionary(pair => WebUtility.UrlDecode(pair[0]),
@@ -65,7 +69,7 @@ public sealed class RunningCorrade : IAsyncLifetime
     {
         var form = new[] { ("happening", happening) }.Concat(fields)
             .Select(pair => new KeyValuePair<string, string>(pair.Item1, pair.Item2));
-        using var response = await _http.PostAsync($"http://127.0.0.1:{_gridPort}/", new FormUrlEncodedContent(form));
+        using var response = await _http.PostAsync($"http://127.0.0.1:{Ports.Grid}/", new FormUrlEncodedContent(form));
         return await response.Content.ReadAsStringAsync();
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -28,13 +29,31 @@ public static class Start
         return port;
     }
 
+    public static int FreeUdpPort()
+    {
+        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)udp.Client.LocalEndPoint).Port;
+    }
+
+    /// <summary>
+    /// The ports a test configuration was given in place of the stubs' fixed ones.
+    /// </summary>
+    public record Ports(int Grid, int HTTP, int TCP, int UDP, int MQTT, int WebSockets);
+
     /// <summary>
     /// A directory holding the schemas beside the stubs' configuration, with the given password
-    /// and a login URI and HTTP prefix of free ports on this machine.
+    /// and a login URI and server ports that are free on this machine.
     /// </summary>
     public static string Directory(string password, out int httpPort) => Directory(password, out httpPort, out _);
 
     public static string Directory(string password, out int httpPort, out int gridPort)
+    {
+        var directory = Configure(password, out var ports);
+        (httpPort, gridPort) = (ports.HTTP, ports.Grid);
+        return directory;
+    }
+
+    public static string Configure(string password, out Ports ports)
     {
         var directory = Path.Combine(Path.GetTempPath(), "corrade-tests", Guid.NewGuid().ToString("N"));
         System.IO.Directory.CreateDirectory(Path.Combine(directory, "Cache"));
@@ -42,13 +61,25 @@ public static class Start
             File.Copy(Path.Combine(AppContext.BaseDirectory, schema), Path.Combine(directory, schema));
         foreach (var schema in System.IO.Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Cache"), "*.xsd"))
             File.Copy(schema, Path.Combine(directory, "Cache", Path.GetFileName(schema)));
-        httpPort = FreePort();
-        gridPort = FreePort();
+        // each a different port, so that no server takes another's
+        var taken = new HashSet<int>();
+        int Free(Func<int> free)
+        {
+            int port;
+            while (!taken.Add(port = free())) { }
+            return port;
+        }
+
+        ports = new Ports(Free(FreePort), Free(FreePort), Free(FreePort), Free(FreeUdpPort), Free(FreePort), Free(FreePort));
         var configuration = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
                 "stubs", "CorradeConfiguration.xml"))
             .Replace("<Password>secret</Password>", $"<Password>{password}</Password>")
-            .Replace("http://127.0.0.1:8002/", $"http://127.0.0.1:{gridPort}/")
-            .Replace("http://127.0.0.1:8080/", $"http://127.0.0.1:{httpPort}/");
+            .Replace("http://127.0.0.1:8002/", $"http://127.0.0.1:{ports.Grid}/")
+            .Replace("http://127.0.0.1:8080/", $"http://127.0.0.1:{ports.HTTP}/")
+            .Replace("<Port>8006</Port>", $"<Port>{ports.TCP}</Port>")
+            .Replace("<Port>8007</Port>", $"<Port>{ports.UDP}</Port>")
+            .Replace("<Port>1883</Port>", $"<Port>{ports.MQTT}</Port>")
+            .Replace("ws://127.0.0.1:8088/", $"ws://127.0.0.1:{ports.WebSockets}/");
         File.WriteAllText(Path.Combine(directory, "CorradeConfiguration.xml"), configuration);
         return directory;
     }
