@@ -140,6 +140,7 @@ namespace OpenMetaverse
             agent.Position = position;
             Grid = grid;
             Agent = agent;
+            Joined(grid, agent, loginParams);
             var simulator = new Simulator(_client, region);
             lock (_lock)
             {

@@ -101,7 +101,7 @@ namespace Corrade.Commands.Communication
             args.GetAs("message", out string message);
             // The limit counts UTF-8 bytes, not characters: 512 two-byte characters already reach
             // 1024. Outside Second Life an empty or longer message passes.
-            if (Helpers.IsSecondLife(_corrade) && (string.IsNullOrEmpty(message) ||
+            if (Grid.Helpers.IsSecondLife(_corrade) && (string.IsNullOrEmpty(message) ||
                                                    Encoding.UTF8.GetByteCount(message) > 1024))
                 throw new CommandException(Error.TooManyOrTooFewCharactersInMessage);
             // get the current groups that we are part of
@@ -174,7 +174,7 @@ namespace Corrade.Commands.Communication
             // The precedence is IsSecondLife && (dialog is MessageFromAgent or BusyAutoResponse)
             // && (empty or too long), so other dialogs skip the length check and may carry an
             // empty message.
-            if (Helpers.IsSecondLife(_corrade) && dialog is InstantMessageDialog.MessageFromAgent or InstantMessageDialog.BusyAutoResponse && (string.IsNullOrEmpty(message) || Encoding.UTF8.GetByteCount(message) > 1024))
+            if (Grid.Helpers.IsSecondLife(_corrade) && dialog is InstantMessageDialog.MessageFromAgent or InstantMessageDialog.BusyAutoResponse && (string.IsNullOrEmpty(message) || Encoding.UTF8.GetByteCount(message) > 1024))
                 throw new CommandException(Error.TooManyOrTooFewCharactersInMessage);
             // Send the message.
             var tasks = new List<Task>();
@@ -186,7 +186,7 @@ namespace Corrade.Commands.Communication
                 {
                     // A name that cannot be split into first and last name is reported without a
                     // lookup.
-                    if (!Helpers.TryGetFullName(avatar, out var fullName))
+                    if (!Grid.Helpers.TryGetFullName(avatar, out var fullName))
                     {
                         yield return avatar;
                         continue;
@@ -244,7 +244,7 @@ namespace Corrade.Commands.Communication
         private async IAsyncEnumerable<string> BatchSendConferenceMessage(ScriptInput args, CSV sessions)
         {
             args.GetAs("message", out string message);
-            if (Helpers.IsSecondLife(_corrade) && (string.IsNullOrEmpty(message) ||
+            if (Grid.Helpers.IsSecondLife(_corrade) && (string.IsNullOrEmpty(message) ||
                                                    Encoding.UTF8.GetByteCount(message) > 1024))
                 throw new CommandException(Error.TooManyOrTooFewCharactersInMessage);
             foreach (var session in sessions.Where(session => !string.IsNullOrEmpty(session)))

@@ -155,7 +155,7 @@ public class Conference : Command
         CancellationToken cancellationToken)
     {
         (List<ResolvedAgent> participants, HashSet<string> missingAgents) =
-            await Helpers.ResolveAvatarList(args, _corrade, millisecondsTimeout, _cancellationToken);
+            await Grid.Helpers.ResolveAvatarList(args, _corrade, millisecondsTimeout, _cancellationToken);
         // Avatars that cannot be resolved are ignored as long as at least one participant
         // resolved.
         if (!participants.Any())

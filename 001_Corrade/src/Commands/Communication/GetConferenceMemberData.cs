@@ -55,7 +55,7 @@ public class GetConferenceMemberData : Command
     {
         // The avatar is resolved first, so its errors come before any session error.
         UUID agentUUID =
-            await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+            await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
 
         // Get the session UUID.
         if (!args.GetAs("session", out UUID session))

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using Corrade.Serialization;
 using OpenMetaverse;
 
 namespace Corrade.Commands.Communication;

@@ -10,6 +10,7 @@ using Corrade.Constants;
 using Corrade.RLV;
 using CorradeConfiguration;
 using Group = CorradeConfiguration.Group;
+using Corrade.Serialization;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 using GridHelpers = Corrade.Grid.Helpers;
@@ -164,7 +165,7 @@ public class Tell : Command
                 ChatType.Normal, ChatType.Shout, ChatType.Whisper
             }.Contains(type))
         {
-            foreach (RLVRule rule in _corrade.RLVRules.Where(rule =>
+            foreach (Structures.RLVRule rule in _corrade.RLVRules.Where(rule =>
                          string.Equals(rule.Behaviour, "redirchat")))
             {
                 // Only the first ';'-separated field is used as the channel. Rules whose first

@@ -5,6 +5,7 @@ using Corrade.Constants;
 using Corrade.Helpers.Bits;
 using CorradeConfiguration;
 using Group = CorradeConfiguration.Group;
+using Corrade.Serialization;
 using OpenMetaverse;
 
 namespace Corrade.Commands.Communication;

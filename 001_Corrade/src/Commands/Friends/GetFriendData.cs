@@ -57,7 +57,7 @@ public class GetFriendData : Command
         // command with FriendNotFound before any output.
         if (
             !_corrade.Friends.FriendList.TryGetValue(
-                await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken),
+                await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken),
                 out var friendInfo))
         {
             throw new CommandException(Error.FriendNotFound);

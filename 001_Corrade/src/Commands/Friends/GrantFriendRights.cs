@@ -47,10 +47,10 @@ namespace Corrade.Commands.Friends
         public override string Name => "grantfriendrights";
         public override IEnumerable<string> Permissions => ["friendship"];
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
         {
-            var agentUUID = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+            var agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
             // Rights are only granted to avatars already on the friend list. Any other avatar
             // fails with FriendNotFound before the rights argument is read.
             if (!_corrade.Friends.FriendList.ContainsKey(agentUUID))

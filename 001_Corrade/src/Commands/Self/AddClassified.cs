@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Corrade.Constants;
-using Corrade.Converters;
 using Corrade.Grid;
 using Corrade.Logging;
 using Corrade.Serialization;

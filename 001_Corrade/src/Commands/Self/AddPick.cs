@@ -5,7 +5,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using CorradeConfiguration;
-using CorradeConfiguration.Serialization;
 using Corrade.Grid;
 using Corrade.Logging;
 using Corrade.Serialization;
@@ -51,7 +50,7 @@ namespace Corrade.Commands.Self
 
         public override IEnumerable<string> Permissions => ["grooming"];
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args, int millisecondsTimeout)
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
         {
             // Without an explicit position, the pick is placed at the avatar's current global
             // position.

@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using CorradeConfiguration;
-using CorradeConfiguration.Serialization;
 using Corrade.Logging;
 using Corrade.Serialization;
 using OpenMetaverse;
@@ -47,7 +46,7 @@ namespace Corrade.Commands.Self
 
         public override IEnumerable<string> Permissions => ["grooming"];
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args, int millisecondsTimeout)
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
         {
             args.GetAs("action", out string action);
 

@@ -130,7 +130,7 @@ namespace Corrade.Commands.Self
                 throw new CommandException(Error.NoNameProvided);
             // On Second Life the new name must be 1 to 31 characters, so "" or a 32-character name
             // is rejected before contacting the grid; other grids skip this check.
-            if (Helpers.IsSecondLife(_corrade) &&
+            if (Grid.Helpers.IsSecondLife(_corrade) &&
                 (name.Length > 31
                     || name.Length < 1))
                 throw new CommandException(Error.TooManyOrTooFewCharactersForDisplayName);

@@ -173,7 +173,7 @@ namespace Corrade.Commands.Self
 
         private async Task<MuteRequest> GetGroupMute(ScriptInput args, CorradeConfiguration.Group group, int millisecondsTimeout)
         {
-            var groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+            var groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
             // The group name is resolved so the entry stores the server-side name alongside the
             // UUID.
             var (success, groupName) =
@@ -185,7 +185,7 @@ namespace Corrade.Commands.Self
 
         private async Task<MuteRequest> GetResidentMute(ScriptInput args, int millisecondsTimeout)
         {
-            var agentUUID = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+            var agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
             // The resident's name is looked up from the UUID; a failed lookup stops the command
             // before any request is sent.
             var (success, name) =

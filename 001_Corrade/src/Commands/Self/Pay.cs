@@ -6,6 +6,7 @@ using Corrade.Grid;
 using Corrade.Logging;
 using Corrade.Serialization;
 using CorradeConfiguration;
+using Group = CorradeConfiguration.Group;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 
@@ -104,7 +105,7 @@ namespace Corrade.Commands.Self
 
         private async Task PayAvatar(ScriptInput args, int amount, int millisecondsTimeout)
         {
-            var AvatarUUID = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+            var AvatarUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
             // A missing description is sent as an empty string rather than null.
             if (!args.GetAs("description", out string description))
                 description = string.Empty;
@@ -114,7 +115,7 @@ namespace Corrade.Commands.Self
 
         private async Task PayGroup(Group group, ScriptInput args, int amount, int millisecondsTimeout)
         {
-            var targetGroupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+            var targetGroupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
             var (success, groupsCache) = await Services.GetCurrentGroups(_corrade, millisecondsTimeout,
                 _cancellationToken);
             if (!success)

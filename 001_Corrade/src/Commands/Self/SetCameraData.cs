@@ -45,7 +45,7 @@ namespace Corrade.Commands.Self
         public override IEnumerable<string> Permissions =>
             new[] { "grooming" };
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
         {
             // A missing data argument becomes an empty CSV instead of failing the command.

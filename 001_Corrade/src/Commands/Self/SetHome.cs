@@ -52,7 +52,7 @@ public class SetHome : Command
         "grooming"
     ];
 
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
         ScriptInput args,
         int millisecondsTimeout)
     {

@@ -57,7 +57,7 @@ public class SetProfileData : Command
         "grooming"
     ];
 
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
         ScriptInput args,
         int millisecondsTimeout)
     {
