@@ -6,6 +6,18 @@ using OpenMetaverse.StandIn;
 
 namespace OpenMetaverse
 {
+    [Flags]
+    public enum AgentState : byte
+    {
+        None = 0,
+        Walking = 1,
+        Running = 2,
+        Sitting = 4,
+        Flying = 8,
+        Typing = 16,
+        Editing = 32
+    }
+
     public partial class AgentManager
     {
         private AgentMovement _movement;

@@ -5,6 +5,23 @@ using OpenMetaverse.StandIn;
 
 namespace OpenMetaverse
 {
+    public partial class DirectoryManager
+    {
+        public enum ClassifiedCategories
+        {
+            Any,
+            Shopping,
+            LandRental,
+            PropertyRental,
+            SpecialAttraction,
+            NewProducts,
+            Employment,
+            Wanted,
+            Service,
+            Personal
+        }
+    }
+
     public partial class AgentManager
     {
         public void UpdateProfile(Avatar.AvatarProperties properties)

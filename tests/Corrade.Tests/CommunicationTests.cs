@@ -44,8 +44,22 @@ public class CommunicationTests(RunningCorrade corrade)
         Assert.Contains(created[3], (await corrade.Command("conference", ("action", "list")))["data"]);
         Assert.Equal($"Corrade Resident,7f6b0a2c-2b7e-4c55-9a1e-0c1d2e3f4a51,Ann Lee,{Ann}",
             (await corrade.Command("conference", ("action", "detail"), ("session", created[3])))["data"]);
+        Assert.Equal($"AvatarKey,{Ann},IsModerator,False", (await corrade.Command("getconferencememberdata",
+            ("session", created[3]), ("agent", Ann), ("data", "AvatarKey,IsModerator")))["data"]);
+        Assert.Equal($"AvatarKey,7f6b0a2c-2b7e-4c55-9a1e-0c1d2e3f4a51,AvatarKey,{Ann}", (await corrade.Command(
+            "getconferencemembersdata", ("session", created[3]), ("data", "AvatarKey")))["data"]);
         Assert.Equal("no avatars found",
             (await corrade.Command("conference", ("action", "create"), ("avatars", "Nobody Here")))["error"]);
+    }
+
+    [Theory]
+    [InlineData("getconferencememberdata")]
+    [InlineData("getconferencemembersdata")]
+    public async Task ConferenceMemberDataNeedsAKnownSession(string command)
+    {
+        Assert.Equal("no session specified", (await corrade.Command(command, ("agent", Ann)))["error"]);
+        Assert.Equal("session not found",
+            (await corrade.Command(command, ("agent", Ann), ("session", Ann)))["error"]);
     }
 
     [Fact]

@@ -29,5 +29,15 @@ public class FriendsTests(RunningCorrade corrade)
             ("rights", "CanSeeOnline,CanSeeOnMap,CanModifyObjects")))["success"]);
         Assert.Equal("friend not found",
             (await corrade.Command("grantfriendrights", ("firstname", "Bob"), ("lastname", "Stone")))["error"]);
+        Assert.Equal("MyFriendRights,CanSeeOnline,CanSeeOnMap,CanModifyObjects",
+            (await corrade.Command("getfrienddata", ("agent", Ann), ("data", "MyFriendRights")))["data"]);
+    }
+
+    [Fact]
+    public async Task GetFriendDataAnswersOnlyForAFriend()
+    {
+        Assert.Equal("Name,Ann Lee,IsOnline,True",
+            (await corrade.Command("getfrienddata", ("agent", Ann), ("data", "Name,IsOnline")))["data"]);
+        Assert.Equal("friend not found", (await corrade.Command("getfrienddata", ("agent", Bob)))["error"]);
     }
 }

@@ -61,6 +61,19 @@ public class SelfTests(RunningCorrade corrade)
     }
 
     [Fact]
+    public async Task SetCameraDataSetsTheCamera()
+    {
+        Assert.Equal("True", (await corrade.Command("setcameradata", ("data", "Far,64,Position,<1, 2, 3>")))["success"]);
+    }
+
+    [Fact]
+    public async Task SetProfileDataChangesTheFieldsGiven()
+    {
+        Assert.Equal("True", (await corrade.Command("setprofiledata",
+            ("data", "AboutText,A stand-in agent,SkillsText,Testing")))["success"]);
+    }
+
+    [Fact]
     public async Task SetHomeIsAllowedAtAnInfohub()
     {
         Assert.Equal("True", (await corrade.Command("sethome"))["success"]);
