@@ -246,7 +246,7 @@ public enum Error
 /// <summary>
 /// The status numbers of failures that are not a command's own error.
 /// </summary>
-public static class Enumerations
+public static partial class Enumerations
 {
     public enum ErrorStatus : uint
     {

@@ -15,6 +15,7 @@ using Corrade.Logging;
 using Corrade.Properties;
 using CorradeConfiguration;
 using OpenMetaverse;
+using Strings = Corrade.Properties.Strings;
 
 namespace Corrade
 {
@@ -381,7 +382,7 @@ namespace Corrade
                 _groupSoftBans.Clear();
             }
 
-            public override bool TryGet<T>(UUID ID, out T? item)
+            public override bool TryGet<T>(UUID ID, out T item)
             {
                 if (_groupSoftBans.TryGetValue(ID, out var entry))
                 {

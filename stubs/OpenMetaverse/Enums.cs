@@ -30,7 +30,8 @@ namespace OpenMetaverse
         LandDeed = 1UL << 9, LandDivideJoin = 1UL << 10, LandGardening = 1UL << 11,
         LandManageAllowed = 1UL << 12, LandManageBanned = 1UL << 13,
         AllowRez = 1UL << 14, ReturnGroupOwned = 1UL << 15, ReturnGroupSet = 1UL << 16, ReturnNonGroup = 1UL << 17,
-        SendNotices = 1UL << 18, StartProposal = 1UL << 19, JoinChat = 1UL << 20
+        SendNotices = 1UL << 18, StartProposal = 1UL << 19, JoinChat = 1UL << 20,
+        Accountable = 1UL << 21, ModerateChat = 1UL << 22
     }
 
     /// <summary>Attachment slots, as the ATTACH_* constants of the grid's scripting language number them.</summary>
@@ -104,7 +105,7 @@ namespace OpenMetaverse.Types
 {
     public enum AssetType : sbyte
     {
-        Texture = 0, Sound = 1, CallingCard = 2, Landmark = 3, Clothing = 5, Object = 6, Notecard = 7,
+        Unknown = -1, Texture = 0, Sound = 1, CallingCard = 2, Landmark = 3, Clothing = 5, Object = 6, Notecard = 7,
         LSLText = 10, LSLBytecode = 11, Bodypart = 13, SoundWAV = 17, Animation = 20, Gesture = 21, Mesh = 49
     }
 

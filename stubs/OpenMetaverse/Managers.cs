@@ -79,7 +79,7 @@ namespace OpenMetaverse
                 GroupMembersReply?.Invoke(this, new GroupMembersReplyEventArgs(requestID, groupID,
                     group.Members.ToDictionary(member => member.Key, member => new GroupMember(member.Key)
                     {
-                        Title = member.Title, IsOwner = member.Owner, Powers = member.Powers,
+                        Title = member.Title, IsOwner = member.Owner, Powers = group.PowersOf(member.Key),
                         OnlineStatus = World.IsOnline(member.Key) ? "Online" : "Offline"
                     })));
             });

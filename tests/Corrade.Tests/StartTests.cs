@@ -72,6 +72,7 @@ public static class Start
     }
 }
 
+[Collection("Running")]
 public class StartTests
 {
     [Fact]

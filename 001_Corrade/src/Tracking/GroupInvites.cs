@@ -20,7 +20,7 @@ public class GroupInvite
     public string LastName { get; init; }
     public UUID AgentID { get; init; }
     public UUID SessionID { get; init; }
-    public Group Group { get; init; }
+    public OpenMetaverse.Group Group { get; init; }
     public int Fee { get; init; }
 }
 

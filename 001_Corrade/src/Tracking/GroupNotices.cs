@@ -27,7 +27,7 @@ public class GroupNotice
 
     public bool Attachment { get; set; }
 
-    public Group Group { get; set; }
+    public OpenMetaverse.Group Group { get; set; }
 
     public string Message { get; set; }
 

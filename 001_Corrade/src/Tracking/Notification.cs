@@ -1,6 +1,6 @@
 using System;
 using System.Xml.Serialization;
-using OpenMetaverse.Types;
+using OpenMetaverse;
 
 namespace Corrade.Tracking;
 

@@ -149,7 +149,8 @@ namespace OpenMetaverse.StandIn
             {
                 ID = Key, Name = Name, Charter = Charter,
                 FounderID = Founder is null ? UUID.Zero : UUID.Parse(Founder), OpenEnrollment = Open,
-                MembershipFee = Fee, GroupMembershipCount = Members.Count, Powers = member?.Powers ?? 0,
+                MembershipFee = Fee, GroupMembershipCount = Members.Count, Powers = PowersOf(agent),
+                OwnerRole = OwnerRole is null ? UUID.Zero : UUID.Parse(OwnerRole), GroupRolesCount = Roles.Count,
                 MemberTitle = member?.Title, AcceptNotices = true, ListInProfile = true, ShowInList = true
             };
         }

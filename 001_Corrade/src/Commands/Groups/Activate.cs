@@ -4,13 +4,11 @@ using System.ComponentModel;
 using System.Threading;
 using System.Runtime.CompilerServices;
 using Corrade.Constants;
-using Corrade.Extensions;
 using Corrade.Grid;
 using Corrade.Logging;
 using Corrade.Serialization;
 using CorradeConfiguration;
-using CorradeConfiguration.Extensions;
-using Error = Corrade.Constants.Error;
+using Error = Corrade.Error;
 
 namespace Corrade.Commands.Groups;
 
@@ -60,7 +58,7 @@ public class Activate : Command
 	{
 		// The target group comes from the command arguments, with the calling group passed along
 		// for the resolution.
-		var targetGroupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
+		var targetGroupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
 			_cancellationToken);
 
 		(bool success, var currentGroups) = await Services.GetCurrentGroups(_corrade, millisecondsTimeout, _cancellationToken);

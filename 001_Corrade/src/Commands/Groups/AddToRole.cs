@@ -52,7 +52,7 @@ public class AddToRole : Command
     protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
         int millisecondsTimeout)
     {
-        var groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+        var groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
         var (currentGroupsOperationResult, currentGroups) =
             await Grid.Services.GetCurrentGroups(_corrade, millisecondsTimeout, _cancellationToken);
         // A failed lookup and a successful lookup that lacks the group are reported as different
@@ -72,14 +72,14 @@ public class AddToRole : Command
         if (!await Grid.Services.HaveGroupPowers(_corrade, groupUUID, OpenMetaverse.GroupPowers.AssignMember,
                 millisecondsTimeout, _cancellationToken))
             throw new CommandException(Error.NoGroupPowerForCommand);
-        var agentUUID = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+        var agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
         // The agent must already be a member; role assignment only applies to existing members.
         if (!await Grid.Services.AgentInGroup(_corrade, agentUUID, groupUUID, millisecondsTimeout, _cancellationToken))
             throw new CommandException(Error.AgentNotInGroup);
-        var roleUUID = await Helpers.ResolveRole(args, _corrade, groupUUID, millisecondsTimeout, _cancellationToken);
+        var roleUUID = await Grid.Helpers.ResolveRole(args, _corrade, groupUUID, millisecondsTimeout, _cancellationToken);
         // The zero UUID is the everyone role, which every member already holds, so it is rejected
         // rather than sent as an assignment.
-        if (roleUUID.Equals(OpenMetaverse.Types.UUID.Zero))
+        if (roleUUID.Equals(OpenMetaverse.UUID.Zero))
             throw new CommandException(Error.GroupMembersAreByDefaultInTheEveryoneRole);
         _corrade.Groups.AddToRole(groupUUID, roleUUID, agentUUID);
         // The command yields no output; success is signalled by completing without an exception.

@@ -52,7 +52,7 @@ namespace Corrade.Commands.Groups
             ScriptInput args,
             int millisecondsTimeout)
         {
-            var groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
+            var groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
                 _cancellationToken);
 
             var (success, currentGroups) = await _corrade.GetCurrentGroups(millisecondsTimeout, _cancellationToken);
@@ -101,7 +101,7 @@ namespace Corrade.Commands.Groups
         private async Task<CSV> BanAgent(ScriptInput args, UUID groupUUID, int millisecondsTimeout)
         {
             var (resolved, rejected) =
-                await Helpers.ResolveAvatarList(args, _corrade, millisecondsTimeout, _cancellationToken);
+                await Grid.Helpers.ResolveAvatarList(args, _corrade, millisecondsTimeout, _cancellationToken);
 
             if (!resolved.Any())
             {
@@ -345,7 +345,7 @@ namespace Corrade.Commands.Groups
         private async Task<CSV> UnbanAgent(ScriptInput args, UUID groupUUID, int millisecondsTimeout)
         {
             // filter out agents
-            (List<ResolvedAgent> resolved, HashSet<string> rejected) = await Helpers.ResolveAvatarList(args,
+            (List<ResolvedAgent> resolved, HashSet<string> rejected) = await Grid.Helpers.ResolveAvatarList(args,
                 _corrade, millisecondsTimeout, _cancellationToken);
 
             if (!resolved.Any())

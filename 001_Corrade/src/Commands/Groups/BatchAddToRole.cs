@@ -57,7 +57,7 @@ public class BatchAddToRole : Command
     protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, Serialization.ScriptInput args, int millisecondsTimeout)
     {
         // Resolve the target group.
-        var GroupUUID = await Helpers.ResolveTargetGroup(args, _corrade,
+        var GroupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade,
             group, millisecondsTimeout, _cancellationToken);
 
         var (groupsSuccess, currentGroups) = await Services.GetCurrentGroups(
@@ -74,7 +74,7 @@ public class BatchAddToRole : Command
 
         var rolesUUIDs = new HashSet<UUID>();
         foreach (
-            var roleUUID in await Helpers.ResolveRoles(args, _corrade, GroupUUID,
+            var roleUUID in await Grid.Helpers.ResolveRoles(args, _corrade, GroupUUID,
                 millisecondsTimeout, _cancellationToken))
         {
             // Zero and repeated role ids are dropped, so an input naming only unknown roles ends

@@ -12,7 +12,6 @@ using OpenMetaverse;
 using Services = Corrade.Grid.Services;
 using Resolvers = Corrade.Grid.Resolvers;
 using GridHelpers = Corrade.Grid.Helpers;
-using Configuration = Corrade.Configuration;
 using Logging = Corrade.Logging;
 
 namespace Corrade.Commands.Groups
@@ -60,7 +59,7 @@ namespace Corrade.Commands.Groups
 
         protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
         {
-            var targetGroupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+            var targetGroupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
             (bool running , IDictionary<UUID, string> currentGroups) = await Services.GetCurrentGroups(_corrade, millisecondsTimeout, _cancellationToken);
             if (!running)
                 throw new CommandException(Error.CouldNotGetCurrentGroups);
@@ -71,7 +70,7 @@ namespace Corrade.Commands.Groups
 
             // Get the roles to batch delete.
             HashSet<UUID> roles = new();
-            foreach (UUID roleUUID in await Helpers.ResolveRoles(args, _corrade, targetGroupUUID, millisecondsTimeout, _cancellationToken))
+            foreach (UUID roleUUID in await Grid.Helpers.ResolveRoles(args, _corrade, targetGroupUUID, millisecondsTimeout, _cancellationToken))
             {
                 // UUID.Zero is dropped and duplicates collapse, so each role gets one removal per
                 // avatar.

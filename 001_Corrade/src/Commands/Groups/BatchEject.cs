@@ -54,7 +54,7 @@ namespace Corrade.Commands.Groups
             CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
         {
-            var groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
+            var groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
                 _cancellationToken);
 
             // The client must itself belong to the target group before anything else is requested.

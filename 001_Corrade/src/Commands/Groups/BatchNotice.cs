@@ -63,7 +63,7 @@ public class BatchNotice : Command
 
         // Enforce absolute maximum message lengths.
         if (args.GetAs("message", out string message) &&
-            Helpers.IsSecondLife(_corrade) &&
+            Grid.Helpers.IsSecondLife(_corrade) &&
             message.Length > 512)
             throw new CommandException(Error.TooManyCharactersForNoticeMessage);
 
@@ -71,7 +71,7 @@ public class BatchNotice : Command
             throw new CommandException(Error.NoSubjectProvided);
 
         // On Second Life the subject is capped at 63 characters and the message at 512.
-        if (Helpers.IsSecondLife(_corrade) &&
+        if (Grid.Helpers.IsSecondLife(_corrade) &&
             subject.Length > 63)
             throw new CommandException(Error.TooManyCharactersForNoticeSubject);
 

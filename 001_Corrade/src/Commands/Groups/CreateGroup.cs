@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
+using Corrade.Serialization;
 using System.Threading.Tasks;
+using OpenMetaverse;
 using OpenMetaverse.Types;
 
 namespace Corrade.Commands.Groups;

@@ -51,7 +51,7 @@ namespace Corrade.Commands.Groups
         protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
             int millisecondsTimeout)
         {
-            UUID groupUUID = await Helpers.ResolveTargetGroup(
+            UUID groupUUID = await Grid.Helpers.ResolveTargetGroup(
                 args, _corrade, group, millisecondsTimeout, _cancellationToken);
 
             (bool success, IDictionary<UUID, string> result) = await Grid.Services.GetCurrentGroups(

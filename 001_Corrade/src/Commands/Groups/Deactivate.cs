@@ -41,7 +41,7 @@ public class Deactivate : Command
 
     public override IEnumerable<string> Permissions => new[] { "grooming" };
 
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, Serialization.ScriptInput args,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, Serialization.ScriptInput args,
         int millisecondsTimeout)
     {
         // Activating the zero UUID leaves no group active, so no tag is shown.

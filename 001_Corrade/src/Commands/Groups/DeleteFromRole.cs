@@ -60,7 +60,7 @@ public class DeleteFromRole : Command
     protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
         ScriptInput args, int millisecondsTimeout)
     {
-        var agentUUID = await Helpers
+        var agentUUID = await Grid.Helpers
             .ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
         IDictionary<UUID, string> currentGroups;
         bool result;
@@ -72,12 +72,12 @@ public class DeleteFromRole : Command
         if (!await _corrade.HaveGroupPowers(agentUUID, GroupPowers.RemoveMember, millisecondsTimeout,
                 _cancellationToken))
             throw new CommandException(Error.NoGroupPowerForCommand);
-        var agentUUIDToRemove = await Helpers
+        var agentUUIDToRemove = await Grid.Helpers
             .ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
         // The member must belong to the group, otherwise the role removal has no one to act on.
         if (!await _corrade.AgentInGroup(agentUUIDToRemove, agentUUID, millisecondsTimeout, _cancellationToken))
             throw new CommandException(Error.AgentNotInGroup);
-        var roleUUID = await Helpers
+        var roleUUID = await Grid.Helpers
             .ResolveRole(args, _corrade, agentUUID, millisecondsTimeout, _cancellationToken);
         // The everyone role is identified by the zero UUID, so removal from it is rejected before
         // any group lookup is made.

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using Corrade.Constants;
 using Corrade.Serialization;
-using Corrade.Utils.Extensions;
 using CorradeConfiguration;
 using OpenMetaverse;
 
@@ -67,7 +66,7 @@ public class DeleteRole : Command
 		int millisecondsTimeout
 	)
 	{
-		var groupUUID = await Helpers.ResolveTargetGroup
+		var groupUUID = await Grid.Helpers.ResolveTargetGroup
 		(
 		args,
 		_corrade,

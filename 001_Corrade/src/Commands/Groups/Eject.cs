@@ -76,7 +76,7 @@ public class Eject : Command
         var requestGroup = default(OpenMetaverse.Group);
 
         // Resolve the group name to UUID.
-        var groupUUID = await Helpers.ResolveTargetGroup(
+        var groupUUID = await Grid.Helpers.ResolveTargetGroup(
             args,
             _corrade,
             group,
@@ -106,7 +106,7 @@ public class Eject : Command
             throw new CommandException(Error.NoGroupPowerForCommand);
 
         // Get the agent UUID.
-        var agentUUID = await Helpers.ResolveAgentUUID(
+        var agentUUID = await Grid.Helpers.ResolveAgentUUID(
                 args,
                 _corrade,
                 millisecondsTimeout,

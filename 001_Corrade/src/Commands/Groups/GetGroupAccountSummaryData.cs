@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
+using Corrade.Serialization;
 using System.Threading.Tasks;
 using Corrade.Logging;
 using CorradeConfiguration;
@@ -65,7 +66,7 @@ namespace Corrade.Commands.Groups
                 data = new Serialization.CSV();
 
             string item = null;
-            var groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
+            var groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
                 _cancellationToken);
 
             // Days and interval are both required, because replies are matched on them.

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
+using Corrade.Serialization;
 using Corrade.Logging;
 using CorradeConfiguration;
 
@@ -63,7 +64,7 @@ namespace Corrade.Commands.Groups
 
             string item = null;
 
-            var groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
+            var groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
                 _cancellationToken);
 
             item = null;

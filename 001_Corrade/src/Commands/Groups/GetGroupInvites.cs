@@ -5,7 +5,6 @@ using Corrade.Logging;
 using Corrade.Serialization;
 using CorradeConfiguration;
 using OpenMetaverse;
-using OpenMetaverse.StructuredData;
 
 namespace Corrade.Commands.Groups
 {
@@ -78,7 +77,7 @@ namespace Corrade.Commands.Groups
                 yield return "fee";
                 // Formatted with the en-US culture so the decimal separator does not follow the
                 // host locale.
-                yield return invite.Group.MembershipFee.ToString(Utils.EnUsCulture);
+                yield return invite.Group.MembershipFee.ToString(OpenMetaverse.Types.Utils.EnUsCulture);
             }
         }
 

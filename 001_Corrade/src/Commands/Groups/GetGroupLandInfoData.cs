@@ -66,7 +66,7 @@ namespace Corrade.Commands.Groups
 
             // The lookup below runs against this resolved group, which need not be the caller's
             // configured group.
-            var aux = await Helpers.ResolveTargetGroup(args, _corrade,
+            var aux = await Grid.Helpers.ResolveTargetGroup(args, _corrade,
                 group, millisecondsTimeout, _cancellationToken);
 
             var (success, data_) = await Services.GetGroupLandInfoData(_corrade,

@@ -75,9 +75,9 @@ namespace Corrade.Commands.Groups
                 csv = new CSV();
 
             UUID groupUUID =
-                await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+                await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
             UUID agentUUID =
-                await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+                await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
 
             var (success, groupMembers) = await global::Corrade.Grid.Services.GetGroupMembers(_corrade, groupUUID, millisecondsTimeout, _cancellationToken);
 

@@ -71,7 +71,7 @@ namespace Corrade.Commands.Groups
                 csv = new CSV();
 
             UUID groupUUID =
-                await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+                await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
 
             var (success, groupMembers) = await global::Corrade.Grid.Services.GetGroupMembers(_corrade, groupUUID, millisecondsTimeout, _cancellationToken);
             if (!success)

@@ -6,6 +6,7 @@ using CorradeConfiguration;
 using Corrade.Grid;
 using Corrade.Logging;
 using Corrade.Serialization;
+using OpenMetaverse;
 using OpenMetaverse.Types;
 
 namespace Corrade.Commands.Groups

@@ -84,7 +84,7 @@ public class GetMemberRoles : Command
     protected override async IAsyncEnumerable<string> ExecuteCommand(
         CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
     {
-        var groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
+        var groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
             _cancellationToken);
         var currentGroups = await Services.GetCurrentGroups(_corrade, millisecondsTimeout, _cancellationToken);
         // Item1 is false when the lookup did not succeed; the dictionary in Item2 is then not
@@ -94,7 +94,7 @@ public class GetMemberRoles : Command
         // The bot itself must belong to the group before its members or roles are requested.
         if (!currentGroups.Item2.ContainsKey(groupUUID))
             throw new CommandException(Error.NotInGroup);
-        var agentUUID = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+        var agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
         var groupMembers =
             await Services.GetCachedGroupMembers(_corrade, groupUUID, millisecondsTimeout, _cancellationToken);
         if (!groupMembers.Item1)

@@ -57,7 +57,7 @@ namespace Corrade.Commands.Groups
             // The group comes from the script arguments when given, otherwise from the calling
             // configured group.
             var id =
-                await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+                await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
 
             // Membership is checked against the avatar's own current groups first, so a group it
             // has left fails with NotInGroup rather than returning a stale roster.

@@ -53,7 +53,7 @@ namespace Corrade.Commands.Groups
             ScriptInput args, int millisecondsTimeout)
         {
             var id =
-                await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+                await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
 
             var (hasCurrentGroups, currentGroups) = await global::Corrade.Grid.Services.GetCurrentGroups(
                 _corrade, millisecondsTimeout, _cancellationToken);

@@ -41,7 +41,7 @@ namespace Corrade.Commands.Groups
 
         protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, Serialization.ScriptInput args, int millisecondsTimeout)
         {
-            var groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+            var groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
 
             var (succeeded, currentGroups) = await Grid.Services.GetCurrentGroups(_corrade, millisecondsTimeout, _cancellationToken);
             if (!succeeded)

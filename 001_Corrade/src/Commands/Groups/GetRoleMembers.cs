@@ -58,7 +58,7 @@ namespace Corrade.Commands.Groups
             int millisecondsTimeout)
         {
             var groupUUID =
-                await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+                await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
             var (successfulGroupsGetCurrentGroups, groups) =
                 await Services.GetCurrentGroups(_corrade, millisecondsTimeout, _cancellationToken);
             if (!successfulGroupsGetCurrentGroups)
@@ -73,7 +73,7 @@ namespace Corrade.Commands.Groups
                 throw new CommandException(Error.NotInGroup);
             }
 
-            var roleUUID = await Helpers.ResolveRole(args, _corrade, groupUUID, millisecondsTimeout, _cancellationToken);
+            var roleUUID = await Grid.Helpers.ResolveRole(args, _corrade, groupUUID, millisecondsTimeout, _cancellationToken);
             // The service returns role and agent pairs for every role in the group, not just the
             // requested one, so the loop filters by role.
             var (successfulGroupGetRoleMembers, groupMembers) = await Services.GetGroupRolesMembers(_corrade, groupUUID,

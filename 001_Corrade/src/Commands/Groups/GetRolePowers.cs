@@ -58,7 +58,7 @@ namespace Corrade.Commands.Groups
         {
             // The group is resolved before membership is checked, so an unknown group fails on
             // NotInGroup rather than later.
-            var groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+            var groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
             (var getCurrentGroupsSucceeded, var currentGroups) = await global::Corrade.Grid.Services.GetCurrentGroups(_corrade, millisecondsTimeout, _cancellationToken);
             if (!getCurrentGroupsSucceeded)
             {
@@ -72,7 +72,7 @@ namespace Corrade.Commands.Groups
             }
 
             // The role is resolved against groupUUID, so the group must be settled first.
-            var roleUUID = await Helpers.ResolveRole(args, _corrade, groupUUID, millisecondsTimeout, _cancellationToken);
+            var roleUUID = await Grid.Helpers.ResolveRole(args, _corrade, groupUUID, millisecondsTimeout, _cancellationToken);
             (var getGroupRolesSucceeded, var groupRoles) = await global::Corrade.Grid.Services.GetGroupRoles(_corrade, groupUUID, millisecondsTimeout, _cancellationToken);
             if (!getGroupRolesSucceeded)
             {

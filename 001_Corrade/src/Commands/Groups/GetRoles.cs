@@ -55,7 +55,7 @@ namespace Corrade.Commands.Groups
 
         protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args, int millisecondsTimeout)
         {
-            var groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+            var groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
             (var getCurrentGroupsSucceeded, var currentGroups) = await global::Corrade.Grid.Services.GetCurrentGroups(_corrade, millisecondsTimeout, _cancellationToken);
             if (!getCurrentGroupsSucceeded)
             {

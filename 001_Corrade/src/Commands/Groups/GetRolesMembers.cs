@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using CorradeConfiguration;
 using Corrade.Serialization;
+using OpenMetaverse;
 using OpenMetaverse.Types;
 
 namespace Corrade.Commands.Groups
@@ -56,7 +57,7 @@ namespace Corrade.Commands.Groups
             ScriptInput args,
             int millisecondsTimeout)
         {
-            var groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
+            var groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
                 _cancellationToken);
             var (success, currentGroups) =
                 await Grid.Services.GetCurrentGroups(_corrade, millisecondsTimeout, _cancellationToken);

@@ -8,7 +8,6 @@ using CorradeConfiguration;
 using Corrade.Grid;
 using Newtonsoft.Json;
 using OpenMetaverse;
-using OpenMetaverse.StructuredData;
 using OpenMetaverse.Types;
 
 namespace Corrade.Commands.Groups;
@@ -59,9 +58,9 @@ public class GetTitles : Command
 
 	public override IEnumerable<string> Permissions => ["group"];
 
-	protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args, int millisecondsTimeout)
+	protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
 	{
-		UUID groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+		UUID groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
 		(bool result, IDictionary<UUID, string> currentGroups) = await Grid.Services.GetCurrentGroups(_corrade, millisecondsTimeout, _cancellationToken);
 		if (!result)
 			throw new CommandException(Error.CouldNotGetCurrentGroups);

@@ -50,7 +50,7 @@ namespace Corrade.Commands.Groups
         {
             // Resolve the group UUID.
             var groupUUID =
-                await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
+                await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
                     _cancellationToken).ConfigureAwait(false);
             // Get the groups
             var (succeeded, currentGroups) = await Grid.Services.GetCurrentGroups(_corrade, millisecondsTimeout,
@@ -58,13 +58,13 @@ namespace Corrade.Commands.Groups
             // If we cannot get the current groups throw an error
             if (!succeeded)
             {
-                throw new CommandException(Command.Error.CouldNotGetCurrentGroups);
+                throw new CommandException(Error.CouldNotGetCurrentGroups);
             }
 
             // Check if the agent is in the group
             if (!currentGroups.ContainsKey(groupUUID))
             {
-                throw new CommandException(Command.Error.NotInGroup);
+                throw new CommandException(Error.NotInGroup);
             }
 
             // Check if the agent has invite permissions
@@ -72,7 +72,7 @@ namespace Corrade.Commands.Groups
                 !await Grid.Services.HaveGroupPowers(_corrade, groupUUID, GroupPowers.Invite, millisecondsTimeout,
                         _cancellationToken).ConfigureAwait(false))
             {
-                throw new CommandException(Command.Error.NoGroupPowerForCommand);
+                throw new CommandException(Error.NoGroupPowerForCommand);
             }
 
             // Get the role or set it to the everyone role.
@@ -95,7 +95,7 @@ namespace Corrade.Commands.Groups
                             _cancellationToken).ConfigureAwait(false);
                     if (!resolveName.roleSucceeded)
                     {
-                        throw new CommandException(Command.Error.RoleNotFound);
+                        throw new CommandException(Error.RoleNotFound);
                     }
 
                     roleUUID = resolveName.roleUUID;
@@ -111,7 +111,7 @@ namespace Corrade.Commands.Groups
                         millisecondsTimeout, _cancellationToken).ConfigureAwait(false);
                 if (!getGroupRolesMemberSucceeded)
                 {
-                    throw new CommandException(Command.Error.TimeoutGettingGroupRolesMembers);
+                    throw new CommandException(Error.TimeoutGettingGroupRolesMembers);
                 }
                 // Collects the roles the bot itself holds, so that assigning one of its own roles
                 // needs only the limited assign power.
@@ -134,7 +134,7 @@ namespace Corrade.Commands.Groups
                                 millisecondsTimeout, _cancellationToken)
                             .ConfigureAwait(false))
                     {
-                        throw new CommandException(Command.Error.NoGroupPowerForCommand);
+                        throw new CommandException(Error.NoGroupPowerForCommand);
                     }
                 }
                 else
@@ -144,13 +144,13 @@ namespace Corrade.Commands.Groups
                                 millisecondsTimeout, _cancellationToken)
                             .ConfigureAwait(false))
                     {
-                        throw new CommandException(Command.Error.NoGroupPowerForCommand);
+                        throw new CommandException(Error.NoGroupPowerForCommand);
                     }
                 }
             }
 
             // Get the target
-            var agentUUID = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken)
+            var agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken)
                 .ConfigureAwait(false);
 
             // Check if the agent is already a member of the group
@@ -202,7 +202,7 @@ namespace Corrade.Commands.Groups
                 // false value refuses the invite and leaves the soft ban in place.
                 if (!(args.GetAs("soft", out bool gaveSoft) && gaveSoft))
                 {
-                    throw new CommandException(Command.Error.AgentIsSoftBanned);
+                    throw new CommandException(Error.AgentIsSoftBanned);
                 }
                 // The soft ban is cleared before the invite is sent, so it stays cleared even if
                 // the invite itself does not reach the agent.

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
 using Corrade.Serialization;
+using OpenMetaverse;
 using OpenMetaverse.Types;
 
 #endregion
@@ -57,7 +58,7 @@ namespace Corrade.Commands.Groups
         protected override async IAsyncEnumerable<string?> ExecuteCommand(CorradeConfiguration.Group group,
             ScriptInput args, int millisecondsTimeout)
         {
-            UUID groupUUID = await Helpers.ResolveTargetGroup(args, _corrade,
+            UUID groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade,
                 group, millisecondsTimeout, _cancellationToken);
 
             // The bot's own membership is checked first, so a group the bot has left fails with
@@ -74,7 +75,7 @@ namespace Corrade.Commands.Groups
                 throw new CommandException(Error.NotInGroup);
             }
 
-            UUID agentUUID = await Helpers.ResolveAgentUUID(args, _corrade,
+            UUID agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade,
                 millisecondsTimeout, _cancellationToken);
 
             var (areGroupMembersResolved, groupMembers) =

@@ -52,7 +52,7 @@ namespace Corrade.Commands.Groups
             ScriptInput args,
             int millisecondsTimeout)
         {
-            var groupUUID = await Helpers.ResolveTargetGroup(
+            var groupUUID = await Grid.Helpers.ResolveTargetGroup(
                 args, _corrade, group, millisecondsTimeout, _cancellationToken);
 
             // save the current group
@@ -269,7 +269,7 @@ namespace Corrade.Commands.Groups
 
         private async Task ProcessNoticeByAvatar(ScriptInput args, bool accept, int millisecondsTimeout)
         {
-            var target = await Helpers.ResolveAgentUUID(
+            var target = await Grid.Helpers.ResolveAgentUUID(
                 args, _corrade, millisecondsTimeout, _cancellationToken);
 
             // When the sender has several tracked notices, the first one in the list is used.

@@ -5,7 +5,7 @@ using Corrade.Grid;
 using Corrade.Serialization;
 using CorradeConfiguration;
 using OpenMetaverse;
-using Error = Corrade.Constants.Error;
+using Error = Corrade.Error;
 
 namespace Corrade.Commands.Groups;
 
@@ -37,13 +37,13 @@ public class SetRolePowers : Command
     protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
         ScriptInput args, int millisecondsTimeout)
     {
-        var groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+        var groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
         var (incurrentgroups, currentgroups) = await Services.GetCurrentGroups(_corrade, millisecondsTimeout, _cancellationToken);
         if (!incurrentgroups)
             throw new CommandException(Error.CouldNotGetCurrentGroups);
         if (!currentgroups.ContainsKey(groupUUID))
             throw new CommandException(Error.NotInGroup);
-        var role = await Helpers.ResolveRole(args, _corrade, groupUUID, millisecondsTimeout, _cancellationToken);
+        var role = await Grid.Helpers.ResolveRole(args, _corrade, groupUUID, millisecondsTimeout, _cancellationToken);
         var (ingrouproles, grouproles) = await Services.GetGroupRoles(_corrade, groupUUID, millisecondsTimeout, _cancellationToken);
         if (!ingrouproles)
             throw new CommandException(Error.TimeoutGettingGroupRoles);

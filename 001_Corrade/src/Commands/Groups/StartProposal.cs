@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
+using Corrade.Serialization;
 using OpenMetaverse;
 
 namespace Corrade.Commands.Groups
@@ -78,7 +79,7 @@ namespace Corrade.Commands.Groups
                 throw new CommandException(Error.TextTooLong);
             }
 
-            var currentGroupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
+            var currentGroupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
                 _cancellationToken);
             {
                 var (success, currentGroups) = await Grid.Services.GetCurrentGroups(_corrade, millisecondsTimeout,

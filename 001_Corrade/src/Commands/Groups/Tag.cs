@@ -54,10 +54,10 @@ namespace Corrade.Commands.Groups
         public override IEnumerable<string> Permissions =>
             [@"group"];
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args, int millisecondsTimeout)
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
         {
             var targetGroupUUID =
-                await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+                await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
 
             // get list of groups current avatar is in
             var (success, currentGroups) =

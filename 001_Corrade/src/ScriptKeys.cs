@@ -1,0 +1,9 @@
+namespace Corrade;
+
+/// <summary>
+/// Command names that commands take from their keys.
+/// </summary>
+public enum ScriptKeys
+{
+    EJECT
+}
