@@ -118,6 +118,15 @@ public class GroupTests(RunningCorrade corrade)
     }
 
     [Fact]
+    public async Task ASoftBanRefusesInvitesUntilASoftInviteClearsIt()
+    {
+        Data(await corrade.Command("ban", ("action", "ban"), ("avatars", "Oli Member"), ("soft", "True")));
+        Fails(await corrade.Command("invite", ("firstname", "Oli"), ("lastname", "Member")), Error.AgentIsSoftBanned);
+        Data(await corrade.Command("invite", ("firstname", "Oli"), ("lastname", "Member"), ("soft", "True")));
+        Data(await corrade.Command("invite", ("firstname", "Oli"), ("lastname", "Member")));
+    }
+
+    [Fact]
     public async Task CreateGroupFoundsAGroupTheAgentIsIn()
     {
         var key = Data(await corrade.Command("creategroup", ("target", "Fresh Group"),
@@ -323,6 +332,16 @@ public class GroupTests(RunningCorrade corrade)
         var history = Data(await corrade.Command("notice", ("action", "history")));
         Assert.Contains("Bake sale", history);
         Assert.Equal("Ann Lee", history[history.IndexOf("Welcome") - 6]);
+    }
+
+    [Fact]
+    public async Task AcceptingANoticeNeedsANoticeWithAnAttachment()
+    {
+        Fails(await corrade.Command("notice", ("action", "accept"), ("entity", "notice")), Error.NoNoticeProvided);
+        Fails(await corrade.Command("notice", ("action", "accept"), ("entity", "notice"),
+            ("notice", "6c000000-0000-4000-8000-000000000001")), Error.NoticeDoesNotContainAttachment);
+        Fails(await corrade.Command("notice", ("action", "decline"), ("entity", "session"),
+            ("session", "6c000000-0000-4000-8000-000000000001")), Error.NoNoticeFound);
     }
 
     [Fact]
