@@ -122,6 +122,7 @@ public static class Start
     }
 }
 
+[Collection("Running")]
 public class StartTests
 {
     [Fact]
