@@ -98,14 +98,14 @@ namespace OpenMetaverse
         }
 
         /// <summary>
-        /// Joins the chat of a group the agent is a member of; the session is keyed by the group.
+        /// Joins the chat of a group the agent is in and may chat in; the session is keyed by the group.
         /// </summary>
         public void RequestJoinGroupChat(UUID groupID)
         {
             Reply(() =>
             {
                 var group = World.FindGroup(groupID);
-                var joined = group?.Member(AgentID) is not null;
+                var joined = group is not null && group.Can(AgentID, GroupPowers.JoinChat);
                 if (joined)
                 {
                     var session = World.Sessions.FirstOrDefault(s => s.ID == groupID);

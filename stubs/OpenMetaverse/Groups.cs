@@ -152,13 +152,6 @@ namespace OpenMetaverse
         public GroupLandInfo Land { get; } = land;
     }
 
-    public partial class GroupChatJoinedEventArgs(UUID sessionID, string sessionName, bool success) : EventArgs
-    {
-        public UUID SessionID { get; } = sessionID;
-        public string SessionName { get; } = sessionName;
-        public bool Success { get; } = success;
-    }
-
     public partial class GroupManager
     {
         public event EventHandler<GroupOperationEventArgs> GroupJoinedReply;
@@ -505,25 +498,10 @@ namespace OpenMetaverse
 
     public partial class AgentManager
     {
-        public event EventHandler<GroupChatJoinedEventArgs> GroupChatJoined;
-
         /// <summary>
         /// The group the agent wears, or zero for none.
         /// </summary>
         public UUID ActiveGroup => Agent?.ActiveGroup is { } group ? UUID.Parse(group) : UUID.Zero;
-
-        /// <summary>
-        /// Joins the chat of a group the agent is in and may chat in.
-        /// </summary>
-        public void RequestJoinGroupChat(UUID groupID)
-        {
-            Reply(() =>
-            {
-                var group = World.FindGroup(groupID);
-                GroupChatJoined?.Invoke(this, new GroupChatJoinedEventArgs(groupID, group?.Name ?? string.Empty,
-                    group is not null && group.Can(Agent.Key, GroupPowers.JoinChat)));
-            });
-        }
 
         /// <summary>
         /// Silences or lets speak a member in a group's text or voice chat.

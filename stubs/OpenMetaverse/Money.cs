@@ -101,8 +101,4 @@ namespace OpenMetaverse.StandIn
         public int Balance { get; set; }
     }
 
-    public partial class WorldGroup
-    {
-        public int Balance { get; set; }
-    }
 }

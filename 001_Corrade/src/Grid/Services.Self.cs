@@ -21,19 +21,4 @@ public static partial class Services
             millisecondsTimeout, cancellationToken);
         return replied;
     }
-
-    /// <summary>
-    /// Joins the chat of a group; true once the grid answers that the agent is in its session.
-    /// </summary>
-    public static async Task<bool> JoinGroupChat(this Corrade corrade, UUID groupUUID, int millisecondsTimeout,
-        CancellationToken cancellationToken)
-    {
-        var (replied, joined) = await Request<GroupChatJoinedEventArgs, bool>(
-            handler => corrade.Self.GroupChatJoined += handler,
-            handler => corrade.Self.GroupChatJoined -= handler,
-            () => corrade.Self.RequestJoinGroupChat(groupUUID),
-            args => (args.TmpSessionID == groupUUID, args.Success),
-            millisecondsTimeout, cancellationToken);
-        return replied && joined;
-    }
 }
