@@ -96,7 +96,7 @@ namespace Corrade
                 _effects.Clear();
             }
 
-            public override bool TryGet<T>(UUID ID, out T? item)
+            public override bool TryGet<T>(UUID ID, out T item)
             {
                 if (_effects.TryGetValue(ID, out var entry))
                 {

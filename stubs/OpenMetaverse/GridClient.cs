@@ -37,7 +37,7 @@ namespace OpenMetaverse
     /// <summary>
     /// Client settings; the stand-in grid reads only LOGIN_TIMEOUT and USER_AGENT.
     /// </summary>
-    public class Settings
+    public partial class Settings
     {
         public bool ALWAYS_REQUEST_PARCEL_DWELL;
         public bool ALWAYS_REQUEST_PARCEL_ACL;

@@ -11,6 +11,7 @@ using Corrade.Constants;
 using Corrade.Helpers.Globalization;
 using Corrade.Logging;
 using Corrade.Properties;
+using Strings = Corrade.Properties.Strings;
 using CorradeConfiguration;
 using OpenMetaverse;
 using OpenMetaverse.Types;
@@ -109,7 +110,7 @@ public class BeamEffects : Tracked
             {
                 // Cancellation throws here and leaves the loop through the first catch, which is
                 // the normal way to stop.
-                await Task.Delay(Grid.VIEWER.EFFECT_EXPIRATION_MILLISECONDS, cancellationToken);
+                await Task.Delay(Constants.Grid.VIEWER.EFFECT_EXPIRATION_MILLISECONDS, cancellationToken);
                 if (!_effects.Any())
                     continue;
                 foreach (var effect in _effects.Values)

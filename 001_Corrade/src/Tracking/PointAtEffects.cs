@@ -5,6 +5,7 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Threading;
 using Corrade.Logging;
+using OpenMetaverse;
 using OpenMetaverse.Types;
 
 namespace Corrade.Tracking

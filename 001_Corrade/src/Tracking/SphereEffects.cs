@@ -7,7 +7,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using CorradeConfiguration;
-using Corrade.Constants.Grid;
+using static Corrade.Constants.Grid;
 using Corrade.Logging;
 using Corrade.Properties;
 using OpenMetaverse;

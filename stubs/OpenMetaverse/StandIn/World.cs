@@ -167,7 +167,7 @@ namespace OpenMetaverse.StandIn
     /// <summary>
     /// A folder or an item of an agent's inventory; the root folder has no parent.
     /// </summary>
-    public class WorldInventory
+    public partial class WorldInventory
     {
         public string ID { get; set; }
         public string Parent { get; set; }
@@ -179,13 +179,7 @@ namespace OpenMetaverse.StandIn
 
         public InventoryBase ToInventory(UUID owner)
         {
-            InventoryBase entry = Folder
-                ? new InventoryFolder(Key)
-                : new InventoryItem(Key)
-                {
-                    Description = Description,
-                    AssetUUID = Asset is null ? UUID.Zero : UUID.Parse(Asset)
-                };
+            var entry = NewEntry();
             entry.Name = Name;
             entry.OwnerID = owner;
             entry.ParentUUID = Parent is null ? UUID.Zero : UUID.Parse(Parent);

@@ -5,10 +5,10 @@ using System.Linq;
 using System.Threading;
 using Corrade.Constants;
 using CorradeConfiguration;
-using Corrade.ExtensionMethods;
 using Corrade.Logging;
 using Corrade.Serialization;
 using OpenMetaverse;
+using Group = CorradeConfiguration.Group;
 using OpenMetaverse.Types;
 
 namespace Corrade.Commands.Appearance;
@@ -90,7 +90,7 @@ public class Animation : Command
       case "start":
         // stop running animations
         foreach (UUID anim in _corrade.Self.SignaledAnimations.Keys
-                     .Where(o => !Grid.LindenAnimations.ContainsKey(o))
+                     .Where(o => !Constants.Grid.LindenAnimations.ContainsKey(o))
                      .Where(animation => animation == item))
         {
           _corrade.Self.AnimationStop(anim, true);

@@ -5,11 +5,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using Corrade.Constants;
 using CorradeConfiguration;
-using Corrade.ExtensionMethods;
 using Corrade.Logging;
 using Corrade.Serialization;
 using OpenMetaverse;
-using OpenMetaverse.Messages;
+using Group = CorradeConfiguration.Group;
 using OpenMetaverse.Types;
 
 namespace Corrade.Commands.Appearance;

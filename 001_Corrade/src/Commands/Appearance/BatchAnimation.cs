@@ -47,7 +47,7 @@ namespace Corrade.Commands.Appearance
         protected override async System.Collections.Generic.IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
             ScriptInput args, int millisecondsTimeout)
         {
-            await Helpers.Deanimate(args, _corrade, _cancellationToken);
+            await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
 
             if (!args.GetAs("item", out CSV items))
             {

@@ -12,6 +12,9 @@ using Corrade.Properties;
 using Corrade.Serialization;
 using CorradeConfiguration;
 using OpenMetaverse;
+using Group = CorradeConfiguration.Group;
+using Strings = Corrade.Properties.Strings;
+using OpenMetaverse.Types;
 
 namespace Corrade.Commands.Appearance
 {
@@ -79,9 +82,9 @@ namespace Corrade.Commands.Appearance
                 {
                     // Resolve inventory item, checking that the actual inventory item is an avatar
                     // wearable.
-                    if (!(await Inventory.GetInventoryBase(_corrade, exclusion, millisecondsTimeout,
+                    if (!(await Grid.Inventory.GetInventoryBase(_corrade, exclusion, millisecondsTimeout,
                             _cancellationToken) is InventoryItem outfitExclusion) ||
-                        !Inventory.CanBeWorn(outfitExclusion))
+                        !Grid.Inventory.CanBeWorn(outfitExclusion))
                     {
                         // Entries that do not resolve to a wearable inventory item are streamed
                         // back to the caller as output and otherwise ignored.
@@ -102,9 +105,9 @@ namespace Corrade.Commands.Appearance
                 {
                     // Resolve inventory item, checking that the actual inventory item is an avatar
                     // wearable.
-                    if (!(await Inventory.GetInventoryBase(_corrade, inclusion, millisecondsTimeout,
+                    if (!(await Grid.Inventory.GetInventoryBase(_corrade, inclusion, millisecondsTimeout,
                             _cancellationToken) is InventoryItem outfitInclusion) ||
-                        !Inventory.CanBeWorn(outfitInclusion))
+                        !Grid.Inventory.CanBeWorn(outfitInclusion))
                     {
                         yield return inclusion;
                         continue;
@@ -152,18 +155,18 @@ namespace Corrade.Commands.Appearance
 
             // Iterate over the contents of the current outfit folder links and remove everything except
             // for parts where alternative versions are present.
-            foreach (var i in Inventory.GetCurrentOutfitFolderLinks(_corrade, millisecondsTimeout))
+            foreach (var i in Grid.Inventory.GetCurrentOutfitFolderLinks(_corrade, millisecondsTimeout))
             {
                 // Links whose target cannot be resolved are logged and left untouched, neither
                 // removed nor notified.
-                if (!Inventory.ResolveItemLink(i, _corrade, millisecondsTimeout, out var itemLink))
+                if (!Grid.Inventory.ResolveItemLink(i, _corrade, millisecondsTimeout, out var itemLink))
                 {
-                    _log.Warn(Strings.Unable_to_resolve_item_link, i.UUID);
+                    _log.Warn(new LogMessage(Strings.Unable_to_resolve_item_link, i.UUID));
                     continue;
                 }
 
                 // Keep body parts for which the new outfit provides no replacement.
-                if (Inventory.IsBodyPart(i, _corrade, millisecondsTimeout) &&
+                if (Grid.Inventory.IsBodyPart(i, _corrade, millisecondsTimeout) &&
                     !distinctWearableTypes.Contains(((InventoryWearable)itemLink).WearableType))
                 {
                     // Appending the kept body part to the outfit list means it is relinked and
@@ -246,7 +249,7 @@ namespace Corrade.Commands.Appearance
             {
                 var task = _corrade.AisClient.RemoveItem(itemLink, (success, id) =>
                 {
-                    if (!success) _log.Warn(Strings.Unable_to_remove_inventory_item, id);
+                    if (!success) _log.Warn(new LogMessage(Strings.Unable_to_remove_inventory_item, id));
                     // The local store node is dropped even when the server removal failed, so the
                     // cached folder no longer lists the link either way.
                     _corrade.Inventory.Store.RemoveNodeFor(itemLink);
@@ -258,11 +261,11 @@ namespace Corrade.Commands.Appearance
             // never created and removed in the same batch.
             await Task.WhenAll(tasks);
 
-            Inventory.AddLink(_corrade, equippableItems, millisecondsTimeout);
+            Grid.Inventory.AddLink(_corrade, equippableItems, millisecondsTimeout);
 
             await _corrade.Appearance.ReplaceOutfit(equippableItems, false, _cancellationToken);
 
-            var currentOutfitFolderNode = _corrade.Inventory.Store.GetNodeFor(Inventory.COF.UUID);
+            var currentOutfitFolderNode = _corrade.Inventory.Store.GetNodeFor(Grid.Inventory.COF.UUID);
             // Flags the outfit folder for a refresh so later reads fetch its new contents instead
             // of the cached ones.
             if (currentOutfitFolderNode is not null) currentOutfitFolderNode.NeedsUpdate = true;

@@ -5,6 +5,7 @@ using Corrade.Constants;
 using Corrade.Logging;
 using CorradeConfiguration;
 using OpenMetaverse;
+using Group = CorradeConfiguration.Group;
 
 namespace Corrade.Commands.Appearance
 {
@@ -58,7 +59,7 @@ namespace Corrade.Commands.Appearance
             foreach (var UUID in _corrade.Self.SignaledAnimations.Keys)
             {
                 // Do not try to stop Linden animations.
-                if (Grid.LindenAnimations.ContainsKey(UUID))
+                if (Constants.Grid.LindenAnimations.ContainsKey(UUID))
                 {
                     // Built-in animations are left running; only other animations are stopped.
                     continue;

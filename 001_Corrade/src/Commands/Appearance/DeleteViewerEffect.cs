@@ -7,6 +7,7 @@ using Corrade.Logging;
 using Corrade.Tracking;
 using CorradeConfiguration;
 using OpenMetaverse;
+using Group = CorradeConfiguration.Group;
 
 namespace Corrade.Commands.Appearance
 {

@@ -6,6 +6,7 @@ using Corrade.Logging;
 using Corrade.Serialization;
 using CorradeConfiguration;
 using OpenMetaverse;
+using Group = CorradeConfiguration.Group;
 
 namespace Corrade.Commands.Appearance
 {

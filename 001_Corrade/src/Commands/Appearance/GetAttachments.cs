@@ -54,7 +54,7 @@ namespace Corrade.Commands.Appearance
             // A null result means retrieval failed, and the error is raised before anything is
             // yielded. An empty list yields nothing.
             var itemValue =
-                Inventory.GetAttachments(_corrade, millisecondsTimeout)
+                Grid.Inventory.GetAttachments(_corrade, millisecondsTimeout)
                 ?? throw new CommandException(Error.CouldNotRetrieveAttachments);
 
             foreach ((var primitive, var item, var attachmentPoint) in itemValue)

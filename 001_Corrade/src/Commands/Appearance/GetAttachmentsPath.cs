@@ -51,13 +51,13 @@ namespace Corrade.Commands.Appearance
             int millisecondsTimeout)
         {
             var itemValue =
-                Inventory.GetAttachments(_corrade, millisecondsTimeout)
+                Grid.Inventory.GetAttachments(_corrade, millisecondsTimeout)
                 ?? throw new CommandException(Error.CouldNotRetrieveAttachments);
 
             foreach ((var primitive, var item, var attachmentPoint) in itemValue)
             {
                 // A null or empty path means the item is not under this root.
-                var path = Inventory.GetInventoryPath(item, _corrade, _corrade.Inventory.Store.RootFolder, '/', '\\');
+                var path = Grid.Inventory.GetInventoryPath(item, _corrade, _corrade.Inventory.Store.RootFolder, '/', '\\');
                 if(!string.IsNullOrEmpty(path))
                 {
                     // AltDirectorySeparatorChar is '/' on every platform. A root named "My
@@ -71,7 +71,7 @@ namespace Corrade.Commands.Appearance
                     continue;
                 }
 
-                path = Inventory.GetInventoryPath(item, _corrade, _corrade.Inventory.Store.LibraryFolder, '/', '\\');
+                path = Grid.Inventory.GetInventoryPath(item, _corrade, _corrade.Inventory.Store.LibraryFolder, '/', '\\');
                 if(string.IsNullOrEmpty(path))
                 {
                     // Triples already yielded for earlier attachments stay emitted, and the

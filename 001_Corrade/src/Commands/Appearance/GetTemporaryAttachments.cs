@@ -53,7 +53,7 @@ namespace Corrade.Commands.Appearance
             // Unlike the other attachment commands, this lookup takes no timeout. A null result is
             // reported as a retrieval failure, and an empty one yields nothing.
             var itemValue =
-                Inventory.GetTemporaryAttachments(_corrade)
+                Grid.Inventory.GetTemporaryAttachments(_corrade)
                 ?? throw new CommandException(Error.CouldNotRetrieveAttachments);
             foreach (var (primitive, attachmentPoint) in itemValue)
             {

@@ -7,6 +7,7 @@ using Corrade.Serialization;
 using Corrade.Tracking;
 using CorradeConfiguration;
 using OpenMetaverse;
+using Group = CorradeConfiguration.Group;
 using OpenMetaverse.Types;
 
 namespace Corrade.Commands.Appearance;
@@ -147,7 +148,7 @@ public class GetViewerEffects : Command
             default:
                 // Any other effect kind, including a missing one, is rejected before any pair is
                 // yielded.
-                throw new CommandException(CorradeConfiguration.Error.InvalidViewerEffect);
+                throw new CommandException(Error.InvalidViewerEffect);
         }
     }
 

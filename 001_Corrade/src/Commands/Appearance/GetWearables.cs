@@ -6,6 +6,7 @@ using System.Threading;
 using Corrade.Constants;
 using CorradeConfiguration;
 using OpenMetaverse;
+using Group = CorradeConfiguration.Group;
 
 namespace Corrade.Commands.Appearance
 {

@@ -9,6 +9,7 @@ using Corrade.Logging;
 using Corrade.Serialization;
 using CorradeConfiguration;
 using OpenMetaverse;
+using Group = CorradeConfiguration.Group;
 
 #nullable enable
 namespace Corrade.Commands.Appearance;
@@ -55,7 +56,7 @@ public class GetWearablesPath : Command
     {
         // Materialized so the count can be checked. An empty result counts as a retrieval failure,
         // not as wearing nothing.
-        var wearables = Inventory.GetWearables(
+        var wearables = Grid.Inventory.GetWearables(
             _corrade, millisecondsTimeout)
             .ToList();
 
@@ -65,7 +66,7 @@ public class GetWearablesPath : Command
         // Output is flat pairs: the wearable type, then its path.
         foreach (var wearable in wearables)
         {
-            var inventoryPath = Inventory.GetInventoryPath(wearable, _corrade,
+            var inventoryPath = Grid.Inventory.GetInventoryPath(wearable, _corrade,
                 _corrade.Inventory.Store.RootFolder, '/', '\\');
             if (!string.IsNullOrEmpty(inventoryPath))
             {
@@ -81,7 +82,7 @@ public class GetWearablesPath : Command
 
             // The shared library is searched only when the item is not under the avatar's own
             // inventory root.
-            inventoryPath = Inventory.GetInventoryPath(wearable, _corrade,
+            inventoryPath = Grid.Inventory.GetInventoryPath(wearable, _corrade,
                 _corrade.Inventory.Store.LibraryFolder, '/', '\\');
             if (!string.IsNullOrEmpty(inventoryPath))
             {

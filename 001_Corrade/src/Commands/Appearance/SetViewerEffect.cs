@@ -10,6 +10,7 @@ using Corrade.Serialization;
 using Corrade.Tracking;
 using CorradeConfiguration;
 using OpenMetaverse;
+using Group = CorradeConfiguration.Group;
 using OpenMetaverse.Types;
 using static Corrade.Grid.Services;
 
@@ -324,7 +325,7 @@ namespace Corrade.Commands.Appearance
                     range = _corrade.Self.Movement.Camera.Far;
                 }
 
-                var (Successful, Primitive) = await FindPrimitive(_corrade, item, range, millisecondsTimeout,
+                var (Successful, Primitive) = await Services.FindPrimitive(_corrade, item, range, millisecondsTimeout,
                     _cancellationToken);
                 if (!Successful)
                     throw new CommandException(Error.PrimitiveNotFound);
@@ -334,7 +335,7 @@ namespace Corrade.Commands.Appearance
             }
 
             // When no "item" is given, the target is the agent named in the arguments.
-            return await Helpers.ResolveAgentUUID(args,
+            return await Grid.Helpers.ResolveAgentUUID(args,
                 _corrade, millisecondsTimeout, _cancellationToken);
         }
     }

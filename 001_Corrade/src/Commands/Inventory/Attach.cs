@@ -102,7 +102,7 @@ namespace Corrade.Commands.Inventory
             // Deanimate if requested.
             if (args.GetAs("deanimate", out bool deanimate) && deanimate)
             {
-                await Helpers.Deanimate(args, _corrade, _cancellationToken);
+                await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
             }
             foreach (var slot in attachments)
             {

@@ -56,20 +56,20 @@ namespace Corrade.Commands.Inventory
             ScriptInput args, int millisecondsTimeout)
         {
             if (!args.GetAs("asset", out UUID asset))
-                throw new CommandException(Enumerations.Command.Error.InvalidAsset);
+                throw new CommandException(Error.InvalidAsset);
             if (!args.GetAs(_corrade, "item", millisecondsTimeout, out OpenMetaverse.InventoryBase invBase,
                     out _))
-                throw new CommandException(Enumerations.Command.Error.InventoryItemNotFound);
+                throw new CommandException(Error.InventoryItemNotFound);
             // The item must be a notecard, since its UUID is what the copy request names as the
             // source.
             if (invBase is not InventoryNotecard remoteInventoryNotecardAsset)
-                throw new CommandException(Enumerations.Command.Error.UnknownInventoryType);
+                throw new CommandException(Error.UnknownInventoryType);
 
             if (!args.GetAs(_corrade, "folder", millisecondsTimeout, out OpenMetaverse.InventoryBase itemBase,
                     out _))
-                throw new CommandException(Enumerations.Command.Error.FolderNotFound);
+                throw new CommandException(Error.FolderNotFound);
             if (itemBase is not InventoryFolder inventoryFolder)
-                throw new CommandException(Enumerations.Command.Error.FolderNotFound);
+                throw new CommandException(Error.FolderNotFound);
 
             var taskCompletionSource = new TaskCompletionSource<bool>();
             OpenMetaverse.InventoryBase invBase2 = null;
@@ -92,7 +92,7 @@ namespace Corrade.Commands.Inventory
                 CancellationToken.None);
             // A timeout and a cancellation both end up reported as a failed download.
             if (!await taskCompletionSource.Task)
-                throw new CommandException(Enumerations.Command.Error.FailedToDownloadAsset);
+                throw new CommandException(Error.FailedToDownloadAsset);
 
             // Update the item with any user-supplied parameters.
             if (invBase2 is InventoryItem updateInventoryItem &&
@@ -108,7 +108,7 @@ namespace Corrade.Commands.Inventory
                 _corrade.Inventory.RequestUpdateItem(updateInventoryItem, InventoryOnItemUpdated);
                 // Unlike the copy, this wait has no timeout.
                 if (!await itemUpdatedSuccess.Task)
-                    throw new CommandException(Enumerations.Command.Error.CouldNotUpdateInventoryItem);
+                    throw new CommandException(Error.CouldNotUpdateInventoryItem);
             }
 
             // A copy callback that passes null would fail here, since invBase2 is read without a

@@ -8,6 +8,7 @@ using Corrade.Properties;
 using Corrade.Serialization;
 using CorradeConfiguration;
 using OpenMetaverse;
+using Group = CorradeConfiguration.Group;
 using OpenMetaverse.Types;
 
 namespace Corrade.Commands.Inventory
@@ -68,7 +69,7 @@ namespace Corrade.Commands.Inventory
             // The description limit applies only on Second Life grids; elsewhere any length is
             // passed through. A missing description is sent as an empty string.
             if (args.GetAs("description", out string description) &&
-                Helpers.IsSecondLife(_corrade) &&
+                Grid.Helpers.IsSecondLife(_corrade) &&
                 description.Length > 127)
             {
                 throw new CommandException(Error.DescriptionTooLarge);

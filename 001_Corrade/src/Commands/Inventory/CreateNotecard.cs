@@ -229,7 +229,7 @@ namespace Corrade.Commands.Inventory
             }
 
             // Create the notecard body.
-            var notecardBodyAsset = Helpers.CreateNotecardWithAttachments(notecardText, attachedItems);
+            var notecardBodyAsset = Grid.Helpers.CreateNotecardWithAttachments(notecardText, attachedItems);
             // This is set on the asset built from the text and attachments, the one uploaded
             // below.
             notecardBodyAsset.Temporary = notecardTemporary;

@@ -4,11 +4,11 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading;
-using Corrade.Configuration;
 using Corrade.Events;
 using Corrade.Serialization;
 using CorradeConfiguration;
 using OpenMetaverse;
+using Group = CorradeConfiguration.Group;
 
 namespace Corrade.Commands.Inventory;
 
@@ -62,9 +62,9 @@ public class Detach : Command
     protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
         int millisecondsTimeout)
     {
-        if (!args.GetAs("attachments", out var csvAttachments))
+        if (!args.GetAs("attachments", out CSV csvAttachments))
             throw new CommandException(Error.EmptyAttachments);
-        if (!args.GetAs("type", out var type))
+        if (!args.GetAs("type", out string type))
             throw new CommandException(Error.NoTypeProvided);
         // Get all attachments.
         var attachments =
@@ -84,7 +84,7 @@ public class Detach : Command
 
         // Deanimate the agent if requested.
         if (args.GetAs("deanimate", out bool deanimate) && deanimate)
-            await Helpers.Deanimate(args, _corrade, _cancellationToken);
+            await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
 
         foreach (var value in csvAttachments)
         {
@@ -93,7 +93,7 @@ public class Detach : Command
             {
                 case "slot":
                     var slotItems = new List<string>();
-                    items.AddRange(Helpers.GetInventorySlotItems(_corrade, value,
+                    items.AddRange(Grid.Helpers.GetInventorySlotItems(_corrade, value,
                         global::Corrade.Constants.Grid.ATTACHMENT_POINTS, lookUpTable, slotItems, millisecondsTimeout));
                     // Names the slot helper could not match are yielded to the caller as
                     // unresolved entries.

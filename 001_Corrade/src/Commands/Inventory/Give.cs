@@ -11,6 +11,8 @@ using Corrade.Grid;
 using Corrade.Serialization;
 using CorradeConfiguration;
 using OpenMetaverse;
+using OpenMetaverse.Primitives;
+using Group = CorradeConfiguration.Group;
 using Services = Corrade.Grid.Services;
 
 #endregion
@@ -157,7 +159,7 @@ namespace Corrade.Commands.Inventory
             switch (entity)
             {
                 case "avatar":
-                    id = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+                    id = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
                     // Finally offer the item or folder.
                     switch (item)
                     {

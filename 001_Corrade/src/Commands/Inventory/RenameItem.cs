@@ -56,8 +56,8 @@ namespace Corrade.Commands.Inventory
         protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
         {
             // "item" is a search term, so several elements can match and all of them are renamed.
-            var name = args.GetAs<string>("item", millisecondsTimeout);
-            if (!args.GetAs("name", millisecondsTimeout, out string itemName))
+            args.GetAs("item", out string name);
+            if (!args.GetAs("name", out string itemName))
             {
                 throw new CommandException(Error.MissingItemName);
             }

@@ -129,7 +129,7 @@ namespace Corrade.Commands.Inventory
                     case InventoryFolder folder:
                     {
                         if (typeFilters.Any() &&
-                            !typeFilters.Contains(folder.PreferredType))
+                            !typeFilters.Contains((AssetType)folder.PreferredType))
                             continue;
                         yield return Enum.GetName(typeof(FolderType), folder.PreferredType);
                         yield return inventory.Name.Replace("/", @"\/",

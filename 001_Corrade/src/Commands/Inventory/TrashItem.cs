@@ -6,6 +6,7 @@ using Corrade.Extensions;
 using Corrade.Logging;
 using Corrade.Serialization;
 using OpenMetaverse;
+using Group = CorradeConfiguration.Group;
 
 namespace Corrade.Commands.Inventory;
 
@@ -46,14 +47,12 @@ public class TrashItem : Command
     /// </summary>
     protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args, int millisecondsTimeout)
     {
-        // An item resolved only from cache is treated as not found, so the move acts on an item
-        // the server lookup returned.
         if (!args.GetAs<InventoryBase>(
                 _corrade,
                 "item",
                 millisecondsTimeout,
                 out InventoryBase inventoryItem,
-                out var fromCache) || fromCache)
+                out _))
         {
             throw new CommandException(Error.InventoryItemNotFound);
         }

@@ -13,6 +13,7 @@ using Corrade.Properties;
 using Corrade.Serialization;
 using Corrade.Grid;
 using OpenMetaverse;
+using Group = CorradeConfiguration.Group;
 using OpenMetaverse.Assets;
 using OpenMetaverse.Assets.AssetTypes;
 using OpenMetaverse.Primitives;
@@ -368,7 +369,7 @@ namespace Corrade.Commands.Inventory
                 throw new CommandException(Error.InvalidAssetData);
             }
 
-            AssetNotecard asset = Helpers.CreateNotecardWithAttachments(notecard.BodyText, attachments);
+            AssetNotecard asset = Grid.Helpers.CreateNotecardWithAttachments(notecard.BodyText, attachments);
             asset.Temporary = temporary;
             return asset;
         }
@@ -384,7 +385,7 @@ namespace Corrade.Commands.Inventory
                 data = "\n";
             }
 
-            AssetNotecard asset = Helpers.CreateNotecardWithAttachments(data, attachments);
+            AssetNotecard asset = Grid.Helpers.CreateNotecardWithAttachments(data, attachments);
             asset.Temporary = temporary;
             return asset;
         }
@@ -423,7 +424,7 @@ namespace Corrade.Commands.Inventory
                 throw new CommandException(Error.UnableToReadFile, ex.Message);
             }
 
-            AssetNotecard asset = Helpers.CreateNotecardWithAttachments(data, attachments);
+            AssetNotecard asset = Grid.Helpers.CreateNotecardWithAttachments(data, attachments);
             asset.Temporary = temporary;
             return asset;
         }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
 using System.Runtime.CompilerServices;
-using Corrade.Configuration;
 using Corrade.Constants;
 using Corrade.Events;
 using Corrade.Extensions;
@@ -11,9 +10,7 @@ using Corrade.Grid;
 using Corrade.Logging;
 using Corrade.Serialization;
 using CorradeConfiguration;
-using CorradeConfiguration.Extensions;
 using OpenMetaverse;
-using Error = Corrade.Constants.Error;
 using Strings = Corrade.Properties.Strings;
 
 namespace Corrade.Commands.Inventory;
@@ -87,7 +84,7 @@ public class Wear : Command
 			if (!Grid.Inventory.ResolveItemLink(inventoryItem, _corrade, 60000,
 				    out resolvedItem))
 			{
-				_log.Warn(Strings.Unable_to_resolve_item_link, (string)inventoryItem.UUID);
+				_log.Warn(new LogMessage(Strings.Unable_to_resolve_item_link, (string)inventoryItem.UUID));
 				// An unresolved link is only logged and is not yielded back, so the caller never
 				// sees it in the reply.
 				continue;
