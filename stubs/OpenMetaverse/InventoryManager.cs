@@ -96,9 +96,39 @@ namespace OpenMetaverse
 
     public partial class InventoryManager : StandInManager
     {
+        /// <summary>
+        /// The inventory managers of the clients, so the grid can reach a logged-in agent.
+        /// </summary>
+        private static readonly System.Collections.Concurrent.ConcurrentBag<WeakReference<InventoryManager>> Managers = new();
+
         public InventoryManager(GridClient client) : base(client)
         {
             Store = new InventoryStore(this);
+            Managers.Add(new WeakReference<InventoryManager>(this));
+        }
+
+        /// <summary>
+        /// The happening "inventoryoffer": the agent "from" offers an item ("name", of "type") to
+        /// the logged-in agent "agent"; the reply is the offered item's key.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void TakeOffers()
+        {
+            StandInGrid.Happenings["inventoryoffer"] = (grid, form) =>
+            {
+                var to = UUID.Parse(form["agent"]);
+                var manager = Managers.Select(reference => reference.TryGetTarget(out var m) ? m : null)
+                                  .FirstOrDefault(m => m is { Client.Network.Connected: true } && m.Agent.Key == to) ??
+                              throw new ArgumentException("no such agent online");
+                var from = grid.World.FindAgent(UUID.Parse(form["from"])) ?? throw new ArgumentException("no such agent");
+                var item = new WorldInventory
+                {
+                    ID = UUID.Random().ToString(), Name = form["name"], Description = string.Empty,
+                    Type = Enum.Parse<AssetType>(form["type"]), Creator = from.ID
+                };
+                manager.Offer(from, item);
+                return item.ID;
+            };
         }
 
         internal World GridWorld => World;

@@ -160,4 +160,17 @@ public class InventoryTests(RunningCorrade corrade)
         Assert.Equal("folder not found",
             (await corrade.Command("changeappearance", ("folder", $"{Root}/Nowhere")))["error"]);
     }
+
+    [Fact]
+    public async Task GetInventoryOffersListsAnOfferAndTheItemLandsInItsFolder()
+    {
+        var item = await corrade.Happen("inventoryoffer", ("agent", "7f6b0a2c-2b7e-4c55-9a1e-0c1d2e3f4a51"),
+            ("from", "1c2d3e4f-5a6b-4c7d-8e9f-a0b1c2d3e4f5"), ("name", "Offered Card"), ("type", "Notecard"));
+        string[] offers = [];
+        for (var i = 0; i < 50 && !offers.Contains("Offered Card"); ++i, await Task.Delay(100))
+            offers = await Data("getinventoryoffers");
+        Assert.Equal(["firstname", "Ann", "lastname", "Lee", "type", "Notecard", "message", "Offered Card"], offers[..8]);
+        Assert.Equal(["My Inventory/Notecards/Offered Card"],
+            await Data("getinventorypath", ("type", "UUID"), ("UUID", item)));
+    }
 }

@@ -4,6 +4,7 @@ using System.Threading;
 using Corrade.Constants;
 using Corrade.Logging;
 using Corrade.Properties;
+using Strings = Corrade.Properties.Strings;
 using Corrade.Tracking;
 using CorradeConfiguration;
 using OpenMetaverse;
@@ -115,14 +116,14 @@ public class InventoryObjectOffered : Event
                         if (folderId == UUID.Zero)
                         {
                             // Bail. We don't know what to do with this item.
-                            _log.Error(Strings.Could_not_find_default_folder, e.AssetType);
+                            _log.Error(new LogMessage(Strings.Could_not_find_default_folder, e.AssetType));
                             return;
                         }
 
                         if (listedFolder is null)
                         {
                             // Bail. We don't know what to do with this item.
-                            _log.Error(Strings.Default_folder_not_in_inventory_store);
+                            _log.Error(new LogMessage(Strings.Default_folder_not_in_inventory_store));
                             return;
                         }
 
@@ -180,8 +181,8 @@ public class InventoryObjectOffered : Event
                         {
                             // Any failure during removal is only logged; the offer counts as
                             // handled.
-                            _log.Warn(Strings.Unable_to_remove_inventory_item,
-                                e.ObjectID);
+                            _log.Warn(new LogMessage(Strings.Unable_to_remove_inventory_item,
+                                e.ObjectID));
                         }
 
                     break;
