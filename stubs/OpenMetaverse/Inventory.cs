@@ -3,8 +3,53 @@
 using System.Collections.Generic;
 using OpenMetaverse.Types;
 
+namespace OpenMetaverse.Types
+{
+    public enum InventoryType : sbyte
+    {
+        Unknown = -1,
+        Texture = 0,
+        Sound = 1,
+        CallingCard = 2,
+        Landmark = 3,
+        Object = 6,
+        Notecard = 7,
+        Folder = 8,
+        RootCategory = 9,
+        LSL = 10,
+        Snapshot = 15,
+        Attachment = 17,
+        Wearable = 18,
+        Animation = 19,
+        Gesture = 20,
+        Mesh = 22
+    }
+}
+
 namespace OpenMetaverse
 {
+    public enum WearableType : byte
+    {
+        Shape = 0,
+        Skin,
+        Hair,
+        Eyes,
+        Shirt,
+        Pants,
+        Shoes,
+        Socks,
+        Jacket,
+        Gloves,
+        Undershirt,
+        Underpants,
+        Skirt,
+        Alpha,
+        Tattoo,
+        Physics,
+        Universal,
+        Invalid = 255
+    }
+
     public partial class InventoryItem
     {
         public AssetType AssetType;

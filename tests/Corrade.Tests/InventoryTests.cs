@@ -133,11 +133,11 @@ public class InventoryTests(RunningCorrade corrade)
     }
 
     [Fact]
-    public async Task AttachWearsTheHatOnTheSkull()
+    public async Task AttachWearsTheHatOnTheHead()
     {
-        Assert.Equal([""], await Data("attach", ("attachments", $"Skull,{Root}/Objects/Hat")));
+        Assert.Equal([""], await Data("attach", ("attachments", $"Head,{Root}/Objects/Hat")));
         var attachments = await Data("getattachments");
-        Assert.Equal("Hat", attachments[attachments.ToList().IndexOf("Skull") + 1]);
+        Assert.Equal("Hat", attachments[attachments.ToList().IndexOf("Head") + 1]);
         Assert.Equal([$"{Root}/Objects/Hat"], await Data("attach", ("attachments", $"Nowhere,{Root}/Objects/Hat")));
     }
 
