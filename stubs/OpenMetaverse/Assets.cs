@@ -189,19 +189,30 @@ namespace OpenMetaverse.Assets.AssetTypes
 
 namespace OpenMetaverse
 {
+    public partial class AssetDownloadedEventArgs(UUID assetID, byte[] data) : EventArgs
+    {
+        public UUID AssetID { get; } = assetID;
+
+        /// <summary>
+        /// The asset's bytes; null when the store has no asset of that key and type.
+        /// </summary>
+        public byte[] Data { get; } = data;
+    }
+
     public partial class AssetManager(GridClient client) : StandInManager(client)
     {
+        public event EventHandler<AssetDownloadedEventArgs> AssetDownloaded;
+
         /// <summary>
-        /// Downloads an asset from the grid's store; the callback gets false when the store has
-        /// no asset of that key and type.
+        /// Downloads an asset from the grid's store.
         /// </summary>
-        public void RequestAsset(UUID assetID, AssetType type, bool priority, Action<bool, byte[]> callback)
+        public void RequestAsset(UUID assetID, AssetType type, bool priority)
         {
             Reply(() =>
             {
                 var asset = World.FindAsset(assetID);
-                if (asset is null || asset.Type != type) callback(false, null);
-                else callback(true, asset.Bytes);
+                AssetDownloaded?.Invoke(this,
+                    new AssetDownloadedEventArgs(assetID, asset is not null && asset.Type == type ? asset.Bytes : null));
             });
         }
     }

@@ -173,4 +173,34 @@ public class InventoryTests(RunningCorrade corrade)
         Assert.Equal(["My Inventory/Notecards/Offered Card"],
             await Data("getinventorypath", ("type", "UUID"), ("UUID", item)));
     }
+
+    [Fact]
+    public async Task GetInventoryDataReadsTheAskedFields()
+    {
+        Assert.Equal(["Name", "Welcome", "Description", "A first notecard"], await Data("getinventorydata",
+            ("item", $"{Root}/Notecards/Welcome"), ("data", "Name,Description")));
+        Assert.Equal("inventory item not found",
+            (await corrade.Command("getinventorydata", ("item", $"{Root}/Nowhere")))["error"]);
+    }
+
+    [Fact]
+    public async Task SetInventoryDataAndBatchSetInventoryDataWriteTheFields()
+    {
+        await Data("setinventorydata", ("item", $"{Root}/Notecards/Set Data"), ("data", "Description,Changed"));
+        Assert.Equal(["Description", "Changed"], await Data("getinventorydata",
+            ("item", $"{Root}/Notecards/Set Data"), ("data", "Description")));
+        Assert.Equal(["e1000000-0000-4000-8000-000000000056"], await Data("batchsetinventorydata",
+            ("item", "e1000000-0000-4000-8000-000000000056,nowhere"), ("data", "Description,Batched")));
+        Assert.Equal(["Description", "Batched"], await Data("getinventorydata",
+            ("item", $"{Root}/Notecards/Set Data"), ("data", "Description")));
+    }
+
+    [Fact]
+    public async Task GetAssetDataDecodesTheNotecard()
+    {
+        Assert.Equal(["BodyText", "Welcome to the stand-in grid."], await Data("getassetdata",
+            ("item", $"{Root}/Notecards/Welcome"), ("type", "Notecard"), ("data", "BodyText")));
+        Assert.Equal("failed to download asset", (await corrade.Command("getassetdata",
+            ("item", $"{Root}/Notecards/Welcome"), ("type", "Animation")))["error"]);
+    }
 }

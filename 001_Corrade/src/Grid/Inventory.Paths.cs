@@ -47,4 +47,12 @@ public static partial class Inventory
 
         return names.Count == 0 ? null : string.Join(separator, names);
     }
+
+    /// <summary>
+    /// The entry as commands read and write its fields.
+    /// </summary>
+    public static object ToInventory(InventoryBase item)
+    {
+        return item;
+    }
 }

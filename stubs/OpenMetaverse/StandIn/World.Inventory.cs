@@ -67,7 +67,7 @@ namespace OpenMetaverse.StandIn
                 AssetType.Gesture => InventoryType.Gesture,
                 _ => Enum.IsDefined((InventoryType)Type) ? (InventoryType)Type : InventoryType.Unknown
             };
-            item.Description = Description;
+            item.Description = Description ?? string.Empty;
             item.AssetUUID = Asset is null ? UUID.Zero : UUID.Parse(Asset);
             item.CreatorID = Creator is null ? UUID.Zero : UUID.Parse(Creator);
             item.Permissions = new Permissions((uint)PermissionMask.All, 0, 0, (uint)NextOwnerMask, (uint)OwnerMask);

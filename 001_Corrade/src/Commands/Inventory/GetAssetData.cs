@@ -81,7 +81,7 @@ namespace Corrade.Commands.Inventory
             }
 
             var assetData =
-                await Helpers.GetAssetData(_corrade, group, type, item, millisecondsTimeout, _cancellationToken);
+                await Grid.Helpers.GetAssetData(_corrade, group, type, item, millisecondsTimeout, _cancellationToken);
             // Decoding throws on failure, so nothing is yielded unless the whole asset decoded.
             Asset asset = DecodeAsset(type, assetData);
             foreach (var csvData in ScriptSerializer.ObjectToCSV(asset, data))

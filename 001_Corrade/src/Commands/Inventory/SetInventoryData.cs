@@ -7,6 +7,7 @@ using Corrade.Extensions;
 using Corrade.Logging;
 using Corrade.Serialization;
 using OpenMetaverse;
+using Group = CorradeConfiguration.Group;
 
 namespace Corrade.Commands.Inventory;
 
@@ -68,7 +69,7 @@ public class SetInventoryData : Command
 
         // Missing data becomes an empty CSV, so the item is resent to the server with its
         // properties unchanged.
-        if (!args.GetAs<CSV>("data", out var data))
+        if (!args.GetAs("data", out CSV data))
         {
             data = new CSV();
         }
