@@ -5,7 +5,8 @@ namespace OpenMetaverse
 {
     public enum FolderType : sbyte
     {
-        Trash = 14
+        None = -1, Texture = 0, Landmark = 3, Clothing = 5, Object = 6, Notecard = 7, Root = 8, BodyPart = 13,
+        Trash = 14, Animation = 20, CurrentOutfit = 46
     }
 
     [Flags]
@@ -106,7 +107,8 @@ namespace OpenMetaverse.Types
     public enum AssetType : sbyte
     {
         Unknown = -1, Texture = 0, Sound = 1, CallingCard = 2, Landmark = 3, Clothing = 5, Object = 6, Notecard = 7,
-        LSLText = 10, LSLBytecode = 11, Bodypart = 13, SoundWAV = 17, Animation = 20, Gesture = 21, Mesh = 49
+        LSLText = 10, LSLBytecode = 11, Bodypart = 13, SoundWAV = 17, Animation = 20, Gesture = 21, Link = 24,
+        Mesh = 49
     }
 
     public static partial class Utils
