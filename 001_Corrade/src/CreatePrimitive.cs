@@ -75,7 +75,7 @@ namespace Corrade
 
                     #region Resolve target
 
-                    var groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+                    var groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
 
                     #endregion
 

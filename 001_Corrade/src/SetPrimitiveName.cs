@@ -77,7 +77,7 @@ namespace Corrade
                     }
 
                     float range;
-                    if (!args.GetAs<float>("range",
+                    if (!args.GetAs("range",
                             out range))
                     {
                         // With no range given, the search reaches as far as the camera's far
@@ -86,7 +86,7 @@ namespace Corrade
                     }
 
                     string item;
-                    if (!args.GetAs<string>("item", out item))
+                    if (!args.GetAs("item", out item))
                     {
                         throw new CommandException(Error.NoItemSpecified);
                     }

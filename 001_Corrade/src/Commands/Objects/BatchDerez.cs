@@ -51,7 +51,7 @@ namespace Corrade.Commands.Objects
             "inventory"
         ];
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
             ScriptInput args,
             int millisecondsTimeout)
         {

@@ -51,10 +51,10 @@ namespace Corrade.Commands.Objects
 
         protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
         {
-            var groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+            var groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
 
             // The found objects and the targets that could not be found come back together.
-            var (primitives, bogusTargets) = await Helpers.FindObjects(args, _corrade, millisecondsTimeout, _cancellationToken);
+            var (primitives, bogusTargets) = await Grid.Helpers.FindObjects(args, _corrade, millisecondsTimeout, _cancellationToken);
 
             // Local IDs are only unique within one region, so the primitives are grouped by region
             // handle and each region gets a single request with its own IDs.

@@ -54,7 +54,7 @@ public class BatchSetObjectPermission : Command
         if (!args.GetAs("permissions", out OpenMetaverse.Permissions permissions))
             throw new CommandException(Error.InvalidPermissions);
 
-        var (prims, unknowns) = await Helpers.FindObjects(args, _corrade, millisecondsTimeout,
+        var (prims, unknowns) = await Grid.Helpers.FindObjects(args, _corrade, millisecondsTimeout,
             _cancellationToken);
 
         // Grouping by region handle lets each object be sent to the simulator that holds it.

@@ -66,7 +66,8 @@ public class BatchSetObjectPositions : Command
                     _cancellationToken);
             // A name is unknown both when the object is not found and when its position does not
             // parse as a vector.
-            if (success && Vector3.TryParse(kv.Value, out Vector3 position))
+            var position = Vector3.Zero;
+            if (success && Vector3.TryParse(kv.Value, ref position))
             {
                 // Add throws if two names resolve to the same primitive, aborting the whole batch
                 // before anything moves.

@@ -84,7 +84,7 @@ namespace Corrade.Commands.Objects
 
                     // On Second Life, names over 63 characters are skipped rather than sent; other
                     // grids get no length check here.
-                    if (Helpers.IsSecondLife(_corrade) && item.Value.Length > 63)
+                    if (Grid.Helpers.IsSecondLife(_corrade) && item.Value.Length > 63)
                     {
                         break;
                     }

@@ -85,7 +85,8 @@ namespace Corrade.Commands.Objects
                 // Ids that are not found nearby, or whose position does not parse, are skipped
                 // without being reported.
                 if (!found) continue;
-                if (!Vector3.TryParse(position, out var pos))
+                var pos = Vector3.Zero;
+                if (!Vector3.TryParse(position, ref pos))
                 {
                     continue;
                 }

@@ -85,7 +85,8 @@ namespace Corrade.Commands.Objects
                 // Ids that are not found nearby, or whose rotation does not parse, are skipped
                 // without being reported.
                 if (!found) continue;
-                if (!Quaternion.TryParse(rot, out var rotation))
+                var rotation = Quaternion.Identity;
+                if (!Quaternion.TryParse(rot, ref rotation))
                 {
                     continue;
                 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Corrade.Constants;
 using Corrade.Grid;
+using Corrade.Serialization;
 using OpenMetaverse;
 using OpenMetaverse.Primitives;
 

@@ -51,7 +51,7 @@ public class GetObjectPermissions : Command
 
 	public override IEnumerable<string> Permissions => ["interact"];
 
-	protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+	protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
 		int millisecondsTimeout)
 	{
 		// Without a range the camera draw distance bounds the search.

@@ -78,7 +78,7 @@ public class GetObjectsData : Command
     ///     to be considered lost
     /// </param>
     /// <returns>a IEnumerable containing the definitions selected via FLAGS</returns>
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, Serialization.ScriptInput args,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, Serialization.ScriptInput args,
         int millisecondsTimeout)
     {
         // Get the data fields
@@ -95,7 +95,7 @@ public class GetObjectsData : Command
             simulator = _corrade.Network.Simulators.FirstOrDefault(sim =>
                 string.Equals(sim.Name, region, StringComparison.OrdinalIgnoreCase));
         // Null when a named region is not among the connected simulators.
-        if (simulator is null) throw new CommandException(Enumerations.Error.RegionNotFound);
+        if (simulator is null) throw new CommandException(Error.RegionNotFound);
 
         // Get the entity type
         args.GetAs("entity", out string entityTypeData);
@@ -125,12 +125,12 @@ public class GetObjectsData : Command
                     primitives.Add(primitive);
                 break;
             case "avatar":
-                var agentUUID = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+                var agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
                 foreach (var primitive in GetAvatarObjects(_corrade, agentUUID, range, _cancellationToken))
                     primitives.Add(primitive);
                 break;
             default:
-                throw new CommandException(Enumerations.Error.UnknownEntity);
+                throw new CommandException(Error.UnknownEntity);
         }
 
         // Each refreshed primitive can produce more than one CSV line; with no "data" argument an
@@ -149,7 +149,7 @@ public class GetObjectsData : Command
         // The avatar must be within range; an avatar that exists but is farther away is reported
         // as not in range.
         if (avatar is null)
-            throw new CommandException(Enumerations.Error.AvatarNotInRange);
+            throw new CommandException(Error.AvatarNotInRange);
 
         // Find all objects that ar child prims of this avatar
         foreach (var primitive in corrade.GetObjects(range, cancellationToken))
@@ -169,7 +169,7 @@ public class GetObjectsData : Command
             .GetParcelAtPosition(simulator, position, servicesTimeout, cancellationToken);
         // On failure the parcel is unusable, so the command stops rather than listing nothing.
         if (!success)
-            throw new CommandException(Enumerations.Error.CouldNotFindParcel);
+            throw new CommandException(Error.CouldNotFindParcel);
 
         await foreach (var primitive in corrade.GetPrimitives(parcel.LocalID, servicesTimeout, cancellationToken))
         {

@@ -78,7 +78,7 @@ public class GetParticleSystem : Command
     /// <param name="args">Contains the ITEM name that holds the particle system and the optional RANGE defaulted to camera far.</param>
     /// <param name="millisecondsTimeout">The optional timeout in milliseconds.</param>
     /// <returns>A LSL representation of the Particle System.</returns>
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
         ScriptInput args, int millisecondsTimeout)
     {
         // When no usable range is given, the search radius falls back to the camera's far
@@ -91,7 +91,7 @@ public class GetParticleSystem : Command
         // The item name is mandatory; without it no search is made.
         if (!args.GetAs("item", out string itemName))
         {
-            throw new CommandException(Enumerations.Command.Error.NoItemSpecified);
+            throw new CommandException(Error.NoItemSpecified);
         }
 
         (bool found, Primitive foundPrimitive) = await Grid.Services.FindPrimitive(_corrade, itemName, range,
@@ -100,7 +100,7 @@ public class GetParticleSystem : Command
         // error or exactly one string.
         if (!found)
         {
-            throw new CommandException(Enumerations.Command.Error.PrimitiveNotFound);
+            throw new CommandException(Error.PrimitiveNotFound);
         }
 
         // The whole particle system is emitted as a single LSL string.

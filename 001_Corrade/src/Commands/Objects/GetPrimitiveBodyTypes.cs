@@ -75,7 +75,7 @@ public class GetPrimitiveBodyTypes : Command
     /// <param name="args">[No arguments required]</param>
     /// <param name="millisecondsTimeout">The optional timeout in milliseconds.</param>
     /// <returns>A list of primitive body type names.</returns>
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
         ScriptInput args, int millisecondsTimeout)
     {
         // No arguments are read. One body type name is yielded per key of PRIMITIVE_BODIES, in the

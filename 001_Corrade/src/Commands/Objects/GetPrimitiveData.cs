@@ -76,7 +76,7 @@ public class GetPrimitiveData : Command
     /// <param name="args">Contains the ITEM name of the primitive, the optional RANGE defaulted to camera far value and the optional DATA fields to retrieve.</param>
     /// <param name="millisecondsTimeout">The optional timeout in milliseconds.</param>
     /// <returns>A list of KEY, VALUE pairs.</returns>
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
         ScriptInput args, int millisecondsTimeout)
     {
         // An absent data argument becomes an empty CSV, so the serializer always receives a
@@ -96,7 +96,7 @@ public class GetPrimitiveData : Command
         // read.
         if (!args.GetAs("item", out string itemName))
         {
-            throw new CommandException(Enumerations.Command.Error.NoItemSpecified);
+            throw new CommandException(Error.NoItemSpecified);
         }
 
         (bool found, Primitive foundPrimitive) = await Grid.Services.FindPrimitive(_corrade, itemName, range, millisecondsTimeout,
@@ -104,7 +104,7 @@ public class GetPrimitiveData : Command
         // A failed search throws rather than yielding an empty list.
         if (!found)
         {
-            throw new CommandException(Enumerations.Command.Error.PrimitiveNotFound);
+            throw new CommandException(Error.PrimitiveNotFound);
         }
 
         // Each yielded string is one element of the flat key, value list, emitted in the order

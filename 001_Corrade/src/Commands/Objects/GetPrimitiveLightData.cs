@@ -52,7 +52,7 @@ namespace Corrade.Commands.Objects
 
         public override IEnumerable<string> Permissions => new[] {"interact"};
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout
         )
         {

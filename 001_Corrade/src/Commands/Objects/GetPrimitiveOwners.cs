@@ -53,7 +53,7 @@ namespace Corrade.Commands.Objects
         public override IEnumerable<string> Permissions
             => ["interact"];
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
         {
             Simulator simulator = _corrade.Network.CurrentSim;
@@ -89,7 +89,7 @@ namespace Corrade.Commands.Objects
                 parcels.AddRange(simulator.Parcels.Copy().Values);
             }
 
-            UUID groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
+            UUID groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
                 _cancellationToken);
 
             // Group land-return powers are checked only when some parcel belongs to someone other

@@ -51,7 +51,7 @@ public class GetPrimitivePayPrices : Command
 
     public override IEnumerable<string> Permissions => new[] { "interact" };
 
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
         int millisecondsTimeout)
     {
         // With no range given, the search reaches as far as the avatar's camera draw distance.

@@ -45,7 +45,7 @@ public class GetPrimitiveShapeData : Command
     public override string Name => "getprimitiveshapedata";
     public override IEnumerable<string> Permissions => ["interact"];
 
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
         ScriptInput args,
         int millisecondsTimeout)
     {

@@ -45,7 +45,7 @@ public class GetPrimitiveTextureData : Command
     public override string Name => "getprimitivetexturedata";
     public override IEnumerable<string> Permissions => ["interact"];
 
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
         ScriptInput args,
         int millisecondsTimeout)
     {

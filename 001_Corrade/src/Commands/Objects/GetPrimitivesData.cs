@@ -56,7 +56,7 @@ namespace Corrade.Commands.Objects
         /// All gathering finishes before the first line is yielded, so every error is thrown before
         /// any output.
         /// </summary>
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args, int millisecondsTimeout)
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
         {
             // Process optional arguments
             if (!args.GetAs("data", out CSV data))
@@ -116,7 +116,7 @@ namespace Corrade.Commands.Objects
                 case "avatar":
                     // objects attached to an avatar
                     results.AddRange(GetAvatarPrimitives(_corrade,
-                        await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken),
+                        await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken),
                         range, _cancellationToken));
                     break;
 

@@ -68,10 +68,10 @@ namespace Corrade.Commands.Objects
             // Resolved before the arguments are read, so a group that cannot be resolved fails the
             // command first.
             var targetFolderUUID =
-                await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken)
+                await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken)
                     .ConfigureAwait(false);
             if (!args.GetAs(
-                    nameof(Action.range),
+                    nameof(Strings.range),
                     out float range))
             {
                 // Without a range, the search reaches as far as the camera's far distance.
@@ -79,7 +79,7 @@ namespace Corrade.Commands.Objects
             }
 
             if (!args.GetAs(
-                    nameof(Action.item),
+                    nameof(Strings.item),
                     out string item))
             {
                 throw new CommandException(Error.NoItemSpecified);

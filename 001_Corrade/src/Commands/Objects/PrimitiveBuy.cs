@@ -75,14 +75,14 @@ namespace Corrade.Commands.Objects
             }
 
             if (!args.GetAs(
-                    nameof(Action.item),
+                    nameof(Strings.item),
                     out string item))
             {
                 throw new CommandException(Error.NoItemSpecified);
             }
 
             if (!args.GetAs(
-                    nameof(Action.range),
+                    nameof(Strings.range),
                     out float range))
             {
                 range = _corrade.Self.Movement.Camera.Far;
@@ -129,7 +129,7 @@ namespace Corrade.Commands.Objects
 
             // With no folder given, the bought object goes into the default folder for objects.
             if (!args.GetAs(_corrade,
-                    nameof(Action.folder),
+                    nameof(Strings.folder),
                     millisecondsTimeout,
                     out InventoryFolder targetFolder,
                     out _))

@@ -63,7 +63,7 @@ namespace Corrade.Commands.Objects
         protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
         {
-            var agentUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+            var agentUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
             if (!args.GetAs("position", out Vector3 position)) throw new CommandException(Error.InvalidPosition);
             // On Second Life, a position above Z 4096 is refused before any inventory lookup.
             if (Grid.Helpers.IsSecondLife(_corrade) && position.Z > 4096d)

@@ -54,12 +54,12 @@ public class SetObjectGroup : Command
 
     public override IEnumerable<string> Permissions => new[] { "interact" };
 
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
         int millisecondsTimeout)
     {
         // Resolved before the item and object lookups, so a bad group target fails the command
         // ahead of any object search.
-        var groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+        var groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
 
         // With no range argument, the search radius falls back to the camera's far draw distance.
         var range = args.GetAs("range", out float r) ? r : _corrade.Self.Movement.Camera.Far;

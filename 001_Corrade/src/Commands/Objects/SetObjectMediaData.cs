@@ -53,7 +53,7 @@ public class SetObjectMediaData : Command
 
     public override IEnumerable<string> Permissions => new[] { "interact" };
 
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
         int millisecondsTimeout)
     {
         // Missing data is treated as an empty set, so the face entry is sent back with only what

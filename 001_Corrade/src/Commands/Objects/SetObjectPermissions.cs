@@ -8,7 +8,7 @@ using Corrade.Grid;
 using Corrade.Logging;
 using Corrade.Serialization;
 using OpenMetaverse;
-using Error = Corrade.Constants.Error;
+using Error = Corrade.Error;
 using System.Threading;
 
 namespace Corrade.Commands.Objects
@@ -56,7 +56,7 @@ namespace Corrade.Commands.Objects
 
         public override IEnumerable<string> Permissions => ["interact"];
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
         {
             // Get range of item.

@@ -6,7 +6,7 @@ using Corrade.Constants;
 using Corrade.Logging;
 using Corrade.Serialization;
 using OpenMetaverse;
-using Error = Corrade.Constants.Error;
+using Error = Corrade.Error;
 using System.Threading;
 using Corrade.Grid;
 
@@ -54,7 +54,7 @@ namespace Corrade.Commands.Objects
 
         public override IEnumerable<string> Permissions => ["interact"];
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args, int millisecondsTimeout)
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
         {
             // Position is validated first, so a bad vector fails before any object search.
             if (!args.GetAs("position",

@@ -57,14 +57,14 @@ namespace Corrade.Commands.Objects
         {
             // Rotation is required and is read before anything else, so a bad rotation fails
             // before any object search.
-            if (!args.GetAs<Quaternion>("rotation", out var rotation))
+            if (!args.GetAs("rotation", out Quaternion rotation))
                 throw new CommandException(Error.InvalidRotation);
 
             // Without a range, the search reaches as far as the avatar's camera draw distance.
-            if (!args.GetAs<float>("range", out var range))
+            if (!args.GetAs("range", out float range))
                 range = _corrade.Self.Movement.Camera.Far;
 
-            if (!args.GetAs<string>("item", out var item))
+            if (!args.GetAs("item", out string item))
                 throw new CommandException(Error.NoItemSpecified);
 
             Primitive primitive;

@@ -53,14 +53,14 @@ namespace Corrade.Commands.Objects
         {
             // Price is required and is read as a whole number. Any int the parser accepts,
             // including zero, is passed on unchanged.
-            if (!args.GetAs<int>("price", out var price))
+            if (!args.GetAs("price", out int price))
                 throw new CommandException(Error.InvalidPrice);
 
             // Without a range, the search covers the avatar's camera draw distance.
-            if (!args.GetAs<float>("range", out var range))
+            if (!args.GetAs("range", out float range))
                 range = _corrade.Self.Movement.Camera.Far;
 
-            if (!args.GetAs<string>("item", out var item))
+            if (!args.GetAs("item", out string item))
                 throw new CommandException(Error.NoItemSpecified);
 
             Primitive primitive;

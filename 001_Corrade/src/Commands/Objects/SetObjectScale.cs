@@ -54,7 +54,7 @@ public class SetObjectScale : Command
         base.Dispose(disposing);
     }
 
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
         int millisecondsTimeout)
     {
         // Scale is required; without it nothing is looked up or sent.

@@ -52,13 +52,13 @@ public class SetPrimitiveDescription : Command
         base.Dispose(disposing);
     }
 
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
         int millisecondsTimeout)
     {
         // The length check runs only on Second Life and only when a description was given, so 128
         // characters pass elsewhere. When the argument is missing, no error is raised here and the
         // lookup still proceeds.
-        if (args.GetAs("description", out string description) && Helpers.IsSecondLife(_corrade) &&
+        if (args.GetAs("description", out string description) && Grid.Helpers.IsSecondLife(_corrade) &&
             description.Length > 127)
             throw new CommandException(Error.DescriptionTooLarge);
 

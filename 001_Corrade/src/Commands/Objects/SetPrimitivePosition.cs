@@ -48,7 +48,7 @@ public class SetPrimitivePosition : Command
 	public override string Name => "setprimitiveposition";
 	public override IEnumerable<string> Permissions => ["interact"];
 
-	protected override async IAsyncEnumerable<string> ExecuteCommand(Group group,
+	protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
 		ScriptInput args, int millisecondsTimeout)
 	{
 		if (!args.GetAs("position", out Vector3 position))

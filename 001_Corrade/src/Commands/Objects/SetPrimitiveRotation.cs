@@ -47,7 +47,7 @@ public class SetPrimitiveRotation : Command
 	public override string Name => "setprimitiverotation";
 	public override IEnumerable<string> Permissions => ["interact"];
 
-	protected override async IAsyncEnumerable<string> ExecuteCommand(Group group,
+	protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
 		ScriptInput args, int millisecondsTimeout)
 	{
 		if (!args.GetAs("rotation", out Quaternion rotation))

@@ -7,6 +7,7 @@ using System.Threading;
 using CorradeConfiguration;
 using Corrade.Serialization;
 using OpenMetaverse;
+using OpenMetaverse.Primitives;
 using Corrade.Logging;
 using Corrade.Grid;
 
@@ -53,7 +54,7 @@ namespace Corrade.Commands.Objects
             var scale = OpenMetaverse.Vector3.Zero;
             if (!args.GetAs("scale", out scale))
                 throw new CommandException(Error.InvalidScale);
-            if (Helpers.IsSecondLife(_corrade))
+            if (Grid.Helpers.IsSecondLife(_corrade))
             {
                 // On Second Life each axis must lie between 0.01 and 64 metres inclusive; other
                 // grids skip this check.

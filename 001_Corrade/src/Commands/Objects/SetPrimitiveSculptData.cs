@@ -7,6 +7,7 @@ using System.Threading;
 using CorradeConfiguration;
 using Corrade.Serialization;
 using OpenMetaverse;
+using OpenMetaverse.Primitives;
 using Corrade.Logging;
 using Corrade.Grid;
 

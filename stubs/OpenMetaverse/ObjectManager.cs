@@ -1,0 +1,290 @@
+// Part of the stand-in for the OpenMetaverse library: the object manager, which asks the stand-in
+// grid about the objects of the connected regions and changes them. Changes apply only to objects
+// the agent may modify (its own, or those of a group it is in), as the grid refuses the others.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using OpenMetaverse.Primitives;
+using OpenMetaverse.StandIn;
+
+namespace OpenMetaverse
+{
+    public partial class GridClient
+    {
+        private ObjectManager _objects;
+        public ObjectManager Objects => _objects ??= new ObjectManager(this);
+    }
+
+    public partial class Simulator
+    {
+        /// <summary>
+        /// The primitives of the region by local ID, as the region last sent them.
+        /// </summary>
+        public LockingDictionary<uint, Primitive> ObjectsPrimitives
+        {
+            get
+            {
+                var primitives = new LockingDictionary<uint, Primitive>();
+                if (Client.Network.Grid?.World is not { } world) return primitives;
+                lock (world)
+                    foreach (var worldObject in Region.Objects)
+                        primitives[worldObject.LocalID] = worldObject.ToPrimitive(Region);
+                return primitives;
+            }
+        }
+    }
+
+    [Flags]
+    public enum PermissionWho : byte
+    {
+        Base = 1,
+        Owner = 2,
+        Group = 4,
+        Everyone = 8,
+        NextOwner = 16,
+        All = 31
+    }
+
+    public partial class PrimEventArgs(Simulator simulator, Primitive prim, ushort timeDilation, bool isNew,
+        bool isAttachment) : EventArgs
+    {
+        public Simulator Simulator { get; } = simulator;
+        public Primitive Prim { get; } = prim;
+        public ushort TimeDilation { get; } = timeDilation;
+        public bool IsNew { get; } = isNew;
+        public bool IsAttachment { get; } = isAttachment;
+    }
+
+    public partial class ObjectPropertiesEventArgs(Simulator simulator, Primitive.ObjectProperties properties)
+        : EventArgs
+    {
+        public Simulator Simulator { get; } = simulator;
+        public Primitive.ObjectProperties Properties { get; } = properties;
+    }
+
+    public partial class PayPriceReplyEventArgs(Simulator simulator, UUID objectID, int defaultPrice, int[] buttonPrices)
+        : EventArgs
+    {
+        public Simulator Simulator { get; } = simulator;
+        public UUID ObjectID { get; } = objectID;
+        public int DefaultPrice { get; } = defaultPrice;
+        public int[] ButtonPrices { get; } = buttonPrices;
+    }
+
+    public partial class ObjectManager(GridClient client) : StandInManager(client)
+    {
+        public event EventHandler<PrimEventArgs> ObjectUpdate;
+        public event EventHandler<ObjectPropertiesEventArgs> ObjectProperties;
+        public event EventHandler<PayPriceReplyEventArgs> PayPriceReply;
+
+        /// <summary>
+        /// Selecting objects makes the region send their properties.
+        /// </summary>
+        public void SelectObjects(Simulator simulator, uint[] localIDs)
+        {
+            Reply(() =>
+            {
+                foreach (var localID in localIDs)
+                    if (simulator.Region.FindObject(localID) is { } worldObject)
+                        ObjectProperties?.Invoke(this,
+                            new ObjectPropertiesEventArgs(simulator, worldObject.ToProperties()));
+            });
+        }
+
+        public void RequestPayPrice(Simulator simulator, UUID objectID)
+        {
+            Reply(() =>
+            {
+                if (simulator.Region.FindObject(objectID) is not { } worldObject) return;
+                PayPriceReply?.Invoke(this, new PayPriceReplyEventArgs(simulator, objectID,
+                    worldObject.PayPrices.FirstOrDefault(), worldObject.PayPrices.Skip(1).ToArray()));
+            });
+        }
+
+        /// <summary>
+        /// Answers with a copy of the media on each face of the object and the media's version.
+        /// </summary>
+        public void RequestObjectMedia(UUID primID, Simulator simulator, Action<bool, string, MediaEntry[]> callback)
+        {
+            Reply(() =>
+            {
+                var worldObject = simulator.Region.FindObject(primID);
+                callback(worldObject is not null, worldObject is null ? null : $"x-mv:{worldObject.MediaVersion:D10}/{worldObject.Owner}",
+                    worldObject?.FaceMedia().Select(entry => (MediaEntry)entry?.Clone()).ToArray());
+            });
+        }
+
+        public void UpdateObjectMedia(UUID primID, MediaEntry[] faceMedia, Simulator simulator)
+        {
+            Change(simulator, simulator.Region.FindObject(primID)?.LocalID ?? 0, worldObject =>
+            {
+                worldObject.MediaEntries = faceMedia.Select(entry => (MediaEntry)entry?.Clone()).ToArray();
+                ++worldObject.MediaVersion;
+            });
+        }
+
+        public void SetPosition(Simulator simulator, uint localID, Vector3 position)
+        {
+            SetPosition(simulator, localID, position, false);
+        }
+
+        public void SetPosition(Simulator simulator, uint localID, Vector3 position, bool childOnly)
+        {
+            Change(simulator, localID, worldObject => worldObject.Position = position);
+        }
+
+        public void SetRotation(Simulator simulator, uint localID, Quaternion rotation)
+        {
+            Change(simulator, localID, worldObject => worldObject.Orientation = rotation);
+        }
+
+        public void SetScale(Simulator simulator, uint localID, Vector3 scale, bool childOnly, bool uniform)
+        {
+            Change(simulator, localID, worldObject => worldObject.Size = scale);
+        }
+
+        public void SetName(Simulator simulator, uint localID, string name)
+        {
+            SetNames(simulator, [localID], [name]);
+        }
+
+        public void SetNames(Simulator simulator, uint[] localIDs, string[] names)
+        {
+            for (var i = 0; i < localIDs.Length; ++i)
+            {
+                var name = names[i];
+                Change(simulator, localIDs[i], worldObject => worldObject.Name = name);
+            }
+        }
+
+        public void SetDescription(Simulator simulator, uint localID, string description)
+        {
+            SetDescriptions(simulator, [localID], [description]);
+        }
+
+        public void SetDescriptions(Simulator simulator, uint[] localIDs, string[] descriptions)
+        {
+            for (var i = 0; i < localIDs.Length; ++i)
+            {
+                var description = descriptions[i] ?? string.Empty;
+                Change(simulator, localIDs[i], worldObject => worldObject.Description = description);
+            }
+        }
+
+        public void SetLight(Simulator simulator, uint localID, Primitive.LightData light)
+        {
+            Change(simulator, localID, worldObject => worldObject.Light = (Primitive.LightData)light?.Clone());
+        }
+
+        public void SetFlexible(Simulator simulator, uint localID, Primitive.FlexibleData flexible)
+        {
+            Change(simulator, localID, worldObject => worldObject.Flexible = (Primitive.FlexibleData)flexible?.Clone());
+        }
+
+        public void SetSculpt(Simulator simulator, uint localID, Primitive.SculptData sculpt)
+        {
+            Change(simulator, localID, worldObject => worldObject.Sculpt = (Primitive.SculptData)sculpt?.Clone());
+        }
+
+        /// <summary>
+        /// Sets the group of objects; the agent must be in that group.
+        /// </summary>
+        public void SetObjectsGroup(Simulator simulator, List<uint> localIDs, UUID groupID)
+        {
+            if (!Client.Network.Connected ||
+                World.FindGroup(groupID)?.Member(Agent.Key) is null && groupID != UUID.Zero) return;
+            foreach (var localID in localIDs)
+                Change(simulator, localID, worldObject => worldObject.Group = groupID.ToString());
+        }
+
+        /// <summary>
+        /// Gives an object to its group, which must be the given one.
+        /// </summary>
+        public void DeedObject(Simulator simulator, uint localID, UUID groupID)
+        {
+            Change(simulator, localID, worldObject =>
+            {
+                if (worldObject.Group is null || UUID.Parse(worldObject.Group) != groupID) return;
+                worldObject.Owner = worldObject.Group;
+                worldObject.GroupOwned = true;
+            });
+        }
+
+        /// <summary>
+        /// Adds or removes permissions in the masks named by who.
+        /// </summary>
+        public void SetPermissions(Simulator simulator, List<uint> localIDs, PermissionWho who,
+            PermissionMask permissions, bool set)
+        {
+            PermissionMask Apply(PermissionMask mask) => set ? mask | permissions : mask & ~permissions;
+            foreach (var localID in localIDs)
+                Change(simulator, localID, worldObject =>
+                {
+                    if ((who & PermissionWho.Base) != 0) worldObject.BaseMask = Apply(worldObject.BaseMask);
+                    if ((who & PermissionWho.Owner) != 0) worldObject.OwnerMask = Apply(worldObject.OwnerMask);
+                    if ((who & PermissionWho.Group) != 0) worldObject.GroupMask = Apply(worldObject.GroupMask);
+                    if ((who & PermissionWho.Everyone) != 0) worldObject.EveryoneMask = Apply(worldObject.EveryoneMask);
+                    if ((who & PermissionWho.NextOwner) != 0)
+                        worldObject.NextOwnerMask = Apply(worldObject.NextOwnerMask);
+                });
+        }
+
+        public void ClickObject(Simulator simulator, uint localID, Vector3 uvCoord, Vector3 stCoord, int faceIndex,
+            Vector3 position, Vector3 normal, Vector3 binormal)
+        {
+            Touch(simulator, localID, "click");
+        }
+
+        /// <summary>
+        /// Records a touch, click or grab on an object of the region; anyone may touch an object.
+        /// </summary>
+        internal void Touch(Simulator simulator, uint localID, string action)
+        {
+            if (World is null || simulator is null) return;
+            lock (World) simulator.Region.FindObject(localID)?.Touches.Add((Agent.Key, action));
+        }
+
+        /// <summary>
+        /// Applies a change to an object of the region that the agent may modify.
+        /// </summary>
+        internal void Change(Simulator simulator, uint localID, Action<WorldObject> change)
+        {
+            if (!Client.Network.Connected || simulator is null) return;
+            lock (World)
+                if (simulator.Region.FindObject(localID) is { } worldObject && worldObject.CanModify(World, Agent.Key))
+                    change(worldObject);
+        }
+
+        internal void RaiseObjectUpdate(PrimEventArgs args)
+        {
+            ObjectUpdate?.Invoke(this, args);
+        }
+    }
+
+    public partial class AgentManager
+    {
+        public void Touch(uint objectLocalID)
+        {
+            _client.Objects.Touch(_client.Network.CurrentSim, objectLocalID, "touch");
+        }
+
+        public void Grab(uint objectLocalID, Vector3 grabOffset, Vector3 uvCoord, Vector3 stCoord, int faceIndex,
+            Vector3 position, Vector3 normal, Vector3 binormal)
+        {
+            _client.Objects.Touch(_client.Network.CurrentSim, objectLocalID, "grab");
+        }
+
+        public void DeGrab(uint objectLocalID)
+        {
+            _client.Objects.Touch(_client.Network.CurrentSim, objectLocalID, "degrab");
+        }
+
+        public void GrabUpdate(UUID objectID, Vector3 grabPosition, Vector3 grabOffset, Vector3 uvCoord,
+            Vector3 stCoord, int faceIndex, Vector3 position, Vector3 normal, Vector3 binormal)
+        {
+            var simulator = _client.Network.CurrentSim;
+            if (simulator?.Region.FindObject(objectID) is { } worldObject)
+                _client.Objects.Touch(simulator, worldObject.LocalID, "grabupdate");
+        }
+    }
+}
