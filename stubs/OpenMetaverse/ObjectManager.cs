@@ -229,6 +229,108 @@ namespace OpenMetaverse
                 });
         }
 
+        public void SetFlags(Simulator simulator, uint localID, bool physical, bool temporary, bool phantom,
+            bool castsShadow, PhysicsShapeType physicsType, float density, float friction, float restitution,
+            float gravityMultiplier)
+        {
+            Change(simulator, localID, worldObject =>
+            {
+                var flags = worldObject.Flags & ~(PrimFlags.Physics | PrimFlags.Temporary | PrimFlags.Phantom |
+                                                  PrimFlags.CastShadows);
+                if (physical) flags |= PrimFlags.Physics;
+                if (temporary) flags |= PrimFlags.Temporary;
+                if (phantom) flags |= PrimFlags.Phantom;
+                if (castsShadow) flags |= PrimFlags.CastShadows;
+                worldObject.Flags = flags;
+                worldObject.Physics = new Primitive.PhysicsProperties
+                {
+                    PhysicsShapeType = physicsType, Density = density, Friction = friction,
+                    Restitution = restitution, GravityMultiplier = gravityMultiplier
+                };
+            });
+        }
+
+        public void SetMaterial(Simulator simulator, uint localID, Material material)
+        {
+            Change(simulator, localID, worldObject => worldObject.Material = material);
+        }
+
+        public void SetSaleInfo(Simulator simulator, uint localID, SaleType saleType, int price)
+        {
+            Change(simulator, localID, worldObject =>
+            {
+                worldObject.SaleType = saleType;
+                worldObject.SalePrice = price;
+            });
+        }
+
+        /// <summary>
+        /// Buys an object for sale at the given terms: the original becomes the agent's, a copy or
+        /// the contents go into the given folder of the agent's inventory.
+        /// </summary>
+        public void BuyObject(Simulator simulator, uint localID, SaleType saleType, int price, UUID groupID,
+            UUID categoryID)
+        {
+            if (!Client.Network.Connected || simulator is null) return;
+            lock (World)
+            {
+                if (simulator.Region.FindObject(localID) is not { } worldObject ||
+                    worldObject.SaleType == SaleType.Not || worldObject.SaleType != saleType ||
+                    worldObject.SalePrice != price) return;
+                switch (saleType)
+                {
+                    case SaleType.Original:
+                        worldObject.Owner = Agent.ID;
+                        worldObject.GroupOwned = false;
+                        worldObject.SaleType = SaleType.Not;
+                        worldObject.OwnerMask = worldObject.NextOwnerMask;
+                        break;
+                    case SaleType.Copy:
+                        Agent.Inventory.Add(new WorldInventory
+                        {
+                            ID = UUID.Random().ToString(), Parent = categoryID.ToString(), Name = worldObject.Name,
+                            Description = worldObject.Description, Asset = UUID.Random().ToString()
+                        });
+                        break;
+                    case SaleType.Contents:
+                        var folder = UUID.Random().ToString();
+                        Agent.Inventory.Add(new WorldInventory
+                            { ID = folder, Parent = categoryID.ToString(), Name = worldObject.Name, Folder = true });
+                        foreach (var item in worldObject.Inventory)
+                            Agent.Inventory.Add(new WorldInventory
+                            {
+                                ID = UUID.Random().ToString(), Parent = folder, Name = item.Name,
+                                Description = item.Description, Asset = item.Asset
+                            });
+                        break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Makes a new primitive owned by the agent; the region tells of it with an update marked
+        /// as created by the agent.
+        /// </summary>
+        public void AddPrim(Simulator simulator, Primitive.ConstructionData prim, UUID groupID, Vector3 position,
+            Vector3 scale, Quaternion rotation, PrimFlags createFlags)
+        {
+            if (!Client.Network.Connected || simulator is null) return;
+            WorldObject worldObject;
+            lock (World)
+            {
+                worldObject = new WorldObject
+                {
+                    ID = UUID.Random().ToString(), LocalID = simulator.Region.NextLocalID(), Owner = Agent.ID,
+                    Creator = Agent.ID, Group = groupID.ToString(), Position = position, Size = scale,
+                    Orientation = rotation, Flags = createFlags & ~PrimFlags.CreateSelected, Shape = prim,
+                    Material = prim.Material, Created = DateTime.UtcNow
+                };
+                simulator.Region.Objects.Add(worldObject);
+            }
+
+            Created(simulator, worldObject);
+        }
+
         public void ClickObject(Simulator simulator, uint localID, Vector3 uvCoord, Vector3 stCoord, int faceIndex,
             Vector3 position, Vector3 normal, Vector3 binormal)
         {
@@ -255,9 +357,17 @@ namespace OpenMetaverse
                     change(worldObject);
         }
 
-        internal void RaiseObjectUpdate(PrimEventArgs args)
+        /// <summary>
+        /// Tells of an object that has come into the region, as made by the agent.
+        /// </summary>
+        internal void Created(Simulator simulator, WorldObject worldObject)
         {
-            ObjectUpdate?.Invoke(this, args);
+            Reply(() =>
+            {
+                var primitive = worldObject.ToPrimitive(simulator.Region);
+                primitive.Flags |= PrimFlags.CreateSelected;
+                ObjectUpdate?.Invoke(this, new PrimEventArgs(simulator, primitive, 0, true, false));
+            });
         }
     }
 

@@ -27,6 +27,8 @@ namespace OpenMetaverse.Primitives
         }
 
         public Vector3 Scale;
+        public PrimFlags Flags;
+        public ConstructionData PrimData;
 
         /// <summary>
         /// The object's name, owner, permissions and sale terms; null until the grid has sent them.
@@ -66,10 +68,41 @@ namespace OpenMetaverse.Primitives
             public DateTime CreationDate;
             public Permissions Permissions;
             public int SalePrice;
+            public SaleType SaleType;
             public string Name;
             public string Description;
             public string TouchName;
             public string SitName;
+        }
+
+        /// <summary>
+        /// The shape of a primitive: its kind, material, profile and path.
+        /// </summary>
+        public partial struct ConstructionData
+        {
+            public PCode PCode;
+            public Material Material;
+            public byte State;
+            public AttachmentPoint AttachmentPoint;
+            public ProfileCurve ProfileCurve;
+            public HoleType ProfileHole;
+            public PathCurve PathCurve;
+            public float PathBegin;
+            public float PathEnd;
+            public float PathRadiusOffset;
+            public float PathSkew;
+            public float PathScaleX;
+            public float PathScaleY;
+            public float PathShearX;
+            public float PathShearY;
+            public float PathTaperX;
+            public float PathTaperY;
+            public float PathTwist;
+            public float PathTwistBegin;
+            public float PathRevolutions;
+            public float ProfileBegin;
+            public float ProfileEnd;
+            public float ProfileHollow;
         }
 
         public partial class LightData : Block
@@ -102,6 +135,7 @@ namespace OpenMetaverse.Primitives
             public float Friction = 0.6f;
             public float Restitution = 0.5f;
             public float GravityMultiplier = 1f;
+            public PhysicsShapeType PhysicsShapeType;
         }
 
         /// <summary>

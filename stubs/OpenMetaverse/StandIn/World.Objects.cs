@@ -51,6 +51,9 @@ namespace OpenMetaverse.StandIn
         public PermissionMask EveryoneMask { get; set; }
         public PermissionMask NextOwnerMask { get; set; } = PermissionMask.All;
         public int SalePrice { get; set; }
+        public SaleType SaleType { get; set; }
+        public PrimFlags Flags { get; set; }
+        public Material Material { get; set; } = Material.Wood;
 
         /// <summary>
         /// The price the pay dialog suggests, then the prices of its buttons.
@@ -70,9 +73,18 @@ namespace OpenMetaverse.StandIn
         public DateTime Created { get; set; } = new(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         [JsonIgnore] public UUID Key => UUID.Parse(ID);
+        /// <summary>
+        /// The object's shape; a box unless the object was made otherwise.
+        /// </summary>
+        [JsonIgnore] public Primitive.ConstructionData Shape { get; set; } = new()
+        {
+            PCode = PCode.Primitive, ProfileCurve = ProfileCurve.Square, PathCurve = PathCurve.Line, PathEnd = 1f,
+            ProfileEnd = 1f, PathScaleX = 1f, PathScaleY = 1f, PathRevolutions = 1f
+        };
+
         [JsonIgnore] public Primitive.LightData Light { get; set; }
-        [JsonIgnore] public Primitive.FlexibleData Flexible { get; set; }
-        [JsonIgnore] public Primitive.SculptData Sculpt { get; set; }
+        [JsonIgnore] public Primitive.FlexibleData Flexible { get; set; } = new();
+        [JsonIgnore] public Primitive.SculptData Sculpt { get; set; } = new();
         [JsonIgnore] public Primitive.PhysicsProperties Physics { get; set; } = new();
         [JsonIgnore] public Primitive.TextureEntry Textures { get; set; } = new(Primitive.TextureEntry.WHITE_TEXTURE);
         [JsonIgnore] public Primitive.ParticleSystem Particles { get; set; } = new();
@@ -151,11 +163,10 @@ namespace OpenMetaverse.StandIn
             var primitive = new Primitive
             {
                 ID = Key, LocalID = LocalID, ParentID = Parent, RegionHandle = region.Handle,
-                OwnerID = Parse(Owner), Position = Position, Rotation = Orientation, Scale = Size,
-                Light = Light, Flexible = Flexible, Sculpt = Sculpt, PhysicsProps = Physics, Textures = Textures,
+                OwnerID = Parse(Owner), Position = Position, Rotation = Orientation, Scale = Size, Flags = Flags,
+                PrimData = Shape with { Material = Material }, Light = Light, Flexible = Flexible, Sculpt = Sculpt, PhysicsProps = Physics, Textures = Textures,
                 ParticleSys = Particles
             };
-            Describe(primitive);
             return new Primitive(primitive);
         }
 
@@ -165,18 +176,11 @@ namespace OpenMetaverse.StandIn
             {
                 ObjectID = Key, CreatorID = Parse(Creator ?? Owner), OwnerID = Parse(Owner), GroupID = Parse(Group),
                 LastOwnerID = Parse(Owner), CreationDate = Created, Permissions = Permissions, SalePrice = SalePrice,
-                Name = Name, Description = Description, TouchName = string.Empty, SitName = string.Empty
+                SaleType = SaleType, Name = Name, Description = Description, TouchName = string.Empty,
+                SitName = string.Empty
             };
-            DescribeProperties(properties);
             return properties;
         }
-
-        /// <summary>
-        /// Fills the members of a primitive that other parts of the stand-in hold.
-        /// </summary>
-        partial void Describe(Primitive primitive);
-
-        partial void DescribeProperties(Primitive.ObjectProperties properties);
     }
 
     public partial class World

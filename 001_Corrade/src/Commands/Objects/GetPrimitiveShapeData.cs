@@ -67,7 +67,7 @@ public class GetPrimitiveShapeData : Command
         }
 
         // A false status means nothing matched within range, and the primitive is then never read.
-        var (status, primitive) = await FindPrimitive(_corrade, item, range, millisecondsTimeout, _cancellationToken);
+        var (status, primitive) = await Services.FindPrimitive(_corrade, item, range, millisecondsTimeout, _cancellationToken);
         if (!status)
         {
             throw new CommandException(Error.PrimitiveNotFound);

@@ -66,7 +66,7 @@ public class GetPrimitiveTextureData : Command
             range = _corrade.Self.Movement.Camera.Far;
         }
 
-        var (status, primitive) = await FindPrimitive(_corrade, item, range, millisecondsTimeout, _cancellationToken);
+        var (status, primitive) = await Services.FindPrimitive(_corrade, item, range, millisecondsTimeout, _cancellationToken);
         // A false status means nothing matched within range, and the primitive is then never read.
         if (!status)
         {
