@@ -51,7 +51,7 @@ public class GetObjectPermissions : Command
 
 	public override IEnumerable<string> Permissions => ["interact"];
 
-	protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+	protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
 		int millisecondsTimeout)
 	{
 		// Without a range the camera draw distance bounds the search.
@@ -76,7 +76,7 @@ public class GetObjectPermissions : Command
 
 		// Properties is read without a null check, so it relies on the lookup returning an object
 		// with its properties filled in.
-		yield return Inventory.WasPermissionsToString(primitive.Properties.Permissions);
+		yield return PermissionsSerializer.PermissionsToString(primitive.Properties.Permissions);
 	}
 
 	private void Configuration_PropertyChanged(object sender, PropertyChangedEventArgs e)
