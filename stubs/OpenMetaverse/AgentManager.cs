@@ -23,7 +23,8 @@ namespace OpenMetaverse
         FriendshipOffered,
         RequestTeleport,
         StartTyping,
-        StopTyping
+        StopTyping,
+        RequestLure
     }
 
     public enum InstantMessageOnline

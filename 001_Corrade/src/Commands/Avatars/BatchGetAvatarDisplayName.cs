@@ -55,12 +55,12 @@ public class BatchGetAvatarDisplayName : Command
 
     public override IEnumerable<string> Permissions => new[] { "interact" };
 
-    protected override IAsyncEnumerable<string> ExecuteCommand(Group group,
+    protected override IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
         Serialization.ScriptInput args, int millisecondsTimeout)
     {
         async IAsyncEnumerable<string> Iterator()
         {
-            var (avatarDisplays, _) = await Helpers.ResolveAvatarList(args, _corrade, millisecondsTimeout,
+            var (avatarDisplays, _) = await global::Corrade.Grid.Helpers.ResolveAvatarList(args, _corrade, millisecondsTimeout,
                 _cancellationToken);
             var results = new ConcurrentDictionary<UUID, IEnumerable<string>>();
             // Each group sent to the world service holds at most 90 avatars. A bounded capacity of

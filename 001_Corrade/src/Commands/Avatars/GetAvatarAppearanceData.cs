@@ -12,8 +12,6 @@ using Corrade.Serialization;
 using Corrade.Tracking;
 using CorradeConfiguration;
 using OpenMetaverse;
-using OpenMetaverse.Rendering;
-using OpenMetaverse.StructuredData;
 
 namespace Corrade.Commands.Avatars
 {
@@ -60,7 +58,7 @@ namespace Corrade.Commands.Avatars
         protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
             ScriptInput args, int millisecondsTimeout)
         {
-            UUID agentUUID = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+            UUID agentUUID = await global::Corrade.Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
 
             if (!args.GetAs("range", out float range))
             {

@@ -11,12 +11,12 @@ namespace Corrade.Commands.Avatars
 
         private readonly Corrade _corrade;
         private CorradeConfiguration.CorradeConfiguration _configuration;
-        private Corrade.Logging.Log _log;
+        private Logging.Log _log;
 
         public GetAvatarClassifieds() {}
 
         public GetAvatarClassifieds(Corrade corrade, CorradeConfiguration.CorradeConfiguration configuration,
-            Corrade.Logging.Log log, CancellationToken cancellationToken) : base(
+            Logging.Log log, CancellationToken cancellationToken) : base(
                 corrade, configuration, log, cancellationToken)
         {
             _corrade = corrade;
@@ -32,13 +32,13 @@ namespace Corrade.Commands.Avatars
         protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
             Serialization.ScriptInput args, int millisecondsTimeout)
         {
-            var agentUUID = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+            var agentUUID = await global::Corrade.Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
             var (result, avatarClassifieds) =
-                await Grid.Services.GetAvatarClassifieds(_corrade, agentUUID, millisecondsTimeout, _cancellationToken);
+                await global::Corrade.Grid.Services.GetAvatarClassifieds(_corrade, agentUUID, millisecondsTimeout, _cancellationToken);
             // A false result means the lookup did not finish within millisecondsTimeout; nothing
             // has been yielded before this throw.
             if (!result)
-                throw new CommandException(Command.Error.TimeoutGettingPicks);
+                throw new CommandException(Error.TimeoutGettingPicks);
             // Output is flat, alternating ID then name, so callers read it in pairs; an avatar
             // with no classifieds yields an empty list, not an error.
             foreach (var (uuid, name) in avatarClassifieds)

@@ -51,7 +51,7 @@ namespace Corrade.Commands.Avatars
             "interact"
         ];
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group                            group,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group                            group,
             ScriptInput args, int millisecondsTimeout)
         {
             if (!args.GetAs("data", out CSV data))

@@ -50,7 +50,7 @@ namespace Corrade.Commands.Avatars
 
         public override IEnumerable<string> Permissions => ["interact"];
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
         {
             // A missing entity leaves the value null, which falls to the default case and fails
@@ -170,7 +170,7 @@ namespace Corrade.Commands.Avatars
             // The sphere covers more than the parcel, so the avatars found are narrowed to those
             // inside the parcel bounds.
             var parcelAvatars = _corrade.GetAvatars(maxDistance, _cancellationToken)
-                .Where(avatar => Grid.Helpers.IsVectorInParcel(avatar.Position, getParcelAtPosition.Item2))
+                .Where(avatar => global::Corrade.Grid.Helpers.IsVectorInParcel(avatar.Position, getParcelAtPosition.Item2))
                 .ToList();
 
             await _corrade.UpdateAvatars(millisecondsTimeout, parcelAvatars, cancellationToken: _cancellationToken);

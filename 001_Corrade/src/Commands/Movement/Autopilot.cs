@@ -47,7 +47,7 @@ namespace Corrade.Commands.Movement
 
         public override IEnumerable<string> Permissions => [@"movement"];
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
         {
             args.GetAs(@"action", out string action);
@@ -78,7 +78,7 @@ namespace Corrade.Commands.Movement
                         _corrade.Self.Stand();
                     }
 
-                    await Helpers.Deanimate(args, _corrade, _cancellationToken);
+                    await global::Corrade.Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
 
                     // Cancel any previous autopilot.
                     _corrade.Self.AutoPilotCancel();

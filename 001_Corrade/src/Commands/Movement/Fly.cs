@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
+using Corrade.Serialization;
 
 namespace Corrade.Commands.Movement;
 public class Fly : Command
@@ -53,7 +54,7 @@ public class Fly : Command
                 if (_corrade.Self.Movement.SitOnGround || _corrade.Self.SittingOn != 0)
                     _corrade.Self.Stand();
 
-                await Helpers.Deanimate(args, _corrade, _cancellationToken);
+                await global::Corrade.Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
                 // Only "start" or "stop" reach here, so "stop" turns flying off.
                 _corrade.Self.Fly(action.Equals("start", StringComparison.OrdinalIgnoreCase));
                 break;

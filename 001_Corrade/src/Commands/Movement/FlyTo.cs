@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading;
+using Corrade.Serialization;
 using System.Threading.Tasks;
 using OpenMetaverse;
 using Vector2 = OpenMetaverse.Vector2;
@@ -131,7 +132,7 @@ public class FlyTo : Command
             _corrade.Self.Movement.TurnToward(position);
         }
 
-        await Helpers.Deanimate(args, _corrade, _cancellationToken);
+        await global::Corrade.Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
 
         _corrade.Objects.TerseObjectUpdate += TerseObjectUpdateHandler;
 

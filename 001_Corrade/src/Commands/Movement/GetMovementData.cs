@@ -6,8 +6,8 @@ using Corrade.Logging;
 using CorradeConfiguration;
 using OpenMetaverse;
 using Corrade.Serialization;
-using static Corrade.Constants.Command;
-using Command = Corrade.Constants.Command;
+using static Corrade.Commands.Command;
+using Command = Corrade.Commands.Command;
 
 namespace Corrade.Commands.Movement
 {
@@ -56,7 +56,7 @@ namespace Corrade.Commands.Movement
 
         public override IEnumerable<string> Permissions => new[] {"grooming"};
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
         {
             // Without a data argument an empty CSV stands in, so the serializer is always handed a

@@ -6,8 +6,8 @@ using Corrade.Logging;
 using CorradeConfiguration;
 using Corrade.Tracking;
 using OpenMetaverse;
-using static Corrade.Constants.Command;
-using Command = Corrade.Constants.Command;
+using static Corrade.Commands.Command;
+using Command = Corrade.Commands.Command;
 using Corrade.Serialization;
 
 namespace Corrade.Commands.Movement
@@ -54,7 +54,7 @@ namespace Corrade.Commands.Movement
 
         public override IEnumerable<string> Permissions => new[] { "movement" };
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
         {
             // Each tracked lure yields four key and value pairs in a fixed order. With no lures

@@ -7,8 +7,8 @@ using Corrade.Logging;
 using CorradeConfiguration;
 using OpenMetaverse;
 using Corrade.Serialization;
-using static Corrade.Constants.Command;
-using Command = Corrade.Constants.Command;
+using static Corrade.Commands.Command;
+using Command = Corrade.Commands.Command;
 
 namespace Corrade.Commands.Movement
 {
@@ -53,7 +53,7 @@ namespace Corrade.Commands.Movement
 
         public override IEnumerable<string> Permissions => new[] { "movement" };
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
         {
            // Stand only when seated, either on the ground or on an object, so an avatar that isn't
@@ -64,7 +64,7 @@ namespace Corrade.Commands.Movement
            }
            // Animations are stopped and awaited before the home request, so that request is sent
            // only after this finishes.
-           await Helpers.Deanimate(args, _corrade, _cancellationToken);
+           await global::Corrade.Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
 
             // A refused request throws before fly is touched, so a failure leaves the flying state
             // unchanged.

@@ -53,7 +53,7 @@ namespace Corrade.Commands.Movement
 
         public override IEnumerable<string> Permissions => ["movement"];
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args, int millisecondsTimeout)
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
         {
             string direction;
             // The return value is ignored; only the exact lowercase names below match, and

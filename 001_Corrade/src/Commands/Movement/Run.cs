@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
 using Corrade.Logging;
-using Corrade.Localization;
 using Corrade.Serialization;
 using CorradeConfiguration;
 using NucleusConfiguration;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
 using Corrade.Logging;
-using Corrade.Localization;
 using Corrade.Serialization;
 using CorradeConfiguration;
 using NucleusConfiguration;

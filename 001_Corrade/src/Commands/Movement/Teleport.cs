@@ -9,13 +9,14 @@ using Corrade.Logging;
 using Corrade.Serialization;
 using CorradeConfiguration;
 using OpenMetaverse;
-using OpenMetaverse.StructuredData;
 using OpenMetaverse.Types;
 
 #endregion
 
 namespace Corrade.Commands.Movement
 {
+    using Helpers = global::Corrade.Grid.Helpers;
+
     /// <summary>
     /// Handles the "teleport" command. The "entity" argument picks the target: a landmark, a
     /// position in a region, or a position on the global grid.
@@ -57,11 +58,11 @@ namespace Corrade.Commands.Movement
 
         public override IEnumerable<string> Permissions => new[] {"movement"};
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
         {
             // A missing "entity" leaves null, which falls through to UnknownEntity.
-            args.GetAs<string>("entity", out var entity);
+            args.GetAs("entity", out string entity);
             switch (entity)
             {
                 case "global":
@@ -97,7 +98,7 @@ namespace Corrade.Commands.Movement
                 throw new CommandException(Error.NoItemSpecified);
             // The teleport throttle is only checked on Second Life grids. Other grids teleport
             // without it.
-            if (Grid.Helpers.IsSecondLife(_corrade))
+            if (Helpers.IsSecondLife(_corrade))
             {
                 if (_corrade.ThrottleTeleport.IsThrottled)
                     throw new CommandException(Error.TeleportThrottled);
@@ -126,12 +127,12 @@ namespace Corrade.Commands.Movement
         /// <param name="args">the data</param>
         private async Task TeleportRegion(ScriptInput args, int millisecondsTimeout)
         {
-            if (!args.GetAs<Vector3>("turnto", out var lookAt))
+            if (!args.GetAs("turnto", out Vector3 lookAt))
                 lookAt = _corrade.Self.LookAt;
-            if (!args.GetAs<Vector3>("position", out var position))
+            if (!args.GetAs("position", out Vector3 position))
                 throw new CommandException(Error.NoPositionProvided);
             // With no "region", the teleport stays in the current simulator.
-            if (!args.GetAs<string>("region", out var region))
+            if (!args.GetAs("region", out string region))
                 region = _corrade.Network.CurrentSim.Name;
             // A region given as a UUID becomes a handle and then a name, because the steps below
             // work on names. The name lookup uses a fixed 60000 ms, not the command timeout.
@@ -159,7 +160,7 @@ namespace Corrade.Commands.Movement
 
             // The throttle is checked after the region lookups, so a throttled request still
             // performs them.
-            if (Grid.Helpers.IsSecondLife(_corrade))
+            if (Helpers.IsSecondLife(_corrade))
             {
                 if (_corrade.ThrottleTeleport.IsThrottled)
                     throw new CommandException(Error.TeleportThrottled);
@@ -187,16 +188,16 @@ namespace Corrade.Commands.Movement
         /// <param name="millisecondsTimeout">the command timeout in milliseconds</param>
         private async Task TeleportGlobal(ScriptInput args, int millisecondsTimeout)
         {
-            if (!args.GetAs<Vector3>("turnto", out var lookAt))
+            if (!args.GetAs("turnto", out Vector3 lookAt))
                 lookAt = _corrade.Self.LookAt;
-            if (!args.GetAs<Vector3>("position", out var position))
+            if (!args.GetAs("position", out Vector3 position))
                 throw new CommandException(Error.NoPositionProvided);
             // The global X and Y are split into a region handle and local offsets, which are
             // written back into position; Z is kept. With 256 m regions, a global X of 256128
             // gives a local X of 128.
             var globalRegionHandle = OpenMetaverse.Helpers.GlobalPosToRegionHandle(position.X, position.Y,
                 out position.X, out position.Y);
-            if (Grid.Helpers.IsSecondLife(_corrade))
+            if (Helpers.IsSecondLife(_corrade))
             {
                 if (_corrade.ThrottleTeleport.IsThrottled)
                     throw new CommandException(Error.TeleportThrottled);

@@ -51,14 +51,14 @@ namespace Corrade.Commands.Movement
 
         public override IEnumerable<string> Permissions => new[] {"movement"};
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
         {
             // Get the radians to turn.
-            if (!args.GetAs<float>("radians", out var radians))
+            if (!args.GetAs("radians", out float radians))
                 throw new CommandException(Error.InvalidAngleProvided);
             // A missing "direction" leaves null, which ends in UnknownDirection.
-            args.GetAs<string>("direction", out var direction);
+            args.GetAs("direction", out string direction);
             Quaternion rotateQuat;
             switch (direction)
             {
