@@ -72,15 +72,6 @@ public static class Start
     }
 }
 
-[CollectionDefinition("Start", DisableParallelization = true)]
-public class StartCollection
-{
-}
-
-/// <summary>
-/// Runs alone, so that the running program of the command tests fills no log these tests read.
-/// </summary>
-[Collection("Start")]
 public class StartTests
 {
     [Fact]
@@ -92,8 +83,7 @@ public class StartTests
 
         Assert.True(await Start.Until(() =>
             Start.Lines("OpenMetaverseSlidingAppender").Any(l => l.Contains("Logged in Corrade Resident"))));
-        Assert.True(await Start.Until(() =>
-            Start.Lines("CorradeSlidingAppender").Any(l => l.Contains("Registering commands"))));
+        Assert.Contains(Start.Lines("CorradeSlidingAppender"), l => l.Contains("Registering commands"));
 
         cancellation.Cancel();
         Assert.Equal(0, await run);

@@ -49,7 +49,7 @@ namespace Corrade.Commands.Avatars
         {
             // The agent is resolved before the action is checked, so resolving the agent happens
             // even when the action turns out to be unknown.
-            var agentUUID = await global::Corrade.Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+            var agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
             args.GetAs("action", out string action);
             // Any action other than "set" or "get", including a missing one, ends in
             // UnknownAction.
@@ -65,7 +65,7 @@ namespace Corrade.Commands.Avatars
                     _corrade.Self.UpdateProfileNotes(agentUUID, data);
                     break;
                 case "get":
-                    var (success, avatarNotes) = await global::Corrade.Grid.Services.GetAvatarNotes(_corrade,
+                    var (success, avatarNotes) = await Grid.Services.GetAvatarNotes(_corrade,
                         agentUUID, millisecondsTimeout, _cancellationToken);
                     // A failed lookup raises an error rather than yielding empty notes.
                     if (!success) throw new CommandException(Error.UnableToRetrieveData);

@@ -62,7 +62,7 @@ namespace Corrade.Commands.Avatars
                 data = new CSV();
             }
 
-            var (agents, warnings) = await global::Corrade.Grid.Helpers.ResolveAvatarList(
+            var (agents, warnings) = await Grid.Helpers.ResolveAvatarList(
                 args, _corrade, millisecondsTimeout, _cancellationToken);
             // TryAdd keeps only the first result for an agent ID, so an avatar listed twice is
             // emitted once.

@@ -60,7 +60,7 @@ public class BatchGetAvatarDisplayName : Command
     {
         async IAsyncEnumerable<string> Iterator()
         {
-            var (avatarDisplays, _) = await global::Corrade.Grid.Helpers.ResolveAvatarList(args, _corrade, millisecondsTimeout,
+            var (avatarDisplays, _) = await Grid.Helpers.ResolveAvatarList(args, _corrade, millisecondsTimeout,
                 _cancellationToken);
             var results = new ConcurrentDictionary<UUID, IEnumerable<string>>();
             // Each group sent to the world service holds at most 90 avatars. A bounded capacity of

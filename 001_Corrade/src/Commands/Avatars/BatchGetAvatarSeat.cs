@@ -60,8 +60,8 @@ public class BatchGetAvatarSeat : Command
             range = _corrade.Self.Movement.Camera.Far;
         }
 
-        var avatars = global::Corrade.Grid.Services.GetAvatars(_corrade, range, _cancellationToken);
-        var (agents, unresolvedNames) = await global::Corrade.Grid.Helpers.ResolveAvatarList(args, _corrade, millisecondsTimeout, _cancellationToken);
+        var avatars = Grid.Services.GetAvatars(_corrade, range, _cancellationToken);
+        var (agents, unresolvedNames) = await Grid.Helpers.ResolveAvatarList(args, _corrade, millisecondsTimeout, _cancellationToken);
         var result = new ConcurrentQueue<string>();
         var bufferBlock = new BufferBlock<ResolvedAgent>(new GroupingDataflowBlockOptions { CancellationToken = _cancellationToken });
         var actionBlock = new ActionBlock<ResolvedAgent>(
@@ -75,7 +75,7 @@ public class BatchGetAvatarSeat : Command
             }
 
             var seatPrimitive =
-                global::Corrade.Grid.Services.GetPrimitives(_corrade, range, _cancellationToken)
+                Grid.Services.GetPrimitives(_corrade, range, _cancellationToken)
                     .FirstOrDefault(primitive => primitive.LocalID == avatar.ParentID);
             if (seatPrimitive == null)
             {

@@ -58,7 +58,7 @@ namespace Corrade.Commands.Avatars
         protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
             ScriptInput args, int millisecondsTimeout)
         {
-            UUID agentUUID = await global::Corrade.Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+            UUID agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
 
             if (!args.GetAs("range", out float range))
             {

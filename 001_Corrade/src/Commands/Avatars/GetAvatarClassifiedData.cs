@@ -68,7 +68,7 @@ namespace Corrade.Commands.Avatars
                 throw new CommandException(Error.NoItemSpecified);
             }
 
-            UUID agentUUID = await global::Corrade.Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+            UUID agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
 
             (bool result, ConcurrentDictionary<UUID, string> classifieds) = await _corrade.GetAvatarClassifieds(agentUUID, millisecondsTimeout, _cancellationToken);
             // A false result means the avatar's classifieds list did not arrive in time.

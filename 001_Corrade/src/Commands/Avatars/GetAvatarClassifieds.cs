@@ -32,9 +32,9 @@ namespace Corrade.Commands.Avatars
         protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
             Serialization.ScriptInput args, int millisecondsTimeout)
         {
-            var agentUUID = await global::Corrade.Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+            var agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
             var (result, avatarClassifieds) =
-                await global::Corrade.Grid.Services.GetAvatarClassifieds(_corrade, agentUUID, millisecondsTimeout, _cancellationToken);
+                await Grid.Services.GetAvatarClassifieds(_corrade, agentUUID, millisecondsTimeout, _cancellationToken);
             // A false result means the lookup did not finish within millisecondsTimeout; nothing
             // has been yielded before this throw.
             if (!result)

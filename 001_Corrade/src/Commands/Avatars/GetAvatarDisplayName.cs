@@ -51,7 +51,7 @@ public class GetAvatarDisplayName : Command
     protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
         ScriptInput args, int millisecondsTimeout)
     {
-        UUID key = await global::Corrade.Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+        UUID key = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
         // TrySetResult is used by both the lookup callback and the timeout so whichever finishes
         // first decides the outcome and the second call is ignored.
         TaskCompletionSource<(bool success, string displayName)> taskCompletionSource = new();

@@ -47,10 +47,10 @@ namespace Corrade.Commands.Avatars
             if (!args.GetAs("item", out pickUUID))
                 throw new CommandException(Error.NoItemSpecified);
 
-            var targetAgentUUID = await global::Corrade.Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+            var targetAgentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
             
             var (result, picks) =
-                await global::Corrade.Grid.Services.GetAvatarPicks(_corrade, targetAgentUUID, millisecondsTimeout, _cancellationToken);
+                await Grid.Services.GetAvatarPicks(_corrade, targetAgentUUID, millisecondsTimeout, _cancellationToken);
             if (!result)
                 throw new CommandException(Error.TimeoutGettingPicks);
 

@@ -37,10 +37,10 @@ namespace Corrade.Commands.Avatars
         protected override async IAsyncEnumerable<string?> ExecuteCommand(CorradeConfiguration.Group group,
             ScriptInput args, int millisecondsTimeout)
         {
-            var targetAgentUUID = await global::Corrade.Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+            var targetAgentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
             
             var (result, picks) =
-                await global::Corrade.Grid.Services.GetAvatarPicks(_corrade, targetAgentUUID, millisecondsTimeout, _cancellationToken);
+                await Grid.Services.GetAvatarPicks(_corrade, targetAgentUUID, millisecondsTimeout, _cancellationToken);
             // A false result is reported as a timeout, and nothing is yielded.
             if (!result)
                 throw new CommandException(Error.TimeoutGettingPicks);

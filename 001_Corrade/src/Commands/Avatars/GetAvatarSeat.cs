@@ -66,7 +66,7 @@ namespace Corrade.Commands.Avatars
             int millisecondsTimeout)
         {
             var agentUUID =
-                await global::Corrade.Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+                await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
             // With no range given, the camera's far distance bounds both the avatar search and the
             // seat search.
             if (!args.GetAs("range", out float range))

@@ -170,7 +170,7 @@ namespace Corrade.Commands.Avatars
             // The sphere covers more than the parcel, so the avatars found are narrowed to those
             // inside the parcel bounds.
             var parcelAvatars = _corrade.GetAvatars(maxDistance, _cancellationToken)
-                .Where(avatar => global::Corrade.Grid.Helpers.IsVectorInParcel(avatar.Position, getParcelAtPosition.Item2))
+                .Where(avatar => Grid.Helpers.IsVectorInParcel(avatar.Position, getParcelAtPosition.Item2))
                 .ToList();
 
             await _corrade.UpdateAvatars(millisecondsTimeout, parcelAvatars, cancellationToken: _cancellationToken);

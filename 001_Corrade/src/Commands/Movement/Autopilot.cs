@@ -78,7 +78,7 @@ namespace Corrade.Commands.Movement
                         _corrade.Self.Stand();
                     }
 
-                    await global::Corrade.Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
+                    await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
 
                     // Cancel any previous autopilot.
                     _corrade.Self.AutoPilotCancel();

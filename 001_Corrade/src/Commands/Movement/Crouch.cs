@@ -53,7 +53,7 @@ public class Crouch : Command
                 if (_corrade.Self.Movement.SitOnGround || _corrade.Self.SittingOn != 0U)
                     _corrade.Self.Stand();
                 // Running animations are stopped before crouching is toggled.
-                await global::Corrade.Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
+                await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
                 _corrade.Self.Crouch(string.Equals(action, "start", StringComparison.OrdinalIgnoreCase));
                 break;
             default:

@@ -54,7 +54,7 @@ public class Fly : Command
                 if (_corrade.Self.Movement.SitOnGround || _corrade.Self.SittingOn != 0)
                     _corrade.Self.Stand();
 
-                await global::Corrade.Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
+                await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
                 // Only "start" or "stop" reach here, so "stop" turns flying off.
                 _corrade.Self.Fly(action.Equals("start", StringComparison.OrdinalIgnoreCase));
                 break;

@@ -132,7 +132,7 @@ public class FlyTo : Command
             _corrade.Self.Movement.TurnToward(position);
         }
 
-        await global::Corrade.Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
+        await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
 
         _corrade.Objects.TerseObjectUpdate += TerseObjectUpdateHandler;
 

@@ -64,7 +64,7 @@ namespace Corrade.Commands.Movement
            }
            // Animations are stopped and awaited before the home request, so that request is sent
            // only after this finishes.
-           await global::Corrade.Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
+           await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
 
             // A refused request throws before fly is touched, so a failure leaves the flying state
             // unchanged.

@@ -78,7 +78,7 @@ namespace Corrade.Commands.Movement
                     }
 
                     // Awaited so deanimation finishes before the jump control is sent.
-                    await global::Corrade.Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
+                    await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
                     // Ordinal comparison: only "start" sends true, "stop" sends false.
                     _corrade.Self.Jump(string.Equals(action, "start", StringComparison.Ordinal));
                     yield break;

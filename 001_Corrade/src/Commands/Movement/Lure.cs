@@ -56,7 +56,7 @@ namespace Corrade.Commands.Movement
         protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args, int millisecondsTimeout)
         {
             // The agent is resolved first, so both lure calls below target the same UUID.
-            var agentUUID = await global::Corrade.Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+            var agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
 
             string message;
             if (args.GetAs("message", out message))

@@ -59,7 +59,7 @@ namespace Corrade.Commands.Movement
             if (_corrade.Self.Movement.SitOnGround || _corrade.Self.SittingOn != 0)
                 _corrade.Self.Stand();
             // Animations are stopped before SitOnGround, so the ground sit is the last state set.
-            await global::Corrade.Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
+            await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
             _corrade.Self.SitOnGround();
             yield break;
         }

@@ -54,7 +54,7 @@ namespace Corrade.Commands.Movement
             // The target agent is resolved from the arguments within millisecondsTimeout and can
             // be cancelled through the token.
             var target_uuid =
-                await global::Corrade.Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+                await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
             // The message is optional. When it is absent, the overload without a message is used.
             if (args.GetAs("message", out string message))
                 _corrade.Self.SendTeleportLureRequest(target_uuid, message);

@@ -79,7 +79,7 @@ namespace Corrade.Commands.Movement
                 _corrade.Self.Stand();
             
             // Animations stop after standing and before the sit request is sent.
-            await global::Corrade.Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
+            await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
             
             // Index 0 tracks the sit response and index 1 the alert message.
             List<TaskCompletionSource<bool>> taskCompletionSources =

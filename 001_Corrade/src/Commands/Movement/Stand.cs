@@ -58,7 +58,7 @@ namespace Corrade.Commands.Movement
             // Stand up first.
             if (_corrade.Self.Movement.SitOnGround || _corrade.Self.SittingOn != 0)
                 _corrade.Self.Stand();
-            await global::Corrade.Grid.Helpers.Deanimate(
+            await Grid.Helpers.Deanimate(
                 args,
                 _corrade,
                 _cancellationToken);

@@ -15,8 +15,6 @@ using OpenMetaverse.Types;
 
 namespace Corrade.Commands.Movement
 {
-    using Helpers = global::Corrade.Grid.Helpers;
-
     /// <summary>
     /// Handles the "teleport" command. The "entity" argument picks the target: a landmark, a
     /// position in a region, or a position on the global grid.
@@ -98,7 +96,7 @@ namespace Corrade.Commands.Movement
                 throw new CommandException(Error.NoItemSpecified);
             // The teleport throttle is only checked on Second Life grids. Other grids teleport
             // without it.
-            if (Helpers.IsSecondLife(_corrade))
+            if (Grid.Helpers.IsSecondLife(_corrade))
             {
                 if (_corrade.ThrottleTeleport.IsThrottled)
                     throw new CommandException(Error.TeleportThrottled);
@@ -109,7 +107,7 @@ namespace Corrade.Commands.Movement
             if (_corrade.Self.Movement.SitOnGround || _corrade.Self.SittingOn != 0)
                 _corrade.Self.Stand();
             // Optionally deanimate avatar.
-            await Helpers.Deanimate(args, _corrade, _cancellationToken);
+            await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
             if (!_corrade.Self.Teleport(landmark.AssetUUID))
             {
                 // TeleportMessage carries the reason the grid gave for the failure.
@@ -160,7 +158,7 @@ namespace Corrade.Commands.Movement
 
             // The throttle is checked after the region lookups, so a throttled request still
             // performs them.
-            if (Helpers.IsSecondLife(_corrade))
+            if (Grid.Helpers.IsSecondLife(_corrade))
             {
                 if (_corrade.ThrottleTeleport.IsThrottled)
                     throw new CommandException(Error.TeleportThrottled);
@@ -169,7 +167,7 @@ namespace Corrade.Commands.Movement
             if (_corrade.Self.Movement.SitOnGround || _corrade.Self.SittingOn != 0)
                 _corrade.Self.Stand();
             // Optionally deanimate avatar.
-            await Helpers.Deanimate(args, _corrade, _cancellationToken);
+            await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
             if (!_corrade.Self.Teleport(fetchedRegionHandle, position, lookAt))
             {
                 throw new CommandException(Error.TeleportFailed, _corrade.Self.TeleportMessage);
@@ -197,7 +195,7 @@ namespace Corrade.Commands.Movement
             // gives a local X of 128.
             var globalRegionHandle = OpenMetaverse.Helpers.GlobalPosToRegionHandle(position.X, position.Y,
                 out position.X, out position.Y);
-            if (Helpers.IsSecondLife(_corrade))
+            if (Grid.Helpers.IsSecondLife(_corrade))
             {
                 if (_corrade.ThrottleTeleport.IsThrottled)
                     throw new CommandException(Error.TeleportThrottled);
@@ -206,7 +204,7 @@ namespace Corrade.Commands.Movement
             if (_corrade.Self.Movement.SitOnGround || _corrade.Self.SittingOn != 0)
                 _corrade.Self.Stand();
             // Optionally deanimate avatar.
-            await Helpers.Deanimate(args, _corrade, _cancellationToken);
+            await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
             if (!_corrade.Self.Teleport(globalRegionHandle, position, lookAt))
             {
                 throw new CommandException(Error.TeleportFailed, _corrade.Self.TeleportMessage);

@@ -90,7 +90,7 @@ namespace Corrade.Commands.Movement;
             var segments = new HashSet<int>(Enumerable.Range(0, affinity).Select(x => (int)Math.Pow(2, x)).Reverse());
 
             // Wait for animation to finish.
-            await global::Corrade.Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
+            await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
 
             // Arrival and the delay race to complete this; TrySetResult lets the first win and
             // ignores the other.
