@@ -80,8 +80,86 @@ namespace OpenMetaverse
         public Dictionary<UUID, string> Classifieds { get; } = classifieds;
     }
 
+    /// <summary>
+    /// A pick of an agent's profile.
+    /// </summary>
+    public partial struct ProfilePick
+    {
+        public UUID PickID;
+        public UUID CreatorID;
+        public string Name;
+        public string Desc;
+        public string SimName;
+        public Vector3d PosGlobal;
+    }
+
+    /// <summary>
+    /// A classified of an agent's profile.
+    /// </summary>
+    public partial struct ClassifiedAd
+    {
+        public UUID ClassifiedID;
+        public UUID CreatorID;
+        public string Name;
+        public string Desc;
+        public string SimName;
+        public Vector3d PosGlobal;
+    }
+
+    public partial class PickInfoReplyEventArgs(UUID pickID, ProfilePick pick) : EventArgs
+    {
+        public UUID PickID { get; } = pickID;
+        public ProfilePick Pick { get; } = pick;
+    }
+
+    public partial class ClassifiedInfoReplyEventArgs(UUID classifiedID, ClassifiedAd classified) : EventArgs
+    {
+        public UUID ClassifiedID { get; } = classifiedID;
+        public ClassifiedAd Classified { get; } = classified;
+    }
+
     public partial class AvatarManager
     {
+        public event EventHandler<PickInfoReplyEventArgs> PickInfoReply;
+        public event EventHandler<ClassifiedInfoReplyEventArgs> ClassifiedInfoReply;
+
+        public void RequestPickInfo(UUID avatarID, UUID pickID)
+        {
+            Reply(() =>
+            {
+                if (World.FindAgent(avatarID)?.Picks.FirstOrDefault(pick => pick.Key == pickID) is not { } pick) return;
+                PickInfoReply?.Invoke(this, new PickInfoReplyEventArgs(pickID, new ProfilePick
+                {
+                    PickID = pickID, CreatorID = avatarID, Name = pick.Name, Desc = pick.Description,
+                    SimName = pick.Region, PosGlobal = Global(pick)
+                }));
+            });
+        }
+
+        public void RequestClassifiedInfo(UUID avatarID, UUID classifiedID)
+        {
+            Reply(() =>
+            {
+                if (World.FindAgent(avatarID)?.Classifieds.FirstOrDefault(entry => entry.Key == classifiedID) is not
+                    { } classified) return;
+                ClassifiedInfoReply?.Invoke(this, new ClassifiedInfoReplyEventArgs(classifiedID, new ClassifiedAd
+                {
+                    ClassifiedID = classifiedID, CreatorID = avatarID, Name = classified.Name,
+                    Desc = classified.Description, SimName = classified.Region, PosGlobal = Global(classified)
+                }));
+            });
+        }
+
+        /// <summary>
+        /// Where on the grid a profile entry's place lies.
+        /// </summary>
+        private Vector3d Global(StandIn.WorldProfileEntry entry)
+        {
+            var region = World.FindRegion(entry.Region);
+            var at = new StandIn.WorldAgent { At = entry.At }.Position;
+            return region is null ? Vector3d.Zero : new Vector3d(region.X * 256d + at.X, region.Y * 256d + at.Y, at.Z);
+        }
+
         public event EventHandler<AvatarNotesReplyEventArgs> AvatarNotesReply;
         public event EventHandler<AvatarPicksReplyEventArgs> AvatarPicksReply;
         public event EventHandler<AvatarClassifiedReplyEventArgs> AvatarClassifiedReply;

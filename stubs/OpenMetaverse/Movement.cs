@@ -20,8 +20,62 @@ namespace OpenMetaverse
         public string Message { get; } = message;
     }
 
+    [Flags]
+    public enum AgentFlags : byte
+    {
+        None = 0
+    }
+
+    [Flags]
+    public enum AgentState : byte
+    {
+        None = 0,
+        Typing = 1 << 2
+    }
+
     public partial class AgentManager
     {
+        /// <summary>
+        /// The controls an agent update holds, one bit each.
+        /// </summary>
+        [Flags]
+        public enum ControlFlags : uint
+        {
+            NONE = 0,
+            AGENT_CONTROL_AT_POS = 1,
+            AGENT_CONTROL_AT_NEG = 1 << 1,
+            AGENT_CONTROL_LEFT_POS = 1 << 2,
+            AGENT_CONTROL_LEFT_NEG = 1 << 3,
+            AGENT_CONTROL_UP_POS = 1 << 4,
+            AGENT_CONTROL_UP_NEG = 1 << 5,
+            AGENT_CONTROL_PITCH_POS = 1 << 6,
+            AGENT_CONTROL_PITCH_NEG = 1 << 7,
+            AGENT_CONTROL_YAW_POS = 1 << 8,
+            AGENT_CONTROL_YAW_NEG = 1 << 9,
+            AGENT_CONTROL_FAST_AT = 1 << 10,
+            AGENT_CONTROL_FAST_LEFT = 1 << 11,
+            AGENT_CONTROL_FAST_UP = 1 << 12,
+            AGENT_CONTROL_FLY = 1 << 13,
+            AGENT_CONTROL_STOP = 1 << 14,
+            AGENT_CONTROL_FINISH_ANIM = 1 << 15,
+            AGENT_CONTROL_STAND_UP = 1 << 16,
+            AGENT_CONTROL_SIT_ON_GROUND = 1 << 17,
+            AGENT_CONTROL_MOUSELOOK = 1 << 18,
+            AGENT_CONTROL_NUDGE_AT_POS = 1 << 19,
+            AGENT_CONTROL_NUDGE_AT_NEG = 1 << 20,
+            AGENT_CONTROL_NUDGE_LEFT_POS = 1 << 21,
+            AGENT_CONTROL_NUDGE_LEFT_NEG = 1 << 22,
+            AGENT_CONTROL_NUDGE_UP_POS = 1 << 23,
+            AGENT_CONTROL_NUDGE_UP_NEG = 1 << 24,
+            AGENT_CONTROL_TURN_LEFT = 1 << 25,
+            AGENT_CONTROL_TURN_RIGHT = 1 << 26,
+            AGENT_CONTROL_AWAY = 1 << 27,
+            AGENT_CONTROL_LBUTTON_DOWN = 1 << 28,
+            AGENT_CONTROL_LBUTTON_UP = 1 << 29,
+            AGENT_CONTROL_ML_LBUTTON_DOWN = 1 << 30,
+            AGENT_CONTROL_ML_LBUTTON_UP = 1u << 31
+        }
+
         private AgentMovement _movement;
         private uint _sitTarget;
 
@@ -245,20 +299,10 @@ namespace OpenMetaverse
     /// </summary>
     public partial class AgentMovement
     {
-        private const uint AtPosFlag = 1, AtNegFlag = 1 << 1, LeftPosFlag = 1 << 2, LeftNegFlag = 1 << 3,
-            UpPosFlag = 1 << 4, UpNegFlag = 1 << 5, PitchPosFlag = 1 << 6, PitchNegFlag = 1 << 7,
-            YawPosFlag = 1 << 8, YawNegFlag = 1 << 9, FastAtFlag = 1 << 10, FastLeftFlag = 1 << 11,
-            FastUpFlag = 1 << 12, FlyFlag = 1 << 13, StopFlag = 1 << 14, FinishAnimFlag = 1 << 15,
-            StandUpFlag = 1 << 16, SitOnGroundFlag = 1 << 17, MouselookFlag = 1 << 18, NudgeAtPosFlag = 1 << 19,
-            NudgeAtNegFlag = 1 << 20, NudgeLeftPosFlag = 1 << 21, NudgeLeftNegFlag = 1 << 22,
-            NudgeUpPosFlag = 1 << 23, NudgeUpNegFlag = 1 << 24, TurnLeftFlag = 1 << 25, TurnRightFlag = 1 << 26,
-            AwayFlag = 1 << 27, LButtonDownFlag = 1 << 28, LButtonUpFlag = 1 << 29, MLButtonDownFlag = 1 << 30,
-            MLButtonUpFlag = 1u << 31;
-
         private const int Tick = 100;
         private readonly GridClient _client;
         private readonly Timer _timer;
-        private uint _controls;
+        private AgentManager.ControlFlags _controls;
 
         internal AgentMovement(GridClient client)
         {
@@ -273,45 +317,48 @@ namespace OpenMetaverse
         public bool AlwaysRun { get; set; }
         public int UpdateInterval { get; set; } = Tick;
 
-        public bool AtPos { get => Get(AtPosFlag); set => Set(AtPosFlag, value); }
-        public bool AtNeg { get => Get(AtNegFlag); set => Set(AtNegFlag, value); }
-        public bool LeftPos { get => Get(LeftPosFlag); set => Set(LeftPosFlag, value); }
-        public bool LeftNeg { get => Get(LeftNegFlag); set => Set(LeftNegFlag, value); }
-        public bool UpPos { get => Get(UpPosFlag); set => Set(UpPosFlag, value); }
-        public bool UpNeg { get => Get(UpNegFlag); set => Set(UpNegFlag, value); }
-        public bool PitchPos { get => Get(PitchPosFlag); set => Set(PitchPosFlag, value); }
-        public bool PitchNeg { get => Get(PitchNegFlag); set => Set(PitchNegFlag, value); }
-        public bool YawPos { get => Get(YawPosFlag); set => Set(YawPosFlag, value); }
-        public bool YawNeg { get => Get(YawNegFlag); set => Set(YawNegFlag, value); }
-        public bool FastAt { get => Get(FastAtFlag); set => Set(FastAtFlag, value); }
-        public bool FastLeft { get => Get(FastLeftFlag); set => Set(FastLeftFlag, value); }
-        public bool FastUp { get => Get(FastUpFlag); set => Set(FastUpFlag, value); }
-        public bool Fly { get => Get(FlyFlag); set => Set(FlyFlag, value); }
-        public bool Stop { get => Get(StopFlag); set => Set(StopFlag, value); }
-        public bool FinishAnim { get => Get(FinishAnimFlag); set => Set(FinishAnimFlag, value); }
-        public bool StandUp { get => Get(StandUpFlag); set => Set(StandUpFlag, value); }
-        public bool SitOnGround { get => Get(SitOnGroundFlag); set => Set(SitOnGroundFlag, value); }
-        public bool Mouselook { get => Get(MouselookFlag); set => Set(MouselookFlag, value); }
-        public bool NudgeAtPos { get => Get(NudgeAtPosFlag); set => Set(NudgeAtPosFlag, value); }
-        public bool NudgeAtNeg { get => Get(NudgeAtNegFlag); set => Set(NudgeAtNegFlag, value); }
-        public bool NudgeLeftPos { get => Get(NudgeLeftPosFlag); set => Set(NudgeLeftPosFlag, value); }
-        public bool NudgeLeftNeg { get => Get(NudgeLeftNegFlag); set => Set(NudgeLeftNegFlag, value); }
-        public bool NudgeUpPos { get => Get(NudgeUpPosFlag); set => Set(NudgeUpPosFlag, value); }
-        public bool NudgeUpNeg { get => Get(NudgeUpNegFlag); set => Set(NudgeUpNegFlag, value); }
-        public bool TurnLeft { get => Get(TurnLeftFlag); set => Set(TurnLeftFlag, value); }
-        public bool TurnRight { get => Get(TurnRightFlag); set => Set(TurnRightFlag, value); }
-        public bool Away { get => Get(AwayFlag); set => Set(AwayFlag, value); }
-        public bool LButtonDown { get => Get(LButtonDownFlag); set => Set(LButtonDownFlag, value); }
-        public bool LButtonUp { get => Get(LButtonUpFlag); set => Set(LButtonUpFlag, value); }
-        public bool MLButtonDown { get => Get(MLButtonDownFlag); set => Set(MLButtonDownFlag, value); }
-        public bool MLButtonUp { get => Get(MLButtonUpFlag); set => Set(MLButtonUpFlag, value); }
+        public AgentManager.ControlFlags Flags { get => _controls; set => _controls = value; }
+        public AgentState State { get; set; }
 
-        private bool Get(uint flag)
+        public bool AtPos { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_AT_POS); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_AT_POS, value); }
+        public bool AtNeg { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_AT_NEG); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_AT_NEG, value); }
+        public bool LeftPos { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_LEFT_POS); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_LEFT_POS, value); }
+        public bool LeftNeg { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_LEFT_NEG); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_LEFT_NEG, value); }
+        public bool UpPos { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_UP_POS); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_UP_POS, value); }
+        public bool UpNeg { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_UP_NEG); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_UP_NEG, value); }
+        public bool PitchPos { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_PITCH_POS); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_PITCH_POS, value); }
+        public bool PitchNeg { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_PITCH_NEG); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_PITCH_NEG, value); }
+        public bool YawPos { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_YAW_POS); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_YAW_POS, value); }
+        public bool YawNeg { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_YAW_NEG); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_YAW_NEG, value); }
+        public bool FastAt { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_FAST_AT); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_FAST_AT, value); }
+        public bool FastLeft { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_FAST_LEFT); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_FAST_LEFT, value); }
+        public bool FastUp { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_FAST_UP); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_FAST_UP, value); }
+        public bool Fly { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_FLY); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_FLY, value); }
+        public bool Stop { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_STOP); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_STOP, value); }
+        public bool FinishAnim { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_FINISH_ANIM); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_FINISH_ANIM, value); }
+        public bool StandUp { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_STAND_UP); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_STAND_UP, value); }
+        public bool SitOnGround { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_SIT_ON_GROUND); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_SIT_ON_GROUND, value); }
+        public bool Mouselook { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_MOUSELOOK); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_MOUSELOOK, value); }
+        public bool NudgeAtPos { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_NUDGE_AT_POS); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_NUDGE_AT_POS, value); }
+        public bool NudgeAtNeg { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_NUDGE_AT_NEG); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_NUDGE_AT_NEG, value); }
+        public bool NudgeLeftPos { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_NUDGE_LEFT_POS); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_NUDGE_LEFT_POS, value); }
+        public bool NudgeLeftNeg { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_NUDGE_LEFT_NEG); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_NUDGE_LEFT_NEG, value); }
+        public bool NudgeUpPos { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_NUDGE_UP_POS); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_NUDGE_UP_POS, value); }
+        public bool NudgeUpNeg { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_NUDGE_UP_NEG); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_NUDGE_UP_NEG, value); }
+        public bool TurnLeft { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_TURN_LEFT); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_TURN_LEFT, value); }
+        public bool TurnRight { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_TURN_RIGHT); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_TURN_RIGHT, value); }
+        public bool Away { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_AWAY); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_AWAY, value); }
+        public bool LButtonDown { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_LBUTTON_DOWN); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_LBUTTON_DOWN, value); }
+        public bool LButtonUp { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_LBUTTON_UP); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_LBUTTON_UP, value); }
+        public bool MLButtonDown { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_ML_LBUTTON_DOWN); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_ML_LBUTTON_DOWN, value); }
+        public bool MLButtonUp { get => Get(AgentManager.ControlFlags.AGENT_CONTROL_ML_LBUTTON_UP); set => Set(AgentManager.ControlFlags.AGENT_CONTROL_ML_LBUTTON_UP, value); }
+
+        private bool Get(AgentManager.ControlFlags flag)
         {
             return (_controls & flag) != 0;
         }
 
-        private void Set(uint flag, bool value)
+        private void Set(AgentManager.ControlFlags flag, bool value)
         {
             _controls = value ? _controls | flag : _controls & ~flag;
         }
@@ -340,15 +387,32 @@ namespace OpenMetaverse
         /// </summary>
         public void SendUpdate(bool reliable)
         {
-            Send(0f);
+            Send(_controls, BodyRotation, 0f);
+        }
+
+        /// <summary>
+        /// Sends one update with the given controls and rotation instead of the held ones; the grid
+        /// keeps them until the next update.
+        /// </summary>
+        public void SendManualUpdate(AgentManager.ControlFlags controlFlags, Vector3 position, Vector3 forwardAxis,
+            Vector3 leftAxis, Vector3 upAxis, Quaternion bodyRotation, Quaternion headRotation, float farClip,
+            AgentFlags flags, AgentState state, bool reliable)
+        {
+            Send(controlFlags, bodyRotation, UpdateInterval / 1000f);
         }
 
         private void Update()
         {
-            Send(UpdateInterval / 1000f);
+            Send(_controls, BodyRotation, UpdateInterval / 1000f);
         }
 
-        private void Send(float seconds)
+        private static float Axis(AgentManager.ControlFlags controls, AgentManager.ControlFlags positive,
+            AgentManager.ControlFlags negative)
+        {
+            return ((controls & positive) != 0 ? 1f : 0f) - ((controls & negative) != 0 ? 1f : 0f);
+        }
+
+        private void Send(AgentManager.ControlFlags controls, Quaternion rotation, float seconds)
         {
             var network = _client.Network;
             if (!network.Connected || network.CurrentSim is not { } simulator) return;
@@ -356,22 +420,29 @@ namespace OpenMetaverse
             bool moved;
             lock (network.Grid.World)
             {
-                if (StandUp)
+                if ((controls & AgentManager.ControlFlags.AGENT_CONTROL_STAND_UP) != 0)
                 {
                     agent.Seat = 0;
                     agent.OnGround = false;
                 }
 
-                if (SitOnGround)
+                if ((controls & AgentManager.ControlFlags.AGENT_CONTROL_SIT_ON_GROUND) != 0)
                 {
                     agent.Seat = 0;
                     agent.OnGround = true;
                 }
 
-                agent.Rotation = BodyRotation;
+                agent.Rotation = rotation;
                 if (seconds == 0f) return;
-                moved = agent.Step(simulator.Region, AtPos || NudgeAtPos, AtNeg || NudgeAtNeg,
-                    UpPos || NudgeUpPos, UpNeg || NudgeUpNeg, Fly, AlwaysRun, seconds);
+                var push = new Vector3(
+                    Axis(controls, AgentManager.ControlFlags.AGENT_CONTROL_AT_POS | AgentManager.ControlFlags.AGENT_CONTROL_NUDGE_AT_POS,
+                        AgentManager.ControlFlags.AGENT_CONTROL_AT_NEG | AgentManager.ControlFlags.AGENT_CONTROL_NUDGE_AT_NEG),
+                    Axis(controls, AgentManager.ControlFlags.AGENT_CONTROL_LEFT_POS | AgentManager.ControlFlags.AGENT_CONTROL_NUDGE_LEFT_POS,
+                        AgentManager.ControlFlags.AGENT_CONTROL_LEFT_NEG | AgentManager.ControlFlags.AGENT_CONTROL_NUDGE_LEFT_NEG),
+                    Axis(controls, AgentManager.ControlFlags.AGENT_CONTROL_UP_POS | AgentManager.ControlFlags.AGENT_CONTROL_NUDGE_UP_POS,
+                        AgentManager.ControlFlags.AGENT_CONTROL_UP_NEG | AgentManager.ControlFlags.AGENT_CONTROL_NUDGE_UP_NEG));
+                moved = agent.Step(simulator.Region, push, (controls & AgentManager.ControlFlags.AGENT_CONTROL_FLY) != 0,
+                    AlwaysRun, seconds);
             }
 
             if (moved) _client.Objects.Moved(simulator, agent);

@@ -77,4 +77,23 @@ public class AvatarTests(RunningCorrade corrade)
         Assert.Equal($"Ann Lee,{Bench}",
             (await corrade.Command("batchgetavatarseat", ("avatars", "Ann Lee,Bob Stone")))["data"]);
     }
+
+    [Fact]
+    public async Task GetAvatarPickDataTellsAPickOrThatItIsNone()
+    {
+        var reply = await corrade.Command("getavatarpickdata",
+            [.. Ann, ("item", "f1000000-0000-4000-8000-000000000001"), ("data", "Name,SimName")]);
+        Assert.Equal("Name,Ann's garden,SimName,Stand-in Region", reply["data"]);
+        Assert.Equal("pick not found", (await corrade.Command("getavatarpickdata",
+            [.. Ann, ("item", "f1000000-0000-4000-8000-0000000000ff")]))["error"]);
+    }
+
+    [Fact]
+    public async Task GetAvatarClassifiedDataTellsAClassifiedOrThatItIsNone()
+    {
+        var reply = await corrade.Command("getavatarclassifieddata",
+            [.. Ann, ("item", "f2000000-0000-4000-8000-000000000001"), ("data", "Desc")]);
+        Assert.Equal("Desc,Red and white roses.", reply["data"]);
+        Assert.Equal("no item specified", (await corrade.Command("getavatarclassifieddata", Ann))["error"]);
+    }
 }

@@ -234,4 +234,45 @@ public class MovementTests(RunningCorrade corrade)
         Assert.Contains("Ann,lastname,Lee,agent,1c2d3e4f-5a6b-4c7d-8e9f-a0b1c2d3e4f5",
             (await corrade.Command("getteleportlures"))["data"]);
     }
+
+    [Fact]
+    public async Task SetMovementDataChangesWhatGetMovementDataReads()
+    {
+        try
+        {
+            Assert.Equal("True", (await corrade.Command("setmovementdata", ("data", "AlwaysRun,True")))["success"]);
+            Assert.Equal("AlwaysRun,True", (await corrade.Command("getmovementdata", ("data", "AlwaysRun")))["data"]);
+        }
+        finally
+        {
+            await corrade.Command("run", ("action", "disable"));
+        }
+    }
+
+    [Fact]
+    public async Task NudgeMovesTheAgentALittle()
+    {
+        try
+        {
+            await BackHome();
+            for (var i = 0; i < 6; ++i)
+                Assert.Equal("True", (await corrade.Command("nudge", ("direction", "left")))["success"]);
+            Assert.Equal("True", (await TeleportTo("Stand-in Region", Home))["success"]);
+            Assert.Equal("unknown direction", (await corrade.Command("nudge", ("direction", "sideways")))["error"]);
+        }
+        finally
+        {
+            await BackHome();
+        }
+    }
+
+    [Fact]
+    public async Task TurnRotatesTheBody()
+    {
+        await corrade.Command("turnto", ("position", "<200, 128, 25>"));
+        Assert.Equal("True", (await corrade.Command("turn", ("direction", "left"), ("radians", "3.14159265")))["success"]);
+        var rotation = (await corrade.Command("getmovementdata", ("data", "BodyRotation")))["data"];
+        Assert.Matches(@"^BodyRotation,""<0, 0, (0\.99|1)", rotation);
+        Assert.Equal("invalid angle provided", (await corrade.Command("turn", ("direction", "left")))["error"]);
+    }
 }

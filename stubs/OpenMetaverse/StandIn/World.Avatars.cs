@@ -71,8 +71,6 @@ namespace OpenMetaverse.StandIn
 
     public partial class WorldAgent
     {
-        private static readonly Vector3 Forward = new(1f, 0f, 0f);
-
         public string DisplayName { get; set; }
         public List<WorldProfileEntry> Picks { get; set; } = new();
         public List<WorldProfileEntry> Classifieds { get; set; } = new();
@@ -114,28 +112,24 @@ namespace OpenMetaverse.StandIn
         }
 
         /// <summary>
-        /// One step of the region's physics for the given time: the agent moves along its heading
-        /// while "forward" or "back" is held, up or down while flying, or to its autopilot target;
-        /// a seated agent does not move. True when the position or the speed changed.
+        /// One step of the region's physics for the given time: the agent moves as pushed, along its
+        /// heading, to its left and, while flying, up, or else to its autopilot target; a seated
+        /// agent does not move. True when the position or the speed changed.
         /// </summary>
-        public bool Step(WorldRegion region, bool forward, bool back, bool up, bool down, bool fly, bool run,
-            float seconds)
+        public bool Step(WorldRegion region, Vector3 push, bool fly, bool run, float seconds)
         {
             var before = Velocity;
             var direction = Vector3.Zero;
             if (Seat == 0 && !OnGround)
             {
-                if (forward) direction += Forward * Rotation;
-                if (back) direction -= Forward * Rotation;
-                if (fly && up) direction += Vector3.UnitZ;
-                if (fly && down) direction -= Vector3.UnitZ;
-                if (AutoPilot is { } target)
+                direction = new Vector3(push.X, push.Y, 0f) * Rotation + (fly ? Vector3.UnitZ * push.Z : Vector3.Zero);
+                if (AutoPilot is { } target && direction == Vector3.Zero)
                 {
                     var local = new Vector3((float)(target.X - region.X * 256), (float)(target.Y - region.Y * 256),
                         (float)target.Z);
                     var offset = local - Position;
                     if (offset.Length() < 0.5f) AutoPilot = null;
-                    else direction += Vector3.Normalize(offset);
+                    else direction = offset;
                 }
             }
 
