@@ -1,6 +1,7 @@
 // Part of the stand-in for the OpenMetaverse library: the agent's own profile, interests, picks and
 // classifieds, kept in the stand-in grid's world.
 using System.Collections.Generic;
+using System.Linq;
 using OpenMetaverse.StandIn;
 
 namespace OpenMetaverse
@@ -59,12 +60,11 @@ namespace OpenMetaverse
             Update(_ =>
             {
                 Agent.Picks.RemoveAll(pick => pick.Key == pickID);
-                Agent.Picks.Add(new WorldPick
+                Agent.Picks.Add(Place(new WorldProfileEntry
                 {
                     ID = pickID.ToString(), Name = name, Description = description, Top = topPick,
-                    Parcel = parcelID.ToString(), Texture = textureID.ToString(),
-                    At = [globalPosition.X, globalPosition.Y, globalPosition.Z]
-                });
+                    Parcel = parcelID.ToString(), Texture = textureID.ToString()
+                }, globalPosition));
             });
         }
 
@@ -82,18 +82,29 @@ namespace OpenMetaverse
             Update(_ =>
             {
                 Agent.Classifieds.RemoveAll(classified => classified.Key == classifiedID);
-                Agent.Classifieds.Add(new WorldClassified
+                Agent.Classifieds.Add(Place(new WorldProfileEntry
                 {
                     ID = classifiedID.ToString(), Name = name, Description = description, Category = category,
-                    Snapshot = snapshotID.ToString(), Price = price, AutoRenew = autoRenew,
-                    At = [position.X, position.Y, position.Z]
-                });
+                    Snapshot = snapshotID.ToString(), Price = price, AutoRenew = autoRenew
+                }, position));
             });
         }
 
         public void DeleteClassfied(UUID classifiedID)
         {
             Update(_ => Agent.Classifieds.RemoveAll(classified => classified.Key == classifiedID));
+        }
+
+        /// <summary>
+        /// Puts a profile entry at the region holding the global position, at its place in it.
+        /// </summary>
+        private WorldProfileEntry Place(WorldProfileEntry entry, Vector3d globalPosition)
+        {
+            var region = World.Regions.FirstOrDefault(region =>
+                region.X == (uint)(globalPosition.X / 256) && region.Y == (uint)(globalPosition.Y / 256));
+            entry.Region = region?.Name;
+            entry.At = [(float)(globalPosition.X % 256), (float)(globalPosition.Y % 256), (float)globalPosition.Z];
+            return entry;
         }
 
         private void Update(System.Action<WorldProfile> update)
@@ -122,35 +133,22 @@ namespace OpenMetaverse.StandIn
         public string Languages { get; set; } = string.Empty;
     }
 
-    public class WorldPick
+    /// <summary>
+    /// What the agent's own picks and classifieds carry beyond a place with a name.
+    /// </summary>
+    public partial class WorldProfileEntry
     {
-        public string ID { get; set; }
-        public string Name { get; set; }
-        public string Description { get; set; }
         public bool Top { get; set; }
         public string Parcel { get; set; }
         public string Texture { get; set; }
-        public double[] At { get; set; }
-        public UUID Key => UUID.Parse(ID);
-    }
-
-    public class WorldClassified
-    {
-        public string ID { get; set; }
-        public string Name { get; set; }
-        public string Description { get; set; }
         public DirectoryManager.ClassifiedCategories Category { get; set; }
         public string Snapshot { get; set; }
         public int Price { get; set; }
         public bool AutoRenew { get; set; }
-        public double[] At { get; set; }
-        public UUID Key => UUID.Parse(ID);
     }
 
     public partial class WorldAgent
     {
         public WorldProfile Profile { get; set; } = new();
-        public List<WorldPick> Picks { get; set; } = new();
-        public List<WorldClassified> Classifieds { get; set; } = new();
     }
 }

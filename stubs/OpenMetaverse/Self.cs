@@ -9,11 +9,6 @@ using OpenMetaverse.StandIn;
 
 namespace OpenMetaverse
 {
-    public partial class AlertMessageEventArgs(string message) : EventArgs
-    {
-        public string Message { get; } = message;
-    }
-
     public partial class AgentAccessEventArgs(bool success, string newLevel) : EventArgs
     {
         public bool Success { get; } = success;
@@ -28,18 +23,8 @@ namespace OpenMetaverse
         public AgentDisplayName DisplayName { get; } = displayName;
     }
 
-    public partial class AgentDisplayName
-    {
-        public UUID ID;
-        public string DisplayName;
-        public string LegacyFirstName;
-        public string LegacyLastName;
-        public bool IsDefaultDisplayName;
-    }
-
     public partial class AgentManager
     {
-        public event EventHandler<AlertMessageEventArgs> AlertMessage;
         public event EventHandler<SetDisplayNameReplyEventArgs> SetDisplayNameReply;
 
         /// <summary>
@@ -126,23 +111,6 @@ namespace OpenMetaverse
         }
     }
 
-    public partial class AvatarManager
-    {
-        /// <summary>
-        /// Answers the display names of the agents the world knows; the others come back as bad keys.
-        /// </summary>
-        public Task GetDisplayNames(List<UUID> ids, Action<bool, AgentDisplayName[], UUID[]> callback,
-            CancellationToken cancellationToken)
-        {
-            Reply(() =>
-            {
-                var names = ids.Select(World.FindAgent).Where(agent => agent is not null)
-                    .Select(World.DisplayName).ToArray();
-                callback(names.Length != 0, names, ids.Where(id => names.All(name => name.ID != id)).ToArray());
-            });
-            return Task.CompletedTask;
-        }
-    }
 }
 
 namespace OpenMetaverse.StandIn
@@ -166,7 +134,6 @@ namespace OpenMetaverse.StandIn
     public partial class WorldAgent
     {
         public string Access { get; set; } = "PG";
-        public string DisplayName { get; set; }
     }
 
     public partial class WorldRegion

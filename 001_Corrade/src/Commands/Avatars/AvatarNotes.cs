@@ -49,7 +49,7 @@ namespace Corrade.Commands.Avatars
         {
             // The agent is resolved before the action is checked, so resolving the agent happens
             // even when the action turns out to be unknown.
-            var agentUUID = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+            var agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
             args.GetAs("action", out string action);
             // Any action other than "set" or "get", including a missing one, ends in
             // UnknownAction.

@@ -52,7 +52,7 @@ public class BatchGetAvatarSeat : Command
 
     public override IEnumerable<string> Permissions => ["interact"];
 
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args, int millisecondsTimeout)
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
     {
         if (!args.GetAs("range", out float range))
         {
@@ -61,7 +61,7 @@ public class BatchGetAvatarSeat : Command
         }
 
         var avatars = Grid.Services.GetAvatars(_corrade, range, _cancellationToken);
-        var (agents, unresolvedNames) = await Helpers.ResolveAvatarList(args, _corrade, millisecondsTimeout, _cancellationToken);
+        var (agents, unresolvedNames) = await Grid.Helpers.ResolveAvatarList(args, _corrade, millisecondsTimeout, _cancellationToken);
         var result = new ConcurrentQueue<string>();
         var bufferBlock = new BufferBlock<ResolvedAgent>(new GroupingDataflowBlockOptions { CancellationToken = _cancellationToken });
         var actionBlock = new ActionBlock<ResolvedAgent>(

@@ -37,7 +37,7 @@ namespace Corrade.Commands.Avatars
         protected override async IAsyncEnumerable<string?> ExecuteCommand(CorradeConfiguration.Group group,
             ScriptInput args, int millisecondsTimeout)
         {
-            var targetAgentUUID = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+            var targetAgentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
             
             var (result, picks) =
                 await Grid.Services.GetAvatarPicks(_corrade, targetAgentUUID, millisecondsTimeout, _cancellationToken);

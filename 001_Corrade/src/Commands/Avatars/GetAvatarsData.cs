@@ -50,7 +50,7 @@ namespace Corrade.Commands.Avatars
 
         public override IEnumerable<string> Permissions => ["interact"];
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
         {
             // A missing entity leaves the value null, which falls to the default case and fails

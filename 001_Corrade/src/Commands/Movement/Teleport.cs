@@ -9,7 +9,6 @@ using Corrade.Logging;
 using Corrade.Serialization;
 using CorradeConfiguration;
 using OpenMetaverse;
-using OpenMetaverse.StructuredData;
 using OpenMetaverse.Types;
 
 #endregion
@@ -57,11 +56,11 @@ namespace Corrade.Commands.Movement
 
         public override IEnumerable<string> Permissions => new[] {"movement"};
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
         {
             // A missing "entity" leaves null, which falls through to UnknownEntity.
-            args.GetAs<string>("entity", out var entity);
+            args.GetAs("entity", out string entity);
             switch (entity)
             {
                 case "global":
@@ -108,7 +107,7 @@ namespace Corrade.Commands.Movement
             if (_corrade.Self.Movement.SitOnGround || _corrade.Self.SittingOn != 0)
                 _corrade.Self.Stand();
             // Optionally deanimate avatar.
-            await Helpers.Deanimate(args, _corrade, _cancellationToken);
+            await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
             if (!_corrade.Self.Teleport(landmark.AssetUUID))
             {
                 // TeleportMessage carries the reason the grid gave for the failure.
@@ -126,12 +125,12 @@ namespace Corrade.Commands.Movement
         /// <param name="args">the data</param>
         private async Task TeleportRegion(ScriptInput args, int millisecondsTimeout)
         {
-            if (!args.GetAs<Vector3>("turnto", out var lookAt))
+            if (!args.GetAs("turnto", out Vector3 lookAt))
                 lookAt = _corrade.Self.LookAt;
-            if (!args.GetAs<Vector3>("position", out var position))
+            if (!args.GetAs("position", out Vector3 position))
                 throw new CommandException(Error.NoPositionProvided);
             // With no "region", the teleport stays in the current simulator.
-            if (!args.GetAs<string>("region", out var region))
+            if (!args.GetAs("region", out string region))
                 region = _corrade.Network.CurrentSim.Name;
             // A region given as a UUID becomes a handle and then a name, because the steps below
             // work on names. The name lookup uses a fixed 60000 ms, not the command timeout.
@@ -168,7 +167,7 @@ namespace Corrade.Commands.Movement
             if (_corrade.Self.Movement.SitOnGround || _corrade.Self.SittingOn != 0)
                 _corrade.Self.Stand();
             // Optionally deanimate avatar.
-            await Helpers.Deanimate(args, _corrade, _cancellationToken);
+            await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
             if (!_corrade.Self.Teleport(fetchedRegionHandle, position, lookAt))
             {
                 throw new CommandException(Error.TeleportFailed, _corrade.Self.TeleportMessage);
@@ -187,9 +186,9 @@ namespace Corrade.Commands.Movement
         /// <param name="millisecondsTimeout">the command timeout in milliseconds</param>
         private async Task TeleportGlobal(ScriptInput args, int millisecondsTimeout)
         {
-            if (!args.GetAs<Vector3>("turnto", out var lookAt))
+            if (!args.GetAs("turnto", out Vector3 lookAt))
                 lookAt = _corrade.Self.LookAt;
-            if (!args.GetAs<Vector3>("position", out var position))
+            if (!args.GetAs("position", out Vector3 position))
                 throw new CommandException(Error.NoPositionProvided);
             // The global X and Y are split into a region handle and local offsets, which are
             // written back into position; Z is kept. With 256 m regions, a global X of 256128
@@ -205,7 +204,7 @@ namespace Corrade.Commands.Movement
             if (_corrade.Self.Movement.SitOnGround || _corrade.Self.SittingOn != 0)
                 _corrade.Self.Stand();
             // Optionally deanimate avatar.
-            await Helpers.Deanimate(args, _corrade, _cancellationToken);
+            await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
             if (!_corrade.Self.Teleport(globalRegionHandle, position, lookAt))
             {
                 throw new CommandException(Error.TeleportFailed, _corrade.Self.TeleportMessage);

@@ -1,9 +1,6 @@
-// Part of the stand-in for the OpenMetaverse library: the profiles, picks and classifieds of
-// agents, answered from the stand-in grid's world.
-// pending: owned by issue 9 (avatars)
+// Part of the stand-in for the OpenMetaverse library: the profiles and interests of agents,
+// answered from the stand-in grid's world.
 using System;
-using System.Collections.Generic;
-using System.Linq;
 
 namespace OpenMetaverse
 {
@@ -42,25 +39,10 @@ namespace OpenMetaverse
         public Avatar.Interests Interests { get; } = interests;
     }
 
-    public partial class AvatarPicksReplyEventArgs(UUID avatarID, Dictionary<UUID, string> picks) : EventArgs
-    {
-        public UUID AvatarID { get; } = avatarID;
-        public Dictionary<UUID, string> Picks { get; } = picks;
-    }
-
-    public partial class AvatarClassifiedReplyEventArgs(UUID avatarID, Dictionary<UUID, string> classifieds)
-        : EventArgs
-    {
-        public UUID AvatarID { get; } = avatarID;
-        public Dictionary<UUID, string> Classifieds { get; } = classifieds;
-    }
-
     public partial class AvatarManager
     {
         public event EventHandler<AvatarPropertiesReplyEventArgs> AvatarPropertiesReply;
         public event EventHandler<AvatarInterestsReplyEventArgs> AvatarInterestsReply;
-        public event EventHandler<AvatarPicksReplyEventArgs> AvatarPicksReply;
-        public event EventHandler<AvatarClassifiedReplyEventArgs> AvatarClassifiedReply;
 
         /// <summary>
         /// Answers an agent's profile and interests.
@@ -83,26 +65,6 @@ namespace OpenMetaverse
                     WantToMask = profile.WantToMask, WantToText = profile.WantToText, SkillsMask = profile.SkillsMask,
                     SkillsText = profile.SkillsText, LanguagesText = profile.Languages
                 }));
-            });
-        }
-
-        public void RequestAvatarPicks(UUID avatarID)
-        {
-            Reply(() =>
-            {
-                if (World.FindAgent(avatarID) is { } agent)
-                    AvatarPicksReply?.Invoke(this, new AvatarPicksReplyEventArgs(avatarID,
-                        agent.Picks.ToDictionary(pick => pick.Key, pick => pick.Name)));
-            });
-        }
-
-        public void RequestAvatarClassified(UUID avatarID)
-        {
-            Reply(() =>
-            {
-                if (World.FindAgent(avatarID) is { } agent)
-                    AvatarClassifiedReply?.Invoke(this, new AvatarClassifiedReplyEventArgs(avatarID,
-                        agent.Classifieds.ToDictionary(classified => classified.Key, classified => classified.Name)));
             });
         }
     }
