@@ -545,8 +545,10 @@ namespace Corrade
 
         public enum TaskType
         {
-            Agent,
-            Object
+            Avatar,
+            Object,
+            local,
+            remote
         }
     }
 }

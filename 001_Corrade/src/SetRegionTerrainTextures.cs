@@ -53,13 +53,13 @@ namespace Corrade
                 public override IEnumerable<string> Permissions => ["land"];
 
                 protected override async IAsyncEnumerable<string> ExecuteCommand(
-                    Group group, ScriptInput args, int millisecondsTimeout)
+                    CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
                 {
                     // Estate managers and the simulator owner may change terrain. Anyone else is
                     // refused before any argument is read.
                     if (!_corrade.Network.CurrentSim.IsEstateManager &&
                         !_corrade.Network.CurrentSim.SimOwner.Equals(_corrade.Self.AgentID))
-                        throw new CommandException(Enumerations.Error.NoEstatePowersForCommand);
+                        throw new CommandException(Error.NoEstatePowersForCommand);
 
                     // The current textures, in slot order 0 to 3, are the fallback for slots that
                     // are left out.
@@ -75,7 +75,7 @@ namespace Corrade
 
                     // A missing "data" parameter counts as empty, so all four slots keep their
                     // current textures.
-                    if (!args.GetAs<CSV>("data", out var data))
+                    if (!args.GetAs("data", out CSV data))
                         data = new CSV();
 
                     var dataList = data.ToList();

@@ -51,38 +51,38 @@ namespace Corrade
                 public override IEnumerable<string> Permissions => ["land"];
 
                 protected override async IAsyncEnumerable<string> ExecuteCommand(
-                    Group group, ScriptInput args, int millisecondsTimeout)
+                    CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
                 {
                     // Estate managers and the simulator owner may change these settings. Anyone
                     // else is refused.
                     if (!_corrade.Network.CurrentSim.IsEstateManager &&
                         !_corrade.Network.CurrentSim.SimOwner.Equals(_corrade.Self.AgentID))
-                        throw new CommandException(Enumerations.Error.NoEstatePowersForCommand);
+                        throw new CommandException(Error.NoEstatePowersForCommand);
 
                     // Water height and the fixed-sun flag default to the region's current values,
                     // so leaving them out leaves them unchanged.
-                    if (!args.GetAs<float>("waterheight", out var waterHeight))
+                    if (!args.GetAs("waterheight", out float waterHeight))
                         waterHeight = _corrade.Network.CurrentSim.WaterHeight;
 
                     // The raise and lower limits default to 4 and -4, not to the region's current
                     // limits, so leaving them out resets them.
-                    if (!args.GetAs<float>("terrainraiselimit",
-                            out var terrainRaiseLimit))
+                    if (!args.GetAs("terrainraiselimit",
+                            out float terrainRaiseLimit))
                         terrainRaiseLimit = 4f;
 
-                    if (!args.GetAs<float>("terrainlowerlimit",
-                            out var terrainLowerLimit))
+                    if (!args.GetAs("terrainlowerlimit",
+                            out float terrainLowerLimit))
                         terrainLowerLimit = -4f;
 
                     // useestatesun defaults to true and sunposition to 6, whatever the region
                     // currently uses.
-                    if (!args.GetAs<bool>("useestatesun", out var useEstateSun))
+                    if (!args.GetAs("useestatesun", out bool useEstateSun))
                         useEstateSun = true;
 
-                    if (!args.GetAs<bool>("fixedsun", out var fixedSun))
+                    if (!args.GetAs("fixedsun", out bool fixedSun))
                         fixedSun = _corrade.Network.CurrentSim.Flags.IsMaskFlagSet(RegionFlags.SunFixed);
 
-                    if (!args.GetAs<float>("sunposition", out var sunPosition))
+                    if (!args.GetAs("sunposition", out float sunPosition))
                         sunPosition = 6f;
 
                     // All six values are always sent together, so every call sets all of them.

@@ -53,23 +53,23 @@ namespace Corrade
 
                 public override IEnumerable<string> Permissions => ["land"];
 
-                protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+                protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
                     int millisecondsTimeout)
                 {
                     OpenMetaverse.Simulator sim = _corrade.Network.CurrentSim;
                     // The name is matched case-insensitively, and only against simulators in the
                     // network's list. An unknown name leaves sim null.
-                    if (args.GetAs<string>("region", out var region))
+                    if (args.GetAs("region", out string region))
                         sim = _corrade.Network.Simulators.FirstOrDefault(
                             o => string.Equals(o.Name, region, StringComparison.OrdinalIgnoreCase));
 
                     if (sim is null)
-                        throw new CommandException(Enumerations.Error.RegionNotFound);
+                        throw new CommandException(Error.RegionNotFound);
 
                     // Only estate-manager status is checked here. Unlike the terrain commands,
                     // being the simulator owner is not accepted on its own.
                     if (!sim.IsEstateManager)
-                        throw new CommandException(Enumerations.Error.NoEstatePowersForCommand);
+                        throw new CommandException(Error.NoEstatePowersForCommand);
                     // This pauses the simulator chosen above, which may not be the current one.
                     sim.Pause();
 

@@ -66,7 +66,7 @@ namespace OpenMetaverse
         public string USER_AGENT;
     }
 
-    public static class Helpers
+    public static partial class Helpers
     {
         public enum LogLevel
         {

@@ -60,8 +60,7 @@ namespace Corrade.Commands
                 // The target group may differ from the calling group; it is used both in the
                 // permission check and as the group passed when the tree is added.
                 var targetGroupUUID
-                    = await Helpers.ResolveTargetGroup(
-                        args,
+                    = await args.ResolveTargetGroup(
                         _corrade,
                         group,
                         millisecondsTimeout,

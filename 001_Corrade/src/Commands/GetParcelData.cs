@@ -50,7 +50,7 @@ namespace Corrade.Commands
 
             public override IEnumerable<string> Permissions => new[] { "land" };
 
-            protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args, int millisecondsTimeout)
+            protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
             {
                 Vector3 position;
                 if (!args.GetAs("position", out position))
@@ -77,7 +77,7 @@ namespace Corrade.Commands
                     throw new CommandException(Error.RegionNotFound);
                 }
 
-                var data = await Grid.Services.GetParcelAtPosition(_corrade, simulator, position, millisecondsTimeout,
+                var data = await _corrade.GetParcelAtPosition(simulator, position, millisecondsTimeout,
                     _cancellationToken);
                 // Item1 reports whether a parcel was found; Item2 is only read after that check
                 // succeeds.

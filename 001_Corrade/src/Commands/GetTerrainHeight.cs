@@ -95,7 +95,7 @@ namespace Corrade.Commands
                 // Each height is formatted with the en-US culture, so decimals always use a period
                 // whatever the host's locale, and callers can parse the output the same way
                 // everywhere.
-                foreach (var result in heights.Select(value => value.ToString(Utils.EnUsCulture)))
+                foreach (var result in heights.Select(value => value.ToString(OpenMetaverse.Types.Utils.EnUsCulture)))
                 {
                     yield return result;
                 }

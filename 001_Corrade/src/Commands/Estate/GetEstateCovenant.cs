@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using CorradeConfiguration;
-using static Corrade.Constants;
+using Corrade.Constants;
 
 namespace Corrade.Commands.Estate;
 

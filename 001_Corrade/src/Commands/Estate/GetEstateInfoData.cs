@@ -6,7 +6,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using CorradeConfiguration;
 using OpenMetaverse;
-using static Corrade.Constants;
+using Corrade.Constants;
+using Corrade.Serialization;
 using Simulator = OpenMetaverse.Simulator;
 
 namespace Corrade.Commands.Estate;
@@ -78,7 +79,7 @@ public class GetEstateInfoData : Command
             throw new CommandException(Error.NoEstatePowersForCommand);
         }
 
-        Simulator? sim = _corrade.Network.CurrentSim;
+        var sim = _corrade.Network.CurrentSim;
         if (args.GetAs("region", out string? region))
         {
             // Region names match without regard to case; an unknown name gives null and so

@@ -7,7 +7,6 @@ using CorradeConfiguration;
 using Corrade.Grid;
 using Corrade.Logging;
 using Corrade.Serialization;
-using Corrade.Types;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 
@@ -52,14 +51,14 @@ public class GetMapAvatarPositions : Command
 
     public override IEnumerable<string> Permissions => ["interact"];
 
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args, int millisecondsTimeout)
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
     {
-        if (!args.GetAs("region", out var regionText))
+        if (!args.GetAs("region", out string regionText))
         {
             // With no region argument, the current simulator's name is resolved.
             regionText = _corrade.Network.CurrentSim.Name;
         }
-        var results = await Grid.Resolvers.RegionNameToHandle(_corrade, regionText, millisecondsTimeout, _cancellationToken);
+        var results = await _corrade.RegionNameToHandle(regionText, millisecondsTimeout, _cancellationToken);
         if (!results.Item1)
         {
             throw new CommandException(Error.RegionNotFound);
@@ -77,7 +76,7 @@ public class GetMapAvatarPositions : Command
         foreach (var mapItem in mapItems.Where(mapItem => mapItem is MapAgentLocation).Select(mapItem =>
                      new[]
                      {
-                         ((MapAgentLocation)mapItem).AvatarCount.ToString(Utils.EnUsCulture),
+                         ((MapAgentLocation)mapItem).AvatarCount.ToString(OpenMetaverse.Types.Utils.EnUsCulture),
                          ((MapAgentLocation)mapItem).Identifier,
                          new Vector3((float)mapItem.LocalX, (float)mapItem.LocalY, 0).ToString()
                      }).SelectMany(mapItem => mapItem))

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
+using Corrade.Grid;
 using Corrade.Logging;
 using Corrade.Serialization;
 using CorradeConfiguration;
@@ -123,12 +124,12 @@ public class SetEstateList : Command
     {
         // The group is resolved before the action is looked at, so a target that cannot be
         // resolved fails both add and remove.
-        UUID groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+        UUID groupUUID = await args.ResolveTargetGroup(_corrade, group, millisecondsTimeout, _cancellationToken);
         switch (action)
         {
             case "add":
                 // The Allowed Groups' maximum for estates is 63.
-                if (Grid.Helpers.IsSecondLife(_corrade))
+                if (_corrade.IsSecondLife())
                 {
                     (bool success, ConcurrentBag<UUID> estateList)
                         = await RetrieveEstateList(_corrade, type, millisecondsTimeout);
@@ -154,12 +155,12 @@ public class SetEstateList : Command
     private async Task ModifyUserList(ScriptInput args, EstateListType type, string action, bool allEstates,
         int millisecondsTimeout)
     {
-        UUID agentUUID = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+        UUID agentUUID = await args.ResolveAgentUUID(_corrade, millisecondsTimeout, _cancellationToken);
         switch (action)
         {
             case "add":
                 // The Allowed Users' maximum for estates is 500.
-                if (Grid.Helpers.IsSecondLife(_corrade))
+                if (_corrade.IsSecondLife())
                 {
                     (bool success, ConcurrentBag<UUID> estateList) =
                         await RetrieveEstateList(_corrade, type, millisecondsTimeout);
@@ -180,12 +181,12 @@ public class SetEstateList : Command
     private async Task ModifyManagerList(ScriptInput args, EstateListType type, string action, bool allEstates,
         int millisecondsTimeout)
     {
-        UUID agentUUID = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+        UUID agentUUID = await args.ResolveAgentUUID(_corrade, millisecondsTimeout, _cancellationToken);
         switch (action)
         {
             case "add":
                 // The Managers' maximum for estates is 10.
-                if (Grid.Helpers.IsSecondLife(_corrade))
+                if (_corrade.IsSecondLife())
                 {
                     (bool success, ConcurrentBag<UUID> estateList)
                         = await RetrieveEstateList(_corrade, type, millisecondsTimeout);
@@ -206,12 +207,12 @@ public class SetEstateList : Command
     private async Task ModifyBanList(ScriptInput args, EstateListType type, string action, bool allEstates,
         int millisecondsTimeout)
     {
-        UUID agentUUID = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+        UUID agentUUID = await args.ResolveAgentUUID(_corrade, millisecondsTimeout, _cancellationToken);
         switch (action)
         {
             case "add":
                 // The Estate Bans maximum for estates is 500.
-                if (Grid.Helpers.IsSecondLife(_corrade))
+                if (_corrade.IsSecondLife())
                 {
                     (bool success, ConcurrentBag<UUID> estateList) =
                         await RetrieveEstateList(_corrade, type, millisecondsTimeout);

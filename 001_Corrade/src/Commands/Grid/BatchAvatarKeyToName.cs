@@ -43,13 +43,13 @@ public class BatchAvatarKeyToName : Command
     }
     
     public override string Name => nameof(BatchAvatarKeyToName).ToLowerInvariant();
-    public override IEnumerable<string> Permissions => [nameof(Configuration.Permissions.interact)];
+    public override IEnumerable<string> Permissions => ["interact"];
 
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
         int millisecondsTimeout)
     {
         // Without an avatars field the command yields nothing and reports no error.
-        if (!args.GetAs<CSV>("avatars", out var avatars))
+        if (!args.GetAs("avatars", out CSV avatars))
             yield break;
 
         // All keys go to the resolver in one call rather than one lookup per key.

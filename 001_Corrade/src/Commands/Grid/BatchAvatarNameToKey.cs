@@ -40,20 +40,20 @@ public class BatchAvatarNameToKey : Command
     }
     
     public override string Name => nameof(BatchAvatarNameToKey).ToLowerInvariant();
-    public override IEnumerable<string> Permissions => [nameof(Configuration.Permissions.interact)];
+    public override IEnumerable<string> Permissions => ["interact"];
 
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
         int millisecondsTimeout)
     {
         // Load the avatar name from the message.
-        if (!args.GetAs<CSV>("avatars", out var avatars))
+        if (!args.GetAs("avatars", out CSV avatars))
             avatars = new CSV();
 
         // With no avatars field the list is empty and nothing is yielded.
         foreach (var avatar in avatars)
         {
             // Entries that do not split into a first and last name are skipped silently.
-            if (!Helpers.TryGetFullName(avatar, out var fullName))
+            if (!avatar.TryGetFullName(out var fullName))
                 continue;
 
             // Names are resolved and awaited one at a time, so total time grows with list length.

@@ -53,7 +53,7 @@ namespace Corrade.Commands.Grid
 
         public override IEnumerable<string> Permissions
         {
-            get { return [nameof(CorradeConfiguration.Permissions.Interact).ToLowerInvariant()]; }
+            get { return ["interact"]; }
         }
 
         protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
@@ -67,7 +67,7 @@ namespace Corrade.Commands.Grid
             }
 
             var names = await Resolvers.GroupUUIDToName(_corrade, millisecondsTimeout,
-                groups.Select(g => (UUID)g),
+                groups.Select(g => (OpenMetaverse.UUID)g),
                 _cancellationToken).ConfigureAwait(false);
 
             // Each pair is written as two consecutive entries, key first and then name.

@@ -49,7 +49,7 @@ namespace Corrade.Commands.Grid
 
         public override IEnumerable<string> Permissions
         {
-            get { return [nameof(CorradeConfiguration.Permissions.Interact).ToLowerInvariant()]; }
+            get { return ["interact"]; }
         }
 
         protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,

@@ -82,17 +82,17 @@ public class DirectoryQuery : Command
         _configuration = (CorradeConfiguration.CorradeConfiguration)sender;
     }
 
-    private OpenMetaverse.Types.UUID SearchPlace(string name, int index)
+    private OpenMetaverse.UUID SearchPlace(string name, int index)
     {
         return _corrade.Directory.StartDirPlacesSearch(name, index);
     }
 
-    private OpenMetaverse.Types.UUID SearchPeople(string name, int index)
+    private OpenMetaverse.UUID SearchPeople(string name, int index)
     {
         return _corrade.Directory.StartPeopleSearch(name, index);
     }
 
-    private OpenMetaverse.Types.UUID SearchLand(ScriptInput args, int millisecondsTimeout)
+    private OpenMetaverse.UUID SearchLand(ScriptInput args, int millisecondsTimeout)
     {
         // The throttle is checked only on Second Life, so other grids never get SearchThrottled
         // here.
@@ -121,17 +121,17 @@ public class DirectoryQuery : Command
             (int)(page == 0 ? page * 100 : page * 100 + 1));
     }
 
-    private OpenMetaverse.Types.UUID SearchGroup(string name, int index)
+    private OpenMetaverse.UUID SearchGroup(string name, int index)
     {
         return _corrade.Directory.StartGroupSearch(name, index);
     }
 
-    private OpenMetaverse.Types.UUID SearchEvent(string name, int index)
+    private OpenMetaverse.UUID SearchEvent(string name, int index)
     {
         return _corrade.Directory.StartEventsSearch(name, (uint)index);
     }
 
-    private OpenMetaverse.Types.UUID SearchClassified(string name)
+    private OpenMetaverse.UUID SearchClassified(string name)
     {
         return _corrade.Directory.StartClassifiedSearch(name);
     }

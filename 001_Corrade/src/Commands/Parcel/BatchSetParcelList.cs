@@ -58,7 +58,7 @@ namespace Corrade.Commands.Parcel
             base.Dispose(disposing);
         }
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
         {
             // parcel position if specified
@@ -69,7 +69,7 @@ namespace Corrade.Commands.Parcel
                 position = _corrade.Self.SimPosition;
             }
             // The simulator where to get the parcel information from
-            Simulator simulator;
+            OpenMetaverse.Simulator simulator;
             if (!args.GetAs("region", out string region))
             {
                 simulator = _corrade.Network.CurrentSim;
@@ -192,7 +192,7 @@ namespace Corrade.Commands.Parcel
                 {
                     // Input that is neither a key nor a first and last name is skipped silently,
                     // as is a name that cannot be resolved to an agent.
-                    if (!Grid.Helpers.TryGetFullName(avatar, out (string firstName, string lastName) agentFullName))
+                    if (!avatar.TryGetFullName(out (string firstName, string lastName) agentFullName))
                         continue;
                     (bool resolved, UUID resolvedUUID) =
                         await Resolvers.AgentNameToUUID(_corrade, agentFullName.firstName,

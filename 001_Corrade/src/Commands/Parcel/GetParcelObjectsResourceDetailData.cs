@@ -42,7 +42,7 @@ public class GetParcelObjectsResourceDetailData : Command
 
     public override IEnumerable<string> Permissions => ["land"];
 
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
         int millisecondsTimeout)
     {
         // When no position is given, the agent's own position in its current region is used.

@@ -38,7 +38,7 @@ public class GetRemoteParcelInfoData : Command
 
     public override IEnumerable<string> Permissions => ["land"];
 
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
         int millisecondsTimeout)
     {
         // The agent's global position is held as doubles and is narrowed to float here.
@@ -49,7 +49,7 @@ public class GetRemoteParcelInfoData : Command
         var simPosition = Vector3.Zero;
         // Only X and Y are written, so simPosition.Z stays 0. For example, a global X of 256300
         // gives a region origin of 256256 and a local X of 44.
-        var regionHandle = Helpers.GlobalPosToRegionHandle(global.X, global.Y, ref simPosition.X, ref simPosition.Y);
+        var regionHandle = OpenMetaverse.Helpers.GlobalPosToRegionHandle(global.X, global.Y, out simPosition.X, out simPosition.Y);
         // A zero handle is treated as no region.
         if (regionHandle.Equals(0))
             throw new CommandException(Error.RegionNotFound);

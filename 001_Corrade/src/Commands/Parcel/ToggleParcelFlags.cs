@@ -50,7 +50,7 @@ namespace Corrade.Commands.Parcel
 
         public override IEnumerable<string> Permissions => ["land"];
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
         {
             // Check if a position was passed and get that position or use the agent's position.
@@ -60,7 +60,7 @@ namespace Corrade.Commands.Parcel
 
 
             // Check if a region was passed and try to get the region.
-            Simulator sim = _corrade.Network.CurrentSim;
+            var sim = _corrade.Network.CurrentSim;
             // A region name that matches no connected simulator leaves sim null, so the command
             // fails rather than falling back to the current region.
             if (args.GetAs("region", out string region))

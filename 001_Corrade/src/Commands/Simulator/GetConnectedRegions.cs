@@ -17,7 +17,7 @@ public class GetConnectedRegions : Command
     private readonly CancellationToken _cancellationToken;
     private readonly Corrade _corrade;
     private CorradeConfiguration.CorradeConfiguration _configuration;
-    private Logging _log;
+    private Logging.Log _log;
 
     public GetConnectedRegions()
     {
@@ -26,7 +26,7 @@ public class GetConnectedRegions : Command
     public GetConnectedRegions(
         Corrade corrade,
         CorradeConfiguration.CorradeConfiguration configuration,
-        Logging log,
+        Logging.Log log,
         CancellationToken cancellationToken) : base(corrade, configuration, log, cancellationToken)
     {
         _corrade = corrade;
@@ -52,7 +52,7 @@ public class GetConnectedRegions : Command
 
     public override string Name => nameof(GetConnectedRegions).ToLowerInvariant();
 
-    public override IEnumerable<string> Permissions => new[] { nameof(Configuration.RestrictedPermissions.land) };
+    public override IEnumerable<string> Permissions => new[] { "land" };
 
     protected override async IAsyncEnumerable<string> ExecuteCommand(Group group,
         ScriptInput args, int millisecondsTimeout)

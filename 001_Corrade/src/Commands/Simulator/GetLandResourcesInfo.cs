@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Corrade.Serialization;
 using CorradeConfiguration;
 using OpenMetaverse.Messages;
-using Parcel = Corrade.Support.Parcel;
 using Group = CorradeConfiguration.Group;
 using Logging = Corrade.Logging.Log;
 
@@ -18,7 +17,7 @@ public class GetLandResourcesInfo : Command
     private readonly CancellationToken _cancellationToken;
     private readonly Corrade _corrade;
     private CorradeConfiguration.CorradeConfiguration _configuration;
-    private Logging _log;
+    private Logging.Log _log;
 
     public GetLandResourcesInfo()
     {
@@ -27,7 +26,7 @@ public class GetLandResourcesInfo : Command
     public GetLandResourcesInfo(
         Corrade corrade,
         CorradeConfiguration.CorradeConfiguration configuration,
-        Logging log,
+        Logging.Log log,
         CancellationToken cancellationToken) : base(corrade, configuration, log, cancellationToken)
     {
         _corrade = corrade;
@@ -50,7 +49,7 @@ public class GetLandResourcesInfo : Command
 
     public override string Name => nameof(GetLandResourcesInfo).ToLowerInvariant();
 
-    public override IEnumerable<string> Permissions => new[] { nameof(Configuration.RestrictedPermissions.land) };
+    public override IEnumerable<string> Permissions => new[] { "land" };
 
     protected override async IAsyncEnumerable<string> ExecuteCommand(Group group,
         ScriptInput args, int millisecondsTimeout)
@@ -61,7 +60,7 @@ public class GetLandResourcesInfo : Command
         var currentSim = _corrade.Network.CurrentSim;
         // A named region overrides the current one. The match ignores case, and an unknown name
         // leaves null, which is reported as region not found.
-        if (args.GetAs(nameof(Parcel.region), out string region))
+        if (args.GetAs("region", out string region))
         {
             currentSim = _corrade.Network.Simulators
                 .FirstOrDefault(o => string.Equals(o.Name, region, StringComparison.OrdinalIgnoreCase));
@@ -73,7 +72,7 @@ public class GetLandResourcesInfo : Command
         }
 
         // Get the position or use own.
-        if (!args.GetAs(nameof(Parcel.position), out OpenMetaverse.Types.Vector3 position))
+        if (!args.GetAs("position", out OpenMetaverse.Vector3 position))
         {
             // The fallback is the bot's own position within its current region.
             position = _corrade.Self.SimPosition;

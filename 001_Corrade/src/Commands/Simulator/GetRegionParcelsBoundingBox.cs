@@ -82,7 +82,7 @@ public class GetRegionParcelsBoundingBox : Command
 
         // Each parcel yields two lines, the minimum corner and then the maximum, so callers must
         // read results in pairs. A region with no parcels yields nothing.
-        foreach ((int _, Parcel parcel) in sim.Parcels.Copy())
+        foreach ((int _, OpenMetaverse.Parcel parcel) in sim.Parcels.Copy())
         {
             yield return parcel.AABBMin.ToString();
             yield return parcel.AABBMax.ToString();

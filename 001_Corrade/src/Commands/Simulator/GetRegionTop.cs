@@ -5,7 +5,9 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Corrade.Grid;
 using Corrade.Logging;
+using Corrade.Serialization;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 
@@ -151,7 +153,7 @@ public class GetRegionTop : Command
         Corrade corrade, OpenMetaverse.Simulator simulator, int millisecondsTimeout)
     {
         (bool success, IDictionary<UUID, EstateTask> tasks) =
-            await Grid.Services.GetTopColliders(corrade, millisecondsTimeout, _cancellationToken);
+            await corrade.GetTopColliders( millisecondsTimeout, _cancellationToken);
 
         if (!success)
         {
@@ -181,7 +183,7 @@ public class GetRegionTop : Command
         Corrade corrade, OpenMetaverse.Simulator simulator, int millisecondsTimeout)
     {
         (bool success, IDictionary<UUID, EstateTask> tasks) =
-            await Grid.Services.GetTopScripts(corrade, millisecondsTimeout, _cancellationToken);
+            await corrade.GetTopScripts( millisecondsTimeout, _cancellationToken);
 
         if (!success)
         {

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Corrade.Constants;
 using Corrade.Serialization;
 using CorradeConfiguration;
+using Corrade.Grid;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 
@@ -49,12 +50,12 @@ namespace Corrade.Commands.Simulator
             get { return ["land"]; }
         }
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args, int millisecondsTimeout)
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
         {
-            var agentUUID = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+            var agentUUID = await args.ResolveAgentUUID(_corrade, millisecondsTimeout, _cancellationToken);
             var simulator = _corrade.Network.CurrentSim;
             var region = string.Empty;
-            switch (args.GetAs<string>("region", out region))
+            switch (args.GetAs("region", out region))
             {
                 case true:
                     simulator = _corrade.Network.Simulators.FirstOrDefault(sim =>
@@ -88,18 +89,18 @@ namespace Corrade.Commands.Simulator
             _configuration = (CorradeConfiguration.CorradeConfiguration)sender;
 
         private async Task ReturnParcelPrimitives(UUID agentUUID,
-            OpenMetaverse.Simulator simulator, Group group, ScriptInput args, int millisecondsTimeout)
+            OpenMetaverse.Simulator simulator, CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
         {
             // Get the appropriate parcel.
-            var parcels = new List<Parcel>();
+            var parcels = new List<OpenMetaverse.Parcel>();
             // Without a "position", every parcel in the region is fetched and targeted; with one,
             // only the parcel under that point is.
-            switch (args.GetAs<Vector3>("position", out var position))
+            switch (args.GetAs("position", out Vector3 position))
             {
                 case false:
                     // The region's parcel list is only filled by this request; reading it before
                     // the request succeeds could target a partial or stale set.
-                    if (!await Grid.Services.RequestAllSimParcels(_corrade, simulator, millisecondsTimeout,
+                    if (!await _corrade.RequestAllSimParcels(simulator, millisecondsTimeout,
                             _cancellationToken))
                     {
                         throw new CommandException(Error.TimeoutGettingParcels);
@@ -111,7 +112,7 @@ namespace Corrade.Commands.Simulator
                     break;
 
                 default:
-                    var (success, primitive) = await Grid.Services.GetParcelAtPosition(_corrade, simulator, position,
+                    var (success, primitive) = await _corrade.GetParcelAtPosition(simulator, position,
                         millisecondsTimeout, _cancellationToken);
 
                     if (!success)
@@ -135,7 +136,7 @@ namespace Corrade.Commands.Simulator
             switch (simulator.IsEstateManager)
             {
                 case false:
-                    var groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group,
+                    var groupUUID = await args.ResolveTargetGroup(_corrade, group,
                         millisecondsTimeout, _cancellationToken);
                     // Group powers are checked only when some targeted parcel is not owned by this
                     // agent; parcels it owns need none.
@@ -150,7 +151,7 @@ namespace Corrade.Commands.Simulator
                                 ObjectReturnType.Other => (ulong)GroupPowers.ReturnNonGroup,
                                 _ => 0UL
                             };
-                            if (!await Grid.Services.HaveGroupPowers(_corrade, groupUUID, (GroupPowers)powers,
+                            if (!await _corrade.HaveGroupPowers(groupUUID, (GroupPowers)powers,
                                     millisecondsTimeout, _cancellationToken))
                             {
                                 {

@@ -94,7 +94,7 @@ namespace Corrade.Commands.Simulator
 
         public override IEnumerable<string> Permissions => new[] {"land"};
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
             ScriptInput args, int millisecondsTimeout)
         {
             // Being either an estate manager or the region owner is enough. The check runs before

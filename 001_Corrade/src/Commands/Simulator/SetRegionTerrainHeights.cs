@@ -17,7 +17,7 @@ namespace Corrade.Commands.Simulator
         private readonly CancellationToken _cancellationToken;
         private readonly Corrade _corrade;
         private CorradeConfiguration.CorradeConfiguration _configuration;
-        private Corrade.Logging.Log _log;
+        private Logging.Log _log;
 
         public SetRegionTerrainHeights()
         {
@@ -25,7 +25,7 @@ namespace Corrade.Commands.Simulator
 
         public SetRegionTerrainHeights(Corrade corrade,
             CorradeConfiguration.CorradeConfiguration configuration,
-            Corrade.Logging.Log log,
+            Logging.Log log,
             CancellationToken cancellationToken) : base(
             corrade, configuration, log, cancellationToken)
         {
@@ -101,7 +101,7 @@ namespace Corrade.Commands.Simulator
                 // on any host locale.
                 setHeights[o] = !string.IsNullOrEmpty(data.ElementAtOrDefault(o)) &&
                                 float.TryParse(dataList[o],
-                                    System.Globalization.NumberStyles.Float, Utils.EnUsCulture, out float value)
+                                    System.Globalization.NumberStyles.Float, OpenMetaverse.Types.Utils.EnUsCulture, out float value)
                     ? value
                     : simHeights[o];
             });

@@ -57,7 +57,7 @@ public class GetAvatarPositions : Command
         _configuration = (CorradeConfiguration.CorradeConfiguration)sender;
     }
 
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, Serialization.ScriptInput args,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, Serialization.ScriptInput args,
         int millisecondsTimeout)
     {
         // With no position given, the bot's own position is used, so the parcel listing covers the
@@ -109,7 +109,7 @@ public class GetAvatarPositions : Command
                 continue;
             yield return name;
             yield return (string)key;
-            yield return (string)value;
+            yield return value.ToString();
         }
     }
 
@@ -140,7 +140,7 @@ public class GetAvatarPositions : Command
                 continue;
             yield return name;
             yield return (string)key;
-            yield return (string)value;
+            yield return value.ToString();
         }
     }
 }

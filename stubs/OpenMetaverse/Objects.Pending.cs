@@ -1,0 +1,38 @@
+// Part of the stand-in for the OpenMetaverse library: the object manager (Objects), which adds
+// objects to the stand-in grid's world.
+// pending: owned by issue 8
+using System.Linq;
+using OpenMetaverse.StandIn;
+
+namespace OpenMetaverse
+{
+    public partial class ObjectManager(GridClient client) : StandInManager(client)
+    {
+        /// <summary>
+        /// Plants a tree owned by the agent, set to the group, where the agent may build.
+        /// </summary>
+        public void AddTree(Simulator simulator, Vector3 scale, Quaternion rotation, Vector3 position, Tree treeType,
+            UUID groupOwner, bool newTree)
+        {
+            Reply(() =>
+            {
+                if (simulator.Region.ParcelAt(position) is not { } land ||
+                    !World.MayManage(simulator.Region, land, Agent.Key) &&
+                    (land.Flags & ParcelFlags.CreateObjects) == 0 &&
+                    ((land.Flags & ParcelFlags.CreateGroupObjects) == 0 || land.GroupKey != groupOwner))
+                    return;
+                World.Objects.Add(new WorldObject
+                {
+                    ID = UUID.Random().ToString(), Name = treeType.ToString(), Owner = Agent.ID,
+                    Group = groupOwner.ToString(), Region = simulator.Name, Position = position
+                });
+            });
+        }
+    }
+
+    public partial class GridClient
+    {
+        private ObjectManager _objects;
+        public ObjectManager Objects => _objects ??= new ObjectManager(this);
+    }
+}
