@@ -34,8 +34,17 @@ public static class Start
     /// </summary>
     public static string Directory(string password, out int httpPort) => Directory(password, out httpPort, out _);
 
-    public static string Directory(string password, out int httpPort, out int gridPort)
+    public static string Directory(string password, out int httpPort, out int gridPort) =>
+        Directory(password, out httpPort, out gridPort, out _);
+
+    /// <summary>
+    /// The same, with Nucleus on a free loopback port and the code word "codeword".
+    /// </summary>
+    public static string Directory(string password, out int httpPort, out int gridPort, out int nucleusPort)
     {
+        // The logs of a program that ran before are cleared, so a wait sees only the next one's.
+        foreach (var memory in LogManager.GetRepository(typeof(Program).Assembly).GetAppenders().OfType<MemoryAppender>())
+            memory.Clear();
         var directory = Path.Combine(Path.GetTempPath(), "corrade-tests", Guid.NewGuid().ToString("N"));
         System.IO.Directory.CreateDirectory(Path.Combine(directory, "Cache"));
         foreach (var schema in new[] { "CorradeConfiguration.xsd", "Nucleus.xsd" })
@@ -50,6 +59,10 @@ public static class Start
             .Replace("http://127.0.0.1:8002/", $"http://127.0.0.1:{gridPort}/")
             .Replace("http://127.0.0.1:8080/", $"http://127.0.0.1:{httpPort}/");
         File.WriteAllText(Path.Combine(directory, "CorradeConfiguration.xml"), configuration);
+        nucleusPort = FreePort();
+        File.WriteAllText(Path.Combine(directory, "NucleusConfiguration.xml"),
+            "<Configuration xmlns=\"urn:corrade-nucleus-schema\">" +
+            $"<Prefix>http://127.0.0.1:{nucleusPort}/</Prefix><Enabled>true</Enabled><CodeWord>codeword</CodeWord></Configuration>");
         return directory;
     }
 
