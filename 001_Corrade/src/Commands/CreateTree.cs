@@ -60,7 +60,8 @@ namespace Corrade.Commands
                 // The target group may differ from the calling group; it is used both in the
                 // permission check and as the group passed when the tree is added.
                 var targetGroupUUID
-                    = await args.ResolveTargetGroup(
+                    = await Grid.Helpers.ResolveTargetGroup(
+                        args,
                         _corrade,
                         group,
                         millisecondsTimeout,

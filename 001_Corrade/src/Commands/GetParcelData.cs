@@ -77,7 +77,7 @@ namespace Corrade.Commands
                     throw new CommandException(Error.RegionNotFound);
                 }
 
-                var data = await _corrade.GetParcelAtPosition(simulator, position, millisecondsTimeout,
+                var data = await Grid.Services.GetParcelAtPosition(_corrade, simulator, position, millisecondsTimeout,
                     _cancellationToken);
                 // Item1 reports whether a parcel was found; Item2 is only read after that check
                 // succeeds.

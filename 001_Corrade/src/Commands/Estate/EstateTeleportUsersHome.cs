@@ -85,7 +85,7 @@ namespace Corrade.Commands.Estate
                 }
 
                 // Resolve the avatar.
-                if (!name.TryGetFullName(out (string, string) fullName))
+                if (!Grid.Helpers.TryGetFullName(name, out (string, string) fullName))
                 {
                     // A name not in first-and-last form cannot be looked up, so it is reported as
                     // unresolved.

@@ -107,12 +107,12 @@ public class GetEstateBanList : Command
             {
                 result.Add((string)blockedAgent.AgentID);
                 if (!resolvedBannedAgents.TryGetValue(blockedAgent.AgentID, out var blockedAgentName) ||
-                    !blockedAgentName.TryGetFullName(out var blockedAgentFirstLast))
+                    !Grid.Helpers.TryGetFullName(blockedAgentName, out var blockedAgentFirstLast))
                     blockedAgentFirstLast = (string.Empty, string.Empty);
                 result.Add($"{blockedAgentFirstLast.Item1} {blockedAgentFirstLast.Item2}");
                 result.Add((string)blockedAgent.BanningID);
                 if (!resolvedBanningAgents.TryGetValue(blockedAgent.BanningID, out var banningAgentName) ||
-                    !banningAgentName.TryGetFullName(out var banningAgentFirstLast))
+                    !Grid.Helpers.TryGetFullName(banningAgentName, out var banningAgentFirstLast))
                     banningAgentFirstLast = (string.Empty, string.Empty);
                 result.Add($"{banningAgentFirstLast.Item1} {banningAgentFirstLast.Item2}");
                 result.Add(blockedAgent.BanDate.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ"));

@@ -79,7 +79,7 @@ public class GetEstateInfoData : Command
             throw new CommandException(Error.NoEstatePowersForCommand);
         }
 
-        var sim = _corrade.Network.CurrentSim;
+        OpenMetaverse.Simulator? sim = _corrade.Network.CurrentSim;
         if (args.GetAs("region", out string? region))
         {
             // Region names match without regard to case; an unknown name gives null and so

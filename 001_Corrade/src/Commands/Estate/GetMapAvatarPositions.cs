@@ -58,7 +58,7 @@ public class GetMapAvatarPositions : Command
             // With no region argument, the current simulator's name is resolved.
             regionText = _corrade.Network.CurrentSim.Name;
         }
-        var results = await _corrade.RegionNameToHandle(regionText, millisecondsTimeout, _cancellationToken);
+        var results = await Grid.Resolvers.RegionNameToHandle(_corrade, regionText, millisecondsTimeout, _cancellationToken);
         if (!results.Item1)
         {
             throw new CommandException(Error.RegionNotFound);

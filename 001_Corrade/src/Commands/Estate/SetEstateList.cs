@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
-using Corrade.Grid;
 using Corrade.Logging;
 using Corrade.Serialization;
 using CorradeConfiguration;
@@ -124,12 +123,12 @@ public class SetEstateList : Command
     {
         // The group is resolved before the action is looked at, so a target that cannot be
         // resolved fails both add and remove.
-        UUID groupUUID = await args.ResolveTargetGroup(_corrade, group, millisecondsTimeout, _cancellationToken);
+        UUID groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
         switch (action)
         {
             case "add":
                 // The Allowed Groups' maximum for estates is 63.
-                if (_corrade.IsSecondLife())
+                if (Grid.Helpers.IsSecondLife(_corrade))
                 {
                     (bool success, ConcurrentBag<UUID> estateList)
                         = await RetrieveEstateList(_corrade, type, millisecondsTimeout);
@@ -155,12 +154,12 @@ public class SetEstateList : Command
     private async Task ModifyUserList(ScriptInput args, EstateListType type, string action, bool allEstates,
         int millisecondsTimeout)
     {
-        UUID agentUUID = await args.ResolveAgentUUID(_corrade, millisecondsTimeout, _cancellationToken);
+        UUID agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
         switch (action)
         {
             case "add":
                 // The Allowed Users' maximum for estates is 500.
-                if (_corrade.IsSecondLife())
+                if (Grid.Helpers.IsSecondLife(_corrade))
                 {
                     (bool success, ConcurrentBag<UUID> estateList) =
                         await RetrieveEstateList(_corrade, type, millisecondsTimeout);
@@ -181,12 +180,12 @@ public class SetEstateList : Command
     private async Task ModifyManagerList(ScriptInput args, EstateListType type, string action, bool allEstates,
         int millisecondsTimeout)
     {
-        UUID agentUUID = await args.ResolveAgentUUID(_corrade, millisecondsTimeout, _cancellationToken);
+        UUID agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
         switch (action)
         {
             case "add":
                 // The Managers' maximum for estates is 10.
-                if (_corrade.IsSecondLife())
+                if (Grid.Helpers.IsSecondLife(_corrade))
                 {
                     (bool success, ConcurrentBag<UUID> estateList)
                         = await RetrieveEstateList(_corrade, type, millisecondsTimeout);
@@ -207,12 +206,12 @@ public class SetEstateList : Command
     private async Task ModifyBanList(ScriptInput args, EstateListType type, string action, bool allEstates,
         int millisecondsTimeout)
     {
-        UUID agentUUID = await args.ResolveAgentUUID(_corrade, millisecondsTimeout, _cancellationToken);
+        UUID agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
         switch (action)
         {
             case "add":
                 // The Estate Bans maximum for estates is 500.
-                if (_corrade.IsSecondLife())
+                if (Grid.Helpers.IsSecondLife(_corrade))
                 {
                     (bool success, ConcurrentBag<UUID> estateList) =
                         await RetrieveEstateList(_corrade, type, millisecondsTimeout);

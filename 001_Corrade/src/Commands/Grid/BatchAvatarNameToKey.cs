@@ -53,7 +53,7 @@ public class BatchAvatarNameToKey : Command
         foreach (var avatar in avatars)
         {
             // Entries that do not split into a first and last name are skipped silently.
-            if (!avatar.TryGetFullName(out var fullName))
+            if (!Grid.Helpers.TryGetFullName(avatar, out var fullName))
                 continue;
 
             // Names are resolved and awaited one at a time, so total time grows with list length.

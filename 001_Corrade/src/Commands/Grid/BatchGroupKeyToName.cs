@@ -49,7 +49,7 @@ namespace Corrade.Commands.GridCommands
             base.Dispose(disposing);
         }
 
-        public override string Name => nameof(Commands.Grid.BatchGroupKeyToName).ToLowerInvariant();
+        public override string Name => nameof(BatchGroupKeyToName).ToLowerInvariant();
 
         public override IEnumerable<string> Permissions
         {

@@ -45,7 +45,7 @@ namespace Corrade.Commands.GridCommands
             base.Dispose(disposing);
         }
 
-        public override string Name => nameof(Commands.Grid.BatchGroupNameToKey).ToLowerInvariant();
+        public override string Name => nameof(BatchGroupNameToKey).ToLowerInvariant();
 
         public override IEnumerable<string> Permissions
         {

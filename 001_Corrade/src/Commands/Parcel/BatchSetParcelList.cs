@@ -192,7 +192,7 @@ namespace Corrade.Commands.Parcel
                 {
                     // Input that is neither a key nor a first and last name is skipped silently,
                     // as is a name that cannot be resolved to an agent.
-                    if (!avatar.TryGetFullName(out (string firstName, string lastName) agentFullName))
+                    if (!Grid.Helpers.TryGetFullName(avatar, out (string firstName, string lastName) agentFullName))
                         continue;
                     (bool resolved, UUID resolvedUUID) =
                         await Resolvers.AgentNameToUUID(_corrade, agentFullName.firstName,

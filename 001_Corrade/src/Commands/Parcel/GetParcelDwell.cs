@@ -66,7 +66,7 @@ namespace Corrade.Commands.Parcel
                 position = _corrade.Self.SimPosition;
             }
 
-            var sim = _corrade.Network.CurrentSim;
+            OpenMetaverse.Simulator sim = _corrade.Network.CurrentSim;
             if (args.GetAs("region", out string region))
             {
                 // Only connected simulators are searched, by case-insensitive name; no match
@@ -80,8 +80,8 @@ namespace Corrade.Commands.Parcel
                 throw new CommandException(Error.RegionNotFound);
             }
 
-            var result = await _corrade.GetParcelAtPosition(
-                sim, position, millisecondsTimeout,
+            var result = await Grid.Services.GetParcelAtPosition(
+                _corrade, sim, position, millisecondsTimeout,
                 _cancellationToken);
 
             if (!result.Item1)
@@ -91,8 +91,8 @@ namespace Corrade.Commands.Parcel
 
             // Parcel local IDs are per simulator, so the dwell lookup must use the same sim the
             // parcel came from.
-            var dwellResult = await _corrade.GetParcelDwell(
-                sim, result.Item2.LocalID, millisecondsTimeout,
+            var dwellResult = await Grid.Services.GetParcelDwell(
+                _corrade, sim, result.Item2.LocalID, millisecondsTimeout,
                 _cancellationToken);
 
             if (!dwellResult.Item1)

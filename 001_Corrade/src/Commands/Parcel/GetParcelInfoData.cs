@@ -67,7 +67,7 @@ namespace Corrade.Commands.Parcel
                 throw new CommandException(Error.NoParcelUUIDProvided);
             }
 
-            var parcelInfo = await global::Corrade.Grid.Services.GetParcelInfo(_corrade, parcel, millisecondsTimeout, _cancellationToken);
+            var parcelInfo = await Grid.Services.GetParcelInfo(_corrade, parcel, millisecondsTimeout, _cancellationToken);
             // Item1 is the success flag and Item2 the parcel data. Item2 is only read after
             // success is confirmed.
             if (!parcelInfo.Item1)

@@ -129,7 +129,7 @@ namespace Corrade.Commands.Parcel
 
             // Balance is refreshed and compared only on Second Life; on other grids the price is
             // not checked against funds before buying.
-            if (_corrade.IsSecondLife())
+            if (Grid.Helpers.IsSecondLife(_corrade))
             {
                 // Update the balance to be up to date.
                 if (!await Services.UpdateBalance(_corrade, millisecondsTimeout, _cancellationToken))

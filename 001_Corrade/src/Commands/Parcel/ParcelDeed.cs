@@ -54,7 +54,7 @@ namespace Corrade.Commands.Parcel
         {
             // The deed target may differ from the calling group, so every power check below is
             // made against the resolved target.
-            var targetGroup = await args.ResolveTargetGroup(_corrade, group, millisecondsTimeout,
+            var targetGroup = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
                 _cancellationToken);
 
             // Get the parcel position or use the position of the avatar.

@@ -60,7 +60,7 @@ namespace Corrade.Commands.Parcel
 
 
             // Check if a region was passed and try to get the region.
-            var sim = _corrade.Network.CurrentSim;
+            OpenMetaverse.Simulator sim = _corrade.Network.CurrentSim;
             // A region name that matches no connected simulator leaves sim null, so the command
             // fails rather than falling back to the current region.
             if (args.GetAs("region", out string region))

@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Corrade.Grid;
 using Corrade.Logging;
 using Corrade.Serialization;
 using OpenMetaverse;
@@ -153,7 +152,7 @@ public class GetRegionTop : Command
         Corrade corrade, OpenMetaverse.Simulator simulator, int millisecondsTimeout)
     {
         (bool success, IDictionary<UUID, EstateTask> tasks) =
-            await corrade.GetTopColliders( millisecondsTimeout, _cancellationToken);
+            await Grid.Services.GetTopColliders(corrade, millisecondsTimeout, _cancellationToken);
 
         if (!success)
         {
@@ -183,7 +182,7 @@ public class GetRegionTop : Command
         Corrade corrade, OpenMetaverse.Simulator simulator, int millisecondsTimeout)
     {
         (bool success, IDictionary<UUID, EstateTask> tasks) =
-            await corrade.GetTopScripts( millisecondsTimeout, _cancellationToken);
+            await Grid.Services.GetTopScripts(corrade, millisecondsTimeout, _cancellationToken);
 
         if (!success)
         {

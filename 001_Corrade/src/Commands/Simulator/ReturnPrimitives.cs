@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Corrade.Constants;
 using Corrade.Serialization;
 using CorradeConfiguration;
-using Corrade.Grid;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 
@@ -52,7 +51,7 @@ namespace Corrade.Commands.Simulator
 
         protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
         {
-            var agentUUID = await args.ResolveAgentUUID(_corrade, millisecondsTimeout, _cancellationToken);
+            var agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
             var simulator = _corrade.Network.CurrentSim;
             var region = string.Empty;
             switch (args.GetAs("region", out region))
@@ -100,7 +99,7 @@ namespace Corrade.Commands.Simulator
                 case false:
                     // The region's parcel list is only filled by this request; reading it before
                     // the request succeeds could target a partial or stale set.
-                    if (!await _corrade.RequestAllSimParcels(simulator, millisecondsTimeout,
+                    if (!await Grid.Services.RequestAllSimParcels(_corrade, simulator, millisecondsTimeout,
                             _cancellationToken))
                     {
                         throw new CommandException(Error.TimeoutGettingParcels);
@@ -112,7 +111,7 @@ namespace Corrade.Commands.Simulator
                     break;
 
                 default:
-                    var (success, primitive) = await _corrade.GetParcelAtPosition(simulator, position,
+                    var (success, primitive) = await Grid.Services.GetParcelAtPosition(_corrade, simulator, position,
                         millisecondsTimeout, _cancellationToken);
 
                     if (!success)
@@ -136,7 +135,7 @@ namespace Corrade.Commands.Simulator
             switch (simulator.IsEstateManager)
             {
                 case false:
-                    var groupUUID = await args.ResolveTargetGroup(_corrade, group,
+                    var groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group,
                         millisecondsTimeout, _cancellationToken);
                     // Group powers are checked only when some targeted parcel is not owned by this
                     // agent; parcels it owns need none.
@@ -151,7 +150,7 @@ namespace Corrade.Commands.Simulator
                                 ObjectReturnType.Other => (ulong)GroupPowers.ReturnNonGroup,
                                 _ => 0UL
                             };
-                            if (!await _corrade.HaveGroupPowers(groupUUID, (GroupPowers)powers,
+                            if (!await Grid.Services.HaveGroupPowers(_corrade, groupUUID, (GroupPowers)powers,
                                     millisecondsTimeout, _cancellationToken))
                             {
                                 {
