@@ -1,5 +1,5 @@
 // Part of the stand-in for the OpenMetaverse library: the directory's searches of places, land,
-// events and classifieds, and event details, answered from the stand-in grid's world.
+// events and the agents' classifieds, and event details, answered from the stand-in grid's world.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -91,8 +91,6 @@ namespace OpenMetaverse
             public UUID ID;
             public string Name;
             public int Price;
-            public DateTime CreationDate;
-            public DateTime ExpirationDate;
         }
 
         public struct EventInfo
@@ -176,13 +174,10 @@ namespace OpenMetaverse
         public UUID StartClassifiedSearch(string searchText)
         {
             var queryID = UUID.Random();
-            Reply(() => DirClassifiedsReply?.Invoke(this, new DirClassifiedsReplyEventArgs(queryID, World.Classifieds
+            Reply(() => DirClassifiedsReply?.Invoke(this, new DirClassifiedsReplyEventArgs(queryID, World.Agents
+                .SelectMany(agent => agent.Classifieds)
                 .Where(c => Matches(c.Name, searchText ?? string.Empty))
-                .Select(c => new Classified
-                {
-                    ID = c.Key, Name = c.Name, Price = c.Price, CreationDate = c.Created,
-                    ExpirationDate = c.Created.AddDays(7)
-                }).ToList())));
+                .Select(c => new Classified { ID = c.Key, Name = c.Name, Price = c.Price }).ToList())));
             return queryID;
         }
 

@@ -157,6 +157,22 @@ namespace OpenMetaverse
         private WorldRegion Region => Client.Network.CurrentSim.Region;
 
         /// <summary>
+        /// Sends a message to every other agent in the agent's region.
+        /// </summary>
+        public void SimulatorMessage(string message)
+        {
+            Send(message, region => region == Region);
+        }
+
+        /// <summary>
+        /// Sends a message to every other agent in the regions of the estate, for an estate manager.
+        /// </summary>
+        public void EstateMessage(string message)
+        {
+            Manage(estate => Send(message, region => region.Estate == estate.Name));
+        }
+
+        /// <summary>
         /// Sends the estate's settings, then its bans, allowed users, allowed groups and managers.
         /// </summary>
         public void RequestInfo()
@@ -221,7 +237,7 @@ namespace OpenMetaverse
             Change(allEstates, estate =>
             {
                 if (estate.Bans.Any(ban => ban.Key == userID)) return;
-                estate.Bans.Add(new WorldBan { ID = userID.ToString(), Banner = Agent.ID, Time = DateTime.UtcNow });
+                estate.Bans.Add(new WorldEstateBan { ID = userID.ToString(), Banner = Agent.ID, Time = DateTime.UtcNow });
             });
         }
 
@@ -346,6 +362,21 @@ namespace OpenMetaverse
                     TaskID = o.Key, TaskName = o.Name, OwnerName = World.AgentName(o.OwnerKey), Score = score(o),
                     Position = o.Position
                 });
+        }
+
+        private void Send(string message, Func<WorldRegion, bool> into)
+        {
+            Reply(() =>
+            {
+                foreach (var agent in World.Agents.Where(agent => agent != Agent && World.IsOnline(agent) &&
+                                                                  World.FindRegion(agent.Region) is { } region &&
+                                                                  into(region)))
+                    World.Deliver(new WorldMessage
+                    {
+                        From = Agent.Key, FromName = Client.Self.Name, To = agent.Key, Message = message,
+                        Dialog = InstantMessageDialog.MessageBox, Time = DateTime.UtcNow
+                    });
+            });
         }
 
         private void SendHome(WorldEstate estate, WorldAgent agent)

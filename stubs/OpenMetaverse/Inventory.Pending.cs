@@ -1,5 +1,6 @@
-// Part of the stand-in for the OpenMetaverse library: the kinds of inventory items.
-// pending: owned by issue 7
+// Part of the stand-in for the OpenMetaverse library: the inventory item kinds the commands of the
+// agent ask for.
+// pending: owned by issue 7 (inventory)
 namespace OpenMetaverse
 {
     public partial class InventoryTexture(UUID itemID) : InventoryItem(itemID);

@@ -36,6 +36,7 @@ namespace OpenMetaverse
         public string Name;
         public string Desc;
         public string MusicURL;
+        public UUID SnapshotID;
         public UUID OwnerID;
         public UUID GroupID;
         public bool IsGroupOwned;
@@ -422,7 +423,7 @@ namespace OpenMetaverse
             return new Parcel
             {
                 ID = land.Key, LocalID = land.LocalID, Name = land.Name, Desc = land.Description,
-                MusicURL = land.MusicURL, OwnerID = land.OwnerKey, GroupID = land.GroupKey,
+                MusicURL = land.MusicURL, SnapshotID = land.SnapshotKey, OwnerID = land.OwnerKey, GroupID = land.GroupKey,
                 IsGroupOwned = land.GroupOwned, AuthBuyerID = land.AuthBuyerKey, Flags = land.Flags,
                 Status = ParcelStatus.Leased, SalePrice = land.SalePrice, Dwell = land.Dwell,
                 Area = cells.Count * WorldRegion.CellSize * WorldRegion.CellSize,

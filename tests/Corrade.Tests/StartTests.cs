@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -28,9 +29,22 @@ public static class Start
         return port;
     }
 
+    public static int FreeUdpPort()
+    {
+        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)udp.Client.LocalEndPoint).Port;
+    }
+
+    /// <summary>
+    /// The ports a test configuration was given in place of the stubs' fixed ones.
+    /// </summary>
+    private static readonly HashSet<int> taken = new();
+
+    public record Ports(int Grid, int HTTP, int TCP, int UDP, int MQTT, int WebSockets, int Nucleus);
+
     /// <summary>
     /// A directory holding the schemas beside the stubs' configuration, with the given password
-    /// and a login URI and HTTP prefix of free ports on this machine.
+    /// and a login URI and server ports that are free on this machine.
     /// </summary>
     public static string Directory(string password, out int httpPort) => Directory(password, out httpPort, out _);
 
@@ -42,27 +56,50 @@ public static class Start
     /// </summary>
     public static string Directory(string password, out int httpPort, out int gridPort, out int nucleusPort)
     {
+        var directory = Configure(password, out var ports);
+        (httpPort, gridPort, nucleusPort) = (ports.HTTP, ports.Grid, ports.Nucleus);
+        return directory;
+    }
+
+    public static string Configure(string password, out Ports ports)
+    {
         // The logs of a program that ran before are cleared, so a wait sees only the next one's.
         foreach (var memory in LogManager.GetRepository(typeof(Program).Assembly).GetAppenders().OfType<MemoryAppender>())
             memory.Clear();
-        var directory = Path.Combine(Path.GetTempPath(), "corrade-tests", Guid.NewGuid().ToString("N"));
+        // One directory for every run of this process, emptied first: the schemas keep one path,
+        // as NucleusConfiguration adds its schema to a static set by its path at each load.
+        var directory = Path.Combine(Path.GetTempPath(), "corrade-tests", Environment.ProcessId.ToString());
+        System.IO.Directory.SetCurrentDirectory(Path.GetTempPath());
+        if (System.IO.Directory.Exists(directory)) System.IO.Directory.Delete(directory, true);
         System.IO.Directory.CreateDirectory(Path.Combine(directory, "Cache"));
         foreach (var schema in new[] { "CorradeConfiguration.xsd", "Nucleus.xsd" })
             File.Copy(Path.Combine(AppContext.BaseDirectory, schema), Path.Combine(directory, schema));
         foreach (var schema in System.IO.Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Cache"), "*.xsd"))
             File.Copy(schema, Path.Combine(directory, "Cache", Path.GetFileName(schema)));
-        httpPort = FreePort();
-        gridPort = FreePort();
+        // each a different port, never one an earlier run of this process had, so that no server
+        // takes another's
+        int Free(Func<int> free)
+        {
+            int port;
+            while (!taken.Add(port = free())) { }
+            return port;
+        }
+
+        ports = new Ports(Free(FreePort), Free(FreePort), Free(FreePort), Free(FreeUdpPort), Free(FreePort), Free(FreePort),
+            Free(FreePort));
         var configuration = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
                 "stubs", "CorradeConfiguration.xml"))
             .Replace("<Password>secret</Password>", $"<Password>{password}</Password>")
-            .Replace("http://127.0.0.1:8002/", $"http://127.0.0.1:{gridPort}/")
-            .Replace("http://127.0.0.1:8080/", $"http://127.0.0.1:{httpPort}/");
+            .Replace("http://127.0.0.1:8002/", $"http://127.0.0.1:{ports.Grid}/")
+            .Replace("http://127.0.0.1:8080/", $"http://127.0.0.1:{ports.HTTP}/")
+            .Replace("<Port>8006</Port>", $"<Port>{ports.TCP}</Port>")
+            .Replace("<Port>8007</Port>", $"<Port>{ports.UDP}</Port>")
+            .Replace("<Port>1883</Port>", $"<Port>{ports.MQTT}</Port>")
+            .Replace("ws://127.0.0.1:8088/", $"ws://127.0.0.1:{ports.WebSockets}/");
         File.WriteAllText(Path.Combine(directory, "CorradeConfiguration.xml"), configuration);
-        nucleusPort = FreePort();
         File.WriteAllText(Path.Combine(directory, "NucleusConfiguration.xml"),
             "<Configuration xmlns=\"urn:corrade-nucleus-schema\">" +
-            $"<Prefix>http://127.0.0.1:{nucleusPort}/</Prefix><Enabled>true</Enabled><CodeWord>codeword</CodeWord></Configuration>");
+            $"<Prefix>http://127.0.0.1:{ports.Nucleus}/</Prefix><Enabled>true</Enabled><CodeWord>codeword</CodeWord></Configuration>");
         return directory;
     }
 
@@ -85,6 +122,7 @@ public static class Start
     }
 }
 
+[Collection("Running")]
 public class StartTests
 {
     [Fact]

@@ -128,6 +128,7 @@ namespace OpenMetaverse.StandIn
         public string Name { get; set; }
         public string Description { get; set; }
         public string MusicURL { get; set; }
+        public string Snapshot { get; set; }
 
         /// <summary>
         /// The owning agent, or the owning group when GroupOwned.
@@ -146,6 +147,7 @@ namespace OpenMetaverse.StandIn
         public UUID Key => UUID.Parse(ID);
         public UUID OwnerKey => Owner is null ? UUID.Zero : UUID.Parse(Owner);
         public UUID GroupKey => Group is null ? UUID.Zero : UUID.Parse(Group);
+        public UUID SnapshotKey => Snapshot is null ? UUID.Zero : UUID.Parse(Snapshot);
         public UUID AuthBuyerKey => AuthBuyer is null ? UUID.Zero : UUID.Parse(AuthBuyer);
     }
 
@@ -170,7 +172,7 @@ namespace OpenMetaverse.StandIn
         public List<string> Managers { get; set; } = new();
         public List<string> Users { get; set; } = new();
         public List<string> Groups { get; set; } = new();
-        public List<WorldBan> Bans { get; set; } = new();
+        public List<WorldEstateBan> Bans { get; set; } = new();
         public UUID OwnerKey => Owner is null ? UUID.Zero : UUID.Parse(Owner);
 
         public static bool Holds(List<string> list, UUID id)
@@ -190,7 +192,7 @@ namespace OpenMetaverse.StandIn
         }
     }
 
-    public class WorldBan
+    public class WorldEstateBan
     {
         public string ID { get; set; }
         public string Banner { get; set; }
