@@ -9,16 +9,6 @@ using OpenMetaverse.StandIn;
 
 namespace OpenMetaverse
 {
-    /// <summary>
-    /// The grid's built-in animations that the program starts and stops by key.
-    /// </summary>
-    public static class Animations
-    {
-        public static readonly UUID AWAY = new("a0a1a2a3-0000-4000-8000-000000000001");
-        public static readonly UUID BUSY = new("a0a1a2a3-0000-4000-8000-000000000002");
-        public static readonly UUID TYPE = new("a0a1a2a3-0000-4000-8000-000000000003");
-    }
-
     public partial class AlertMessageEventArgs(string message) : EventArgs
     {
         public string Message { get; } = message;
@@ -51,36 +41,6 @@ namespace OpenMetaverse
     {
         public event EventHandler<AlertMessageEventArgs> AlertMessage;
         public event EventHandler<SetDisplayNameReplyEventArgs> SetDisplayNameReply;
-
-        /// <summary>
-        /// The animations the region signals for the agent, by key, with their sequence numbers.
-        /// </summary>
-        public LockingDictionary<UUID, int> SignaledAnimations
-        {
-            get
-            {
-                var animations = new LockingDictionary<UUID, int>();
-                if (World is null || Agent is null) return animations;
-                lock (World)
-                    for (var i = 0; i < Agent.Animations.Count; ++i)
-                        animations[UUID.Parse(Agent.Animations[i])] = i + 1;
-                return animations;
-            }
-        }
-
-        public void AnimationStart(UUID animation, bool reliable)
-        {
-            if (!_client.Network.Connected) return;
-            lock (World)
-                if (!Agent.Animations.Contains(animation.ToString()))
-                    Agent.Animations.Add(animation.ToString());
-        }
-
-        public void AnimationStop(UUID animation, bool reliable)
-        {
-            if (!_client.Network.Connected) return;
-            lock (World) Agent.Animations.Remove(animation.ToString());
-        }
 
         /// <summary>
         /// The agent's maturity access: PG, M or A.
@@ -205,7 +165,6 @@ namespace OpenMetaverse.StandIn
 
     public partial class WorldAgent
     {
-        public List<string> Animations { get; set; } = new();
         public string Access { get; set; } = "PG";
         public string DisplayName { get; set; }
     }

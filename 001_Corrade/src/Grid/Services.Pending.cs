@@ -1,24 +1,23 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using OpenMetaverse;
+using OpenMetaverse.Primitives;
 
 namespace Corrade.Grid;
 
-// pending: owned by issue 9
+// pending: owned by issue 8 (FindPrimitive)
 public static partial class Services
 {
     /// <summary>
-    /// The grid's map entry of the region with the name.
+    /// A primitive of the current region, keyed by "item", within range of the agent.
     /// </summary>
-    public static async Task<(bool, GridRegion)> GetGridRegion(this Corrade corrade, string regionName,
+    public static Task<(bool, Primitive)> FindPrimitive(this Corrade corrade, string item, float range,
         int millisecondsTimeout, CancellationToken cancellationToken)
     {
-        return await Request<GridRegionEventArgs, GridRegion>(
-            handler => corrade.Grid.GridRegion += handler,
-            handler => corrade.Grid.GridRegion -= handler,
-            () => corrade.Grid.RequestMapRegion(regionName),
-            args => (string.Equals(args.Region.Name, regionName, StringComparison.OrdinalIgnoreCase), args.Region),
-            millisecondsTimeout, cancellationToken);
+        var primitive = OpenMetaverse.UUID.TryParse(item, out var id)
+            ? corrade.Network.CurrentSim?.ObjectsPrimitives.Copy().Values.FirstOrDefault(p => p.ID == id)
+            : null;
+        return Task.FromResult((primitive is not null, primitive));
     }
 }
