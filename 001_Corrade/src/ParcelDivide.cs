@@ -15,7 +15,7 @@ using OpenMetaverse;
 
 namespace Corrade
 {
-    namespace Commands.Parcel
+    namespace Commands.ParcelCommands
     {
         public class ParcelDivide : Command
         {

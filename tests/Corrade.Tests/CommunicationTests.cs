@@ -13,6 +13,7 @@ public class CommunicationTests(RunningCorrade corrade)
     [InlineData("local", "channel", "0")]
     [InlineData("group", "target", "MyGroup")]
     [InlineData("region", "message", "to everyone here")]
+    [InlineData("estate", "message", "to everyone in the estate")]
     public async Task TellSaysAMessageToTheEntity(string entity, string key, string value)
     {
         Assert.Equal("True", (await corrade.Command("tell", ("entity", entity), ("message", "hello"), (key, value)))["success"]);
@@ -21,7 +22,6 @@ public class CommunicationTests(RunningCorrade corrade)
     [Theory]
     [InlineData("moon", "unknown entity")]
     [InlineData("conference", "no session specified")]
-    [InlineData("estate", "no estate powers for command")]
     [InlineData("avatar", "agent not found")]
     public async Task TellRejectsWhatItCannotReach(string entity, string error)
     {

@@ -13,7 +13,7 @@ using Corrade.Grid;
 
 namespace Corrade.Commands
 {
-    namespace Simulator
+    namespace SimulatorCommands
     {
         public class CreateTree : Command
         {
@@ -60,7 +60,7 @@ namespace Corrade.Commands
                 // The target group may differ from the calling group; it is used both in the
                 // permission check and as the group passed when the tree is added.
                 var targetGroupUUID
-                    = await Helpers.ResolveTargetGroup(
+                    = await Grid.Helpers.ResolveTargetGroup(
                         args,
                         _corrade,
                         group,

@@ -11,7 +11,7 @@ using OpenMetaverse;
 
 namespace Corrade.Commands
 {
-    namespace Parcel
+    namespace ParcelCommands
     {
         public class GetParcelData : Command
         {
@@ -50,7 +50,7 @@ namespace Corrade.Commands
 
             public override IEnumerable<string> Permissions => new[] { "land" };
 
-            protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args, int millisecondsTimeout)
+            protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
             {
                 Vector3 position;
                 if (!args.GetAs("position", out position))

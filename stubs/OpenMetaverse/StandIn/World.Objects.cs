@@ -97,6 +97,9 @@ namespace OpenMetaverse.StandIn
         [JsonIgnore] public List<(UUID Agent, string Action)> Touches { get; } = new();
 
         [JsonIgnore]
+        public UUID OwnerKey => Owner is null ? UUID.Zero : UUID.Parse(Owner);
+        public UUID GroupKey => Group is null ? UUID.Zero : UUID.Parse(Group);
+
         public Vector3 Position
         {
             get => At is { Length: 3 } ? new Vector3(At[0], At[1], At[2]) : Vector3.Zero;

@@ -123,7 +123,7 @@ public class SetEstateList : Command
     {
         // The group is resolved before the action is looked at, so a target that cannot be
         // resolved fails both add and remove.
-        UUID groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
+        UUID groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout, _cancellationToken);
         switch (action)
         {
             case "add":
@@ -154,7 +154,7 @@ public class SetEstateList : Command
     private async Task ModifyUserList(ScriptInput args, EstateListType type, string action, bool allEstates,
         int millisecondsTimeout)
     {
-        UUID agentUUID = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+        UUID agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
         switch (action)
         {
             case "add":
@@ -180,7 +180,7 @@ public class SetEstateList : Command
     private async Task ModifyManagerList(ScriptInput args, EstateListType type, string action, bool allEstates,
         int millisecondsTimeout)
     {
-        UUID agentUUID = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+        UUID agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
         switch (action)
         {
             case "add":
@@ -206,7 +206,7 @@ public class SetEstateList : Command
     private async Task ModifyBanList(ScriptInput args, EstateListType type, string action, bool allEstates,
         int millisecondsTimeout)
     {
-        UUID agentUUID = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+        UUID agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
         switch (action)
         {
             case "add":

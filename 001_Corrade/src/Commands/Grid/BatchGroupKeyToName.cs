@@ -49,11 +49,11 @@ namespace Corrade.Commands.GridCommands
             base.Dispose(disposing);
         }
 
-        public override string Name => nameof(Commands.Grid.BatchGroupKeyToName).ToLowerInvariant();
+        public override string Name => nameof(BatchGroupKeyToName).ToLowerInvariant();
 
         public override IEnumerable<string> Permissions
         {
-            get { return [nameof(CorradeConfiguration.Permissions.Interact).ToLowerInvariant()]; }
+            get { return ["interact"]; }
         }
 
         protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
@@ -67,7 +67,7 @@ namespace Corrade.Commands.GridCommands
             }
 
             var names = await Resolvers.GroupUUIDToName(_corrade, millisecondsTimeout,
-                groups.Select(g => (UUID)g),
+                groups.Select(g => (OpenMetaverse.UUID)g),
                 _cancellationToken).ConfigureAwait(false);
 
             // Each pair is written as two consecutive entries, key first and then name.

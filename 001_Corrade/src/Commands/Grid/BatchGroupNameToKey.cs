@@ -45,11 +45,11 @@ namespace Corrade.Commands.GridCommands
             base.Dispose(disposing);
         }
 
-        public override string Name => nameof(Commands.Grid.BatchGroupNameToKey).ToLowerInvariant();
+        public override string Name => nameof(BatchGroupNameToKey).ToLowerInvariant();
 
         public override IEnumerable<string> Permissions
         {
-            get { return [nameof(CorradeConfiguration.Permissions.Interact).ToLowerInvariant()]; }
+            get { return ["interact"]; }
         }
 
         protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,

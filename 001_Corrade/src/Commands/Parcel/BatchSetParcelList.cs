@@ -12,7 +12,7 @@ using CorradeConfiguration;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 
-namespace Corrade.Commands.Parcel
+namespace Corrade.Commands.ParcelCommands
 {
     /// <summary>
     ///     Sets the access list a parcel.
@@ -58,7 +58,7 @@ namespace Corrade.Commands.Parcel
             base.Dispose(disposing);
         }
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
         {
             // parcel position if specified
@@ -69,7 +69,7 @@ namespace Corrade.Commands.Parcel
                 position = _corrade.Self.SimPosition;
             }
             // The simulator where to get the parcel information from
-            Simulator simulator;
+            OpenMetaverse.Simulator simulator;
             if (!args.GetAs("region", out string region))
             {
                 simulator = _corrade.Network.CurrentSim;

@@ -10,7 +10,7 @@ using Corrade.Serialization;
 using CorradeConfiguration;
 using OpenMetaverse;
 
-namespace Corrade.Commands.Parcel
+namespace Corrade.Commands.ParcelCommands
 {
     public class GetParcelDwell : Command
     {
@@ -56,7 +56,7 @@ namespace Corrade.Commands.Parcel
         public override IEnumerable<string> Permissions => new[] { "land" };
 
         protected override async IAsyncEnumerable<string> ExecuteCommand(
-            Group group, ScriptInput args,
+            CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
         {
             if (!args.GetAs("position", out Vector3 position))
@@ -66,7 +66,7 @@ namespace Corrade.Commands.Parcel
                 position = _corrade.Self.SimPosition;
             }
 
-            Simulator sim = _corrade.Network.CurrentSim;
+            OpenMetaverse.Simulator sim = _corrade.Network.CurrentSim;
             if (args.GetAs("region", out string region))
             {
                 // Only connected simulators are searched, by case-insensitive name; no match
@@ -101,7 +101,7 @@ namespace Corrade.Commands.Parcel
             }
 
             // en-US formatting keeps the text the same whatever the host's locale.
-            yield return dwellResult.Item2.ToString(Utils.EnUsCulture);
+            yield return dwellResult.Item2.ToString(OpenMetaverse.Types.Utils.EnUsCulture);
         }
 
         private void Configuration_PropertyChanged(object sender, PropertyChangedEventArgs e)

@@ -3,9 +3,10 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
 using System.Runtime.CompilerServices;
+using Corrade.Serialization;
 #nullable enable
 
-namespace Corrade.Commands.Parcel
+namespace Corrade.Commands.ParcelCommands
 {
     public class GetParcelInfoData : Command
     {

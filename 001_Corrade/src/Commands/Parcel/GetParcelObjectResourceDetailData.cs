@@ -15,7 +15,7 @@ using OpenMetaverse.Types;
 
 #endregion
 
-namespace Corrade.Commands.Parcel
+namespace Corrade.Commands.ParcelCommands
 {
     /// <summary>
     /// Returns resource details for one object on the parcel at a position, and requires estate

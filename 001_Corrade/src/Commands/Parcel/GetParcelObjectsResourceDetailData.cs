@@ -12,7 +12,7 @@ using OpenMetaverse;
 using OpenMetaverse.Messages;
 using OpenMetaverse.Types;
 
-namespace Corrade.Commands.Parcel;
+namespace Corrade.Commands.ParcelCommands;
 
 public class GetParcelObjectsResourceDetailData : Command
 {
@@ -42,7 +42,7 @@ public class GetParcelObjectsResourceDetailData : Command
 
     public override IEnumerable<string> Permissions => ["land"];
 
-    protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
+    protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
         int millisecondsTimeout)
     {
         // When no position is given, the agent's own position in its current region is used.

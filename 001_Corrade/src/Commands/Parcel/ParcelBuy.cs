@@ -11,7 +11,7 @@ using CorradeConfiguration;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 
-namespace Corrade.Commands.Parcel
+namespace Corrade.Commands.ParcelCommands
 {
     /// <summary>
     /// Command for buying land parcels

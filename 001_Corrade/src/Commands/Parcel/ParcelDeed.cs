@@ -11,7 +11,7 @@ using CorradeConfiguration;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 
-namespace Corrade.Commands.Parcel
+namespace Corrade.Commands.ParcelCommands
 {
     /// <summary>
     /// Command for deeding land parcels to groups
@@ -54,7 +54,7 @@ namespace Corrade.Commands.Parcel
         {
             // The deed target may differ from the calling group, so every power check below is
             // made against the resolved target.
-            var targetGroup = await Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
+            var targetGroup = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group, millisecondsTimeout,
                 _cancellationToken);
 
             // Get the parcel position or use the position of the avatar.

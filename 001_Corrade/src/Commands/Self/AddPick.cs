@@ -67,7 +67,7 @@ namespace Corrade.Commands.Self
             // under the avatar in the current region.
             if (!args.GetAs(_corrade, "item", millisecondsTimeout, out InventoryTexture item, out var scriptInputResult))
             {
-                (bool parcelSuccess, Parcel parcel) =
+                (bool parcelSuccess, OpenMetaverse.Parcel parcel) =
                     await Grid.Services.GetParcelAtPosition(_corrade, _corrade.Network.CurrentSim,
                         _corrade.Self.SimPosition, millisecondsTimeout, _cancellationToken);
                 if (!parcelSuccess)

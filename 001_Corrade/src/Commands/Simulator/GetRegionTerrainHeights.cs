@@ -9,7 +9,7 @@ using Corrade.Serialization;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 
-namespace Corrade.Commands.Simulator;
+namespace Corrade.Commands.SimulatorCommands;
 
 public class GetRegionTerrainHeights : Command
 {

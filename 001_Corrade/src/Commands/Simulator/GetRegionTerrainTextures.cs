@@ -8,7 +8,7 @@ using Corrade.Serialization;
 using CorradeConfiguration;
 using OpenMetaverse;
 
-namespace Corrade.Commands.Simulator;
+namespace Corrade.Commands.SimulatorCommands;
 
 public class GetRegionTerrainTextures : Command
 {

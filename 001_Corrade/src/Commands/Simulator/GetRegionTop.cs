@@ -6,10 +6,11 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Corrade.Logging;
+using Corrade.Serialization;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 
-namespace Corrade.Commands.Simulator;
+namespace Corrade.Commands.SimulatorCommands;
 
 public class GetRegionTop : Command
 {

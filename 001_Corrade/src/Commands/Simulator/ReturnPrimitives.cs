@@ -11,7 +11,7 @@ using CorradeConfiguration;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 
-namespace Corrade.Commands.Simulator
+namespace Corrade.Commands.SimulatorCommands
 {
     public class ReturnPrimitives : Command
     {
@@ -49,12 +49,12 @@ namespace Corrade.Commands.Simulator
             get { return ["land"]; }
         }
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args, int millisecondsTimeout)
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
         {
-            var agentUUID = await Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
+            var agentUUID = await Grid.Helpers.ResolveAgentUUID(args, _corrade, millisecondsTimeout, _cancellationToken);
             var simulator = _corrade.Network.CurrentSim;
             var region = string.Empty;
-            switch (args.GetAs<string>("region", out region))
+            switch (args.GetAs("region", out region))
             {
                 case true:
                     simulator = _corrade.Network.Simulators.FirstOrDefault(sim =>
@@ -88,13 +88,13 @@ namespace Corrade.Commands.Simulator
             _configuration = (CorradeConfiguration.CorradeConfiguration)sender;
 
         private async Task ReturnParcelPrimitives(UUID agentUUID,
-            OpenMetaverse.Simulator simulator, Group group, ScriptInput args, int millisecondsTimeout)
+            OpenMetaverse.Simulator simulator, CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
         {
             // Get the appropriate parcel.
-            var parcels = new List<Parcel>();
+            var parcels = new List<OpenMetaverse.Parcel>();
             // Without a "position", every parcel in the region is fetched and targeted; with one,
             // only the parcel under that point is.
-            switch (args.GetAs<Vector3>("position", out var position))
+            switch (args.GetAs("position", out Vector3 position))
             {
                 case false:
                     // The region's parcel list is only filled by this request; reading it before
@@ -135,7 +135,7 @@ namespace Corrade.Commands.Simulator
             switch (simulator.IsEstateManager)
             {
                 case false:
-                    var groupUUID = await Helpers.ResolveTargetGroup(args, _corrade, group,
+                    var groupUUID = await Grid.Helpers.ResolveTargetGroup(args, _corrade, group,
                         millisecondsTimeout, _cancellationToken);
                     // Group powers are checked only when some targeted parcel is not owned by this
                     // agent; parcels it owns need none.
