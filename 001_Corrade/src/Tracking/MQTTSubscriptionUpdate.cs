@@ -13,11 +13,13 @@ using Corrade.Constants;
 using Corrade.Helpers.Tasks;
 using Corrade.Logging;
 using Corrade.Properties;
+using Strings = Corrade.Properties.Strings;
 using Corrade.Serialization;
 using CorradeConfiguration;
 using MQTTnet;
 using MQTTnet.Formatter;
 using MQTTnet.Protocol;
+using OpenMetaverse;
 using OpenMetaverse.Types;
 using LogMessage = Corrade.Logging.LogMessage;
 

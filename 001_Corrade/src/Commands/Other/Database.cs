@@ -12,6 +12,7 @@ using Microsoft.Data.Sqlite;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 using Corrade.Properties;
+using Strings = Corrade.Properties.Strings;
 using Group = CorradeConfiguration.Group;
 using Path = System.IO.Path;
 
@@ -63,7 +64,7 @@ namespace Corrade.Commands.Other
             base.Dispose(disposing);
         }
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args)
+        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args, int millisecondsTimeout)
         {
             // Decode optional option.
             args.GetAs(@"SQL", out string sql);

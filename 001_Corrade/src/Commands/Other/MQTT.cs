@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Corrade.Serialization;
 using MQTTnet;
 using MQTTnet.Formatter;
+using OpenMetaverse;
 using OpenMetaverse.Types;
 using CorradeConfiguration;
 using Corrade.Tracking;
@@ -238,7 +239,7 @@ namespace Corrade.Commands.Other
                 Type = type,
                 QoS = qoS,
                 Execute = execute,
-                Notifications = new Notifications(notifications)
+                Notifications = new Tracking.Notifications(notifications)
             };
 
             // The notification binding is set before the subscription is tracked; if binding

@@ -55,7 +55,7 @@ namespace Corrade.Commands.Other
                 "notifications"
             };
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args, int millisecondsTimeout)
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args, int millisecondsTimeout)
         {
             // When "type" is given, every listed type must be in the group's allowed
             // notifications. All rejected types are logged and gathered, so one error names them

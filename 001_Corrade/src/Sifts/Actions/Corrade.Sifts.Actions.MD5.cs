@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using CorradeConfiguration;
-using OpenMetaverse;
+using OpenMetaverse.Types;
 using Corrade.Logging;
 using Corrade.Serialization;
 

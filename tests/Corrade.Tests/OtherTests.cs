@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using Corrade.Serialization;
+using MQTTnet;
+using Xunit;
+
+namespace Corrade.Tests;
+
+/// <summary>
+/// The other commands (listcommands, listnotifications, notify, database, HTTP) through the
+/// running program.
+/// </summary>
+[Collection("Running")]
+public class OtherTests(RunningCorrade corrade)
+{
+    [Fact]
+    public async Task ListCommandsNamesTheCommandsTheGroupMayRun()
+    {
+        var data = new CSV((await corrade.Command("listcommands"))["data"]).ToArray();
+        Assert.Contains("ping", data);
+        Assert.Contains("database", data);
+        Assert.Contains("MQTT", data);
+    }
+
+    [Fact]
+    public async Task ListNotificationsNamesOnlyTheGroupsNotifications()
+    {
+        var reply = await corrade.Command("listnotifications");
+        Assert.Equal("True", reply["success"]);
+        Assert.All(new CSV(reply.GetValueOrDefault("data") ?? string.Empty),
+            name => Assert.Contains(name, new[] { "alert", "message", "local", "group", "friendship", "lure" }));
+    }
+
+    [Fact]
+    public async Task NotifyKeepsBindingsAndRefusesTypesTheGroupLacks()
+    {
+        const string url = "http://127.0.0.1:1/notify-test";
+        Assert.Equal("True",
+            (await corrade.Command("notify", ("action", "add"), ("type", "alert"), ("URL", url)))["success"]);
+        Assert.Equal(["alert", url],
+            new CSV((await corrade.Command("notify", ("action", "list"), ("type", "alert")))["data"]).ToArray());
+
+        await corrade.Command("notify", ("action", "remove"), ("type", "alert"), ("URL", url));
+        Assert.False((await corrade.Command("notify", ("action", "list"), ("type", "alert"))).ContainsKey("data"));
+
+        var refused = await corrade.Command("notify", ("action", "add"), ("type", "alert,sound"), ("URL", url));
+        Assert.Equal("notification not allowed", refused["error"]);
+        Assert.Equal("sound", refused["data"]);
+        Assert.Equal("unknown action", (await corrade.Command("notify", ("action", "nosuch")))["error"]);
+    }
+
+    [Fact]
+    public async Task DatabaseRunsStatementsWithParametersInTheGroupsDatabase()
+    {
+        await corrade.Command("database", ("SQL", "CREATE TABLE IF NOT EXISTS pets (name TEXT, kind TEXT)"));
+        var insert = await corrade.Command("database", ("SQL", "INSERT INTO pets VALUES (:name, :kind)"),
+            ("data", "name,Rex,kind,dog's"));
+        Assert.Equal("True", insert["success"]);
+        var select = await corrade.Command("database", ("SQL", "SELECT name, kind FROM pets WHERE kind = :kind"),
+            ("data", "kind,dog's"));
+        Assert.Equal(["name", "Rex", "kind", "dog's"], new CSV(select["data"]).ToArray());
+
+        var failed = await corrade.Command("database", ("SQL", "SELECT * FROM nosuchtable"));
+        Assert.Equal("SQL execution failed", failed["error"]);
+        Assert.Contains("nosuchtable", failed["data"]);
+    }
+
+    [Fact]
+    public async Task HTTPReachesAURLOnThisMachine()
+    {
+        var port = Start.FreePort();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var served = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            var body = Encoding.UTF8.GetBytes($"{context.Request.HttpMethod} {context.Request.Url!.AbsolutePath}");
+            context.Response.StatusCode = 201;
+            await context.Response.OutputStream.WriteAsync(body);
+            context.Response.Close();
+        });
+
+        var reply = await corrade.Command("HTTP", ("action", "get"), ("type", "text"),
+            ("URL", $"http://127.0.0.1:{port}/page"));
+        await served;
+        Assert.Equal(["status", "201", "body", "GET /page"], new CSV(reply["data"]).ToArray());
+
+        Assert.Equal("no type provided", (await corrade.Command("HTTP", ("action", "get")))["error"]);
+        Assert.Equal("unknown action",
+            (await corrade.Command("HTTP", ("action", "fetch"), ("type", "text"), ("URL", "http://127.0.0.1:1/")))["error"]);
+    }
+}
+
+/// <summary>
+/// The MQTT command against a broker in the test: publish, and a subscription that runs the
+/// commands published to its topic.
+/// </summary>
+[Collection("Running")]
+public class MQTTTests(RunningCorrade corrade)
+{
+    [Fact]
+    public async Task MQTTPublishesAndSubscribes()
+    {
+        var port = Start.FreePort();
+        using var server = new MQTTnet.Server.MqttServerFactory().CreateMqttServer(
+            new MQTTnet.Server.MqttServerOptionsBuilder().WithDefaultEndpoint().WithDefaultEndpointPort(port).Build());
+        await server.StartAsync();
+        using var client = new MQTTnet.MqttClientFactory().CreateMqttClient();
+        var received = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        client.ApplicationMessageReceivedAsync += e =>
+        {
+            received.Enqueue($"{e.ApplicationMessage.Topic} {e.ApplicationMessage.ConvertPayloadToString()}");
+            return Task.CompletedTask;
+        };
+        await client.ConnectAsync(new MQTTnet.MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", port).Build());
+        await client.SubscribeAsync("corrade/#");
+
+        var published = await corrade.Command("MQTT", ("action", "publish"), ("host", "127.0.0.1"),
+            ("port", port.ToString()), ("topic", "corrade/out"), ("payload", "hello"));
+        Assert.Equal("True", published["success"]);
+        Assert.True(await Start.Until(() => received.Contains("corrade/out hello")));
+
+        var id = (await corrade.Command("MQTT", ("action", "subscribe"), ("host", "127.0.0.1"),
+            ("port", port.ToString()), ("topic", "corrade/in"), ("execute", "true")))["data"];
+        Assert.Equal([id, "127.0.0.1", "corrade/in"],
+            new CSV((await corrade.Command("MQTT", ("action", "list")))["data"]).ToArray());
+        Assert.True(await Start.Until(() =>
+        {
+            client.PublishStringAsync("corrade/in", "command=ping&group=MyGroup&password=mypassword").Wait();
+            return received.Any(message => message.StartsWith("corrade/in ") && message.Contains("data=pong"));
+        }, 10000));
+
+        await corrade.Command("MQTT", ("action", "unsubscribe"), ("session", id));
+        Assert.False((await corrade.Command("MQTT", ("action", "list"))).ContainsKey("data"));
+        Assert.Equal("session not found",
+            (await corrade.Command("MQTT", ("action", "unsubscribe"), ("session", id)))["error"]);
+        Assert.Equal("no host provided", (await corrade.Command("MQTT", ("action", "publish")))["error"]);
+    }
+}
