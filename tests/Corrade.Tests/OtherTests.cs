@@ -70,6 +70,22 @@ public class OtherTests(RunningCorrade corrade)
     }
 
     [Fact]
+    public async Task LogsGetsAndSearchesTheGroupChatLog()
+    {
+        var file = System.IO.Path.Combine("Logs", "Chat", "Group", "5d6e7f80-91a2-4b3c-8d4e-5f6a7b8c9d0e.txt");
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file)!);
+        System.IO.File.AppendAllLines(file,
+            ["01-02-2024 10:00:00 Logtest Resident : hello there", "01-02-2024 10:05:00 Other Resident : goodbye logtest"]);
+
+        Assert.Equal("01-02-2024 10:00:00 Logtest Resident : hello there", (await corrade.Command("logs",
+            ("entity", "group"), ("action", "get"), ("firstname", "logtest")))["data"]);
+        Assert.Equal("01-02-2024 10:05:00 Other Resident : goodbye logtest", (await corrade.Command("logs",
+            ("entity", "group"), ("action", "search"), ("data", "bye logtest$")))["data"]);
+        Assert.Equal("no data provided",
+            (await corrade.Command("logs", ("entity", "group"), ("action", "search")))["error"]);
+    }
+
+    [Fact]
     public async Task HTTPReachesAURLOnThisMachine()
     {
         var port = Start.FreePort();

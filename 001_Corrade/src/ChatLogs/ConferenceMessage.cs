@@ -10,6 +10,7 @@ using Corrade.Helpers.Globalization;
 using Corrade.Helpers.IO;
 using Corrade.Logging;
 using Corrade.Properties;
+using Strings = Corrade.Properties.Strings;
 using Corrade.Tracking;
 using CorradeConfiguration;
 using Extensions = Corrade.Helpers.Globalization.Extensions;
@@ -119,7 +120,7 @@ namespace Corrade.ChatLogs
         /// argument is ignored. It returns null only when the log folder cannot be created, and an
         /// empty list when nothing matches.
         /// </summary>
-        public override async Task<IEnumerable<string>?> Search(Group? group, Regex regex, params object[] args)
+        public override async Task<IEnumerable<string>?> Search(CorradeConfiguration.Group? group, Regex regex, params object[] args)
         {
             var matches = new List<string>();
             try
@@ -184,7 +185,7 @@ namespace Corrade.ChatLogs
         /// first and last names. Each of these may be empty or null, which means that filter is not
         /// applied.
         /// </summary>
-        public override async Task<IEnumerable<string>?> Get(Group? group, params object[] args)
+        public override async Task<IEnumerable<string>?> Get(CorradeConfiguration.Group? group, params object[] args)
         {
             // An unparsable date widens the range to the minimum or maximum value rather than
             // failing, so "abc" as the from date means everything up to the to date.

@@ -11,6 +11,7 @@ using Corrade.Helpers.Globalization;
 using Corrade.Helpers.IO;
 using Corrade.Logging;
 using Corrade.Properties;
+using Strings = Corrade.Properties.Strings;
 using CorradeConfiguration;
 using OpenMetaverse;
 
@@ -112,7 +113,7 @@ namespace Corrade.ChatLogs
         /// null for a null group, a failed lookup or a folder that cannot be created, and an empty
         /// list when no message matches.
         /// </summary>
-        public override async Task<IEnumerable<string>?> Search(Group? group, Regex regex, params object[] args)
+        public override async Task<IEnumerable<string>?> Search(CorradeConfiguration.Group? group, Regex regex, params object[] args)
         {
             if (group == null)
             {
@@ -175,11 +176,10 @@ namespace Corrade.ChatLogs
         }
 
         /// <summary>
-        /// args[1] and args[2] are the from and to date strings, and args[3] and args[4] are the
-        /// first and last names. args[0] is not read. Empty or null values disable the matching
-        /// filter.
+        /// args[0] and args[1] are the from and to date strings, and args[2] and args[3] are the
+        /// first and last names. Empty or null values disable the matching filter.
         /// </summary>
-        public override async Task<IEnumerable<string>?> Get(Group? group, params object[] args)
+        public override async Task<IEnumerable<string>?> Get(CorradeConfiguration.Group? group, params object[] args)
         {
             if (group == null)
             {
@@ -199,16 +199,16 @@ namespace Corrade.ChatLogs
             }
             // The dates are parsed after the group lookup, so a failed lookup returns null even
             // when the dates are valid.
-            if (string.IsNullOrEmpty((string)args[1]) || !DateTime.TryParse((string)args[1], out var from))
+            if (string.IsNullOrEmpty((string)args[0]) || !DateTime.TryParse((string)args[0], out var from))
             {
                 from = DateTime.MinValue;
             }
-            if (string.IsNullOrEmpty((string)args[2]) || !DateTime.TryParse((string)args[2], out var to))
+            if (string.IsNullOrEmpty((string)args[1]) || !DateTime.TryParse((string)args[1], out var to))
             {
                 to = DateTime.MaxValue;
             }
-            var firstname = (string)args[3];
-            var lastname = (string)args[4];
+            var firstname = (string)args[2];
+            var lastname = (string)args[3];
             var matches = new List<string>();
             await _groupMessageSemaphore.WaitAsync(_cancellationToken);
             try

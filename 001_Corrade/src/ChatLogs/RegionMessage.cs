@@ -130,7 +130,7 @@ public class RegionMessage : Chat {
     /// Returns every stored line, across all regions, whose message part matches regex; returns
     /// null only when the log directory cannot be created.
     /// </summary>
-    public override async Task<IEnumerable<string>> Search(Group group, Regex regex,
+    public override async Task<IEnumerable<string>> Search(CorradeConfiguration.Group group, Regex regex,
         params object[] args) {
         List<string> matches = [];
 
@@ -192,7 +192,7 @@ public class RegionMessage : Chat {
     /// args are after-date, before-date, first name, last name and region name, all strings; an
     /// empty value disables that filter.
     /// </summary>
-    public override async Task<IEnumerable<string>> Get(Group group, params object[] args) {
+    public override async Task<IEnumerable<string>> Get(CorradeConfiguration.Group group, params object[] args) {
         string afterDate = (string)args[0];
         DateTime fromDate;
         // A missing or unparsable bound leaves that side open.

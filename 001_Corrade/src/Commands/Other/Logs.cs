@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Corrade.Serialization;
 using System.ComponentModel;
 using System.Text.RegularExpressions;
 
