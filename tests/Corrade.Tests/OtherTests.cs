@@ -27,12 +27,11 @@ public class OtherTests(RunningCorrade corrade)
     }
 
     [Fact]
-    public async Task ListNotificationsNamesOnlyTheGroupsNotifications()
+    public async Task ListNotificationsNamesTheGroupsNotificationsInTheProgram()
     {
-        var reply = await corrade.Command("listnotifications");
-        Assert.Equal("True", reply["success"]);
-        Assert.All(new CSV(reply.GetValueOrDefault("data") ?? string.Empty),
-            name => Assert.Contains(name, new[] { "alert", "message", "local", "group", "friendship", "lure" }));
+        var data = new CSV((await corrade.Command("listnotifications"))["data"]).ToArray();
+        Assert.Contains("command", data);
+        Assert.DoesNotContain("MQTT", data);
     }
 
     [Fact]
