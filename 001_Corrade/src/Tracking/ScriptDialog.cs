@@ -8,11 +8,11 @@ namespace Corrade.Tracking
         public string Message { get; set; }
         public string FirstName { get; set; }
         public string LastName { get; set; }
-        public OpenMetaverse.Types.UUID AgentID { get; set; }
+        public OpenMetaverse.UUID AgentID { get; set; }
         public int Channel { get; set; }
         public string Name { get; set; }
-        public OpenMetaverse.Types.UUID Item { get; set; }
+        public OpenMetaverse.UUID Item { get; set; }
         public string[] Button { get; set; }
-        public OpenMetaverse.Types.UUID ID { get; set; }
+        public OpenMetaverse.UUID ID { get; set; }
     }
 }

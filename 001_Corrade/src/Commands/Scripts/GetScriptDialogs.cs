@@ -44,7 +44,7 @@ namespace Corrade.Commands.Scripts
         public override IEnumerable<string> Permissions =>
             new[] { "interact" };
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, Serialization.ScriptInput args,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, Serialization.ScriptInput args,
             int millisecondsTimeout)
         {
             // The output is one flat sequence of alternating keys and values, repeated per tracked

@@ -8,6 +8,7 @@ using Corrade.Logging;
 using Corrade.Serialization;
 using Corrade.Tracking;
 using CorradeConfiguration;
+using OpenMetaverse;
 using OpenMetaverse.Types;
 
 namespace Corrade.Commands.Scripts
@@ -48,7 +49,7 @@ namespace Corrade.Commands.Scripts
 
         public override IEnumerable<string> Permissions => new[] { "interact" };
 
-        protected override async IAsyncEnumerable<string> ExecuteCommand(Group group,
+        protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
             Serialization.ScriptInput args, int millisecondsTimeout)
         {
             args.GetAs("action", out string action);

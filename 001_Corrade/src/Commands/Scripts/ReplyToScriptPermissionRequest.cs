@@ -6,6 +6,7 @@ using Corrade.Serialization;
 using Corrade.Tracking;
 using OpenMetaverse;
 using OpenMetaverse.Types;
+using Group = CorradeConfiguration.Group;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
