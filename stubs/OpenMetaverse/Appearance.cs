@@ -113,6 +113,7 @@ namespace OpenMetaverse
                 var success = BodyParts.All(part => worn.Contains(part));
                 if (success) ++Agent.Bakes;
                 AppearanceSet?.Invoke(this, new AppearanceSetEventArgs(success));
+                if (success) Baked();
             });
         }
     }
@@ -180,6 +181,7 @@ namespace OpenMetaverse
                 foreach (var (id, start) in animations)
                     if (!start) Agent.Animations.Remove(id);
                     else Agent.Animations[id] = ++Agent.AnimationSequence;
+            Animated();
         }
 
         public Task GetAgentPreferences(Action<bool, AgentPreferences> callback, CancellationToken cancellationToken)
@@ -236,6 +238,7 @@ namespace OpenMetaverse
                 else
                     World.Effects[id] = new WorldEffect
                         { Kind = kind, Source = source, Target = target, Offset = offset, Duration = duration };
+            if (!end) Effected(id, kind, source, target, offset, duration);
         }
     }
 

@@ -66,6 +66,7 @@ namespace OpenMetaverse
                 World.Transactions.Add(new WorldTransaction
                     { From = AgentID, To = target, Amount = amount, Description = description, Time = DateTime.UtcNow });
                 SendBalance();
+                Paid(World.Transactions[^1], true);
             });
         }
 

@@ -139,6 +139,7 @@ namespace OpenMetaverse
             if (!Client.Network.Connected || _sitTarget == 0) return;
             lock (World)
             {
+                SitChanged(Agent, _sitTarget);
                 Agent.Seat = _sitTarget;
                 Agent.OnGround = false;
                 Agent.Velocity = Vector3.Zero;
@@ -216,15 +217,18 @@ namespace OpenMetaverse
 
         private bool Arrive(WorldRegion region, Vector3 position, Vector3 lookAt)
         {
+            var previous = Client.Network.CurrentSim;
             World.Place(Agent, region, position);
             Client.Network.Relocate(region);
             TeleportMessage = string.Empty;
+            Teleported(previous, position, null);
             return true;
         }
 
         private bool Refuse(string message)
         {
             TeleportMessage = message;
+            Teleported(null, Vector3.Zero, message);
             return false;
         }
 
@@ -424,6 +428,7 @@ namespace OpenMetaverse
             {
                 if ((controls & AgentManager.ControlFlags.AGENT_CONTROL_STAND_UP) != 0)
                 {
+                    _client.Self.SitChanged(agent, 0);
                     agent.Seat = 0;
                     agent.OnGround = false;
                 }

@@ -24,6 +24,7 @@ namespace OpenMetaverse
                     Description = worldObject.Description, Asset = UUID.Random().ToString()
                 });
                 if (destType == DeRezDestination.AgentInventoryCopy) return;
+                Client.Objects.Killed(simulator, objectLocalID);
                 simulator.Region.Objects.RemoveAll(o => o.LocalID == objectLocalID || o.Parent == objectLocalID);
             });
         }

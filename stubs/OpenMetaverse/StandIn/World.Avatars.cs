@@ -107,7 +107,7 @@ namespace OpenMetaverse.StandIn
             return new Avatar
             {
                 ID = Key, LocalID = LocalID, ParentID = Seat, RegionHandle = region.Handle, FirstName = FirstName,
-                LastName = LastName, Position = Position, Rotation = Rotation
+                LastName = LastName, Position = Position, Rotation = Rotation, Velocity = Velocity
             };
         }
 

@@ -9,6 +9,7 @@ using Corrade.Logging;
 using Corrade.Properties;
 using OpenMetaverse;
 using Log = Corrade.Logging.Log;
+using Strings = Corrade.Properties.Strings;
 
 namespace Corrade.Notifications.Appearance
 {

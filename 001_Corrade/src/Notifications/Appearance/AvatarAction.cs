@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using CorradeConfiguration;
 using Corrade.Events;
 using Corrade.Logging;
-using Corrade.OpenMetaverse.Extensions;
 using Corrade.Serialization;
 using OpenMetaverse;
 
