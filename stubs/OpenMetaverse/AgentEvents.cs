@@ -17,9 +17,9 @@ namespace OpenMetaverse
         public uint OldSeat { get; } = oldSeat;
     }
 
-    public partial class AnimationsChangedEventArgs(LockingDictionary<UUID, int> animations) : EventArgs
+    public partial class AnimationsChangedEventArgs(Dictionary<UUID, int> animations) : EventArgs
     {
-        public LockingDictionary<UUID, int> Animations { get; } = animations;
+        public Dictionary<UUID, int> Animations { get; } = animations;
     }
 
     public partial class AvatarAnimationEventArgs(UUID avatarID, List<UUID> animations) : EventArgs
@@ -204,7 +204,7 @@ namespace OpenMetaverse
         {
             Reply(() =>
             {
-                AnimationsChanged?.Invoke(this, new AnimationsChangedEventArgs(SignaledAnimations));
+                AnimationsChanged?.Invoke(this, new AnimationsChangedEventArgs(SignaledAnimations.Copy()));
                 _client.Avatars.Animated(AgentID, Agent.Animations.Keys.ToList());
             });
         }

@@ -582,8 +582,7 @@ namespace Corrade.Serialization
 
         private static IEnumerable<string> SerializeObject(this IDictionary iDictionary)
         {
-            foreach (DictionaryEntry entry in iDictionary
-                .Cast<DictionaryEntry>())
+            foreach (DictionaryEntry entry in iDictionary)
             {
                 foreach (var kv in SerializeObject(entry))
                 {

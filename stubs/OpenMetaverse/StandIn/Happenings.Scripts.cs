@@ -3,8 +3,8 @@
 // owner, name, message, channel, buttons), asks it for permissions ("scriptpermission": object,
 // name, owner, permissions), takes or releases its controls ("scriptcontrol": controls, take,
 // pass), offers it a web page ("loadurl": object, name, owner, message, URL), preloads a sound
-// ("preloadsound": object, sound) or an avatar bumps into it ("collision": aggressor, magnitude,
-// type). Objects are named by key or by name in the agent's region; agents by key or "First Last".
+// ("preloadsound": object, sound), an object starts emitting particles ("particles": object,
+// pattern, count, texture) or an avatar bumps into it ("collision": aggressor, magnitude, type). Objects are named by key or by name in the agent's region; agents by key or "First Last".
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -107,6 +107,7 @@ namespace OpenMetaverse
                     case LoadUrlEventArgs url: LoadURL?.Invoke(this, url); break;
                     case MeanCollisionEventArgs collision: MeanCollision?.Invoke(this, collision); break;
                     case PreloadSoundEventArgs preload: _client.Sound.Preloaded(preload); break;
+                    case PrimEventArgs update: _client.Objects.Updated(update); break;
                 }
             });
         }
@@ -125,6 +126,11 @@ namespace OpenMetaverse
     public partial class ObjectManager
     {
         public event EventHandler<KillObjectEventArgs> KillObject;
+
+        internal void Updated(PrimEventArgs args)
+        {
+            ObjectUpdate?.Invoke(this, args);
+        }
 
         /// <summary>
         /// The region tells that an object, with the primitives linked to it, is gone.
@@ -177,6 +183,18 @@ namespace OpenMetaverse.StandIn
             });
             StandInGrid.Happenings["preloadsound"] = (grid, form) => Raise(grid, form, (_, simulator, o) =>
                 new PreloadSoundEventArgs(simulator, UUID.Parse(Field(form, "sound")), o.OwnerKey, o.Key));
+            StandInGrid.Happenings["particles"] = (grid, form) =>
+            {
+                var pattern = byte.Parse(Field(form, "pattern", "2"));
+                var count = byte.Parse(Field(form, "count", "1"));
+                var texture = UUID.Parse(Field(form, "texture", UUID.Zero.ToString()));
+                return Raise(grid, form, (_, simulator, o) =>
+                {
+                    o.Particles = new Primitive.ParticleSystem
+                        { Pattern = pattern, BurstPartCount = count, Texture = texture, PartMaxAge = 10f };
+                    return new PrimEventArgs(simulator, o.ToPrimitive(simulator.Region), 0, false, false);
+                });
+            };
             StandInGrid.Happenings["collision"] = (grid, form) => Raise(grid, form, (client, _, _) =>
                 new MeanCollisionEventArgs(Enum.Parse<MeanCollisionType>(Field(form, "type", "Bump"), true),
                     grid.AgentOf(form, "aggressor").Key, client.Self.AgentID,

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
@@ -86,7 +87,7 @@ namespace Corrade.Notifications.Estate
                 {"entity", "user"},
                 {"estate", args.EstateID.ToString()},
                 {"count", args.Count.ToString()},
-                {"list", args.AllowedUsers}
+                {"list", args.AllowedUsers.Select(id => id.ToString())}
             };
 
             NotificationData?.Invoke(this, new NotificationDataEventArgs(data));
@@ -104,7 +105,7 @@ namespace Corrade.Notifications.Estate
                 {"entity", "manager"},
                 {"estate", args.EstateID.ToString()},
                 {"count", args.Count.ToString()},
-                {"list", args.Managers}
+                {"list", args.Managers.Select(id => id.ToString())}
             };
 
             NotificationData?.Invoke(this, new NotificationDataEventArgs(data));
@@ -122,7 +123,7 @@ namespace Corrade.Notifications.Estate
                 {"entity", "group"},
                 {"estate", args.EstateID.ToString()},
                 {"count", args.Count.ToString()},
-                {"list", args.AllowedGroups}
+                {"list", args.AllowedGroups.Select(id => id.ToString())}
             };
 
             NotificationData?.Invoke(this, new NotificationDataEventArgs(data));
@@ -140,7 +141,7 @@ namespace Corrade.Notifications.Estate
                 {"entity", "ban"},
                 {"estate", args.EstateID.ToString()},
                 {"count", args.Count.ToString()},
-                {"list", args.Banned}
+                {"list", args.Banned.Select(id => id.ToString())}
             };
 
             NotificationData?.Invoke(this, new NotificationDataEventArgs(data));
