@@ -24,7 +24,8 @@ namespace OpenMetaverse
         RequestTeleport,
         StartTyping,
         StopTyping,
-        RequestLure
+        RequestLure,
+        MessageFromObject
     }
 
     public enum InstantMessageOnline
