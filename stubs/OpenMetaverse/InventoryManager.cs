@@ -179,18 +179,25 @@ namespace OpenMetaverse
         /// </summary>
         public void RequestFetchInventory(UUID itemID, UUID ownerID)
         {
+            Fetched(itemID);
         }
 
         public void Move(InventoryBase item, InventoryFolder folder)
         {
             lock (World)
                 if (Find(item.UUID) is { } entry && Find(folder.UUID) is { Folder: true })
+                {
+                    var old = entry.ToInventory(Agent.Key);
                     entry.Parent = folder.UUID.ToString();
+                    Store.Updated(old, entry);
+                }
         }
 
         public void RemoveItem(UUID id)
         {
-            lock (World) Agent.Inventory.RemoveAll(entry => entry.Key == id && !entry.Folder);
+            lock (World)
+                if (Find(id) is { Folder: false } entry && Agent.Inventory.Remove(entry))
+                    Store.Removed(entry.ToInventory(Agent.Key));
         }
 
         public void RemoveFolder(UUID id)
@@ -249,6 +256,7 @@ namespace OpenMetaverse
                 }
 
                 Agent.Inventory.Add(entry);
+                Store.Added(entry);
                 callback(true, (InventoryItem)entry.ToInventory(Agent.Key));
             });
         }
@@ -290,11 +298,13 @@ namespace OpenMetaverse
                     return;
                 }
 
+                var old = entry.ToInventory(Agent.Key);
                 entry.Name = item.Name;
                 entry.Description = item.Description;
                 if (Find(item.ParentUUID) is { Folder: true }) entry.Parent = item.ParentUUID.ToString();
                 entry.OwnerMask = item.Permissions.OwnerMask;
                 entry.NextOwnerMask = item.Permissions.NextOwnerMask;
+                Store.Updated(old, entry);
                 callback(true);
             });
         }
@@ -386,6 +396,7 @@ namespace OpenMetaverse
             {
                 item.Parent = FindFolderForType(item.Type).ToString();
                 Agent.Inventory.Add(item);
+                Store.Added(item);
             }
 
             var offer = new InstantMessage

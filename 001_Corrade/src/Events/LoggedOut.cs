@@ -50,7 +50,7 @@ public class LoggedOut : Event
             await _corrade.NotificationAssemblies.Execute("login",
                 e);
             // Notify of logout.
-            _log.Info(Strings.Logged_out);
+            _log.Info(new LogMessage(Properties.Strings.Logged_out));
         }
         catch (OperationCanceledException)
         {

@@ -10,6 +10,8 @@ using OpenMetaverse;
 
 namespace Corrade.Notifications.Friends
 {
+    using Helpers = global::Corrade.Grid.Helpers;
+
     /// <summary>
     /// Publishes friend list, online status and friendship offer, response and termination events
     /// as notifications. Each payload carries "type" and "notification" set to Name, so subscribers

@@ -9,6 +9,8 @@ using CorradeConfiguration;
 
 namespace Corrade.Notifications.Friends
 {
+    using Helpers = global::Corrade.Grid.Helpers;
+
     /// <summary>
     /// Reports map position changes of friends, using action "add", "move" or "remove" with the
     /// friend's id, name, position and region.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
+using System.Text;
 using System.Threading.Tasks;
 using CorradeConfiguration;
 using Corrade.Logging;
