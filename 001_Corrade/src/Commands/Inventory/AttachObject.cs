@@ -91,7 +91,7 @@ namespace Corrade.Commands.Inventory
             if (args.GetAs("deanimate", out bool deanimate) &&
                 deanimate)
             {
-                await Helpers.Deanimate(args,
+                await GridHelpers.Deanimate(args,
                         _corrade, _cancellationToken)
                     .ConfigureAwait(false);
             }

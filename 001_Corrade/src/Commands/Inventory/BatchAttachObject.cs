@@ -61,10 +61,10 @@ namespace Corrade.Commands.Inventory
         {
             // Without a "range" argument, the search radius falls back to the camera's far clip
             // distance, so only objects the avatar could currently see are found.
-            var range = args.GetAs<float>("range", out var d) ? d : _corrade.Self.Movement.Camera.Far;
-            if (!args.GetAs<CSV>("attachments", out var argAttachments))
+            var range = args.GetAs("range", out float d) ? d : _corrade.Self.Movement.Camera.Far;
+            if (!args.GetAs("attachments", out CSV argAttachments))
                 throw new CommandException(Error.EmptyAttachments);
-            var rotation = args.GetAs<Quaternion>("rotation", out var r) ? r : Quaternion.Identity;
+            var rotation = args.GetAs("rotation", out Quaternion r) ? r : Quaternion.Identity;
             var attachments =
                 argAttachments.ToKeyValue().ToLookup(attachment => attachment.Key, attachment => attachment.Value);
             var currentAttachments = new ConcurrentDictionary<UUID, string>(
@@ -77,8 +77,8 @@ namespace Corrade.Commands.Inventory
             if (GridHelpers.IsSecondLife(_corrade) &&
                 (attachments.Count + currentAttachments.Count) > 38)
                 throw new CommandException(Error.AttachmentsWouldExceedMaximumAttachmentLimit);
-            if (args.GetAs<bool>("deanimate", out var wFlag) && wFlag)
-                await Helpers.Deanimate(args, _corrade, _cancellationToken);
+            if (args.GetAs("deanimate", out bool wFlag) && wFlag)
+                await GridHelpers.Deanimate(args, _corrade, _cancellationToken);
             foreach (var grouping in attachments)
             {
                 // Unknown attachment point names are ignored rather than failing the whole batch.

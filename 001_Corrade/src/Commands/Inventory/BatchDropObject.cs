@@ -13,6 +13,7 @@ using Corrade.Grid;
 using Corrade.Logging;
 using Corrade.Serialization;
 using OpenMetaverse;
+using Group = CorradeConfiguration.Group;
 
 namespace Corrade.Commands.Inventory
 {
@@ -63,12 +64,12 @@ namespace Corrade.Commands.Inventory
         {
             if (!args.GetAs("attachments", out CSV attachmentsCSV))
             {
-                throw new CommandException(Enumerations.Error.EmptyAttachments);
+                throw new CommandException(Error.EmptyAttachments);
             }
 
             if (!args.GetAs("type", out string type))
             {
-                throw new CommandException(Enumerations.Error.NoTypeProvided);
+                throw new CommandException(Error.NoTypeProvided);
             }
 
             // The worn attachments are read once, before any drop, so later entries are matched
@@ -100,7 +101,7 @@ namespace Corrade.Commands.Inventory
             // Animations stop before any attachment is dropped.
             if (args.GetAs("deanimate", out bool deanimate) && deanimate)
             {
-                await Helpers.Deanimate(args, _corrade, _cancellationToken);
+                await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
             }
 
             // Entities are handled strictly in order, and results are streamed as each one
@@ -113,7 +114,7 @@ namespace Corrade.Commands.Inventory
                 {
                     case "slot":
                         List<string> unknownSlots = [];
-                        attachmentItems.AddRange(Helpers.GetInventorySlotItems(_corrade, entity,
+                        attachmentItems.AddRange(Grid.Helpers.GetInventorySlotItems(_corrade, entity,
                             Constants.Grid.ATTACHMENT_POINTS,
                             attachmentsLookup, unknownSlots, millisecondsTimeout));
                         // Slot names that could not be matched are reported back as they arrive;
@@ -155,7 +156,7 @@ namespace Corrade.Commands.Inventory
                     // anything is dropped; entities handled in earlier rounds of the loop have
                     // already been dropped and reported.
                     default:
-                        throw new CommandException(Enumerations.Error.UnknownType);
+                        throw new CommandException(Error.UnknownType);
                 }
 
                 if (!attachmentItems.Any())
@@ -212,7 +213,7 @@ namespace Corrade.Commands.Inventory
             // throws after the result lines have already been yielded.
             if (!await Services.Rebake(_corrade, millisecondsTimeout, _cancellationToken))
             {
-                throw new CommandException(Enumerations.Error.CouldNotRebake);
+                throw new CommandException(Error.CouldNotRebake);
             }
         }
 

@@ -13,6 +13,7 @@ using Corrade.Logging;
 using Corrade.Serialization;
 using CorradeConfiguration;
 using OpenMetaverse;
+using OpenMetaverse.Primitives;
 
 #endregion
 
@@ -103,7 +104,7 @@ namespace Corrade.Commands.Inventory
             // value skips this step.
             if (args.GetAs("deanimate", out bool deanimate) && deanimate)
             {
-                await Helpers.Deanimate(args, _corrade, _cancellationToken);
+                await Grid.Helpers.Deanimate(args, _corrade, _cancellationToken);
             }
 
             var errors = new List<string>();
@@ -111,13 +112,13 @@ namespace Corrade.Commands.Inventory
             switch (type)
             {
                 case "slot":
-                    inventoryItems.AddRange(Helpers.GetInventorySlotItems(_corrade, item,
+                    inventoryItems.AddRange(Grid.Helpers.GetInventorySlotItems(_corrade, item,
                             Constants.Grid.ATTACHMENT_POINTS, attachmentsLookup, errors, millisecondsTimeout));
                     break;
                 case "path":
                     var inventoryBase = _corrade.FindInventory(item, '/', '\\',
                         millisecondsTimeout);
-                    if (!(inventoryBase is InventoryItem item1) || !_corrade.IsAttachable(item1))
+                    if (!(inventoryBase is InventoryItem item1) || !item1.IsAttachable())
                     {
                         // An unresolved or non-attachable name is recorded in errors. The list
                         // stays empty, so the command reports the item as not found.
@@ -129,7 +130,7 @@ namespace Corrade.Commands.Inventory
                 case "UUID":
                     var inventoryBaseItem = await _corrade.GetInventoryBase(item, millisecondsTimeout,
                         _cancellationToken);
-                    if (!(inventoryBaseItem is InventoryItem item2) || !_corrade.IsAttachable(item2))
+                    if (!(inventoryBaseItem is InventoryItem item2) || !item2.IsAttachable())
                     {
                         errors.Add(item);
                         break;

@@ -10,7 +10,7 @@ using CorradeConfiguration;
 using OpenMetaverse;
 using OpenMetaverse.Primitives;
 using OpenMetaverse.Types;
-using static Corrade.Constants;
+using Corrade.Constants;
 using static Corrade.Helpers.ExtensionMethods;
 using CSV = Corrade.Serialization.CSV;
 
