@@ -2,6 +2,7 @@
 // a worn object into the region.
 using System;
 using System.Linq;
+using OpenMetaverse.Primitives;
 using OpenMetaverse.StandIn;
 using OpenMetaverse.Types;
 
@@ -62,6 +63,31 @@ namespace OpenMetaverse
                     Position = Agent.Position, Created = DateTime.UtcNow
                 });
             }
+        }
+
+        /// <summary>
+        /// The properties of an object worn by an agent of the region: named after its item, owned
+        /// by its wearer; null when no agent there wears it.
+        /// </summary>
+        private Primitive.ObjectProperties WornProperties(Simulator simulator, uint localID)
+        {
+            foreach (var agent in World.Agents.Where(agent =>
+                         string.Equals(agent.Region, simulator.Name) && World.IsOnline(agent)))
+                if (agent.Attachments.FirstOrDefault(a => a.LocalID == localID) is { } attachment)
+                {
+                    var item = agent.Item(attachment.ItemKey);
+                    return new Primitive.ObjectProperties
+                    {
+                        ObjectID = attachment.Key, OwnerID = agent.Key, LastOwnerID = agent.Key,
+                        CreatorID = item?.Creator is null ? agent.Key : UUID.Parse(item.Creator),
+                        Name = item?.Name ?? "Object", Description = item?.Description ?? string.Empty,
+                        Permissions = new Permissions((uint)PermissionMask.All, 0, 0,
+                            (uint)(item?.NextOwnerMask ?? PermissionMask.All), (uint)(item?.OwnerMask ?? PermissionMask.All)),
+                        TouchName = string.Empty, SitName = string.Empty
+                    };
+                }
+
+            return null;
         }
     }
 }

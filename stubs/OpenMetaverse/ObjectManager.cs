@@ -96,6 +96,8 @@ namespace OpenMetaverse
                     if (simulator.Region.FindObject(localID) is { } worldObject)
                         ObjectProperties?.Invoke(this,
                             new ObjectPropertiesEventArgs(simulator, worldObject.ToProperties()));
+                    else if (WornProperties(simulator, localID) is { } properties)
+                        ObjectProperties?.Invoke(this, new ObjectPropertiesEventArgs(simulator, properties));
             });
         }
 

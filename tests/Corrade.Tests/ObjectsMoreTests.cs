@@ -46,4 +46,31 @@ public class ObjectsMoreTests(RunningCorrade corrade)
         Assert.Equal("inventory item not found", await Error("rez", ("item", "/My Inventory/Nothing"),
             ("position", "<125, 133, 25>")));
     }
+    private const string Box = "f1000000-0000-4000-8000-000000000001";
+    private const string Lid = "f1000000-0000-4000-8000-000000000002";
+    private const string FarBeacon = "f1000000-0000-4000-8000-000000000012";
+
+    [Fact]
+    public async Task GetObjectsDataListsTheObjectsOfTheParcelOrRange()
+    {
+        var box = (await Data("createprimitive", ("name", "Objects Data Box"), ("position", "<124, 137, 25>"))).Single();
+        Assert.Contains(box, await Data("getobjectsdata", ("entity", "parcel"), ("position", "<124, 137, 25>"),
+            ("data", "ID")));
+        Assert.DoesNotContain(FarBeacon, await Data("getobjectsdata", ("entity", "parcel"), ("position", "<124, 137, 25>"),
+            ("data", "ID")));
+        var inRange = await Data("getobjectsdata", ("entity", "range"), ("data", "ID"));
+        Assert.Contains(box, inRange);
+        Assert.DoesNotContain(Lid, inRange);
+        Assert.Equal("unknown entity", await Error("getobjectsdata", ("entity", "moon")));
+        Assert.Equal("region not found", await Error("getobjectsdata", ("entity", "region"), ("region", "Nowhere")));
+    }
+
+    [Fact]
+    public async Task GetPrimitivesDataListsLinkedPrimitivesToo()
+    {
+        var inRegion = await Data("getprimitivesdata", ("entity", "region"), ("data", "ID"));
+        Assert.Contains(Box, inRegion);
+        Assert.Contains(Lid, inRegion);
+        Assert.Equal("unknown entity", await Error("getprimitivesdata"));
+    }
 }

@@ -161,7 +161,7 @@ public class GetObjectsData : Command
     /// Only root prims are yielded; child prims of a link set are skipped.
     /// </summary>
     private static async IAsyncEnumerable<Primitive> GetParcelObjects(
-        GridClient corrade, Simulator simulator, Vector3 position, int servicesTimeout,
+        Corrade corrade, Simulator simulator, Vector3 position, int servicesTimeout,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
         // Find all objects on this parcel.
