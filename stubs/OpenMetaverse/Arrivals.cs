@@ -212,10 +212,11 @@ namespace OpenMetaverse
         /// </summary>
         internal void Arrived(Simulator simulator)
         {
-            foreach (var worldObject in simulator.Region.Objects.ToList())
-                ObjectUpdate?.Invoke(this, new PrimEventArgs(simulator, worldObject.ToPrimitive(simulator.Region), 0, true, false));
+            var region = simulator.Region;
+            foreach (var worldObject in region.Objects.ToList())
+                ObjectUpdate?.Invoke(this, new PrimEventArgs(simulator, worldObject.ToPrimitive(region), 0, true, false));
             foreach (var agent in World.AgentsIn(simulator.Name).Where(agent => agent != Agent))
-                AvatarUpdate?.Invoke(this, new AvatarUpdateEventArgs(simulator, agent.ToAvatar(simulator.Region), 0, true));
+                AvatarUpdate?.Invoke(this, new AvatarUpdateEventArgs(simulator, agent.ToAvatar(region), 0, true));
         }
     }
 }

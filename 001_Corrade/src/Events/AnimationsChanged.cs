@@ -1,9 +1,9 @@
 using System;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Corrade.Logging;
 using OpenMetaverse;
-using System.Linq;
-using System.Reflection;
 
 namespace Corrade.Events;
 

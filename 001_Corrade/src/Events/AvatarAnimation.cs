@@ -1,8 +1,8 @@
 using System;
+using System.Linq;
 using System.Threading;
 using Corrade.Logging;
 using OpenMetaverse;
-using System.Linq;
 
 namespace Corrade.Events;
 

@@ -1,10 +1,10 @@
 using System;
-using System.Threading;
-using Corrade.Logging;
-using OpenMetaverse;
 using System.Linq;
+using System.Threading;
 using Corrade.Grid;
+using Corrade.Logging;
 using Corrade.Tracking;
+using OpenMetaverse;
 
 namespace Corrade.Events;
 

@@ -233,7 +233,9 @@ namespace OpenMetaverse.StandIn
                 told.Add(agent.Name);
             }
 
-            return told.Count == 0 ? throw new ArgumentException("No agent logged in was there.") : string.Join(",", told);
+            return told.Count == 0
+                ? throw new ArgumentException("No agent logged in was there.")
+                : string.Join(",", told);
         }
     }
 }
