@@ -20,7 +20,7 @@ namespace Corrade
     {
         private HashSet<string> Identifiers { get; }
 
-        private Configuration Configuration { get; set; }
+        private CorradeConfiguration.CorradeConfiguration Configuration { get; set; }
 
         private Corrade Corrade { get; }
 
@@ -33,7 +33,7 @@ namespace Corrade
             Identifiers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         }
 
-        public Blacklist(Corrade corrade, Configuration configuration, Log log) : this()
+        public Blacklist(Corrade corrade, CorradeConfiguration.CorradeConfiguration configuration, Log log) : this()
         {
             Corrade = corrade;
             Configuration = configuration;
@@ -50,7 +50,7 @@ namespace Corrade
 
         private void Configuration_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            Configuration = (Configuration) sender;
+            Configuration = (CorradeConfiguration.CorradeConfiguration) sender;
         }
 
         public bool IsBlacklisted(string identifier)
