@@ -292,6 +292,36 @@ public class NotificationTests(RunningCorrade corrade)
     }
 
     [Fact]
+    public async Task MqttTellsOfAMessageOnASubscribedTopic()
+    {
+        var port = Start.FreePort();
+        using var broker = new MQTTnet.Server.MqttServerFactory().CreateMqttServer(
+            new MQTTnet.Server.MqttServerOptionsBuilder().WithDefaultEndpoint().WithDefaultEndpointPort(port).Build());
+        await broker.StartAsync();
+        await Subscribed("MQTT", async listener =>
+        {
+            var session = (await corrade.Command("MQTT", ("action", "subscribe"), ("host", "127.0.0.1"),
+                ("port", port.ToString()), ("topic", "notified/in"), ("type", "RawMessage")))["data"];
+            try
+            {
+                using var client = new MQTTnet.MqttClientFactory().CreateMqttClient();
+                await client.ConnectAsync(new MQTTnet.MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", port).Build());
+                Dictionary<string, string> message = null;
+                Assert.True(await Start.Until(() =>
+                {
+                    MQTTnet.MqttClientExtensions.PublishStringAsync(client, "notified/in", "hello there").Wait();
+                    return (message = listener.Next(n => n["id"] == session, 200).Result) is not null;
+                }, 10000));
+                Assert.Equal(("MyGroup", "notified/in", "hello there"), (message["group"], message["topic"], message["payload"]));
+            }
+            finally
+            {
+                await corrade.Command("MQTT", ("action", "unsubscribe"), ("session", session));
+            }
+        }, other: true);
+    }
+
+    [Fact]
     public async Task AFailingUrlDoesNotStopTheOthersAndAGroupThatDidNotSubscribeGetsNothing()
     {
         using var unsubscribed = new NotificationListener();
@@ -313,4 +343,64 @@ public class NotificationTests(RunningCorrade corrade)
             await Other("notify", ("action", "remove"), ("type", "command"), ("URL", unsubscribed.URL));
         }
     }
+}
+
+/// <summary>
+/// A program of its own, stopped and started again in the same directory.
+/// </summary>
+[Collection("Running")]
+public class NotificationRestartTests
+{
+    private static async Task<bool> Notify(Start.Ports ports, string url)
+    {
+        using var http = new HttpClient();
+        try
+        {
+            using var response = await http.PostAsync($"http://127.0.0.1:{ports.HTTP}/", new FormUrlEncodedContent(
+                new Dictionary<string, string>
+                {
+                    { "command", "notify" }, { "group", "MyGroup" }, { "password", "mypassword" },
+                    { "action", "add" }, { "type", "login,logindata" }, { "URL", url }
+                }));
+            return NotificationListener.Parse(await response.Content.ReadAsStringAsync())
+                .GetValueOrDefault("success") == "True";
+        }
+        catch (HttpRequestException)
+        {
+            return false;
+        }
+    }
+
+    [Fact]
+    public async Task BindingsAreKeptAcrossARestartAndTheLoginIsNotified()
+    {
+        var before = System.IO.Directory.GetCurrentDirectory();
+        System.IO.Directory.SetCurrentDirectory(Start.Configure("secret", out var ports));
+        try
+        {
+            using var listener = new NotificationListener();
+            using (var first = new CancellationTokenSource())
+            {
+                var run = Program.Run(first.Token);
+                Assert.True(await Start.Until(() => Notify(ports, listener.URL).Result));
+                first.Cancel();
+                await run;
+            }
+
+            using var second = new CancellationTokenSource();
+            var again = Program.Run(second.Token);
+            var login = await listener.Next(n => n.GetValueOrDefault("status") == "Success", 30000);
+            var data = await listener.Next(n => n["notification"] == "logindata", 10000);
+            second.Cancel();
+            await again;
+            Assert.Equal(("login", "login"), (login["notification"], login["action"]));
+            Assert.Equal(("Corrade", "Resident", "7f6b0a2c-2b7e-4c55-9a1e-0c1d2e3f4a51"),
+                (data["firstname"], data["lastname"], data["id"]));
+        }
+        finally
+        {
+            System.IO.Directory.SetCurrentDirectory(before);
+        }
+    }
+
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Buffers;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
@@ -102,7 +103,7 @@ namespace Corrade.Notifications.Other
             string payload = message.Type switch
             {
                 MQTTMessageType.RawMessage => System.Text.Encoding.UTF8.GetString(message.Payload),
-                _ => (string)new CSV(ScriptSerializer.SerializeObject(message.Payload))
+                _ => (string)new CSV(ScriptSerializer.SerializeObject(message.Payload.ToArray()))
             };
             // Group, ID and topic are passed through unconverted. Only the payload is normalised
             // to text.
