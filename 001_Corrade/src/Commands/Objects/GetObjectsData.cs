@@ -10,7 +10,7 @@ using CorradeConfiguration;
 using OpenMetaverse;
 using OpenMetaverse.Primitives;
 using OpenMetaverse.Types;
-using static Corrade.Constants;
+using Corrade.Constants;
 using static Corrade.Helpers.ExtensionMethods;
 using CSV = Corrade.Serialization.CSV;
 
@@ -161,7 +161,7 @@ public class GetObjectsData : Command
     /// Only root prims are yielded; child prims of a link set are skipped.
     /// </summary>
     private static async IAsyncEnumerable<Primitive> GetParcelObjects(
-        GridClient corrade, Simulator simulator, Vector3 position, int servicesTimeout,
+        Corrade corrade, Simulator simulator, Vector3 position, int servicesTimeout,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
         // Find all objects on this parcel.
