@@ -264,6 +264,22 @@ public class NotificationTests(RunningCorrade corrade)
     }
 
     [Fact]
+    public async Task ChatterboxTellsOfAvatarsJoiningAndLeavingAConference()
+    {
+        await Subscribed("chatterbox", async listener =>
+        {
+            var session = (await corrade.Command("conference", ("action", "create"), ("avatars", "Ann Lee")))["data"]
+                .Split(',')[3];
+            await corrade.Happen("chatsessionjoin", ("agent", "Pat Listener"), ("session", session));
+            var joined = await listener.Next(n => n["session"] == session);
+            Assert.Equal(("joined", "6b000000-0000-4000-8000-000000000001"), (joined["entity"], joined["agent"]));
+            await corrade.Happen("chatsessionleave", ("agent", "Ann Lee"), ("session", session));
+            var parted = await listener.Next(n => n["session"] == session);
+            Assert.Equal(("parted", Ann), (parted["entity"], parted["agent"]));
+        });
+    }
+
+    [Fact]
     public async Task HeartbeatBeatsWhileSubscribed()
     {
         await Subscribed("heartbeat", async listener =>
