@@ -131,6 +131,18 @@ public class NotificationTests(RunningCorrade corrade)
     }
 
     [Fact]
+    public async Task CacheTellsOfARegionTheGridNamed()
+    {
+        await Subscribed("cache", async listener =>
+        {
+            Assert.Equal("True", (await corrade.Command("getgridregiondata", ("region", "Second Region"),
+                ("data", "Name")))["success"]);
+            var cache = await listener.Next(n => n["notification"] == "cache");
+            Assert.Equal("9e8d7c6b-5a49-4837-a261-504f3e2d1c0b", cache["key"]);
+        });
+    }
+
+    [Fact]
     public async Task AlertCarriesTheMessageTheGridShowed()
     {
         await Subscribed("alert", async listener =>

@@ -13,6 +13,7 @@ public static partial class Resolvers
     public static async Task<(bool, ulong)> RegionNameToHandle(this Corrade corrade, string regionName,
         int millisecondsTimeout, CancellationToken cancellationToken)
     {
+        if (corrade.RegionCache?.Get(regionName) is { } cached and not 0) return (true, cached);
         var (found, region) = await Services.GetGridRegion(corrade, regionName, millisecondsTimeout, cancellationToken);
         return found ? (true, region.RegionHandle) : (false, 0UL);
     }

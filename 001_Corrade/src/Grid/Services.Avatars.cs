@@ -72,11 +72,15 @@ public static partial class Services
     public static async Task<(bool, GridRegion)> GetGridRegion(this Corrade corrade, string regionName,
         int millisecondsTimeout, CancellationToken cancellationToken)
     {
-        return await Request<GridRegionEventArgs, GridRegion>(
+        var (found, region) = await Request<GridRegionEventArgs, GridRegion>(
             handler => corrade.Grid.GridRegion += handler,
             handler => corrade.Grid.GridRegion -= handler,
             () => corrade.Grid.RequestMapRegion(regionName),
             args => (string.Equals(args.Region.Name, regionName, StringComparison.OrdinalIgnoreCase), args.Region),
             millisecondsTimeout, cancellationToken);
+        // The region cache keeps every region the grid named, and tells of each new one.
+        if (found && corrade.RegionCache is not null)
+            await corrade.RegionCache.Add(region.Name, region.RegionHandle, region.RegionID);
+        return (found, region);
     }
 }
