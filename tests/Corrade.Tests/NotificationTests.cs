@@ -135,10 +135,11 @@ public class NotificationTests(RunningCorrade corrade)
     {
         await Subscribed("cache", async listener =>
         {
-            Assert.Equal("True", (await corrade.Command("getgridregiondata", ("region", "Second Region"),
+            // a region no other test names, so that it is new to the cache
+            Assert.Equal("True", (await corrade.Command("getgridregiondata", ("region", "Far Region"),
                 ("data", "Name")))["success"]);
             var cache = await listener.Next(n => n["notification"] == "cache");
-            Assert.Equal("9e8d7c6b-5a49-4837-a261-504f3e2d1c0b", cache["key"]);
+            Assert.Equal("3c4d5e6f-7081-4293-a4b5-c6d7e8f90a1b", cache["key"]);
         });
     }
 
