@@ -12,6 +12,10 @@ namespace Corrade.Tests;
 [Collection("Running")]
 public class ObjectsMoreTests(RunningCorrade corrade)
 {
+    private const string Box = "f1000000-0000-4000-8000-000000000001";
+    private const string Lid = "f1000000-0000-4000-8000-000000000002";
+    private const string FarBeacon = "f1000000-0000-4000-8000-000000000012";
+
     private async Task<List<string>> Data(string command, params (string, string)[] arguments)
     {
         var reply = await corrade.Command(command, arguments);
@@ -46,9 +50,6 @@ public class ObjectsMoreTests(RunningCorrade corrade)
         Assert.Equal("inventory item not found", await Error("rez", ("item", "/My Inventory/Nothing"),
             ("position", "<125, 133, 25>")));
     }
-    private const string Box = "f1000000-0000-4000-8000-000000000001";
-    private const string Lid = "f1000000-0000-4000-8000-000000000002";
-    private const string FarBeacon = "f1000000-0000-4000-8000-000000000012";
 
     [Fact]
     public async Task GetObjectsDataListsTheObjectsOfTheParcelOrRange()
@@ -72,5 +73,24 @@ public class ObjectsMoreTests(RunningCorrade corrade)
         Assert.Contains(Box, inRegion);
         Assert.Contains(Lid, inRegion);
         Assert.Equal("unknown entity", await Error("getprimitivesdata"));
+    }
+
+    /// <summary>
+    /// The primitives each owner has on the Commons, by the owner's key.
+    /// </summary>
+    private async Task<Dictionary<string, (string Name, int Count)>> CommonsOwners() =>
+        (await Data("getprimitiveowners", ("position", "<124, 137, 25>"))).Chunk(3)
+        .ToDictionary(owner => owner[1], owner => (owner[0], int.Parse(owner[2])));
+
+    [Fact]
+    public async Task GetPrimitiveOwnersCountsThePrimitivesOfEachOwnerOnTheParcel()
+    {
+        const string me = "7f6b0a2c-2b7e-4c55-9a1e-0c1d2e3f4a51";
+        var before = await CommonsOwners();
+        Assert.Equal("Ann Lee", before["1c2d3e4f-5a6b-4c7d-8e9f-a0b1c2d3e4f5"].Name);
+        await Data("createprimitive", ("name", "Owners Box"), ("position", "<123, 138, 25>"));
+        var after = await CommonsOwners();
+        Assert.Equal(("Corrade Resident", before[me].Count + 1), after[me]);
+        Assert.Equal("region not found", await Error("getprimitiveowners", ("region", "Nowhere")));
     }
 }
