@@ -1,6 +1,10 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using Corrade.Serialization;
 using Xunit;
 
@@ -92,5 +96,21 @@ public class ObjectsMoreTests(RunningCorrade corrade)
         var after = await CommonsOwners();
         Assert.Equal(("Corrade Resident", before[me].Count + 1), after[me]);
         Assert.Equal("region not found", await Error("getprimitiveowners", ("region", "Nowhere")));
+    }
+
+    [Fact]
+    public async Task ExportXMLZipsThePrimitivesAsLLSD()
+    {
+        var box = (await Data("createprimitive", ("name", "Export Box"), ("position", "<122, 139, 25>"))).Single();
+        var zip = Convert.FromBase64String((await Data("exportxml", ("item", box))).Single());
+        using var archive = new ZipArchive(new MemoryStream(zip));
+        using var reader = new StreamReader(archive.GetEntry("Export Box.xml")!.Open());
+        var llsd = XDocument.Parse(await reader.ReadToEndAsync()).Root!;
+        Assert.Equal("llsd", llsd.Name.LocalName);
+        var fields = llsd.Element("map")!.Element("map")!.Elements().ToList();
+        Assert.Equal(box, fields[fields.FindIndex(field => field.Value == "id") + 1].Value);
+        Assert.Equal("Export Box", fields[fields.FindIndex(field => field.Value == "name") + 1].Value);
+        Assert.Equal("primitive not found", await Error("exportxml", ("item", "No Such Box")));
+        Assert.Equal("no item specified", await Error("exportxml"));
     }
 }

@@ -172,7 +172,7 @@ public class ExportXML : Command
 
         foreach (var asset in assetIDs)
         {
-            var assetData = await Grid.Helpers.GetAssetData(_corrade, group, asset, AssetType.Texture, millisecondsTimeout,
+            var assetData = await Grid.Helpers.GetAssetData(_corrade, group, AssetType.Texture, asset.ToString(), millisecondsTimeout,
                 _cancellationToken);
             // Keys are unique because assetIDs is a set, so Add cannot hit a duplicate key.
             textures.Add($"{asset}.j2c", assetData);
