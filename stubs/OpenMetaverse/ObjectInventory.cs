@@ -21,7 +21,7 @@ namespace OpenMetaverse
                 Agent.Inventory.Add(new WorldInventory
                 {
                     ID = UUID.Random().ToString(), Parent = destFolder.ToString(), Name = worldObject.Name,
-                    Description = worldObject.Description, Asset = UUID.Random().ToString()
+                    Description = worldObject.Description, Asset = UUID.Random().ToString(), Type = Types.AssetType.Object
                 });
                 if (destType == DeRezDestination.AgentInventoryCopy) return;
                 Client.Objects.Killed(simulator, objectLocalID);
