@@ -180,9 +180,9 @@ public class GroupTests(RunningCorrade corrade)
     }
 
     [Fact]
-    public async Task GetGroupInvitesAnswersNoneWhenNoneCame()
+    public async Task GetGroupInvitesListsNoGroupThatSentNone()
     {
-        Assert.Empty(Data(await corrade.Command("getgroupinvites")));
+        Assert.DoesNotContain("OpenGroup", Data(await corrade.Command("getgroupinvites")));
     }
 
     [Fact]

@@ -48,7 +48,7 @@ namespace Corrade.Audibles
             {
                 // A speaker whose name cannot be split into first and last name is logged and
                 // dropped before the mute check, so nothing is notified or logged for it.
-                if (!Helpers.TryGetFullName(e.FromName, out var fullName))
+                if (!Grid.Helpers.TryGetFullName(e.FromName, out var fullName))
                 {
                     _log.Error(new LogMessage(Strings.Failed_resolving_full_name,
                         e.FromName));

@@ -43,7 +43,7 @@ namespace Corrade.Audibles
         {
             // Unlike normal chat this does not check the source type, so every typing event must
             // carry a resolvable full name or it is dropped.
-            if (!Helpers.TryGetFullName(e.FromName, out var fullName))
+            if (!Grid.Helpers.TryGetFullName(e.FromName, out var fullName))
             {
                 _log.Error(new LogMessage(Strings.Failed_resolving_full_name,
                     e.FromName));

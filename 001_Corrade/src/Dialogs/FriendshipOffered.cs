@@ -50,7 +50,7 @@ namespace Corrade.Dialogs
             // If the name cannot be split into first and last names, the offer is not tracked.
             if (!Grid.Helpers.TryGetFullName(e.IM.FromAgentName, out fullName))
             {
-                _log.Error(Strings.Failed_resolving_full_name, e.IM.FromAgentName);
+                _log.Error(new LogMessage(Strings.Failed_resolving_full_name, e.IM.FromAgentName));
                 return;
             }
 

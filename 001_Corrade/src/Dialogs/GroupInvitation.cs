@@ -53,16 +53,16 @@ namespace Corrade.Dialogs
 
             if (!request.success)
             {
-                _log.Error(Strings.Could_not_retrieve_group);
+                _log.Error(new LogMessage(Strings.Could_not_retrieve_group));
                 return;
             }
 
             await _corrade.GroupCache.Add(request.group);
 
             (string firstname, string lastname) fullName;
-            if (!Helpers.TryGetFullName(e.IM.FromAgentName, out fullName))
+            if (!Grid.Helpers.TryGetFullName(e.IM.FromAgentName, out fullName))
             {
-                _log.Error(Strings.Failed_resolving_full_name, e.IM.FromAgentName);
+                _log.Error(new LogMessage(Strings.Failed_resolving_full_name, e.IM.FromAgentName));
                 return;
             }
 
@@ -76,7 +76,7 @@ namespace Corrade.Dialogs
             
             if (!success)
             {
-                _log.Error(Strings.Could_not_retrieve_agent_ID);
+                _log.Error(new LogMessage(Strings.Could_not_retrieve_agent_ID));
                 return;
             }
 

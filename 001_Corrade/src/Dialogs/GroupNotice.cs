@@ -56,7 +56,7 @@ namespace Corrade.Dialogs
 
             if (!request.success)
             {
-                _log.Error(Strings.Could_not_retrieve_group);
+                _log.Error(new LogMessage(Strings.Could_not_retrieve_group));
                 return;
             }
 
@@ -65,7 +65,7 @@ namespace Corrade.Dialogs
             (string firstname, string lastname) fullName;
             if (!Grid.Helpers.TryGetFullName(e.IM.FromAgentName, out fullName))
             {
-                _log.Error(Strings.Failed_resolving_full_name, e.IM.FromAgentName);
+                _log.Error(new LogMessage(Strings.Failed_resolving_full_name, e.IM.FromAgentName));
                 return;
             }
 
@@ -79,7 +79,7 @@ namespace Corrade.Dialogs
 
             if (!success)
             {
-                _log.Error(Strings.Could_not_retrieve_agent_ID);
+                _log.Error(new LogMessage(Strings.Could_not_retrieve_agent_ID));
                 return;
             }
 
@@ -103,7 +103,7 @@ namespace Corrade.Dialogs
                     // and not tracked.
                     if (findFolder.Equals(UUID.Zero))
                     {
-                        _log.Error(Strings.Could_not_find_default_folder, (AssetType)e.IM.BinaryBucket[1]);
+                        _log.Error(new LogMessage(Strings.Could_not_find_default_folder, (AssetType)e.IM.BinaryBucket[1]));
                         return;
                     }
 

@@ -4,7 +4,7 @@ using System.Threading;
 using Corrade.ChatLogs;
 using Corrade.Constants;
 using Corrade.Logging;
-using Corrade.Properties;
+using Strings = Corrade.Properties.Strings;
 using Corrade.Serialization;
 using CorradeConfiguration;
 using OpenMetaverse;
@@ -50,15 +50,15 @@ public class IM : Event
     {
         try
         {
-            _log.Debug(Strings.Handling_incoming_chatter, e.IM.FromAgentName, e.IM.FromAgentID, e.IM.Message);
+            _log.Debug(new LogMessage(Strings.Handling_incoming_chatter, e.IM.FromAgentName, e.IM.FromAgentID, e.IM.Message));
 
             // Check if sender is muted or object muted.
             if (_corrade.MuteCache.Get(e.IM.FromAgentID) is not null ||
                 _corrade.MuteCache.Get(e.IM.IMSessionID) is not null ||
                 _corrade.MuteCache.Get(e.IM.FromAgentName).Any())
             {
-                _log.Info(Strings.Object_or_avatar_is_muted, e.IM.FromAgentName,
-                    e.IM.FromAgentID);
+                _log.Info(new LogMessage(Strings.Object_or_avatar_is_muted, e.IM.FromAgentName,
+                    e.IM.FromAgentID));
                 return;
             }
 
@@ -79,7 +79,7 @@ public class IM : Event
             {
                 await _corrade.NotificationAssemblies.Execute("objectim",
                     e);
-                await _corrade.ChatAssemblies.Append<InstantMessage>(e);
+                await _corrade.ChatAssemblies.Append<ChatLogs.InstantMessage>(e);
                 return;
             }
 

@@ -105,7 +105,7 @@ public static partial class Services
             millisecondsTimeout, cancellationToken);
     }
 
-    public static async Task<(bool, Group)> RequestGroup(this Corrade corrade, UUID groupUUID,
+    public static async Task<(bool success, Group group)> RequestGroup(this Corrade corrade, UUID groupUUID,
         int millisecondsTimeout, CancellationToken cancellationToken)
     {
         return await Request<GroupProfileEventArgs, Group>(

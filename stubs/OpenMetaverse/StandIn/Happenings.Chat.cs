@@ -115,7 +115,7 @@ namespace OpenMetaverse.StandIn
             List<WorldAgent> to = form.ContainsKey("to")
                 ? [grid.AgentOf(form, "to")]
                 : grid.LoggedIn().Select(client => client.Network.Agent).ToList();
-            UUID? session = form.TryGetValue("session", out var given) ? UUID.Parse(given) : null;
+            UUID? session = form.TryGetValue("session", out var given) ? UUID.Parse(given) : (UUID?)null;
             var bucket = Array.Empty<byte>();
             switch (dialog)
             {
