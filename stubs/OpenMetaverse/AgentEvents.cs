@@ -28,16 +28,6 @@ namespace OpenMetaverse
         public List<UUID> Animations { get; } = animations;
     }
 
-    public partial class AvatarAppearanceEventArgs(Simulator simulator, UUID avatarID, int appearanceVersion,
-        int cofVersion, Vector3 appearanceHover) : EventArgs
-    {
-        public Simulator Simulator { get; } = simulator;
-        public UUID AvatarID { get; } = avatarID;
-        public int AppearanceVersion { get; } = appearanceVersion;
-        public int COFVersion { get; } = cofVersion;
-        public Vector3 AppearanceHover { get; } = appearanceHover;
-    }
-
     public enum EffectType : byte
     {
         Text,
@@ -138,7 +128,6 @@ namespace OpenMetaverse
     public partial class AvatarManager
     {
         public event EventHandler<AvatarAnimationEventArgs> AvatarAnimation;
-        public event EventHandler<AvatarAppearanceEventArgs> AvatarAppearance;
         public event EventHandler<ViewerEffectEventArgs> ViewerEffect;
         public event EventHandler<ViewerEffectPointAtEventArgs> ViewerEffectPointAt;
         public event EventHandler<ViewerEffectLookAtEventArgs> ViewerEffectLookAt;
@@ -150,8 +139,7 @@ namespace OpenMetaverse
 
         internal void Appeared(Simulator simulator, WorldAgent agent)
         {
-            AvatarAppearance?.Invoke(this, new AvatarAppearanceEventArgs(simulator, agent.Key, agent.Bakes,
-                agent.Bakes, new Vector3(0f, 0f, agent.HoverHeight)));
+            Appeared(agent);
         }
 
         /// <summary>

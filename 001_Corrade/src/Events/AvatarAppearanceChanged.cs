@@ -8,11 +8,11 @@ namespace Corrade.Events;
 /// <summary>
 /// Hands each appearance an avatar shows to the "appearance" notification.
 /// </summary>
-public class AvatarAppearance : Event
+public class AvatarAppearanceChanged : Event
 {
     private readonly Corrade _corrade;
 
-    public AvatarAppearance(Corrade corrade, CorradeConfiguration.CorradeConfiguration configuration, Log log,
+    public AvatarAppearanceChanged(Corrade corrade, CorradeConfiguration.CorradeConfiguration configuration, Log log,
         CancellationToken cancellationToken) : base(corrade, configuration, log, cancellationToken)
     {
         _corrade = corrade;
