@@ -77,7 +77,7 @@ namespace Corrade.Commands.Scripts
             var folder = _corrade.Inventory.FindFolderForType(FolderType.Trash);
             if (folder == UUID.Zero)
             {
-                _log.Error(new LogMessage(Strings.Could_not_find_default_folder));
+                _log.Error(new LogMessage(Properties.Strings.Could_not_find_default_folder));
                 throw new CommandException(Error.DefaultFolderNotFound);
             }
 

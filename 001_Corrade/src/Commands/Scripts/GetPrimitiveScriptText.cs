@@ -6,7 +6,9 @@ using System.Linq;
 using System.Threading;
 using Corrade.Constants;
 using Corrade.Logging;
+using Corrade.Serialization;
 using CorradeConfiguration;
+using Group = CorradeConfiguration.Group;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 
@@ -103,7 +105,7 @@ namespace Corrade.Commands.Scripts
             localResult = null;
             // The script asset is requested on behalf of the primitive's ID and the bot's own
             // agent ID, since task inventory scripts are fetched from the containing object.
-            var assetData = await Helpers.GetAssetData(_corrade, group, UUID.Zero, inventoryItem.UUID,
+            var assetData = await Grid.Helpers.GetAssetData(_corrade, group, UUID.Zero, inventoryItem.UUID,
                 targetPrimitive.ID, _corrade.Self.AgentID, AssetType.LSLText, millisecondsTimeout,
                 _cancellationToken);
 

@@ -92,7 +92,7 @@ namespace Corrade.Commands.Scripts
 
             // The asset is fetched in the context of the primitive and this agent, since the
             // script lives in task inventory rather than the agent's own inventory.
-            byte[] scriptData = await Helpers.GetAssetData(_corrade, group, UUID.Zero, taskScript.UUID, primitive.ID, _corrade.Self.AgentID, AssetType.LSLText, millisecondsTimeout, _cancellationToken);
+            byte[] scriptData = await Grid.Helpers.GetAssetData(_corrade, group, UUID.Zero, taskScript.UUID, primitive.ID, _corrade.Self.AgentID, AssetType.LSLText, millisecondsTimeout, _cancellationToken);
 
             // If no data was downloaded, exit with an error.
             if (scriptData == null || !scriptData.Any())

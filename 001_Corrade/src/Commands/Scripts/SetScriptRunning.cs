@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using CorradeConfiguration;
+using Group = CorradeConfiguration.Group;
 using Corrade.Serialization;
 using OpenMetaverse;
 using OpenMetaverse.Packets;

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Corrade.Exceptions;
 using Corrade.Logging;
 using Corrade.Properties;
 using Corrade.Serialization;
@@ -186,7 +185,7 @@ public partial class UpdateScript : Command
     public async Task<InventoryItem> CreateScript(ScriptInput args, string target, int millisecondsTimeout)
     {
         // whether the script is no_mod, no_copy, or no_transfer.
-        args.GetAs(nameof(permissions), out OpenMetaverse.Permissions permissions);
+        args.GetAs("permissions", out OpenMetaverse.Permissions permissions);
         // Find the scripts folder.
         var folder = _corrade.Inventory.FindFolderForType(AssetType.LSLText);
 

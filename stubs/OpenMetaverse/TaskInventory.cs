@@ -1,5 +1,4 @@
 // Part of the stand-in for the OpenMetaverse library: the items inside objects (task inventory).
-// pending: owned by issue 11
 using System.Collections.Generic;
 using System.Linq;
 using OpenMetaverse.StandIn;
@@ -33,7 +32,10 @@ namespace OpenMetaverse
                 var inside = worldObject.Inventory.FirstOrDefault(entry => entry.Key == item.UUID);
                 if (inside is null)
                     worldObject.Inventory.Add(inside = new WorldInventory
-                        { ID = UUID.Random().ToString(), Asset = item.AssetUUID.ToString() });
+                    {
+                        ID = UUID.Random().ToString(), Asset = item.AssetUUID.ToString(), Type = item.AssetType,
+                        Inventory = item.InventoryType
+                    });
                 inside.Name = item.Name;
                 inside.Description = item.Description;
             });
