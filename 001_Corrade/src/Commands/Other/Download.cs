@@ -63,7 +63,7 @@ namespace Corrade.Commands.Other
 
             // The download happens before the type check below, so a non-texture type is fetched
             // and then rejected.
-            byte[] data = await _corrade.GetAssetData(
+            byte[] data = await Grid.Helpers.GetAssetData(_corrade,
                 group, type, item,
                 millisecondsTimeout, _cancellationToken);
 

@@ -17,7 +17,7 @@ namespace Corrade.Helpers.Imaging
         /// Decodes JPEG 2000 texture data into the requested format; any failure, including an
         /// unsupported format, is logged and yields null rather than throwing.
         /// </summary>
-        public static async Task<byte[]> Jpeg2000ToImage(byte[] assetData, ImageFormat format, Log log)
+        public static async Task<byte[]> Jpeg2000ToImage(this byte[] assetData, ImageFormat format, Log log)
         {
             try
             {
