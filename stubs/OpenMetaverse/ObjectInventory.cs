@@ -21,9 +21,10 @@ namespace OpenMetaverse
                 Agent.Inventory.Add(new WorldInventory
                 {
                     ID = UUID.Random().ToString(), Parent = destFolder.ToString(), Name = worldObject.Name,
-                    Description = worldObject.Description, Asset = UUID.Random().ToString()
+                    Description = worldObject.Description, Asset = UUID.Random().ToString(), Type = Types.AssetType.Object
                 });
                 if (destType == DeRezDestination.AgentInventoryCopy) return;
+                Client.Objects.Killed(simulator, objectLocalID);
                 simulator.Region.Objects.RemoveAll(o => o.LocalID == objectLocalID || o.Parent == objectLocalID);
             });
         }

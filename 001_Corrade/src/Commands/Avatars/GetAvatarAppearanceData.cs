@@ -10,6 +10,7 @@ using Corrade.Grid;
 using Corrade.Logging;
 using Corrade.Serialization;
 using Corrade.Tracking;
+using AvatarAppearance = Corrade.Tracking.AvatarAppearance;
 using CorradeConfiguration;
 using OpenMetaverse;
 
