@@ -28,6 +28,16 @@ namespace OpenMetaverse
         public List<UUID> Animations { get; } = animations;
     }
 
+    public partial class AvatarAppearanceEventArgs(Simulator simulator, UUID avatarID, int appearanceVersion,
+        int cofVersion, Vector3 appearanceHover) : EventArgs
+    {
+        public Simulator Simulator { get; } = simulator;
+        public UUID AvatarID { get; } = avatarID;
+        public int AppearanceVersion { get; } = appearanceVersion;
+        public int COFVersion { get; } = cofVersion;
+        public Vector3 AppearanceHover { get; } = appearanceHover;
+    }
+
     public enum EffectType : byte
     {
         Text,
@@ -128,6 +138,7 @@ namespace OpenMetaverse
     public partial class AvatarManager
     {
         public event EventHandler<AvatarAnimationEventArgs> AvatarAnimation;
+        public event EventHandler<AvatarAppearanceEventArgs> AvatarAppearance;
         public event EventHandler<ViewerEffectEventArgs> ViewerEffect;
         public event EventHandler<ViewerEffectPointAtEventArgs> ViewerEffectPointAt;
         public event EventHandler<ViewerEffectLookAtEventArgs> ViewerEffectLookAt;
@@ -139,7 +150,7 @@ namespace OpenMetaverse
 
         internal void Appeared(Simulator simulator, WorldAgent agent)
         {
-            Appeared(agent);
+            ShowAppearance(agent);
         }
 
         /// <summary>

@@ -15,31 +15,38 @@ namespace OpenMetaverse
         None = 0
     }
 
-    public partial class AvatarAppearanceEventArgs(Simulator simulator, UUID avatarID, bool isTrial,
-        Primitive.TextureEntryFace defaultTexture, Primitive.TextureEntryFace[] faceTextures, List<byte> visualParams,
-        byte appearanceVersion, int cofVersion, AppearanceFlags appearanceFlags, Vector3 appearanceHover) : EventArgs
+    /// <summary>
+    /// The full appearance: the visual parameters, the textures and the trial flag besides the
+    /// versions and hover.
+    /// </summary>
+    public partial class AvatarAppearanceEventArgs
     {
-        public Simulator Simulator { get; } = simulator;
-        public UUID AvatarID { get; } = avatarID;
-        public bool IsTrial { get; } = isTrial;
-        public Primitive.TextureEntryFace DefaultTexture { get; } = defaultTexture;
-        public Primitive.TextureEntryFace[] FaceTextures { get; } = faceTextures;
-        public List<byte> VisualParams { get; } = visualParams;
-        public byte AppearanceVersion { get; } = appearanceVersion;
-        public int COFVersion { get; } = cofVersion;
-        public AppearanceFlags AppearanceFlags { get; } = appearanceFlags;
-        public Vector3 AppearanceHover { get; } = appearanceHover;
+        public AvatarAppearanceEventArgs(Simulator simulator, UUID avatarID, bool isTrial,
+            Primitive.TextureEntryFace defaultTexture, Primitive.TextureEntryFace[] faceTextures,
+            List<byte> visualParams, int appearanceVersion, int cofVersion, AppearanceFlags appearanceFlags,
+            Vector3 appearanceHover) : this(simulator, avatarID, appearanceVersion, cofVersion, appearanceHover)
+        {
+            IsTrial = isTrial;
+            DefaultTexture = defaultTexture;
+            FaceTextures = faceTextures;
+            VisualParams = visualParams;
+            AppearanceFlags = appearanceFlags;
+        }
+
+        public bool IsTrial { get; }
+        public Primitive.TextureEntryFace DefaultTexture { get; }
+        public Primitive.TextureEntryFace[] FaceTextures { get; }
+        public List<byte> VisualParams { get; }
+        public AppearanceFlags AppearanceFlags { get; }
     }
 
     public partial class AvatarManager
     {
-        public event EventHandler<AvatarAppearanceEventArgs> AvatarAppearance;
-
         /// <summary>
         /// Tells the client the appearance of an agent in its region: the default texture is the
         /// white texture and each worn wearable's asset is the texture of the face of its type.
         /// </summary>
-        internal void Appeared(WorldAgent agent)
+        internal void ShowAppearance(WorldAgent agent)
         {
             Reply(() =>
             {

@@ -14,7 +14,7 @@ namespace Corrade.Tracking
         public Primitive.TextureEntryFace Texture { get; set; }
         public Primitive.TextureEntryFace[] Face { get; set; }
         public List<byte> VisualParams { get; set; }
-        public byte Version { get; set; }
+        public int Version { get; set; }
         public int COF { get; set; }
         public AppearanceFlags Flags { get; set; }
         public Vector3 HoverHeight { get; set; }

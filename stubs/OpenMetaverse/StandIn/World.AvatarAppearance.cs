@@ -41,7 +41,7 @@ namespace OpenMetaverse.StandIn
             ++agent.Bakes;
             foreach (var client in grid._clients.Keys.Select(key => grid.TryGetClient(key, out var found) ? found : null)
                          .Where(client => client is not null))
-                client.Avatars.Appeared(agent);
+                client.Avatars.ShowAppearance(agent);
             return agent.Bakes.ToString(CultureInfo.InvariantCulture);
         }
     }
