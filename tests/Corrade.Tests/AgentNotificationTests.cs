@@ -146,4 +146,15 @@ public class AgentNotificationTests(RunningCorrade corrade)
         Assert.Equal(("generic", "Beam", Self, Ann), (data["action"], data["effect"], data["source"], data["target"]));
         await corrade.Command("deleteviewereffect", ("effect", "beam"), ("id", id));
     }
+
+    [Fact]
+    public async Task LureTellsWhoOffersATeleport()
+    {
+        var data = await corrade.By("lure",
+            () => corrade.Happen("lure", ("agent", "Ann Lee"), ("to", "Corrade Resident"), ("message", "Come over")),
+            d => d["message"] == "Come over");
+        Assert.Equal("Ann", data["firstname"]);
+        Assert.Equal("Lee", data["lastname"]);
+        Assert.Equal("1c2d3e4f-5a6b-4c7d-8e9f-a0b1c2d3e4f5", data["agent"]);
+    }
 }
