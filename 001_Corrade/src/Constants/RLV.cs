@@ -5,7 +5,7 @@ namespace Corrade.Constants
     /// <summary>
     ///     RLV constants.
     /// </summary>
-    public static class RLV
+    public static partial class RLV
     {
         /// <summary>
         ///     One RLV command: an optional leading @, the behaviour, an optional :option and =param.

@@ -8,6 +8,7 @@ using Corrade.Grid;
 using Corrade.Logging;
 using Corrade.Properties;
 using CorradeConfiguration;
+using Corrade.Structures;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 

@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Corrade.Logging;
 using CorradeConfiguration;
+using Corrade.Structures;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 

@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using CorradeConfiguration;
+using Corrade.Structures;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 
@@ -73,7 +74,7 @@ namespace Corrade.RLV.Inventory
             if (!string.IsNullOrEmpty(rule.Option))
             {
                 // An unknown point name answers "0", the same as a known point that is empty.
-                var found = Constants.RLVAttachmentsByName.TryGetValue(rule.Option, out var rlvAttachment);
+                var found = Constants.RLV.RLVAttachmentsByName.TryGetValue(rule.Option, out var rlvAttachment);
                 if (found && attachmentPoints.Contains(rlvAttachment.AttachmentPoint))
                 {
                     data.Append(trueValue);
@@ -85,14 +86,14 @@ namespace Corrade.RLV.Inventory
             }
             else
             {
-                // One character per known point, in the order of Constants.RLVAttachmentPoints, so
+                // One character per known point, in the order of Constants.RLV.RLVAttachmentPoints, so
                 // the reply is always RLVAttachmentsCount characters long.
-                var reply = new string[Constants.RLVAttachmentsCount];
-                foreach (var i in Enumerable.Range(0, Constants.RLVAttachmentsCount))
+                var reply = new string[Constants.RLV.RLVAttachmentsCount];
+                foreach (var i in Enumerable.Range(0, Constants.RLV.RLVAttachmentsCount))
                 {
                     // Despite its name, this is true when the point is empty, which is why it
                     // writes the "0".
-                    var hasAttachment = !attachmentPoints.Contains(Constants.RLVAttachmentPoints[i]);
+                    var hasAttachment = !attachmentPoints.Contains(Constants.RLV.RLVAttachmentPoints[i]);
                     if (hasAttachment)
                     {
                         reply[i] = falseValue;

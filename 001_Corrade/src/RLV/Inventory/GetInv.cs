@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using CorradeConfiguration;
+using Corrade.Structures;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 
@@ -78,7 +79,7 @@ namespace Corrade.RLV.Inventory
                 var item = Grid.Inventory.FindInventory(_corrade, rule.Option,
                     '/',
                     null, 60000,
-                    attachments,
+                    attachmentsFolder,
                     StringComparison.OrdinalIgnoreCase);
                 if (!(item is InventoryFolder itemFolder))
                 {

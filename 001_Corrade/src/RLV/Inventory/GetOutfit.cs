@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Corrade.Grid;
 using Corrade.Logging;
 using CorradeConfiguration;
+using Corrade.Structures;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 
@@ -91,10 +92,10 @@ namespace Corrade.RLV.Inventory
 
             if (!string.IsNullOrEmpty(rule.Option))
             {
-                Constants.RLVWearable checkWearable;
+                Constants.RLV.RLVWearable checkWearable;
                 // A type name that is not in RLVWearablesByName answers "0", the same as a known
                 // type that is not worn.
-                if (Constants.RLVWearablesByName.TryGetValue(rule.Option, out checkWearable) &&
+                if (Constants.RLV.RLVWearablesByName.TryGetValue(rule.Option, out checkWearable) &&
                     wornWearables.Any(o => o.WearableType == checkWearable.WearableType))
                 {
                     wornStatus.Append(@"1");
@@ -109,11 +110,11 @@ namespace Corrade.RLV.Inventory
                 // One digit per entry of RLVWearableTypes, in that order, so position i reports
                 // type i. For example, with three types where only the second is worn, the reply
                 // is "010".
-                var wearablesStatus = new string[Constants.RLVWearablesCount];
-                foreach (var wearable in Enumerable.Range(0, Constants.RLVWearablesCount))
+                var wearablesStatus = new string[Constants.RLV.RLVWearablesCount];
+                foreach (var wearable in Enumerable.Range(0, Constants.RLV.RLVWearablesCount))
                 {
                     if (wornWearables.All(
-                        o => o.WearableType != Constants.RLVWearableTypes[wearable]))
+                        o => o.WearableType != Constants.RLV.RLVWearableTypes[wearable]))
                     {
                         wearablesStatus[wearable] = @"0";
                         continue;

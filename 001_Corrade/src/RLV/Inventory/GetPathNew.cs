@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Corrade.Grid;
 using Corrade.Logging;
 using CorradeConfiguration;
+using Corrade.Structures;
 using OpenMetaverse;
 using OpenMetaverse.Types;
 
@@ -123,7 +124,7 @@ namespace Corrade.RLV.Inventory
             var pathList = new List<string>();
             foreach (var inventoryBase in outfitComponentList)
             {
-                var path = global::Corrade.Grid.Inventory.GetInventoryPath(inventoryBase, (GridClient) _corrade,
+                var path = global::Corrade.Grid.Inventory.GetInventoryPath(inventoryBase, _corrade,
                     RLVFolder, '/', '\\');
                 // Items that give no path are dropped.
                 if (string.IsNullOrEmpty(path)) continue;
@@ -225,7 +226,7 @@ namespace Corrade.RLV.Inventory
 
             // An attachment point name yields every item attached at that point, both the stored
             // copy and the fetched one.
-            if (Constants.RLVAttachmentsByName.TryGetValue(rule.Option, out var RLVattachment))
+            if (Constants.RLV.RLVAttachmentsByName.TryGetValue(rule.Option, out var RLVattachment))
             {
                 foreach (var (_, attachmentInventoryItem, attachmentPoint) in
                          global::Corrade.Grid.Inventory.GetAttachments(corrade, 60000))
@@ -253,7 +254,7 @@ namespace Corrade.RLV.Inventory
 
             // A name that is neither an attachment point nor a clothing type yields nothing, so
             // the reply is empty.
-            if (!Constants.RLVWearablesByName.TryGetValue(rule.Option, out var RLVWearable))
+            if (!Constants.RLV.RLVWearablesByName.TryGetValue(rule.Option, out var RLVWearable))
             {
                 yield break;
             }

@@ -61,7 +61,7 @@ namespace Corrade.RLV.Movement
             float localX = default, localY = default;
             // x and y are global coordinates, so they are split into a region handle and a
             // position inside that region.
-            var regionHandle = Helpers.GlobalPosToRegionHandle(x, y, ref localX, ref localY);
+            var regionHandle = OpenMetaverse.Helpers.GlobalPosToRegionHandle(x, y, out localX, out localY);
             // The look-at part is optional, and ElementAtOrDefault gives null when it is absent.
             var lookAt = options.ElementAtOrDefault(1);
             var lookAtVector = default(Vector3);

@@ -1,3 +1,6 @@
+using Corrade.Structures;
+using System.Threading;
+using System.Threading.Tasks;
 namespace Corrade.RLV.Version
 {
     public class VersionNew : RLV.Behaviour
@@ -38,7 +41,7 @@ namespace Corrade.RLV.Version
         public override string Name => "versionnew";
         public override BehaviourCategory Category => BehaviourCategory.Version;
 
-        public override async Task Manifest(string message, RLVRule rule, OpenMetaverse.Types.UUID senderID)
+        public override async Task Manifest(string message, RLVRule rule, OpenMetaverse.UUID senderID)
         {
             // Delegates to the handler registered as "version" with the same message, rule and
             // sender, so both names give the same reply.

@@ -1,4 +1,8 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Globalization;
+using Corrade.Structures;
 using OpenMetaverse;
 
 namespace Corrade.RLV.Version
@@ -37,7 +41,7 @@ namespace Corrade.RLV.Version
         public override string Name => "versionnum";
         public override BehaviourCategory Category => BehaviourCategory.Version;
 
-        public override async Task Manifest(string message, RLVRule rule, OpenMetaverse.Types.UUID senderID)
+        public override async Task Manifest(string message, RLVRule rule, OpenMetaverse.UUID senderID)
         {
             Int32 channel;
             // The param is the reply channel. It must parse (en-US culture) as an integer of 1 or

@@ -1,4 +1,8 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Globalization;
+using Corrade.Structures;
 using OpenMetaverse;
 
 namespace Corrade.RLV.Version
@@ -36,7 +40,7 @@ namespace Corrade.RLV.Version
         public override string Name => "versionnumbl";
         public override BehaviourCategory Category => BehaviourCategory.Version;
 
-        public override async Task Manifest(string message, RLVRule rule, OpenMetaverse.Types.UUID senderID)
+        public override async Task Manifest(string message, RLVRule rule, OpenMetaverse.UUID senderID)
         {
             Int32 channel;
             // The param must be an integer channel of 1 or more, as in versionnum; otherwise
@@ -49,7 +53,7 @@ namespace Corrade.RLV.Version
             // Appends each blacklisted behaviour to the fixed reply: a blacklist of sit and tplure
             // gives "1230100,sit,tplure". A null RLV section or blacklist falls back to one empty
             // element, giving "1230100,".
-            _corrade.Self.Chat(string.Join(",", ["1230100", .. _configuration.RLV?.Blacklist?.Behaviour ?? [""]]),
+            _corrade.Self.Chat(string.Join<string>(",", ["1230100", .. _configuration.RLV?.Blacklist?.Behaviour ?? [""]]),
                             channel, OpenMetaverse.ChatType.Normal);
         }
 
