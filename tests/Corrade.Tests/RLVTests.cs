@@ -36,6 +36,14 @@ public class RLVTests(RunningCorrade corrade)
     }
 
     [Fact]
+    public async Task VersionAndVersionNewAnswerTheVersionText()
+    {
+        await Say("@version=7107,versionnew=7108");
+        Assert.StartsWith("RestrainedLife viewer v1.23.1", await Heard("7107"));
+        Assert.StartsWith("RestrainedLife viewer v1.23.1", await Heard("7108"));
+    }
+
+    [Fact]
     public async Task ABlacklistedBehaviourIsRefused()
     {
         await Say("@getsitid=7104,versionnum=7105");
