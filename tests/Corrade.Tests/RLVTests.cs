@@ -44,6 +44,25 @@ public class RLVTests(RunningCorrade corrade)
     }
 
     [Fact]
+    public async Task SitForceSeatsTheAgentAndUnsitStandsItUp()
+    {
+        try
+        {
+            await Say("@sit:f3000000-0000-4000-8000-000000000001=force");
+            Assert.True(await Start.Until(() => corrade.Command("getavatarseat", ("firstname", "Corrade"),
+                ("lastname", "Resident")).Result.GetValueOrDefault("data", string.Empty)
+                .Contains("f3000000-0000-4000-8000-000000000001")));
+            await Say("@unsit=force");
+            Assert.True(await Start.Until(() => corrade.Command("getavatarseat", ("firstname", "Corrade"),
+                ("lastname", "Resident")).Result.GetValueOrDefault("error") == "object not found"));
+        }
+        finally
+        {
+            await corrade.Command("stand");
+        }
+    }
+
+    [Fact]
     public async Task ABlacklistedBehaviourIsRefused()
     {
         await Say("@getsitid=7104,versionnum=7105");

@@ -91,9 +91,12 @@ namespace Corrade.RLV.Movement
             _corrade.Self.RequestSit(targetPrimitive.ID, Vector3.Zero);
             // The wait ends on the first event or after 60 seconds, with both handlers removed
             // below either way.
-            await taskCompletionSource.Task;
+            var answered = await taskCompletionSource.Task;
             _corrade.Self.AvatarSitResponse -= RejectSitCallback;
             _corrade.Self.AlertMessage -= AlertMessageCallback;
+
+            // Now sit, on the seat the region answered with.
+            if (answered) _corrade.Self.Sit();
         }
 
         protected override void Dispose(bool disposing)
