@@ -31,6 +31,16 @@ namespace OpenMetaverse
                 lock (World) reply();
             });
         }
+
+        /// <summary>
+        /// Raises an event from another thread without holding the world, for the events whose
+        /// handlers go on to ask the grid and wait for its answers.
+        /// </summary>
+        protected void Raise(Action raise)
+        {
+            if (!Client.Network.Connected) return;
+            Task.Run(raise);
+        }
     }
 
     public partial class CurrentGroupsEventArgs(Dictionary<UUID, Group> groups) : EventArgs

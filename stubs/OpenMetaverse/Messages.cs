@@ -16,7 +16,7 @@ namespace OpenMetaverse
 
         private void Receive(WorldMessage message)
         {
-            Reply(() => IM?.Invoke(this, new InstantMessageEventArgs(new InstantMessage
+            Raise(() => IM?.Invoke(this, new InstantMessageEventArgs(new InstantMessage
             {
                 FromAgentID = message.From, FromAgentName = message.FromName, ToAgentID = message.To,
                 Message = message.Message, IMSessionID = message.Session, Dialog = message.Dialog,

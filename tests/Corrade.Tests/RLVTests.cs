@@ -63,6 +63,14 @@ public class RLVTests(RunningCorrade corrade)
     }
 
     [Fact]
+    public async Task AttachForceWearsTheItemsOfTheSharedFolder()
+    {
+        await Say("@attach:gloves=force");
+        Assert.True(await Start.Until(() => corrade.Command("getwearables").Result
+            .GetValueOrDefault("data", string.Empty).Contains("RLV Gloves")));
+    }
+
+    [Fact]
     public async Task ABlacklistedBehaviourIsRefused()
     {
         await Say("@getsitid=7104,versionnum=7105");

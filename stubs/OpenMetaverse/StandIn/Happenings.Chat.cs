@@ -20,7 +20,7 @@ namespace OpenMetaverse
         internal void Receive(InstantMessage im)
         {
             im.RegionID = _client.Network.CurrentSim.RegionID;
-            Reply(() => IM?.Invoke(this, new InstantMessageEventArgs(im, _client.Network.CurrentSim)));
+            Raise(() => IM?.Invoke(this, new InstantMessageEventArgs(im, _client.Network.CurrentSim)));
         }
 
         /// <summary>
@@ -29,7 +29,7 @@ namespace OpenMetaverse
         internal void Hear(string message, ChatType type, ChatSourceType source, string fromName, UUID sourceID,
             UUID ownerID, Vector3 position)
         {
-            Reply(() => ChatFromSimulator?.Invoke(this, new ChatEventArgs(_client.Network.CurrentSim, message,
+            Raise(() => ChatFromSimulator?.Invoke(this, new ChatEventArgs(_client.Network.CurrentSim, message,
                 ChatAudible.Fully, type, source, fromName, sourceID, ownerID, position)));
         }
     }
