@@ -209,7 +209,7 @@ namespace OpenMetaverse
             GridRegion?.Invoke(this, new GridRegionEventArgs(new GridRegion
             {
                 Name = region.Name, RegionHandle = region.Handle, RegionID = region.Key, X = (int)region.X,
-                Y = (int)region.Y
+                Y = (int)region.Y, MapImageID = World.MapImage(region)
             }));
         }
     }

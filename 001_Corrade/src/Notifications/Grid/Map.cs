@@ -50,7 +50,7 @@ namespace Corrade.Notifications.GridNotifications
         {
             // Only the region name and terrain are used from the simulator; the map texture has to
             // be fetched through the grid.
-            Simulator region = (Simulator) args[0];
+            OpenMetaverse.Simulator region = (OpenMetaverse.Simulator) args[0];
 
             // Get the grid region to get the map texture.
             (bool getGridRegionSuccess, GridRegion gridRegion) =
