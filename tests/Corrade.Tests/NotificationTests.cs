@@ -418,8 +418,14 @@ public class NotificationRestartTests
 
             using var second = new CancellationTokenSource();
             var again = Program.Run(second.Token);
-            var login = await listener.Next(n => n.GetValueOrDefault("status") == "Success", 30000);
-            var data = await listener.Next(n => n["notification"] == "logindata", 10000);
+            // the login and its data are posted at once, so either may arrive first
+            Dictionary<string, string> login = null, data = null;
+            await listener.Next(n =>
+            {
+                if (n["notification"] == "logindata") data = n;
+                else if (n.GetValueOrDefault("status") == "Success") login = n;
+                return login is not null && data is not null;
+            }, 30000);
             second.Cancel();
             await again;
             Assert.Equal(("login", "login"), (login["notification"], login["action"]));
