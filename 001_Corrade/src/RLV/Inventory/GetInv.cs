@@ -92,7 +92,7 @@ namespace Corrade.RLV.Inventory
             }
             // Only folders are fetched, not items, so the reply lists subfolders alone.
             var folderContents = _corrade.Inventory.FolderContents(folder.UUID, folder.OwnerID,
-                false, true, InventorySortOrder.ByDate, 60000);
+                true, false, InventorySortOrder.ByDate, 60000);
             // A null result, as when the fetch fails, is answered like an empty folder.
             if (folderContents == null)
             {
