@@ -41,6 +41,23 @@ public class RLVMoreTests(RunningCorrade corrade)
         await corrade.Command("attach", ("attachments", "RightHand,/My Inventory/Objects/Ring"));
     }
 
+    [Fact]
+    public async Task RemAttachTakesOffWhatIsWornOnThePoint()
+    {
+        try
+        {
+            await Say("@attachover:hat=force");
+            Assert.True(await Attached("RLV Hat"));
+            await Say("@remattach:right hand=force");
+            Assert.True(await Start.Until(() => !corrade.Command("getattachments").Result
+                .GetValueOrDefault("data", string.Empty).Contains("RLV Hat")));
+        }
+        finally
+        {
+            await RingBack();
+        }
+    }
+
     [Theory]
     [InlineData("attachover")]
     [InlineData("attachoverorreplace")]
