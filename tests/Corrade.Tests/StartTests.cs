@@ -158,3 +158,67 @@ public class StartTests
         Assert.Equal(0, await run);
     }
 }
+
+public class WatcherTests
+{
+    /// <summary>
+    /// The program itself, started from a folder of its own: the files it is built from are linked
+    /// in, and the start copies only the executable, whose folder the watcher watches.
+    /// </summary>
+    [Fact]
+    public async Task AnEditedConfigurationReachesTheRunningProgram()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "corrade-watched", Guid.NewGuid().ToString("N"));
+        System.IO.Directory.CreateDirectory(Path.Combine(folder, "Cache"));
+        foreach (var entry in new DirectoryInfo(AppContext.BaseDirectory).GetFileSystemInfos())
+            switch (entry.Name)
+            {
+                case "Corrade":
+                    File.Copy(entry.FullName, Path.Combine(folder, entry.Name));
+                    break;
+                case "Cache":
+                    foreach (var schema in ((DirectoryInfo)entry).GetFiles())
+                        File.CreateSymbolicLink(Path.Combine(folder, "Cache", schema.Name), schema.FullName);
+                    break;
+                case "State" or "Logs" or "TestResults" or "CorradeConfiguration.xml" or "NucleusConfiguration.xml":
+                    break;
+                default:
+                    File.CreateSymbolicLink(Path.Combine(folder, entry.Name), entry.FullName);
+                    break;
+            }
+
+        var directory = Start.Configure("secret", out var ports);
+        var configuration = File.ReadAllText(Path.Combine(directory, "CorradeConfiguration.xml"));
+        File.WriteAllText(Path.Combine(folder, "CorradeConfiguration.xml"), configuration);
+        using var program = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
+            Path.Combine(folder, "Corrade")) { WorkingDirectory = folder, RedirectStandardOutput = true });
+        program.BeginOutputReadLine();
+        try
+        {
+            using var http = new System.Net.Http.HttpClient();
+            async Task<string> Ping(string password)
+            {
+                try
+                {
+                    using var reply = await http.PostAsync($"http://127.0.0.1:{ports.HTTP}/",
+                        new System.Net.Http.StringContent($"command=ping&group=MyGroup&password={password}"));
+                    return await reply.Content.ReadAsStringAsync();
+                }
+                catch (System.Net.Http.HttpRequestException)
+                {
+                    return string.Empty;
+                }
+            }
+
+            Assert.True(await Start.Until(() => Ping("mypassword").Result.Contains("pong"), 30000));
+            File.WriteAllText(Path.Combine(folder, "CorradeConfiguration.xml"),
+                configuration.Replace("<Password>mypassword</Password>", "<Password>edited</Password>"));
+            Assert.True(await Start.Until(() => Ping("edited").Result.Contains("pong"), 30000));
+            Assert.DoesNotContain("pong", await Ping("mypassword"));
+        }
+        finally
+        {
+            program.Kill(true);
+        }
+    }
+}
