@@ -211,10 +211,20 @@ public class WatcherTests
             }
 
             Assert.True(await Start.Until(() => Ping("mypassword").Result.Contains("pong"), 30000));
+            using var listener = new NotificationListener();
+            using (var bound = await http.PostAsync($"http://127.0.0.1:{ports.HTTP}/", new System.Net.Http.StringContent(
+                       $"command=notify&group=MyGroup&password=mypassword&action=add&type=configuration&URL={Uri.EscapeDataString(listener.URL)}")))
+                Assert.Contains("success=True", await bound.Content.ReadAsStringAsync());
             File.WriteAllText(Path.Combine(folder, "CorradeConfiguration.xml"),
                 configuration.Replace("<Password>mypassword</Password>", "<Password>edited</Password>"));
             Assert.True(await Start.Until(() => Ping("edited").Result.Contains("pong"), 30000));
             Assert.DoesNotContain("pong", await Ping("mypassword"));
+            // a change that leaves the groups, and so their HTTP clients, as they are
+            File.WriteAllText(Path.Combine(folder, "CorradeConfiguration.xml"),
+                configuration.Replace("<Password>mypassword</Password>", "<Password>edited</Password>")
+                    .Replace("<MessageLogging>true</MessageLogging>", "<MessageLogging>false</MessageLogging>"));
+            Assert.NotNull(await listener.Next(n => n["notification"] == "configuration" &&
+                                                    n.GetValueOrDefault("key") == "MessageLogging", 10000));
         }
         finally
         {
