@@ -175,12 +175,15 @@ namespace OpenMetaverse
         /// </summary>
         public void MapFriend(UUID friendID)
         {
-            Reply(() =>
+            // Raised without holding the world: what the reply starts goes on to ask the grid.
+            Raise(() =>
             {
-                if (FriendList.TryGetValue(friendID, out var info) && info.CanSeeThemOnMap && info.IsOnline &&
-                    World.FindAgent(friendID) is { } friend && World.FindRegion(friend.Region) is { } region)
-                    FriendFoundReply?.Invoke(this,
-                        new FriendFoundReplyEventArgs(friendID, region.Handle, friend.Position));
+                FriendFoundReplyEventArgs found = null;
+                lock (World)
+                    if (FriendList.TryGetValue(friendID, out var info) && info.CanSeeThemOnMap && info.IsOnline &&
+                        World.FindAgent(friendID) is { } friend && World.FindRegion(friend.Region) is { } region)
+                        found = new FriendFoundReplyEventArgs(friendID, region.Handle, friend.Position);
+                if (found is not null) FriendFoundReply?.Invoke(this, found);
             });
         }
     }

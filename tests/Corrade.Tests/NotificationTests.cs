@@ -380,6 +380,42 @@ public class NotificationTests(RunningCorrade corrade)
 [Collection("Running")]
 public class NotificationRestartTests
 {
+    /// <summary>
+    /// The friend tracker maps the agent's friends a minute after the start, so this runs a
+    /// program of its own and waits past that minute for the online friend Ann Lee.
+    /// </summary>
+    [Fact]
+    public async Task TrackerTellsWhereAFriendIsOnTheMap()
+    {
+        var before = System.IO.Directory.GetCurrentDirectory();
+        System.IO.Directory.SetCurrentDirectory(Start.Configure("secret", out var ports));
+        using var listener = new NotificationListener();
+        using var cancellation = new CancellationTokenSource();
+        var run = Program.Run(cancellation.Token);
+        try
+        {
+            using var http = new HttpClient();
+            Assert.True(await Start.Until(() => http.PostAsync($"http://127.0.0.1:{ports.HTTP}/",
+                    new FormUrlEncodedContent(new Dictionary<string, string>
+                    {
+                        { "command", "notify" }, { "group", "MyGroup" }, { "password", "mypassword" },
+                        { "action", "add" }, { "type", "tracker" }, { "URL", listener.URL }
+                    })).ContinueWith(post => post.IsCompletedSuccessfully &&
+                                             post.Result.Content.ReadAsStringAsync().Result.Contains("success=True"))
+                .Result));
+            var tracker = await listener.Next(n => n["notification"] == "tracker", 90000);
+            Assert.NotNull(tracker);
+            Assert.Equal(("add", "Ann", "Lee", "Stand-in Region"),
+                (tracker["action"], tracker["firstname"], tracker["lastname"], tracker["region"]));
+        }
+        finally
+        {
+            cancellation.Cancel();
+            await run;
+            System.IO.Directory.SetCurrentDirectory(before);
+        }
+    }
+
     private static async Task<bool> Notify(Start.Ports ports, string url)
     {
         using var http = new HttpClient();

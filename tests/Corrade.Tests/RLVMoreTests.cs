@@ -109,7 +109,11 @@ public class RLVMoreTests(RunningCorrade corrade)
     [Fact]
     public async Task GetOutfitTellsWhetherAWearableIsWorn()
     {
-        await Say("@getoutfit:shape=7123,getoutfit:socks=7124");
+        // the gloves of the shared folder, which no test takes off
+        await Say("@attach:gloves=force");
+        Assert.True(await Start.Until(() => corrade.Command("getwearables").Result
+            .GetValueOrDefault("data", string.Empty).Contains("RLV Gloves")));
+        await Say("@getoutfit:gloves=7123,getoutfit:socks=7124");
         Assert.Equal("1", await Heard("7123"));
         Assert.Equal("0", await Heard("7124"));
     }
