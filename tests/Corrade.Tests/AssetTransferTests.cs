@@ -47,6 +47,10 @@ public class AssetTransferTests(RunningCorrade corrade)
         var tga = Convert.FromBase64String((await corrade.Command("download", ("item", item), ("type", "Texture"),
             ("format", "Tga")))["data"]);
         Assert.Equal((2, 2, 32), (BitConverter.ToUInt16(tga, 12), BitConverter.ToUInt16(tga, 14), tga[16]));
+        var seeded = await corrade.Command("download", ("item", "/My Inventory/Textures/Ad Snapshot"), ("type", "Texture"),
+            ("format", "Png"));
+        using var snapshot = SKBitmap.Decode(Convert.FromBase64String(seeded["data"]));
+        Assert.Equal(new SKColor(200, 40, 40), snapshot.GetPixel(0, 0));
         Assert.Equal("unknown asset type", (await corrade.Command("download",
             ("item", "e1000000-0000-4000-8000-000000000004"), ("type", "Notecard")))["error"]);
         Assert.Equal("no item specified", (await corrade.Command("download", ("type", "Texture")))["error"]);

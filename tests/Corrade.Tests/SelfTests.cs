@@ -100,7 +100,7 @@ public class SelfTests(RunningCorrade corrade)
         Assert.Equal("inventory item not found",
             (await corrade.Command("addclassified", ("name", "Self test ad"), ("price", "50")))["error"]);
         Assert.Equal("True", (await corrade.Command("addclassified", ("name", "Self test ad"), ("price", "50"),
-            ("item", "/My Inventory/Textures/Ad Snapshot"), ("description", "For sale")))["success"]);
+            ("item", "e1000000-0000-4000-8000-000000000079"), ("description", "For sale")))["success"]);
         Assert.Contains("Self test ad", (await corrade.Command("getavatarclassifieds",
             ("agent", "7f6b0a2c-2b7e-4c55-9a1e-0c1d2e3f4a51")))["data"]);
         Assert.Equal("True", (await corrade.Command("deleteclassified", ("name", "Self test ad")))["success"]);
