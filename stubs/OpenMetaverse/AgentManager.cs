@@ -1,5 +1,6 @@
 // Part of the stand-in for the OpenMetaverse library: the logged-in agent (Self).
 using System;
+using System.Linq;
 using OpenMetaverse.StandIn;
 
 namespace OpenMetaverse
@@ -82,7 +83,9 @@ namespace OpenMetaverse
         public Vector3 SimPosition => Agent?.Position ?? Vector3.Zero;
 
         /// <summary>
-        /// Sends an instant message through the grid, which keeps it for the recipient.
+        /// Sends an instant message through the grid, which keeps it for the recipient. Accepting
+        /// the attachment of the group notice in the session puts a copy of it in the folder that
+        /// the binary bucket names.
         /// </summary>
         public void InstantMessage(string fromName, UUID target, string message, UUID imSessionID,
             InstantMessageDialog dialog, InstantMessageOnline offline, Vector3 position, UUID regionID,
@@ -94,6 +97,14 @@ namespace OpenMetaverse
                 From = AgentID, FromName = fromName, To = target, Message = message, Session = imSessionID,
                 Dialog = dialog, Time = DateTime.UtcNow
             });
+            if (dialog != InstantMessageDialog.GroupNoticeInventoryAccepted) return;
+            lock (World)
+                if (World.Groups.SelectMany(group => group.Notices).FirstOrDefault(notice => notice.Key == imSessionID)
+                        ?.Attachment?.Copy(new UUID(binaryBucket, 0).ToString()) is { } item)
+                {
+                    Agent.Inventory.Add(item);
+                    _client.Inventory.Store.Added(item);
+                }
         }
     }
 }

@@ -398,7 +398,7 @@ namespace OpenMetaverse
                 {
                     ID = UUID.Random().ToString(), From = Agent.ID, Subject = notice.Subject, Message = notice.Message,
                     Time = DateTime.UtcNow,
-                    Attachment = notice.AttachmentID == UUID.Zero ? null : notice.AttachmentID.ToString()
+                    Attachment = Agent.Inventory.FirstOrDefault(item => item.Key == notice.AttachmentID)?.Copy(null)
                 });
             });
         }
@@ -412,13 +412,13 @@ namespace OpenMetaverse
                     FromName = World.FindAgent(UUID.Parse(notice.From)) is { } from
                         ? $"{from.FirstName} {from.LastName}"
                         : string.Empty,
-                    HasAttachment = notice.Attachment is not null, AssetType = AssetType.Unknown
+                    HasAttachment = notice.Attachment is not null, AssetType = notice.Attachment?.Type ?? AssetType.Unknown
                 }).ToList())));
         }
 
         /// <summary>
         /// Sends a notice of a group the agent is in as an instant message; its binary bucket holds
-        /// whether it has an attachment, the attachment's type and the group.
+        /// whether it has an attachment, the attachment's type, the group and the attachment's name.
         /// </summary>
         public void RequestGroupNotice(UUID noticeID)
         {
@@ -427,15 +427,11 @@ namespace OpenMetaverse
                 var group = World.Groups.FirstOrDefault(candidate => candidate.Member(Agent.Key) is not null &&
                                                                      candidate.Notices.Any(n => n.Key == noticeID));
                 if (group?.Notices.First(n => n.Key == noticeID) is not { } notice) return;
-                var bucket = new byte[18];
-                bucket[0] = (byte)(notice.Attachment is null ? 0 : 1);
-                bucket[1] = unchecked((byte)AssetType.Unknown);
-                group.Key.GetBytes().CopyTo(bucket, 2);
                 GroupNoticeReply?.Invoke(this, new GroupNoticeReplyEventArgs(noticeID, new InstantMessage
                 {
                     FromAgentID = UUID.Parse(notice.From), ToAgentID = Agent.Key, IMSessionID = noticeID,
                     Dialog = InstantMessageDialog.GroupNotice, GroupIM = true, Timestamp = notice.Time,
-                    Message = $"{notice.Subject}|{notice.Message}", BinaryBucket = bucket
+                    Message = $"{notice.Subject}|{notice.Message}", BinaryBucket = notice.Bucket(group.Key)
                 }));
             });
         }

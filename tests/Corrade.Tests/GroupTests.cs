@@ -345,6 +345,22 @@ public class GroupTests(RunningCorrade corrade)
     }
 
     [Fact]
+    public async Task ANoticesAttachmentIsListedAndAcceptedIntoItsFolder()
+    {
+        var notice = await corrade.Happen("im", ("from", "Ivy Member"), ("to", "Corrade Resident"),
+            ("dialog", "GroupNotice"), ("group", "MyGroup"), ("message", "Gift|A card"), ("item", "Notice Card"),
+            ("type", "Notecard"));
+        Data(await corrade.Command("notice", ("action", "send"), ("subject", "Sent card"),
+            ("item", "/My Inventory/Notecards/Welcome")));
+        var history = Data(await corrade.Command("notice", ("action", "history")));
+        Assert.Equal("Notecard", history[history.IndexOf(notice) - 6]);
+        Assert.Equal("Notecard", history[history.IndexOf("Sent card") - 8]);
+        Data(await corrade.Command("notice", ("action", "accept"), ("entity", "notice"), ("notice", notice)));
+        Assert.Equal(["My Inventory/Notecards/Notice Card"], Data(await corrade.Command("getinventorypath",
+            ("type", "pattern"), ("pattern", "^Notice Card$"))));
+    }
+
+    [Fact]
     public async Task BatchNoticeAnswersTheGroupsItCouldNotSendTo()
     {
         Assert.Equal(["ClosedGroup,PlainGroup"], Data(await corrade.Command("batchnotice",

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Text;
 using OpenMetaverse.Types;
 
 namespace OpenMetaverse
@@ -136,14 +135,16 @@ namespace OpenMetaverse.StandIn
                     {
                         ID = UUID.Random().ToString(), From = agent?.ID ?? thing.ID, Subject = parts[0],
                         Message = parts.ElementAtOrDefault(1) ?? string.Empty, Time = DateTime.UtcNow,
-                        Attachment = form.ContainsKey("item") ? UUID.Random().ToString() : null
+                        Attachment = form.TryGetValue("item", out var attached)
+                            ? new WorldInventory
+                            {
+                                ID = UUID.Random().ToString(), Name = attached, Description = string.Empty,
+                                Type = Parse(form, "type", AssetType.Notecard), Creator = agent?.ID ?? thing.ID
+                            }
+                            : null
                     };
                     group.Notices.Add(notice);
-                    bucket = new byte[form.ContainsKey("item") ? 18 + Encoding.UTF8.GetByteCount(form["item"]) : 18];
-                    bucket[0] = (byte)(notice.Attachment is null ? 0 : 1);
-                    bucket[1] = unchecked((byte)Parse(form, "type", AssetType.Notecard));
-                    group.Key.GetBytes().CopyTo(bucket, 2);
-                    if (notice.Attachment is not null) Encoding.UTF8.GetBytes(form["item"]).CopyTo(bucket, 18);
+                    bucket = notice.Bucket(group.Key);
                     session ??= notice.Key;
                     break;
                 }

@@ -4,6 +4,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
+using OpenMetaverse.Types;
 
 namespace OpenMetaverse.StandIn
 {
@@ -139,11 +141,26 @@ namespace OpenMetaverse.StandIn
         public DateTime Time { get; set; }
 
         /// <summary>
-        /// The inventory item sent with the notice, if any.
+        /// The grid's copy of the inventory item sent with the notice, if any.
         /// </summary>
-        public string Attachment { get; set; }
+        public WorldInventory Attachment { get; set; }
 
         public UUID Key => UUID.Parse(ID);
+
+        /// <summary>
+        /// The notice's binary bucket: whether it has an attachment, the attachment's type, the
+        /// group, then the attachment's name.
+        /// </summary>
+        public byte[] Bucket(UUID group)
+        {
+            var name = Encoding.UTF8.GetBytes(Attachment?.Name ?? string.Empty);
+            var bucket = new byte[18 + name.Length];
+            bucket[0] = (byte)(Attachment is null ? 0 : 1);
+            bucket[1] = unchecked((byte)(Attachment?.Type ?? AssetType.Unknown));
+            group.GetBytes().CopyTo(bucket, 2);
+            name.CopyTo(bucket, 18);
+            return bucket;
+        }
     }
 
     public class WorldBan
