@@ -173,6 +173,13 @@ namespace OpenMetaverse.Primitives
             public float Rotation;
             public float Glow;
             public bool Fullbright;
+
+            /// <summary>
+            /// The face's values as text.
+            /// </summary>
+            public override string ToString() => string.Create(CultureInfo.InvariantCulture,
+                $"TextureID: {TextureID}, RGBA: {RGBA}, RepeatU: {RepeatU}, RepeatV: {RepeatV}, OffsetU: {OffsetU}, " +
+                $"OffsetV: {OffsetV}, Rotation: {Rotation}, Glow: {Glow}, Fullbright: {Fullbright}");
         }
 
         /// <summary>

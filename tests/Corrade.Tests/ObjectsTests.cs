@@ -78,8 +78,8 @@ public class ObjectsTests(RunningCorrade corrade)
     {
         Assert.Equal(["Material", "Wood", "PathCurve", "Line"],
             await Data("getprimitiveshapedata", ("item", Box), ("data", "Material,PathCurve")));
-        Assert.Equal(["DefaultTexture"], (await Data("getprimitivetexturedata", ("item", Box),
-            ("data", "DefaultTexture"))).Take(1));
+        Assert.Contains("TextureID: 5748decc-f629-461c-9a36-a35a221fe21f", (await Data("getprimitivetexturedata",
+            ("item", Box), ("data", "DefaultTexture")))[1]);
     }
 
     [Fact]
