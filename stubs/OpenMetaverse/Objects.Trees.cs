@@ -1,6 +1,7 @@
 // Part of the stand-in for the OpenMetaverse library: the object manager (Objects), which adds
 // objects to the stand-in grid's world.
 using System.Linq;
+using OpenMetaverse.Primitives;
 using OpenMetaverse.StandIn;
 
 namespace OpenMetaverse
@@ -23,7 +24,10 @@ namespace OpenMetaverse
                 simulator.Region.Objects.Add(new WorldObject
                 {
                     ID = UUID.Random().ToString(), LocalID = simulator.Region.NextLocalID(), Name = treeType.ToString(),
-                    Owner = Agent.ID, Group = groupOwner.ToString(), At = [position.X, position.Y, position.Z]
+                    Owner = Agent.ID, Group = groupOwner.ToString(), At = [position.X, position.Y, position.Z],
+                    Size = scale, Orientation = rotation,
+                    Shape = new Primitive.ConstructionData
+                        { PCode = newTree ? PCode.NewTree : PCode.Tree, State = (byte)treeType }
                 });
             });
         }

@@ -167,9 +167,14 @@ public class EstateTests(RunningCorrade corrade)
     public async Task CreateTreePlantsATreeOnTheParcel()
     {
         var total = int.Parse((await Data("getparceldata", ("position", "<20, 20, 20>"), ("data", "TotalPrims")))[1]);
-        Assert.Equal("True", (await corrade.Command("createtree", ("position", "<20, 20, 21>"), ("type", "Oak")))["success"]);
+        Assert.Equal("True", (await corrade.Command("createtree", ("position", "<20, 20, 21>"), ("type", "Oak"),
+            ("scale", "<2, 3, 4>"), ("rotation", "<0, 0, 1, 0>")))["success"]);
         Assert.True(await Start.Until(() => Data("getparceldata", ("position", "<20, 20, 20>"), ("data", "TotalPrims"))
             .Result[1] == (total + 1).ToString()));
+        Assert.Equal(["Scale", "<2, 3, 4>", "Rotation", "<0, 0, 1, 0>"], await Data("getprimitivedata",
+            ("item", "Oak"), ("range", "256"), ("data", "Scale,Rotation")));
+        Assert.Equal(["PCode", "NewTree", "State", "1"], await Data("getprimitiveshapedata",
+            ("item", "Oak"), ("range", "256"), ("data", "PCode,State")));
         Assert.Equal("unknown tree type",
             (await corrade.Command("createtree", ("position", "<20, 20, 21>"), ("type", "Cactus")))["error"]);
     }
