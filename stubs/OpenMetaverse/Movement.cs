@@ -5,6 +5,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using OpenMetaverse.Assets.AssetTypes;
 using OpenMetaverse.StandIn;
 
 namespace OpenMetaverse
@@ -193,14 +194,18 @@ namespace OpenMetaverse
         }
 
         /// <summary>
-        /// Teleports to where a landmark asset leads.
+        /// Teleports to where a landmark asset leads: a landmark the world seeds, else the region
+        /// and position the asset holds.
         /// </summary>
         public bool Teleport(UUID landmark)
         {
             if (!Client.Network.Connected) return Refuse("Not connected.");
             var target = World.Landmarks.FirstOrDefault(entry => entry.Key == landmark);
-            return target is not null && World.FindRegion(target.Region) is { } region
-                ? Arrive(region, new WorldAgent { At = target.At }.Position, Vector3.Zero)
+            if (target is not null && World.FindRegion(target.Region) is { } region)
+                return Arrive(region, new WorldAgent { At = target.At }.Position, Vector3.Zero);
+            var asset = new AssetLandmark { AssetData = World.FindAsset(landmark)?.Bytes };
+            return asset.Decode() && World.FindRegion(asset.RegionID) is { } place
+                ? Arrive(place, asset.Position, Vector3.Zero)
                 : Refuse("The landmark leads nowhere.");
         }
 

@@ -121,6 +121,24 @@ public class MovementTests(RunningCorrade corrade)
     }
 
     [Fact]
+    public async Task TeleportToALandmarkGoesWhereTheLandmarkWasMade()
+    {
+        try
+        {
+            await TeleportTo("Second Region", "<40, 50, 25>");
+            Assert.Equal("True", (await corrade.Command("createlandmark", ("name", "Second Spot")))["success"]);
+            await BackHome();
+            Assert.Equal("True", (await corrade.Command("teleport", ("entity", "landmark"),
+                ("item", "/My Inventory/Landmarks/Second Spot")))["success"]);
+            Assert.Equal("destination too close", (await TeleportTo("Second Region", "<40, 50, 25>"))["error"]);
+        }
+        finally
+        {
+            await BackHome();
+        }
+    }
+
+    [Fact]
     public async Task TeleportRefusesAnUnknownRegionOrEntity()
     {
         Assert.Equal("region not found", (await corrade.Command("teleport", ("entity", "region"), ("region", "Nowhere"),
