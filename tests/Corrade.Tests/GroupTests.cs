@@ -213,6 +213,7 @@ public class GroupTests(RunningCorrade corrade)
     {
         Assert.Equal(["Name", "OpenGroup", "Name", "MyGroup"], Data(await corrade.Command("getgroupsdata",
             ("target", $"OpenGroup,{MyGroup}"), ("data", "Name"))));
+        Fails(await corrade.Command("getgroupsdata", ("target", "MyGroup,No Such Group")), Error.GroupNotFound);
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Corrade.Commands;
 using OpenMetaverse;
 
 namespace Corrade.Grid;
@@ -43,7 +44,7 @@ public static partial class Resolvers
         return !replied
             ? (false, UUID.Zero, new TimeoutException())
             : groupUUID == UUID.Zero
-                ? (false, UUID.Zero, null)
+                ? (false, UUID.Zero, new CommandException(Error.GroupNotFound))
                 : (true, groupUUID, null);
     }
 }
