@@ -131,7 +131,7 @@ namespace Corrade.Commands.Inventory
                 // permission update, so a refused folder leaves all of its items unchanged.
                 if (Grid.Helpers.IsSecondLife(_corrade) && items.Count > 42)
                     throw new CommandException(Error.TransferWouldExceedMaximumCount);
-                foreach (InventoryItem invItem in items.Select(indexItem => (InventoryItem)indexItem))
+                foreach (InventoryItem invItem in items.OfType<InventoryItem>())
                 {
                     // If permissions are specified, update the item.
                     if (permissions != OpenMetaverse.Permissions.NoPermissions)
