@@ -97,7 +97,11 @@ public class InventoryTests(RunningCorrade corrade)
     public async Task UpdateNotecardUploadsANewBody()
     {
         var updated = await Data("updatenotecard", ("type", "agent"), ("target", "Update Me"),
-            ("item", $"{Root}/Notecards/Update Me"), ("entity", "text"), ("data", "New body"));
+            ("item", $"{Root}/Notecards/Update Me"), ("entity", "text"), ("data", "New body"),
+            ("attachments", $"lm,{Root}/Notecards/Welcome"));
+        var copy = await Data("copynotecardasset", ("asset", "e1000000-0000-4000-8000-000000000004"),
+            ("item", $"{Root}/Notecards/Update Me"), ("folder", $"{Root}/Landmarks"));
+        Assert.Equal(["My Inventory/Landmarks/Welcome"], await Data("getinventorypath", ("type", "UUID"), ("UUID", copy[0])));
         Assert.Equal("e1000000-0000-4000-8000-000000000055", updated[1]);
         Assert.NotEqual("e2000000-0000-4000-8000-000000000004", updated[3]);
         Assert.Equal("unknown update type", (await corrade.Command("updatenotecard", ("type", "other")))["error"]);
@@ -119,6 +123,7 @@ public class InventoryTests(RunningCorrade corrade)
     {
         await Data("give", ("item", $"{Root}/Notecards/Gift"), ("entity", "avatar"), ("firstname", "Ann"),
             ("lastname", "Lee"));
+        await Data("give", ("item", $"{Root}/#RLV"), ("entity", "avatar"), ("firstname", "Ann"), ("lastname", "Lee"));
         Assert.Equal("no permissions for item", (await corrade.Command("give",
             ("item", $"{Root}/Notecards/No Transfer"), ("entity", "avatar"), ("firstname", "Ann"),
             ("lastname", "Lee")))["error"]);

@@ -90,7 +90,7 @@ namespace Corrade.Commands.Inventory
 
                     // Keys keep their order from the CSV; a duplicate key makes
                     // OrderedDictionary.Add throw.
-                    attachments.Add(attachment.Key, attachment.Value);
+                    attachments.Add(attachment.Key, item);
                 }
             }
 
