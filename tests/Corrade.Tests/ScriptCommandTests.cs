@@ -49,12 +49,15 @@ public class ScriptCommandTests(RunningCorrade corrade)
     }
 
     [Fact]
-    public async Task SetScriptRunningStopsAndStartsAScript()
+    public async Task SetScriptRunningStopsAndStartsAScriptOrAll()
     {
-        await corrade.Command("setscriptrunning", Box, ("entity", "Switch Script"), ("action", "stop"));
+        Assert.Equal("True",
+            (await corrade.Command("setscriptrunning", Box, ("all", "true"), ("action", "stop")))["success"]);
         Assert.Equal("False", await Running("Switch Script"));
         await corrade.Command("setscriptrunning", Box, ("entity", "Switch Script"), ("action", "start"));
         Assert.Equal("True", await Running("Switch Script"));
+        await corrade.Command("setscriptrunning", Box, ("all", "true"), ("action", "start"));
+        await corrade.Command("setscriptrunning", Box, ("entity", "Stopped Script"), ("action", "stop"));
         Assert.Equal("unknown action",
             (await corrade.Command("setscriptrunning", Box, ("entity", "Switch Script")))["error"]);
     }

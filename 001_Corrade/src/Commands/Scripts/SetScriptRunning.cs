@@ -152,16 +152,17 @@ namespace Corrade.Commands.Scripts
                 _corrade.Inventory.GetTaskInventory(primitive.ID, primitive.LocalID, millisecondsTimeout) ??
                 throw new CommandException(Error.TaskInventoryCouldNotBeRetrieved);
 
+            // The action is read once, since reading takes it out of the input; an unknown action
+            // throws only once a script item is reached, so an object with no scripts finishes
+            // without error.
+            args.GetAs("action", out string action);
+
             foreach (var item in itemsToStart)
             {
                 // Only InventoryLSL items are acted on; other task inventory items are skipped
                 // silently rather than failing the command.
                 if (item is not InventoryLSL inventoryLSL)
                     continue;
-
-                // The action is read inside the loop, so an unknown action throws only once a
-                // script item is reached; an object with no scripts finishes without error.
-                args.GetAs("action", out string action);
 
                 switch (action)
                 {
