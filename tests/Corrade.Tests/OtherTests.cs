@@ -85,6 +85,29 @@ public class OtherTests(RunningCorrade corrade)
     }
 
     [Fact]
+    public async Task LogsGetFiltersByNameRegionAndDayFirstDate()
+    {
+        foreach (var (folder, line) in new[]
+                 {
+                     ("IM", "05-03-2024 10:00:00 Imtest Resident : early"),
+                     ("IM", "13-12-2024 10:00:00 Imtest Resident : late"),
+                     ("Local", "13-12-2024 10:00:00 Localtest Person (Say) : hello"),
+                     ("Region", "13-12-2024 10:00:00 Test Region Regtest Resident : hi")
+                 })
+        {
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine("Logs", "Chat", folder));
+            System.IO.File.AppendAllLines(System.IO.Path.Combine("Logs", "Chat", folder, "logtest.txt"), [line]);
+        }
+
+        async Task<string> Get(string entity, params (string, string)[] filters) =>
+            (await corrade.Command("logs", [("entity", entity), ("action", "get"), .. filters])).GetValueOrDefault("data");
+        Assert.Equal("13-12-2024 10:00:00 Imtest Resident : late",
+            await Get("message", ("firstname", "imtest"), ("from", "01-12-2024")));
+        Assert.Equal("13-12-2024 10:00:00 Localtest Person (Say) : hello", await Get("local", ("lastname", "person")));
+        Assert.Equal("13-12-2024 10:00:00 Test Region Regtest Resident : hi", await Get("region", ("region", "Test Region")));
+    }
+
+    [Fact]
     public async Task HTTPReachesAURLOnThisMachine()
     {
         var port = Start.FreePort();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Corrade.Logging;
@@ -36,6 +37,15 @@ public abstract class Chat : IDisposable
         params object[] args);
 
     public abstract Task<IEnumerable<string>> Get(CorradeConfiguration.Group group, params object[] args);
+
+    /// <summary>
+    /// Reads a timestamp day first, as the logs write it (or its date alone), else in the invariant
+    /// culture, so that no culture reads the day as the month.
+    /// </summary>
+    protected static bool TryParseTimestamp(string value, out DateTime timestamp) =>
+        DateTime.TryParseExact(value, [Constants.Corrade.dateTimeStamp, "dd-MM-yyyy"], CultureInfo.InvariantCulture,
+            DateTimeStyles.None, out timestamp) ||
+        DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out timestamp);
 
     /// <summary>
     /// The flag makes repeated disposal harmless; overrides release their own resources.

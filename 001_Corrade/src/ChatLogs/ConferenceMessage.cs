@@ -94,9 +94,8 @@ namespace Corrade.ChatLogs
                 // is open.
                 await using var fileStream = new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                 await using var streamWriter = new StreamWriter(fileStream);
-                // Writes a day-first date such as "05-03-2024 14:07:09". Get passes this text to
-                // DateTime.TryParse, so whether a timestamp parses, and how its day and month are
-                // read, depends on the current culture.
+                // Writes a day-first date such as "05-03-2024 14:07:09", which Get reads back day
+                // first whatever the culture.
                 await streamWriter.WriteLineAsync(string.Format(ConferenceMessageStringFormat, global::Corrade.Helpers.Globalization.Extensions.ToUTC(DateTime.Now).ToString("dd-MM-yyyy HH:mm:ss"), conference.FirstName, conference.LastName, conference.Message));
             }
             catch (Exception ex2)
@@ -189,11 +188,11 @@ namespace Corrade.ChatLogs
         {
             // An unparsable date widens the range to the minimum or maximum value rather than
             // failing, so "abc" as the from date means everything up to the to date.
-            if (string.IsNullOrEmpty((string)args[0]) || !DateTime.TryParse((string)args[0], out var from))
+            if (string.IsNullOrEmpty((string)args[0]) || !TryParseTimestamp((string)args[0], out var from))
             {
                 from = DateTime.MinValue;
             }
-            if (string.IsNullOrEmpty((string)args[1]) || !DateTime.TryParse((string)args[1], out var to))
+            if (string.IsNullOrEmpty((string)args[1]) || !TryParseTimestamp((string)args[1], out var to))
             {
                 to = DateTime.MaxValue;
             }
@@ -229,7 +228,7 @@ namespace Corrade.ChatLogs
                         var match = _conferenceMessageLogRegex.Match(line);
                         // A timestamp that does not parse skips the range check, so that line
                         // passes the date filter whatever the range is.
-                        if (DateTime.TryParse(match.Groups["Timestamp"].Captures[0].Value, out var timestamp))
+                        if (TryParseTimestamp(match.Groups["Timestamp"].Captures[0].Value, out var timestamp))
                         {
                             // Both bounds are inclusive.
                             if (timestamp < from || timestamp > to)

@@ -89,7 +89,7 @@ namespace Corrade.ChatLogs
                 await using var fileStream = new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                 await using var streamWriter = new StreamWriter(fileStream);
                 // Writes a day-first date such as "05-03-2024 14:07:09", which Get later reads
-                // back using the current culture.
+                // back day first whatever the culture.
                 await streamWriter.WriteLineAsync(string.Format(GroupMessageStringFormat, global::Corrade.Helpers.Globalization.Extensions.ToUTC(DateTime.Now).ToString("dd-MM-yyyy HH:mm:ss"), fullname.Item1, fullname.Item2, imEvent.IM.Message));
             }
             catch (Exception ex2)
@@ -199,11 +199,11 @@ namespace Corrade.ChatLogs
             }
             // The dates are parsed after the group lookup, so a failed lookup returns null even
             // when the dates are valid.
-            if (string.IsNullOrEmpty((string)args[0]) || !DateTime.TryParse((string)args[0], out var from))
+            if (string.IsNullOrEmpty((string)args[0]) || !TryParseTimestamp((string)args[0], out var from))
             {
                 from = DateTime.MinValue;
             }
-            if (string.IsNullOrEmpty((string)args[1]) || !DateTime.TryParse((string)args[1], out var to))
+            if (string.IsNullOrEmpty((string)args[1]) || !TryParseTimestamp((string)args[1], out var to))
             {
                 to = DateTime.MaxValue;
             }
@@ -228,7 +228,7 @@ namespace Corrade.ChatLogs
                     var match = _groupMessageLogRegex.Match(line);
                     // A timestamp that does not parse passes the range check, so that line is kept
                     // whatever the range is.
-                    if (DateTime.TryParse(match.Groups["Timestamp"].Captures[0].Value, out var timestamp))
+                    if (TryParseTimestamp(match.Groups["Timestamp"].Captures[0].Value, out var timestamp))
                     {
                         // Both bounds are inclusive.
                         if (timestamp < from || timestamp > to)

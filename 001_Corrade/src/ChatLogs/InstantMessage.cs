@@ -48,7 +48,7 @@ public class InstantMessage : Chat
     /// The regular expression to parse an instant message logs.
     /// </summary>
     private readonly Regex _instantMessageLogRegex = new(
-        @"^(?<Timestamp>[0-9\-:\sT]+?) (?<Name>[a-zA-Z0-9\s]+?) : (?<Message>.+?)$",
+        @"^(?<Timestamp>[0-9\-:\sT]+?) (?<FirstName>[a-zA-Z0-9]+)\s?(?<LastName>[a-zA-Z0-9\s]*?) : (?<Message>.+?)$",
         RegexOptions.Compiled);
 
     /// <summary>
@@ -226,12 +226,12 @@ public class InstantMessage : Chat
     public override async Task<IEnumerable<string>> Get(CorradeConfiguration.Group group, params object[] args)
     {
         string s = (string)args[0];
-        if (string.IsNullOrEmpty(s) || !DateTime.TryParse(s, out var from))
+        if (string.IsNullOrEmpty(s) || !TryParseTimestamp(s, out var from))
         {
             from = DateTime.MinValue;
         }
         s = (string)args[1];
-        if (string.IsNullOrEmpty(s) || !DateTime.TryParse(s, out var to))
+        if (string.IsNullOrEmpty(s) || !TryParseTimestamp(s, out var to))
         {
             to = DateTime.MaxValue;
         }
@@ -267,7 +267,7 @@ public class InstantMessage : Chat
                     Match match = _instantMessageLogRegex.Match(line);
                     // The range is inclusive at both ends. A line whose timestamp fails to parse
                     // is not excluded by date.
-                    if (DateTime.TryParse(match.Groups["Timestamp"].Captures[0].Value, out var imtimestamp) &&
+                    if (TryParseTimestamp(match.Groups["Timestamp"].Captures[0].Value, out var imtimestamp) &&
                         (imtimestamp < from || imtimestamp > to))
                     {
                         continue;

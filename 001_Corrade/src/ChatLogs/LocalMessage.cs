@@ -48,7 +48,7 @@ public class LocalMessage : Chat
     /// The regular expression to parse a local message logs.
     /// </summary>
     private readonly Regex _localMessageLogRegex = new(
-        @"^(?<Timestamp>[0-9\-:\sT]+?) (?<Name>[a-zA-Z0-9\s]+?) \((?<AudibleLevel>[^\s]+?)\) : (?<Message>.+?)$",
+        @"^(?<Timestamp>[0-9\-:\sT]+?) (?<FirstName>[a-zA-Z0-9]+)\s?(?<LastName>[a-zA-Z0-9\s]*?) \((?<AudibleLevel>[^\s]+?)\) : (?<Message>.+?)$",
         RegexOptions.Compiled);
 
     /// <summary>
@@ -222,12 +222,12 @@ public class LocalMessage : Chat
     public override async Task<IEnumerable<string>> Get(CorradeConfiguration.Group group, params object[] args)
     {
         string s = (string)args[0];
-        if (string.IsNullOrEmpty(s) || !DateTime.TryParse(s, out var from))
+        if (string.IsNullOrEmpty(s) || !TryParseTimestamp(s, out var from))
         {
             from = DateTime.MinValue;
         }
         s = (string)args[1];
-        if (string.IsNullOrEmpty(s) || !DateTime.TryParse(s, out var to))
+        if (string.IsNullOrEmpty(s) || !TryParseTimestamp(s, out var to))
         {
             to = DateTime.MaxValue;
         }
@@ -262,7 +262,7 @@ public class LocalMessage : Chat
                     Match match = _localMessageLogRegex.Match(line);
                     // The date range is inclusive. A line with an unparsable timestamp passes the
                     // date check.
-                    if (DateTime.TryParse(match.Groups["Timestamp"].Captures[0].Value, out var timestamp) &&
+                    if (TryParseTimestamp(match.Groups["Timestamp"].Captures[0].Value, out var timestamp) &&
                         (timestamp < from || timestamp > to))
                     {
                         continue;

@@ -48,7 +48,7 @@ public class OwnerSay : Chat
     /// The regular expression to parse an owner say log.
     /// </summary>
     private readonly Regex _ownerSayLogRegex = new(
-        @"^(?<Timestamp>[0-9\-:\sT]+?) (?<Name>[a-zA-Z0-9\s]+?) : (?<Message>.+?)$",
+        @"^(?<Timestamp>[0-9\-:\sT]+?) (?<FirstName>[a-zA-Z0-9]+)\s?(?<LastName>[a-zA-Z0-9\s]*?) : (?<Message>.+?)$",
         RegexOptions.Compiled);
 
     /// <summary>
@@ -218,12 +218,12 @@ public class OwnerSay : Chat
     public override async Task<IEnumerable<string>> Get(CorradeConfiguration.Group group, params object[] args)
     {
         string s = (string)args[0];
-        if (string.IsNullOrEmpty(s) || !DateTime.TryParse(s, out var from))
+        if (string.IsNullOrEmpty(s) || !TryParseTimestamp(s, out var from))
         {
             from = DateTime.MinValue;
         }
         s = (string)args[1];
-        if (string.IsNullOrEmpty(s) || !DateTime.TryParse(s, out var to))
+        if (string.IsNullOrEmpty(s) || !TryParseTimestamp(s, out var to))
         {
             to = DateTime.MaxValue;
         }
@@ -258,7 +258,7 @@ public class OwnerSay : Chat
                     Match match = _ownerSayLogRegex.Match(line);
                     // The range is inclusive. A line whose timestamp cannot be parsed is kept as
                     // far as the date check goes.
-                    if (DateTime.TryParse(match.Groups["Timestamp"].Captures[0].Value, out var timestamp) &&
+                    if (TryParseTimestamp(match.Groups["Timestamp"].Captures[0].Value, out var timestamp) &&
                         (timestamp < from || timestamp > to))
                     {
                         continue;

@@ -34,7 +34,7 @@ public class RegionMessage : Chat {
     /// </summary>
     private readonly Regex _regionMessageLogRegex =
         new Regex(
-            @"^(?<Timestamp>[0-9\-:\sT]+?) (?<Region>.+?) (?<FirstName>[a-zA-Z0-9]+?) (?<LastName>[a-zA-Z0-9]+?) : (?<Message>.+?)$",
+            @"^(?<Timestamp>[0-9\-:\sT]+) (?<Region>.+?) (?<FirstName>[a-zA-Z0-9]+?) (?<LastName>[a-zA-Z0-9]+?) : (?<Message>.+?)$",
             RegexOptions.Compiled);
 
     /// <summary>
@@ -107,8 +107,8 @@ public class RegionMessage : Chat {
                 FileAccess.Write,
                 FileShare.ReadWrite);
             await using StreamWriter logFileWriter = new StreamWriter(logFileStream);
-            // Timestamp is day-first, e.g. "05-03-2024 14:07:09"; Get parses it back with
-            // DateTime.TryParse, so a change here changes how date filters match.
+            // Timestamp is day-first, e.g. "05-03-2024 14:07:09"; Get parses it back in this
+            // form, so a change here changes how date filters match.
             await logFileWriter.WriteLineAsync(
                 string.Format(RegionMessageStringFormat, DateTime.Now.ToUTC().ToString("dd-MM-yyyy HH:mm:ss"), simulator.Name, name.FirstName, name.LastName,
                     imEvent.IM.Message
@@ -196,13 +196,13 @@ public class RegionMessage : Chat {
         string afterDate = (string)args[0];
         DateTime fromDate;
         // A missing or unparsable bound leaves that side open.
-        if (string.IsNullOrEmpty(afterDate) || !DateTime.TryParse(afterDate, out fromDate)) {
+        if (string.IsNullOrEmpty(afterDate) || !TryParseTimestamp(afterDate, out fromDate)) {
             fromDate = DateTime.MinValue;
         }
 
         string beforeDate = (string)args[1];
         DateTime toDate;
-        if (string.IsNullOrEmpty(beforeDate) || !DateTime.TryParse(beforeDate, out toDate)) {
+        if (string.IsNullOrEmpty(beforeDate) || !TryParseTimestamp(beforeDate, out toDate)) {
             toDate = DateTime.MaxValue;
         }
 
@@ -244,7 +244,7 @@ public class RegionMessage : Chat {
                     DateTime logLineTimestamp;
                     // A line whose timestamp cannot be parsed is kept, not excluded, by the date
                     // filter.
-                    if (DateTime.TryParse(logLineMatch.Groups[@"Timestamp"].Captures[0].Value,
+                    if (TryParseTimestamp(logLineMatch.Groups[@"Timestamp"].Captures[0].Value,
                             out logLineTimestamp) &&
                         (logLineTimestamp < fromDate || logLineTimestamp > toDate)) {
                         continue;
