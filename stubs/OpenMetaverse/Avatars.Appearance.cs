@@ -58,7 +58,7 @@ namespace OpenMetaverse
                     faces[(int)item.Wearable] = new Primitive.TextureEntryFace { TextureID = UUID.Parse(item.Asset) };
                 AvatarAppearance?.Invoke(this, new AvatarAppearanceEventArgs(simulator, agent.Key, agent.Trial,
                     new Primitive.TextureEntryFace { TextureID = Primitive.TextureEntry.WHITE_TEXTURE }, faces,
-                    [.. agent.VisualParams], 1, agent.Bakes, AppearanceFlags.None,
+                    [.. agent.VisualParams], 0, agent.Bakes, AppearanceFlags.None,
                     new Vector3(0f, 0f, agent.HoverHeight)));
             });
         }

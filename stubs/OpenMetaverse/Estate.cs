@@ -215,7 +215,7 @@ namespace OpenMetaverse
                 BannedAgentsBlock = estate.Bans.Select(ban => new EstateAccessMessage.BannedAgent
                 {
                     AgentID = ban.Key, BanningID = ban.Banner is null ? UUID.Zero : UUID.Parse(ban.Banner),
-                    BanDate = ban.Time, LastLoginDate = ban.Time
+                    BanDate = ban.Time
                 }).ToArray()
             }));
             return Task.CompletedTask;

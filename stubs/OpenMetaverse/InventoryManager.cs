@@ -479,7 +479,12 @@ namespace OpenMetaverse
             lock (world)
             {
                 var entries = client.Network.Agent.Inventory.Where(entry => ids.Contains(entry.Key)).ToList();
-                entries.ForEach(entry => entry.Name = name);
+                foreach (var entry in entries)
+                {
+                    var old = entry.ToInventory(client.Network.Agent.Key);
+                    entry.Name = name;
+                    client.Inventory.Store.Updated(old, entry);
+                }
                 return Task.FromResult(entries.Count == ids.Length);
             }
         }

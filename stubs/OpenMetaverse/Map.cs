@@ -49,7 +49,7 @@ namespace OpenMetaverse
                     .Select(square => (MapItem)new MapAgentLocation
                     {
                         RegionHandle = regionHandle, LocalX = square.Key.Item1, LocalY = square.Key.Item2,
-                        AvatarCount = square.Count(), Identifier = string.Empty
+                        AvatarCount = square.Count()
                     }).ToList();
             }
         }

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using OpenMetaverse.Primitives;
 using OpenMetaverse.StandIn;
+using OpenMetaverse.Types;
 
 namespace OpenMetaverse
 {
@@ -276,7 +277,8 @@ namespace OpenMetaverse
 
         /// <summary>
         /// Buys an object for sale at the given terms: the original becomes the agent's, a copy or
-        /// the contents go into the given folder of the agent's inventory.
+        /// the contents go into the given folder of the agent's inventory; the price moves from the
+        /// buyer to the seller.
         /// </summary>
         public void BuyObject(Simulator simulator, uint localID, SaleType saleType, int price, UUID groupID,
             UUID categoryID)
@@ -286,7 +288,10 @@ namespace OpenMetaverse
             {
                 if (simulator.Region.FindObject(localID) is not { } worldObject ||
                     worldObject.SaleType == SaleType.Not || worldObject.SaleType != saleType ||
-                    worldObject.SalePrice != price) return;
+                    worldObject.SalePrice != price || Agent.Balance < price) return;
+                Agent.Balance -= price;
+                if (World.FindAgent(worldObject.OwnerKey) is { } seller) seller.Balance += price;
+                Client.Self.RequestBalance();
                 switch (saleType)
                 {
                     case SaleType.Original:
@@ -299,7 +304,8 @@ namespace OpenMetaverse
                         Agent.Inventory.Add(new WorldInventory
                         {
                             ID = UUID.Random().ToString(), Parent = categoryID.ToString(), Name = worldObject.Name,
-                            Description = worldObject.Description, Asset = UUID.Random().ToString()
+                            Description = worldObject.Description, Asset = UUID.Random().ToString(),
+                            Type = AssetType.Object
                         });
                         break;
                     case SaleType.Contents:
@@ -307,11 +313,7 @@ namespace OpenMetaverse
                         Agent.Inventory.Add(new WorldInventory
                             { ID = folder, Parent = categoryID.ToString(), Name = worldObject.Name, Folder = true });
                         foreach (var item in worldObject.Inventory)
-                            Agent.Inventory.Add(new WorldInventory
-                            {
-                                ID = UUID.Random().ToString(), Parent = folder, Name = item.Name,
-                                Description = item.Description, Asset = item.Asset
-                            });
+                            Agent.Inventory.Add(item.Copy(folder));
                         break;
                 }
             }

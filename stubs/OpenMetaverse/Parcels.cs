@@ -425,7 +425,9 @@ namespace OpenMetaverse
                 ID = land.Key, LocalID = land.LocalID, Name = land.Name, Desc = land.Description,
                 MusicURL = land.MusicURL, SnapshotID = land.SnapshotKey, OwnerID = land.OwnerKey, GroupID = land.GroupKey,
                 IsGroupOwned = land.GroupOwned, AuthBuyerID = land.AuthBuyerKey, Flags = land.Flags,
-                Status = ParcelStatus.Leased, SalePrice = land.SalePrice, Dwell = land.Dwell,
+                Status = land.OwnerKey == UUID.Zero ? ParcelStatus.Abandoned
+                    : (land.Flags & ParcelFlags.ForSale) != 0 ? ParcelStatus.LeasePending : ParcelStatus.Leased,
+                SalePrice = land.SalePrice, Dwell = land.Dwell,
                 Area = cells.Count * WorldRegion.CellSize * WorldRegion.CellSize,
                 AABBMin = cells.Count == 0 ? Vector3.Zero
                     : new Vector3(cells.Min(c => c.X) * WorldRegion.CellSize, cells.Min(c => c.Y) * WorldRegion.CellSize, 0),

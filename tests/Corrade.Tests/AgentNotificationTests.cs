@@ -58,8 +58,8 @@ public class AgentNotificationTests(RunningCorrade corrade)
     public async Task AppearanceTellsTheBakedAppearance()
     {
         var data = await corrade.By("appearance", () => corrade.Command("rebake"));
-        Assert.Equal((Self, "Corrade", "Resident", "Stand-in Region"),
-            (data["id"], data["firstname"], data["lastname"], data["region"]));
+        Assert.Equal((Self, "Corrade", "Resident", "Stand-in Region", "0"),
+            (data["id"], data["firstname"], data["lastname"], data["region"], data["version"]));
     }
 
     [Fact]

@@ -18,7 +18,7 @@ public class CommunicationNotificationTests(RunningCorrade corrade)
     private const string Lou = "6a000000-0000-4000-8000-000000000006";
     private const string Mia = "6a000000-0000-4000-8000-000000000007";
     private const string Box = "f1000000-0000-4000-8000-000000000001";
-    private const string Workbench = "f1000000-0000-4000-8000-000000000003";
+    private const string Lamp = "f1000000-0000-4000-8000-000000000011";
     private const string Shelf = "f1000000-0000-4000-8000-000000000014";
 
     private Task<string> IM(params (string, string)[] fields) =>
@@ -44,13 +44,14 @@ public class CommunicationNotificationTests(RunningCorrade corrade)
     }
 
     [Fact]
-    public async Task ConferenceTellsTheSessionAndTheSpeaker()
+    public async Task ConferenceTellsTheSessionItsNameAndTheSpeaker()
     {
-        const string session = "5e000000-0000-4000-8000-000000000021";
+        var session = (await corrade.Command("conference", ("action", "create"), ("avatars", "Lou Member")))["data"]
+            .Split(',')[3];
         var data = await corrade.By("conference", () => IM(("from", "Lou Member"), ("dialog", "SessionSend"),
             ("session", session), ("message", "Notified conference hello")), n => n["session"] == session);
-        Assert.Equal((Lou, "Lou", "Member", "Notified conference hello"),
-            (data["agent"], data["firstname"], data["lastname"], data["message"]));
+        Assert.Equal((Lou, "Lou", "Member", "Notified conference hello", "Corrade Resident"),
+            (data["agent"], data["firstname"], data["lastname"], data["message"], data["name"]));
     }
 
     [Fact]
@@ -90,9 +91,9 @@ public class CommunicationNotificationTests(RunningCorrade corrade)
     [Fact]
     public async Task ObjectIMTellsWhichObjectSentWhat()
     {
-        var data = await corrade.By("objectim", () => IM(("from", "Workbench"), ("message", "Notified from the bench")),
-            n => n["message"] == "Notified from the bench");
-        Assert.Equal(("Workbench", Workbench, Workbench), (data["name"], data["owner"], data["item"]));
+        var data = await corrade.By("objectim", () => IM(("from", "Ann's Lamp"), ("message", "Notified from the lamp")),
+            n => n["message"] == "Notified from the lamp");
+        Assert.Equal(("Ann's Lamp", Ann, Lamp), (data["name"], data["owner"], data["item"]));
     }
 
     [Fact]

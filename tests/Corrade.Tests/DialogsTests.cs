@@ -138,11 +138,11 @@ public class DialogsTests(RunningCorrade corrade)
     }
 
     [Fact]
-    public async Task AnObjectIMOfPlainTextIsLogged()
+    public async Task AnObjectIMOfPlainTextIsLoggedUnderItsOwner()
     {
         await corrade.Happen("im", ("from", "Workbench"), ("to", "Corrade Resident"), ("message", "Workbench is ready"));
         Assert.Contains("Workbench : Workbench is ready",
-            await Logged("Workbench is ready", "IM", "f1000000-0000-4000-8000-000000000003.txt"));
+            await Logged("Workbench is ready", "IM", "7f6b0a2c-2b7e-4c55-9a1e-0c1d2e3f4a51.txt"));
     }
 
     [Fact]

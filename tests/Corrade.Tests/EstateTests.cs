@@ -35,6 +35,7 @@ public class EstateTests(RunningCorrade corrade)
     {
         var bans = await Data("getestatebanlist");
         Assert.Equal([Eve, "Eve Black", Bob, "Bob Stone"], bans.Take(4));
+        Assert.Equal("0001-01-01T00:00:00.000000Z", bans[5]);
     }
 
     [Fact]
@@ -143,6 +144,7 @@ public class EstateTests(RunningCorrade corrade)
             scripts.Single(task => task[1] == "Busy Fountain").Take(4));
         var colliders = (await Data("getregiontop", ("type", "Colliders"))).Chunk(7).ToList();
         Assert.Equal(["7", "Bumper"], colliders.Single().Take(2));
+        Assert.Equal(["2.5", "0.5"], (await Data("getregiontop", ("type", "Scripts"), ("amount", "2"))).Chunk(7).Select(task => task[0]));
         Assert.Equal("unknown top type", (await corrade.Command("getregiontop", ("type", "Avatars")))["error"]);
     }
 

@@ -264,13 +264,15 @@ public class NotificationTests(RunningCorrade corrade)
     }
 
     [Fact]
-    public async Task StoreTellsOfItemsAddedAndRemoved()
+    public async Task StoreTellsOfItemsAddedRenamedAndRemoved()
     {
         await Subscribed("store", async listener =>
         {
             await corrade.Command("createlandmark", ("name", "Notified Mark"));
             var added = await listener.Next(n => n["name"] == "Notified Mark");
             Assert.Equal(("add", "False"), (added["action"], added["folder"]));
+            await corrade.Command("renameitem", ("item", "Notified Mark"), ("name", "Renamed Mark"));
+            Assert.Equal(added["item"], (await listener.Next(n => n["name"] == "Renamed Mark" && n["action"] == "update"))["item"]);
             await corrade.Command("removeitem", ("item", added["item"]));
             Assert.Equal("remove", (await listener.Next(n => n["item"] == added["item"] && n["action"] != "add"))["action"]);
         });

@@ -347,8 +347,9 @@ public class ObjectsTests(RunningCorrade corrade)
     [Fact]
     public async Task GetPrimitiveInventoryDataAnswersAnItemInside()
     {
-        Assert.Equal(["Name", "Box Notes", "Description", "Notes in the box"], await Data("getprimitiveinventorydata",
-            ("item", Box), ("entity", "f2000000-0000-4000-8000-000000000001"), ("data", "Name,Description")));
+        Assert.Equal(["Name", "Box Notes", "Description", "Notes in the box", "InventoryType", "Notecard"],
+            await Data("getprimitiveinventorydata", ("item", Box), ("entity", "f2000000-0000-4000-8000-000000000001"),
+                ("data", "Name,Description,InventoryType")));
         Assert.Equal("unknown entity", await Error("getprimitiveinventorydata", ("item", Box)));
     }
 
@@ -405,11 +406,19 @@ public class ObjectsTests(RunningCorrade corrade)
     }
 
     [Fact]
-    public async Task PrimitiveBuyBuysAnObjectForSale()
+    public async Task PrimitiveBuyPaysForAnObjectACopyOrTheContents()
     {
         const string vendor = "f1000000-0000-4000-8000-000000000010";
-        await Data("primitivebuy", ("item", vendor));
+        var before = await corrade.By("balance", () => corrade.Command("pay", ("entity", "object"), ("target", Lamp), ("amount", "1")));
+        var after = await corrade.By("balance", () => Data("primitivebuy", ("item", vendor)));
+        Assert.Equal(int.Parse(before["balance"]) - 25, int.Parse(after["balance"]));
         Assert.Equal("7f6b0a2c-2b7e-4c55-9a1e-0c1d2e3f4a51", await Member(vendor, "OwnerID", "getprimitivepropertiesdata"));
         Assert.Equal("primitive not for sale", await Error("primitivebuy", ("item", vendor)));
+        await Data("primitivebuy", ("item", Box));
+        await Data("setobjectsaleinfo", ("item", "Script Box"), ("price", "0"), ("type", "Contents"));
+        await Data("primitivebuy", ("item", "Script Box"));
+        foreach (var (item, type) in new[] { ("Stand-in Box", "Object"), ("Script Box/Script Notes", "Notecard") })
+            Assert.Equal(["InventoryType", type],
+                await Data("getinventorydata", ("item", $"/My Inventory/Objects/{item}"), ("data", "InventoryType")));
     }
 }

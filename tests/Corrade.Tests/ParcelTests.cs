@@ -83,9 +83,10 @@ public class ParcelTests(RunningCorrade corrade)
     [Fact]
     public async Task ParcelBuyBuysTheParcelForSaleOnce()
     {
+        Assert.Equal(["Status", "LeasePending"], await Parcel("<200, 10, 20>", "Status"));
         var reply = await corrade.Command("parcelbuy", ("position", "<200, 10, 20>"));
         Assert.Equal("True", reply["success"]);
-        Assert.True(await Start.Until(() => Parcel("<200, 10, 20>", "OwnerID").Result[1] == Self));
+        Assert.True(await Start.Until(() => Parcel("<200, 10, 20>", "OwnerID,Status").Result.SequenceEqual(["OwnerID", Self, "Status", "Leased"])));
         reply = await corrade.Command("parcelbuy", ("position", "<200, 10, 20>"));
         Assert.Equal("parcel not for sale", reply["error"]);
     }

@@ -63,8 +63,8 @@ public class WorldNotificationTests(RunningCorrade corrade)
     public async Task AvatarsTellsTheAvatarsThatAppearOnArrival()
     {
         var data = await ByTeleport("avatars", true, d => d["id"] == Ann);
-        Assert.Equal(("appear", "Ann", "Lee", "Stand-in Region"),
-            (data["action"], data["firstname"], data["lastname"], data["region"]));
+        Assert.Equal(("appear", "Ann", "Lee", "Stand-in Region", "Avatar"),
+            (data["action"], data["firstname"], data["lastname"], data["region"], data["entity"]));
     }
 
     [Fact]
@@ -142,7 +142,7 @@ public class WorldNotificationTests(RunningCorrade corrade)
         {
             var data = await corrade.By("terse", () => corrade.Command("walkto", ("position", "<128, 131, 25>")),
                 d => d["id"] == Self);
-            Assert.Equal("Stand-in Region", data["region"]);
+            Assert.Equal(("Stand-in Region", "Avatar"), (data["region"], data["entity"]));
         }
         finally
         {
@@ -177,9 +177,18 @@ public class WorldNotificationTests(RunningCorrade corrade)
         Assert.Contains(Self, new CSV(data["list"]).ToArray());
     }
 
+    [Fact]
+    public async Task StatisticsAndWindTellWhatTheRegionHolds()
+    {
+        var data = await corrade.By("statistics", () => Task.CompletedTask);
+        var statistics = new CSV(data["statistics"]).ToArray().Chunk(2).ToDictionary(pair => pair[0], pair => int.Parse(pair[1]));
+        Assert.Equal(("Stand-in Region", 0), (data["region"], statistics["ChildAgents"]));
+        Assert.True(statistics["Agents"] >= 2 && statistics["Objects"] > statistics["ScriptedObjects"] &&
+                    statistics["ScriptedObjects"] >= 1 && statistics["ActiveScripts"] >= 0, data["statistics"]);
+        Assert.Contains("<2, -1.5>", new CSV((await corrade.By("wind", () => Task.CompletedTask))["wind"]).ToArray());
+    }
+
     [Theory]
-    [InlineData("statistics")]
-    [InlineData("wind")]
     [InlineData("colliders")]
     [InlineData("scripts")]
     [InlineData("location")]

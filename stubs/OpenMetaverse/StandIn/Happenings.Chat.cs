@@ -107,7 +107,7 @@ namespace OpenMetaverse.StandIn
         private static string IM(StandInGrid grid, IDictionary<string, string> form)
         {
             var (agent, region, thing) = Speaker(grid, form);
-            var fromKey = agent?.Key ?? thing.Key;
+            var fromKey = agent?.Key ?? thing.OwnerKey;
             var fromName = agent is null ? thing.Name : $"{agent.FirstName} {agent.LastName}";
             var dialog = Parse(form, "dialog",
                 agent is null ? InstantMessageDialog.MessageFromObject : InstantMessageDialog.MessageFromAgent);
@@ -150,6 +150,9 @@ namespace OpenMetaverse.StandIn
                 case InstantMessageDialog.SessionSend when form.ContainsKey("group"):
                     session ??= GroupOf(grid, form).Key;
                     break;
+                case InstantMessageDialog.SessionSend: // a conference's message carries its name
+                    bucket = Encoding.UTF8.GetBytes(grid.World.Sessions.FirstOrDefault(s => s.ID == session)?.Name ?? fromName);
+                    break;
                 case InstantMessageDialog.InventoryOffered when agent is not null:
                     foreach (var client in to.Select(receiver => grid.TryGetClient(receiver.Key, out var c) ? c : null)
                                  .Where(client => client is not null))
@@ -180,7 +183,7 @@ namespace OpenMetaverse.StandIn
                 var im = new InstantMessage
                 {
                     FromAgentID = fromKey, FromAgentName = fromName, ToAgentID = receiver.Key, Message = message,
-                    IMSessionID = session ?? (agent is null ? fromKey : UUID.Combine(fromKey, receiver.Key)),
+                    IMSessionID = session ?? (agent is null ? thing.Key : UUID.Combine(fromKey, receiver.Key)),
                     Dialog = dialog, GroupIM = form.ContainsKey("group"), Timestamp = DateTime.UtcNow,
                     Position = agent?.Position ?? thing.Position, Offline = InstantMessageOnline.Online,
                     BinaryBucket = bucket

@@ -107,7 +107,8 @@ namespace OpenMetaverse.StandIn
             return new Avatar
             {
                 ID = Key, LocalID = LocalID, ParentID = Seat, RegionHandle = region.Handle, FirstName = FirstName,
-                LastName = LastName, Position = Position, Rotation = Rotation, Velocity = Velocity
+                LastName = LastName, Position = Position, Rotation = Rotation, Velocity = Velocity,
+                PrimData = new Primitives.Primitive.ConstructionData { PCode = PCode.Avatar }
             };
         }
 

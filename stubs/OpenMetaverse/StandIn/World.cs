@@ -23,7 +23,7 @@ namespace OpenMetaverse.StandIn
             return JsonSerializer.Deserialize<World>(File.ReadAllText(file),
                 new JsonSerializerOptions
                 {
-                    PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip,
+                    PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip, IncludeFields = true,
                     Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() }
                 });
         }

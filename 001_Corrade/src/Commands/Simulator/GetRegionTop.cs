@@ -99,9 +99,9 @@ public class GetRegionTop : Command
             amount = tasks.Count;
         }
 
-        // ConcurrentDictionary enumeration order is unspecified, so Take(amount) picks an
-        // arbitrary subset rather than the highest scores; a negative amount yields nothing.
+        // The highest scores first, as the grid sends them; a negative amount yields nothing.
         var items = tasks
+            .OrderByDescending(task => task.Value.Score)
             .Take(amount)
             .Select(task => new[]
             {
