@@ -102,4 +102,24 @@ public class AppearanceTests(RunningCorrade corrade)
         Assert.Equal("effect not found",
             (await corrade.Command("deleteviewereffect", ("effect", "point"), ("id", id)))["error"]);
     }
+
+    [Fact]
+    public async Task ABeamExpiresAfterItsDurationEastOfUTC()
+    {
+        var zone = System.Environment.GetEnvironmentVariable("TZ");
+        System.Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        System.TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var id = (await Data("setviewereffect", ("effect", "beam"), ("duration", "1"),
+                ("agent", "1c2d3e4f-5a6b-4c7d-8e9f-a0b1c2d3e4f5")))[0];
+            Assert.Contains(id, await Data("getviewereffects", ("effect", "beam")));
+            Assert.True(await Start.Until(() => !Data("getviewereffects", ("effect", "beam")).Result.Contains(id), 5000));
+        }
+        finally
+        {
+            System.Environment.SetEnvironmentVariable("TZ", zone);
+            System.TimeZoneInfo.ClearCachedData();
+        }
+    }
 }

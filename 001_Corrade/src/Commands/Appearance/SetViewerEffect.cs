@@ -181,7 +181,6 @@ namespace Corrade.Commands.Appearance
             // this id is allowed, so the same id can be resent.
             _corrade.Self.BeamEffect(_corrade.Self.AgentID, target, offset, currentColor, effectDuration,
                 effectUUID);
-            // Termination is computed from local time here, while the sphere effect uses UTC.
             _corrade.TrackedAssemblies.Add(new BeamEffect
             {
                 Alpha = alpha,
@@ -191,7 +190,7 @@ namespace Corrade.Commands.Appearance
                 Offset = offset,
                 Source = _corrade.Self.AgentID,
                 Target = target,
-                Termination = DateTime.Now.AddSeconds(effectDuration)
+                Termination = DateTime.Now.ToUTC().AddSeconds(effectDuration)
             });
         }
 
@@ -236,7 +235,7 @@ namespace Corrade.Commands.Appearance
 
             // Now sphere.
             _corrade.Self.SphereEffect(offset, currentColor, effectDuration, effectUUID);
-            // Termination is stored in UTC, unlike the beam effect.
+            // Termination is stored in UTC, as the beam effect's is.
             _corrade.TrackedAssemblies.Add(new SphereEffect
             {
                 Alpha = alpha,
