@@ -79,6 +79,15 @@ public class ObjectsMoreTests(RunningCorrade corrade)
         Assert.Equal("unknown entity", await Error("getprimitivesdata"));
     }
 
+    [Fact]
+    public async Task TheAvatarEntityFindsTheAttachmentsOfTheAvatar()
+    {
+        const string watch = "e5000000-0000-4000-8000-000000000031";
+        var self = ("agent", ParcelTests.Self);
+        Assert.Contains(watch, await Data("getobjectsdata", ("entity", "avatar"), self, ("data", "ID")));
+        Assert.Contains(watch, await Data("getprimitivesdata", ("entity", "avatar"), self, ("data", "ID")));
+    }
+
     /// <summary>
     /// The primitives each owner has on the Commons, by the owner's key.
     /// </summary>

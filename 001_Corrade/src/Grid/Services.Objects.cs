@@ -17,7 +17,7 @@ public static partial class Services
 {
     /// <summary>
     /// The primitives of the connected regions within range of the agent; a linked prim is as far
-    /// as its root.
+    /// as its root, and an attachment as its wearer.
     /// </summary>
     public static IEnumerable<Primitive> GetPrimitives(this GridClient client, float range,
         CancellationToken cancellationToken)
@@ -51,12 +51,15 @@ public static partial class Services
         foreach (var simulator in client.Network.Simulators)
         {
             var primitives = simulator.ObjectsPrimitives.Copy();
+            var avatars = simulator.ObjectsAvatars.Copy();
             foreach (var primitive in primitives.Values)
             {
                 if (cancellationToken.IsCancellationRequested) yield break;
                 if (!select(primitives, primitive)) continue;
                 var root = primitive;
                 while (primitives.TryGetValue(root.ParentID, out var parent)) root = parent;
+                // an attachment is where its wearer is
+                if (avatars.TryGetValue(root.ParentID, out var wearer)) root = wearer;
                 if (Vector3d.Distance(Global(simulator.Handle, root.Position), here) <= range)
                     yield return primitive;
             }
