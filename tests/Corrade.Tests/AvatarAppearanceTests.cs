@@ -61,4 +61,19 @@ public class AvatarAppearanceTests(RunningCorrade corrade)
             ("region", "Nowhere")))["error"]);
         Assert.Equal("unknown entity", (await corrade.Command("getavatarsdata"))["error"]);
     }
+
+    [Fact]
+    public async Task GetAvatarsDataTellsTheAvatarsOfARegionWhoseParcelsWereNotYetFetched()
+    {
+        try
+        {
+            await corrade.Command("teleport", ("entity", "region"), ("region", "Second Region"), ("position", "<10, 10, 25>"));
+            var reply = await corrade.Command("getavatarsdata", ("entity", "region"), ("data", "FirstName"));
+            Assert.Equal("FirstName,Corrade", reply.GetValueOrDefault("data", reply.GetValueOrDefault("error")));
+        }
+        finally
+        {
+            await corrade.Command("teleport", ("entity", "region"), ("region", "Stand-in Region"), ("position", "<128, 128, 25>"));
+        }
+    }
 }

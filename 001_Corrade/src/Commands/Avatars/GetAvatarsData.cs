@@ -107,8 +107,11 @@ namespace Corrade.Commands.Avatars
             // The search radius for the whole region is the farthest parcel corner from the bot,
             // taken over every parcel, so the sphere reaches every parcel's corners. The two mixed
             // corners use Z = 0. For example, with the bot at (0,0,0) and a parcel spanning
-            // (0,0,0) to (256,256,0), the radius is about 362 m. With no parcels known, Max()
-            // throws InvalidOperationException.
+            // (0,0,0) to (256,256,0), the radius is about 362 m. The region's parcels are
+            // downloaded first, as the simulator holds only those fetched before.
+            if (!await _corrade.RequestAllSimParcels(_corrade.Network.CurrentSim, millisecondsTimeout,
+                    _cancellationToken))
+                throw new CommandException(Error.TimeoutGettingParcels);
             var range = _corrade.Network.CurrentSim.Parcels.Copy().Values.Select(parcel => new[]
             {
                 Vector3.Distance(_corrade.Self.SimPosition, parcel.AABBMin),
