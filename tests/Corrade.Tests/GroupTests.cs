@@ -132,6 +132,8 @@ public class GroupTests(RunningCorrade corrade)
         var key = Data(await corrade.Command("creategroup", ("target", "Fresh Group"),
             ("data", "OpenEnrollment,True,Charter,New")));
         Assert.Contains(key.Single(), await CurrentGroups());
+        Assert.Equal(["Charter", "New", "OpenEnrollment", "True"], Data(await corrade
+            .Command("getgroupdata", ("target", "Fresh Group"), ("data", "Charter,OpenEnrollment"))));
         Fails(await corrade.Command("creategroup", ("target", "MyGroup")), Error.CouldNotCreateGroup);
     }
 

@@ -88,7 +88,9 @@ public class CreateGroup : Command
             #endregion
         }
 
-        var new_group = new OpenMetaverse.Group {Name = target};
+        // The charter starts empty rather than null, as the serializer below sets a member by the
+        // type of the value it holds.
+        var new_group = new OpenMetaverse.Group {Name = target, Charter = string.Empty};
 
         // Update with fields.
         if (!args.GetAs("data", out Serialization.CSV data))
