@@ -160,11 +160,13 @@ public class MovementTests(RunningCorrade corrade)
     }
 
     [Fact]
-    public async Task FlyToReachesAPositionAbove()
+    public async Task FlyToReachesAPositionAboveAndOneUpAndAcross()
     {
         try
         {
             Assert.Equal("True", (await corrade.Command("flyto", ("position", "<128, 128, 40>")))["success"]);
+            Assert.Equal("True", (await corrade.Command("flyto", ("position", "<140, 136, 52>"),
+                ("duration", "8000")))["success"]);
         }
         finally
         {

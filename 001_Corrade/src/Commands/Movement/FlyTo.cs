@@ -69,8 +69,11 @@ public class FlyTo : Command
         void TerseObjectUpdateHandler(object s, TerseObjectUpdateEventArgs e)
         {
             // The arrival check runs before the local ID filter, so an update for any object can
-            // complete the move.
-            if (Vector3.Distance(position, _corrade.Self.SimPosition) <= vicinity)
+            // complete the move. Arrival is where the climb and the forward move below stop: the
+            // height and the distance over the ground each within the vicinity.
+            if (Math.Abs(position.Z - _corrade.Self.SimPosition.Z) <= vicinity &&
+                Vector2.Distance(new Vector2(position.X, position.Y),
+                    new Vector2(_corrade.Self.SimPosition.X, _corrade.Self.SimPosition.Y)) <= vicinity)
             {
                 _corrade.Self.Movement.AtPos = false;
                 _corrade.Self.Movement.AtNeg = false;
