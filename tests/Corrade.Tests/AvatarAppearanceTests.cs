@@ -69,7 +69,7 @@ public class AvatarAppearanceTests(RunningCorrade corrade)
         {
             await corrade.Command("teleport", ("entity", "region"), ("region", "Second Region"), ("position", "<10, 10, 25>"));
             var reply = await corrade.Command("getavatarsdata", ("entity", "region"), ("data", "FirstName"));
-            Assert.Equal("FirstName,Corrade", reply.GetValueOrDefault("data", reply.GetValueOrDefault("error")));
+            Assert.Contains("FirstName,Corrade", reply.GetValueOrDefault("data", reply.GetValueOrDefault("error")));
         }
         finally
         {

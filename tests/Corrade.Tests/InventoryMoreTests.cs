@@ -45,7 +45,7 @@ public class InventoryMoreTests(RunningCorrade corrade)
         var item = (await Data("attachobject", ("item", box), ("slot", "Chin"))).Single();
         Assert.Contains("Attach Object Box", await Worn("Chin"));
         Assert.Contains(item, await Data("searchinventory", ("pattern", "^Attach Object Box$")));
-        Assert.Equal("primitive not found", await Error("attachobject", ("item", box)));
+        Assert.Equal("primitive not found", await Error("attachobject", ("item", "f1000000-0000-4000-8000-0000000000ff")));
         Assert.Equal("must be owner of object", await Error("attachobject", ("item", "Chair")));
         Assert.Equal("no item specified", await Error("attachobject"));
     }
