@@ -73,7 +73,8 @@ public static class Program
             var (nucleusConfiguration, nucleusException) = await new NucleusConfiguration.Configuration()
                 .Load(new FileInfo(Constants.Corrade.nucleusConfiguration));
             if (nucleusException is not null)
-                log.Info(new LogMessage(Strings.Custom_configuration_for_Nucleus_is_not_available_so_defaults_will_be_used));
+                log.Info(new LogMessage(Strings.Custom_configuration_for_Nucleus_is_not_available_so_defaults_will_be_used,
+                    nucleusException.Message));
             // disposed after Corrade, when Run ends
             using var nucleus = nucleusConfiguration.Enabled
                 ? new Servers.Nucleus.NucleusServer(nucleusConfiguration, log, cancellationToken)

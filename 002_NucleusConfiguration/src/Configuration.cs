@@ -80,7 +80,7 @@ namespace NucleusConfiguration
                         {
                             // Schema validation runs during this copy, so an invalid document
                             // throws here before deserializing.
-                            while (await reader.ReadAsync())
+                            while (await reader.MoveToContentAsync() == XmlNodeType.Element)
                             {
                                 await xmlTextReader.WriteAsync(await reader.ReadOuterXmlAsync());
                             }

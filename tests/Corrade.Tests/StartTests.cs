@@ -98,6 +98,8 @@ public static class Start
             .Replace("ws://127.0.0.1:8088/", $"ws://127.0.0.1:{ports.WebSockets}/");
         File.WriteAllText(Path.Combine(directory, "CorradeConfiguration.xml"), configuration);
         File.WriteAllText(Path.Combine(directory, "NucleusConfiguration.xml"),
+            // in the ordinary form, with a declaration
+            "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" +
             "<Configuration xmlns=\"urn:corrade-nucleus-schema\">" +
             $"<Prefix>http://127.0.0.1:{ports.Nucleus}/</Prefix><Enabled>true</Enabled><CodeWord>codeword</CodeWord></Configuration>");
         return directory;
