@@ -37,6 +37,12 @@ namespace Corrade
         private bool _disposedValue;
         private HTTPServer _httpServer;
 
+        /// <summary>
+        /// Set while a logs notification is delivered, so the lines its delivery writes do not
+        /// become logs notifications of their own.
+        /// </summary>
+        private static readonly AsyncLocal<bool> _deliveringLog = new();
+
         public Corrade(CorradeConfiguration.CorradeConfiguration configuration, Log log,
             OpenMetaverseLog openMetaverseLog, CancellationToken cancellationToken) : base(cancellationToken)
         {
@@ -191,12 +197,13 @@ namespace Corrade
 
         /// <summary>
         /// An async void event handler: an exception thrown by Execute is not observed by the
-        /// raiser. Messages are dropped when no Corrade log exists or notifications are not yet
-        /// created or already disposed.
+        /// raiser. Messages are dropped when no Corrade log exists, notifications are not yet
+        /// created or already disposed, or they were written while delivering a logs notification.
         /// </summary>
         private async void OnLogCorradeMessage(object message, Logging.LogLevel level)
         {
-            if (message == null || _log == null) return;
+            if (message == null || _log == null || _deliveringLog.Value) return;
+            _deliveringLog.Value = true;
             /*
              * Trigger Corrade log notifications.
              */

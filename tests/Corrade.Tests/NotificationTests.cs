@@ -303,7 +303,7 @@ public class NotificationTests(RunningCorrade corrade)
     }
 
     [Fact]
-    public async Task LogsArriveOverTcp()
+    public async Task LogsArriveOverTcpAndHttp()
     {
         using var tcp = new TcpClient();
         await tcp.ConnectAsync(IPAddress.Loopback, corrade.Ports.TCP);
@@ -318,6 +318,13 @@ public class NotificationTests(RunningCorrade corrade)
         while (log.GetValueOrDefault("notification") != "logs");
         Assert.Equal("Corrade", log["entity"]);
         Assert.False(string.IsNullOrEmpty(log["message"]));
+        // over HTTP, whose delivery writes a log line of its own, and the program keeps running
+        await Subscribed("logs", async listener =>
+        {
+            await corrade.Command("nosuchcommand");
+            Assert.NotNull(await listener.Next(n => n["notification"] == "logs" && n["entity"] == "Corrade"));
+        }, true);
+        Assert.Equal("pong", (await corrade.Command("ping"))["data"]);
     }
 
     [Fact]
