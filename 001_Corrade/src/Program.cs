@@ -89,10 +89,12 @@ public static class Program
                 return 1;
             }
 
-            using var corrade = new Corrade(configuration, log, openMetaverseLog, cancellationToken);
+            // Corrade runs until Stop has logged out, so that its notifications still go out
+            using var running = new CancellationTokenSource();
+            using var corrade = new Corrade(configuration, log, openMetaverseLog, running.Token);
             try
             {
-                await corrade.Start();
+                await corrade.Start().WaitAsync(cancellationToken);
             }
             catch (OperationCanceledException)
             {
@@ -104,6 +106,7 @@ public static class Program
                 log.Info(new LogMessage(Strings.Service_terminated_gracefully));
             else
                 log.Warn(new LogMessage(Strings.Could_not_terminate_gracefully_forcibly_stopping));
+            await running.CancelAsync();
             return 0;
         }
         catch (Exception ex)

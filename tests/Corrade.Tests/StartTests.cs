@@ -130,17 +130,24 @@ public class StartTests
     [Fact]
     public async Task StartLogsInToTheStandInGridAndStopsOnCancel()
     {
-        System.IO.Directory.SetCurrentDirectory(Start.Directory("secret", out _));
+        System.IO.Directory.SetCurrentDirectory(Start.Directory("secret", out var httpPort));
         using var cancellation = new CancellationTokenSource();
         var run = Program.Run(cancellation.Token);
 
         Assert.True(await Start.Until(() =>
             Start.Lines("OpenMetaverseSlidingAppender").Any(l => l.Contains("Logged in Corrade Resident"))));
         Assert.Contains(Start.Lines("CorradeSlidingAppender"), l => l.Contains("Registering commands"));
+        // a subscriber of login hears of the logout on the way out
+        using var listener = new NotificationListener();
+        using var http = new System.Net.Http.HttpClient();
+        using (var bound = await http.PostAsync($"http://127.0.0.1:{httpPort}/", new System.Net.Http.StringContent(
+                   $"command=notify&group=MyGroup&password=mypassword&action=add&type=login&URL={Uri.EscapeDataString(listener.URL)}")))
+            Assert.Contains("success=True", await bound.Content.ReadAsStringAsync());
 
         cancellation.Cancel();
         Assert.Equal(0, await run);
         Assert.Contains(Start.Lines("CorradeSlidingAppender"), l => l.Contains("Service terminated gracefully"));
+        Assert.NotNull(await listener.Next(n => n["notification"] == "login" && n["action"] == "logout"));
     }
 
     [Fact]

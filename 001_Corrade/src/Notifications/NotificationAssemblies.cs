@@ -140,8 +140,9 @@ namespace Corrade.Notifications
             // Serialized once and shared by all channels below.
             var payload = scriptOutput.Process(e.Data);
 
-            // Send the notification to all known bindings.
-            await Task.WhenAll(
+            // Send the notification to all known bindings, tracked so that shutdown waits for the
+            // delivery as well.
+            var delivery = Task.WhenAll(
                 BroadcastHTTPBindings(notificationType, payload, cfgGroup),
                 BroadcastMQTTSubscriptions(notificationType, payload, cfgGroup),
                 BroadcastTCPServer(notificationType, payload, cfgGroup),
@@ -149,6 +150,8 @@ namespace Corrade.Notifications
                 BroadcastMQTTServer(notificationType, payload, cfgGroup),
                 BroadcastWebSocketsServer(notificationType, payload, cfgGroup)
             );
+            ExecutingNotifications.Create(delivery);
+            await delivery;
         }
 
         public bool TryGetAssembly(string name, out Notification notificationAssembly)
