@@ -35,6 +35,7 @@ namespace Corrade
                 private readonly Log _log;
                 private readonly HashSet<string> _notifications;
                 private readonly SemaphoreSlim _notificationsLock;
+                private readonly SemaphoreSlim _startStopLock = new SemaphoreSlim(1, 1);
                 private readonly UTF8Encoding _utf8Encoding;
                 private readonly SemaphoreSlim _webSocketWriteLock;
 
@@ -88,7 +89,16 @@ namespace Corrade
                     PropertyChangedEventArgs e)
                 {
                     _configuration = (CorradeConfiguration.CorradeConfiguration) sender;
-                    await StartStop(_configuration.Servers.WebSocketsServer.Enable);
+                    // one restart at a time: an edit raises a change for every setting it changed
+                    await _startStopLock.WaitAsync();
+                    try
+                    {
+                        await StartStop(_configuration.Servers.WebSocketsServer.Enable);
+                    }
+                    finally
+                    {
+                        _startStopLock.Release();
+                    }
                 }
 
                 public bool HaveNotification(string notification)
@@ -236,7 +246,7 @@ namespace Corrade
                             try
                             {
                                 await Stop()
-                                    .ContinueWith(task => Start(), _corradeCancellationToken);
+                                    .ContinueWith(task => Start(), _corradeCancellationToken).Unwrap();
                             }
                             catch (Exception ex)
                             {
