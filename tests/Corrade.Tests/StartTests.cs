@@ -236,25 +236,46 @@ public class WatcherTests
                     .Replace("<MessageLogging>true</MessageLogging>", "<MessageLogging>false</MessageLogging>"));
             Assert.NotNull(await listener.Next(n => n["notification"] == "configuration" &&
                                                     n.GetValueOrDefault("key") == "MessageLogging", 10000));
-            // edits that change two settings at once leave a WebSockets server that answers
-            for (var edit = 0; edit < 4; edit++)
+            // edits that change several settings at once leave a WebSockets server that answers
+            for (var edit = 0; edit < 6; edit++)
             {
                 File.WriteAllText(Path.Combine(folder, "CorradeConfiguration.xml"),
                     configuration.Replace("<Password>mypassword</Password>", "<Password>edited</Password>")
                         .Replace("<MessageLogging>true</MessageLogging>", $"<MessageLogging>{(edit % 2 == 0 ? "true" : "false")}</MessageLogging>")
-                        .Replace("<Update>1000</Update>", $"<Update>{2000 - edit % 2 * 1000}</Update>"));
+                        .Replace("<Update>1000</Update>", $"<Update>{2000 - edit % 2 * 1000}</Update>")
+                        .Replace("<Behaviour>getsitid</Behaviour>", $"<Behaviour>{(edit % 2 == 0 ? "getstatus" : "getsitid")}</Behaviour>"));
                 Assert.NotNull(await listener.Next(n => n["notification"] == "configuration" &&
                                                         n.GetValueOrDefault("key") == "MessageLogging", 10000));
             }
 
-            using var webSocket = new System.Net.WebSockets.ClientWebSocket();
-            using var answered = new CancellationTokenSource(10000);
-            await webSocket.ConnectAsync(new Uri($"ws://127.0.0.1:{ports.WebSockets}/MyGroup/edited"), answered.Token);
-            await webSocket.SendAsync("command=ping&group=MyGroup&password=edited"u8.ToArray(),
-                System.Net.WebSockets.WebSocketMessageType.Text, true, answered.Token);
-            var reply = new byte[4096];
-            var received = await webSocket.ReceiveAsync(reply, answered.Token);
-            Assert.Contains("pong", System.Text.Encoding.UTF8.GetString(reply, 0, received.Count));
+            async Task<string> Answer()
+            {
+                try
+                {
+                    using var webSocket = new System.Net.WebSockets.ClientWebSocket();
+                    using var answered = new CancellationTokenSource(2000);
+                    await webSocket.ConnectAsync(new Uri($"ws://127.0.0.1:{ports.WebSockets}/MyGroup/edited"), answered.Token);
+                    await webSocket.SendAsync("command=ping&group=MyGroup&password=edited"u8.ToArray(),
+                        System.Net.WebSockets.WebSocketMessageType.Text, true, answered.Token);
+                    var reply = new byte[4096];
+                    var received = await webSocket.ReceiveAsync(reply, answered.Token);
+                    return System.Text.Encoding.UTF8.GetString(reply, 0, received.Count);
+                }
+                catch (Exception ex) when (ex is System.Net.WebSockets.WebSocketException or OperationCanceledException)
+                {
+                    return string.Empty;
+                }
+            }
+
+            // the restarts of the last edit may still run
+            var answer = string.Empty;
+            for (var tries = 0; tries < 10 && !answer.Contains("pong"); tries++)
+            {
+                await Task.Delay(tries * 300);
+                answer = await Answer();
+            }
+
+            Assert.Contains("pong", answer);
             // SIGTERM stops every server, the last one disposed included, and the program ends well
             System.Diagnostics.Process.Start("kill", $"-TERM {program.Id}")!.WaitForExit();
             await program.WaitForExitAsync(new CancellationTokenSource(30000).Token);
