@@ -73,7 +73,8 @@ public static class Program
             var (nucleusConfiguration, nucleusException) = await new NucleusConfiguration.Configuration()
                 .Load(new FileInfo(Constants.Corrade.nucleusConfiguration));
             if (nucleusException is not null)
-                log.Info(new LogMessage(Strings.Custom_configuration_for_Nucleus_is_not_available_so_defaults_will_be_used));
+                log.Info(new LogMessage(Strings.Custom_configuration_for_Nucleus_is_not_available_so_defaults_will_be_used,
+                    nucleusException.Message));
             // disposed after Corrade, when Run ends
             using var nucleus = nucleusConfiguration.Enabled
                 ? new Servers.Nucleus.NucleusServer(nucleusConfiguration, log, cancellationToken)
@@ -88,10 +89,12 @@ public static class Program
                 return 1;
             }
 
-            using var corrade = new Corrade(configuration, log, openMetaverseLog, cancellationToken);
+            // Corrade runs until Stop has logged out, so that its notifications still go out
+            using var running = new CancellationTokenSource();
+            using var corrade = new Corrade(configuration, log, openMetaverseLog, running.Token);
             try
             {
-                await corrade.Start();
+                await corrade.Start().WaitAsync(cancellationToken);
             }
             catch (OperationCanceledException)
             {
@@ -103,6 +106,7 @@ public static class Program
                 log.Info(new LogMessage(Strings.Service_terminated_gracefully));
             else
                 log.Warn(new LogMessage(Strings.Could_not_terminate_gracefully_forcibly_stopping));
+            await running.CancelAsync();
             return 0;
         }
         catch (Exception ex)

@@ -98,6 +98,8 @@ public static class Start
             .Replace("ws://127.0.0.1:8088/", $"ws://127.0.0.1:{ports.WebSockets}/");
         File.WriteAllText(Path.Combine(directory, "CorradeConfiguration.xml"), configuration);
         File.WriteAllText(Path.Combine(directory, "NucleusConfiguration.xml"),
+            // in the ordinary form, with a declaration
+            "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" +
             "<Configuration xmlns=\"urn:corrade-nucleus-schema\">" +
             $"<Prefix>http://127.0.0.1:{ports.Nucleus}/</Prefix><Enabled>true</Enabled><CodeWord>codeword</CodeWord></Configuration>");
         return directory;
@@ -128,17 +130,24 @@ public class StartTests
     [Fact]
     public async Task StartLogsInToTheStandInGridAndStopsOnCancel()
     {
-        System.IO.Directory.SetCurrentDirectory(Start.Directory("secret", out _));
+        System.IO.Directory.SetCurrentDirectory(Start.Directory("secret", out var httpPort));
         using var cancellation = new CancellationTokenSource();
         var run = Program.Run(cancellation.Token);
 
         Assert.True(await Start.Until(() =>
             Start.Lines("OpenMetaverseSlidingAppender").Any(l => l.Contains("Logged in Corrade Resident"))));
         Assert.Contains(Start.Lines("CorradeSlidingAppender"), l => l.Contains("Registering commands"));
+        // a subscriber of login hears of the logout on the way out
+        using var listener = new NotificationListener();
+        using var http = new System.Net.Http.HttpClient();
+        using (var bound = await http.PostAsync($"http://127.0.0.1:{httpPort}/", new System.Net.Http.StringContent(
+                   $"command=notify&group=MyGroup&password=mypassword&action=add&type=login&URL={Uri.EscapeDataString(listener.URL)}")))
+            Assert.Contains("success=True", await bound.Content.ReadAsStringAsync());
 
         cancellation.Cancel();
         Assert.Equal(0, await run);
         Assert.Contains(Start.Lines("CorradeSlidingAppender"), l => l.Contains("Service terminated gracefully"));
+        Assert.NotNull(await listener.Next(n => n["notification"] == "login" && n["action"] == "logout"));
     }
 
     [Fact]
@@ -192,6 +201,8 @@ public class WatcherTests
         File.WriteAllText(Path.Combine(folder, "CorradeConfiguration.xml"), configuration);
         using var program = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
             Path.Combine(folder, "Corrade")) { WorkingDirectory = folder, RedirectStandardOutput = true });
+        var output = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        program.OutputDataReceived += (_, e) => output.Enqueue(e.Data);
         program.BeginOutputReadLine();
         try
         {
@@ -225,6 +236,51 @@ public class WatcherTests
                     .Replace("<MessageLogging>true</MessageLogging>", "<MessageLogging>false</MessageLogging>"));
             Assert.NotNull(await listener.Next(n => n["notification"] == "configuration" &&
                                                     n.GetValueOrDefault("key") == "MessageLogging", 10000));
+            // edits that change several settings at once leave a WebSockets server that answers
+            for (var edit = 0; edit < 6; edit++)
+            {
+                File.WriteAllText(Path.Combine(folder, "CorradeConfiguration.xml"),
+                    configuration.Replace("<Password>mypassword</Password>", "<Password>edited</Password>")
+                        .Replace("<MessageLogging>true</MessageLogging>", $"<MessageLogging>{(edit % 2 == 0 ? "true" : "false")}</MessageLogging>")
+                        .Replace("<Update>1000</Update>", $"<Update>{2000 - edit % 2 * 1000}</Update>")
+                        .Replace("<Behaviour>getsitid</Behaviour>", $"<Behaviour>{(edit % 2 == 0 ? "getstatus" : "getsitid")}</Behaviour>"));
+                Assert.NotNull(await listener.Next(n => n["notification"] == "configuration" &&
+                                                        n.GetValueOrDefault("key") == "MessageLogging", 10000));
+            }
+
+            async Task<string> Answer()
+            {
+                try
+                {
+                    using var webSocket = new System.Net.WebSockets.ClientWebSocket();
+                    using var answered = new CancellationTokenSource(2000);
+                    await webSocket.ConnectAsync(new Uri($"ws://127.0.0.1:{ports.WebSockets}/MyGroup/edited"), answered.Token);
+                    await webSocket.SendAsync("command=ping&group=MyGroup&password=edited"u8.ToArray(),
+                        System.Net.WebSockets.WebSocketMessageType.Text, true, answered.Token);
+                    var reply = new byte[4096];
+                    var received = await webSocket.ReceiveAsync(reply, answered.Token);
+                    return System.Text.Encoding.UTF8.GetString(reply, 0, received.Count);
+                }
+                catch (Exception ex) when (ex is System.Net.WebSockets.WebSocketException or OperationCanceledException)
+                {
+                    return string.Empty;
+                }
+            }
+
+            // the restarts of the last edit may still run
+            var answer = string.Empty;
+            for (var tries = 0; tries < 10 && !answer.Contains("pong"); tries++)
+            {
+                await Task.Delay(tries * 300);
+                answer = await Answer();
+            }
+
+            Assert.Contains("pong", answer);
+            // SIGTERM stops every server, the last one disposed included, and the program ends well
+            System.Diagnostics.Process.Start("kill", $"-TERM {program.Id}")!.WaitForExit();
+            await program.WaitForExitAsync(new CancellationTokenSource(30000).Token);
+            Assert.Equal(0, program.ExitCode);
+            Assert.Contains(output, l => l?.Contains("UDP server stopped") == true);
         }
         finally
         {
