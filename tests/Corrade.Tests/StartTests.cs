@@ -147,7 +147,7 @@ public class StartTests
         cancellation.Cancel();
         Assert.Equal(0, await run);
         Assert.Contains(Start.Lines("CorradeSlidingAppender"), l => l.Contains("Service terminated gracefully"));
-        Assert.NotNull(await listener.Next(n => n["notification"] == "login" && n["action"] == "logout"));
+        Assert.Equal("", (await listener.Next(n => n["notification"] == "login" && n["action"] == "logout"))["item"]);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Corrade.Constants;
@@ -63,7 +64,7 @@ namespace Corrade.Notifications.GridNotifications
                     {"notification", Name},
                     {"action", "logout"},
                     {"version", Constants.Corrade.CorradeVersion},
-                    {"item", logout.InventoryItems}
+                    {"item", logout.InventoryItems.Select(item => item.ToString())}
                 },
                 _ => null
             };
