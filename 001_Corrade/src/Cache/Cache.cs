@@ -59,21 +59,27 @@ namespace Corrade.Cache
 
         public bool Add(IEnumerable<CacheObject<TA, TB, TO>> cacheObjects)
         {
+            var added = false;
             foreach (var cacheObject in cacheObjects)
             {
-                // A batch stops at the first object whose key is already taken and returns false.
-                // The event fires only when every object in the batch went in.
-                if (!_cacheTa.TryAdd(cacheObject.A, cacheObject))
+                // A batch stops at the first object whose key is null or already taken and returns
+                // false. The event still fires if any earlier object in the batch went in.
+                if (cacheObject.A == null || !_cacheTa.TryAdd(cacheObject.A, cacheObject))
                 {
+                    if (added)
+                        CacheStoreUpdated?.Invoke(this, EventArgs.Empty);
                     return false;
                 }
                 // If the second key clashes, the first-key entry just added is taken out again, so
                 // neither map holds an object the other lacks.
-                if (!_cacheTb.TryAdd(cacheObject.B, cacheObject))
+                if (cacheObject.B == null || !_cacheTb.TryAdd(cacheObject.B, cacheObject))
                 {
                     _cacheTa.TryRemove(cacheObject.A, out _);
+                    if (added)
+                        CacheStoreUpdated?.Invoke(this, EventArgs.Empty);
                     return false;
                 }
+                added = true;
             }
             // Raised once for the whole batch rather than once per object.
             CacheStoreUpdated?.Invoke(this, EventArgs.Empty);
@@ -299,7 +305,7 @@ namespace Corrade.Cache
 
         public override int GetHashCode()
         {
-            return HashCode.Combine(Name, Id);
+            return Id.GetHashCode();
         }
 
         public override bool Equals(object obj)
