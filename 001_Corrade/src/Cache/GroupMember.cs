@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml.Serialization;
 using Corrade.Properties;
 using OpenMetaverse.Types;
@@ -81,7 +82,7 @@ namespace Corrade.Cache
             get => _online;
             // Any text DateTime can parse is rewritten with a literal Z suffix, and text it cannot
             // parse is kept as given, so stored values may be in either form.
-            set => _online = DateTime.TryParse(value, out var result) ? result.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ") : value;
+            set => _online = DateTime.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var result) ? result.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ") : value;
         }
 
         /// <summary>
