@@ -322,9 +322,9 @@ namespace Corrade.Cache
                 return;
             }
 
-            // If the group reports fewer members than the list holds, this sweep skips the group
+            // If the list holds fewer members than the group reports, this sweep skips the group
             // without touching its stored hash, so the next sweep retries it.
-            if (currentGroup.GroupMembershipCount < members.Count)
+            if (currentGroup.GroupMembershipCount > members.Count)
             {
                 _log.Warn(new LogMessage(Strings.Could_not_retrieve_all_group_members, group.Value));
                 return;
@@ -344,15 +344,26 @@ namespace Corrade.Cache
                 return;
             }
 
-            // The new hash is stored before the part and join passes run. A later sweep that gets
+            // The new hash is stored once the part and join passes succeed. A later sweep that gets
             // the same member list therefore takes the fast path above instead of diffing again.
-            _groupMemberHashes.AddOrUpdate(group.Key, hash, (_, _) => hash);
-
             var partedTask = CheckMembersParted(members, group, cancellationToken);
             var joinedTask = CheckMembersJoined(members, group, cancellationToken);
             // Online status is applied only after both passes finish, so it covers members just
             // added and skips members just removed.
-            await Task.WhenAll([partedTask, joinedTask]).ContinueWith(task => UpdateOnlineStatus(members, group),
+            await Task.WhenAll([partedTask, joinedTask]).ContinueWith(task =>
+                {
+                    UpdateOnlineStatus(members, group);
+                    if (task.IsCompletedSuccessfully)
+                    {
+                        _groupMemberHashes.AddOrUpdate(group.Key, hash, (_, _) => hash);
+                        return;
+                    }
+                    if (task.Exception != null)
+                    {
+                        _log.Error(new LogMessage(Strings.Group_members_sweep_thread_failure,
+                            task.Exception.GetBaseException().Message), task.Exception);
+                    }
+                },
                 cancellationToken);
         }
 
