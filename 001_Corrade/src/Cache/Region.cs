@@ -78,10 +78,10 @@ namespace Corrade.Cache
             if (ReferenceEquals(other, null))
                 return false;
 
-            // A match on any one field makes two regions equal, so this is not transitive, and two
-            // regions built without a UUID compare equal through their default Ids.
-            return string.Equals(Name, other.Name, StringComparison.OrdinalIgnoreCase) ||
-                   Handle.Equals(other.Handle) || Id.Equals(other.Id);
+            // A match on any one field makes two regions equal, so this is not transitive; a missing
+            // name or a default UUID never counts as a match.
+            return (Name != null && string.Equals(Name, other.Name, StringComparison.OrdinalIgnoreCase)) ||
+                   Handle.Equals(other.Handle) || (Id != UUID.Zero && Id.Equals(other.Id));
         }
 
         public override int GetHashCode()
