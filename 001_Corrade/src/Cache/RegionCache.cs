@@ -120,9 +120,15 @@ namespace Corrade.Cache
             if (_loadTask != null)
             {
                 // Blocks until the initial load finishes so the store is not disposed while it is
-                // being filled.
-                _loadTask.Wait(_cancellationToken);
-                _loadTask.Dispose();
+                // being filled, unless the token has already been cancelled.
+                try
+                {
+                    _loadTask.Wait(_cancellationToken);
+                    _loadTask.Dispose();
+                }
+                catch (OperationCanceledException)
+                {
+                }
                 _loadTask = null;
             }
 
@@ -382,6 +388,14 @@ namespace Corrade.Cache
 
                         // Load regions store.
                         _regions.Add(serializationSuccess.Data);
+                        foreach (var region in serializationSuccess.Data.Region)
+                        {
+                            if (region.Id != UUID.Zero)
+                                _cacheUUID.TryAdd(region.Id, region);
+                            if (!string.IsNullOrEmpty(region.Name))
+                                _cacheName.TryAdd(region.Name, region);
+                            _cacheHandle.TryAdd(region.Handle, region);
+                        }
                         break;
                     // A failed read is logged and the cache starts empty.
                     case SerializationFailure<Regions> serializationFailure:
