@@ -115,6 +115,11 @@ public class BatchGetAvatarDisplayName : Command
             {
                 PropagateCompletion = true
             });
+            // A faulted resultsBlock takes no more batches, so fault batchBlock too and let pending
+            // sends return instead of waiting.
+            _ = resultsBlock.Completion.ContinueWith(
+                completedTask => ((IDataflowBlock)batchBlock).Fault(completedTask.Exception),
+                CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
             try
             {
                 await Task.WhenAll(avatarDisplays.Select(resolvedAgent =>
