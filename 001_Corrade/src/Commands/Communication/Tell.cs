@@ -336,6 +336,12 @@ public class Tell : Command
             throw new CommandException(Error.NoSessionSpecified);
         }
 
+        // The session must be one of the open group chat sessions.
+        if (!_corrade.Self.GroupChatSessions.ContainsKey(session))
+        {
+            throw new CommandException(Error.SessionNotFound);
+        }
+
         _corrade.Self.InstantMessageGroup(session, message);
     }
 }
