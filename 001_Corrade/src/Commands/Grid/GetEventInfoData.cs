@@ -70,6 +70,10 @@ namespace Corrade.Commands.GridCommands
                     taskCompletionSource.TrySetResult((false, e.MatchedEvent));
                     return;
                 }
+                if (info.ID != id)
+                {
+                    return;
+                }
 
                 taskCompletionSource.TrySetResult((true, e.MatchedEvent));
             }
