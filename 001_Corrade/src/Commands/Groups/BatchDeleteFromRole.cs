@@ -95,17 +95,17 @@ namespace Corrade.Commands.Groups
                     selfRoles.Add(roleUUID);
             }
 
-            // Being in every listed role allows the limited assign power; if any listed role is
-            // one the bot lacks, the full assign power is required.
+            // Removing members from roles requires the remove-from-roles power, whether or not
+            // the bot is in every listed role.
             if (roles.All(roleID => selfRoles.Contains(roleID)))
             {
-                bool roleDeleters = await Services.HaveGroupPowers(_corrade, targetGroupUUID, GroupPowers.AssignMemberLimited, millisecondsTimeout, _cancellationToken);
+                bool roleDeleters = await Services.HaveGroupPowers(_corrade, targetGroupUUID, GroupPowers.RemoveMember, millisecondsTimeout, _cancellationToken);
                 if (!roleDeleters)
                     throw new CommandException(Error.NoGroupPowerForCommand);
             }
             else
             {
-                var roleRemovers = await Services.HaveGroupPowers(_corrade, targetGroupUUID, GroupPowers.AssignMember, millisecondsTimeout, _cancellationToken);
+                var roleRemovers = await Services.HaveGroupPowers(_corrade, targetGroupUUID, GroupPowers.RemoveMember, millisecondsTimeout, _cancellationToken);
                 if (!roleRemovers)
                     throw new CommandException(Error.NoGroupPowerForCommand);
             }
