@@ -101,7 +101,9 @@ public class BatchNotice : Command
                 TaskCompletionSource<bool> itemUpdatedSuccess = new TaskCompletionSource<bool>();
                 _corrade.Inventory.RequestUpdateItem(item, state => { itemUpdatedSuccess.TrySetResult(state); });
 
-                if (!await itemUpdatedSuccess.Task)
+                if (await Task.WhenAny(itemUpdatedSuccess.Task,
+                        Task.Delay(millisecondsTimeout, _cancellationToken)) != itemUpdatedSuccess.Task ||
+                    !await itemUpdatedSuccess.Task)
                     throw new CommandException(Error.CouldNotUpdateInventoryItem);
             }
 
