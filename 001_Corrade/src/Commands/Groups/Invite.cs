@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Threading.Tasks;
 using CorradeConfiguration;
 using Corrade.Serialization;
 using Corrade.Tracking;
@@ -189,6 +190,17 @@ namespace Corrade.Commands.Groups
                             .ConfigureAwait(false))
                     {
                         throw new CommandException(Error.NoGroupPowerForCommand);
+                    }
+
+                    // Lift the ban so that the invite can be accepted.
+                    var unbanned = new TaskCompletionSource<bool>();
+                    _corrade.Groups.RequestBanAction(groupUUID, GroupBanAction.Unban, new[] { agentUUID },
+                        (sender, e) => unbanned.TrySetResult(e.Success));
+                    _ = Task.Delay(millisecondsTimeout, _cancellationToken)
+                        .ContinueWith(_ => unbanned.TrySetResult(false), CancellationToken.None);
+                    if (!await unbanned.Task.ConfigureAwait(false))
+                    {
+                        throw new CommandException(Error.TimeoutModifyingGroupBanList);
                     }
                 }
             }
