@@ -53,7 +53,7 @@ namespace Corrade.Commands.Groups
 
         public override string Name => "moderate";
 
-        public override IEnumerable<string> Permissions => new[] { "grooming" };
+        public override IEnumerable<string> Permissions => new[] { "group" };
 
         protected override async IAsyncEnumerable<string?> ExecuteCommand(CorradeConfiguration.Group group,
             ScriptInput args, int millisecondsTimeout)
