@@ -79,10 +79,15 @@ namespace Corrade.Commands.Groups
             switch (action)
             {
                 case "send":
-                    await SendNotice(args, groupUUID, millisecondsTimeout);
-                    // The active group is restored only after a successful send; an exception
-                    // thrown from SendNotice skips this line.
-                    _corrade.Groups.ActivateGroup(effectiveGroupUUID);
+                    try
+                    {
+                        await SendNotice(args, groupUUID, millisecondsTimeout);
+                    }
+                    finally
+                    {
+                        // The active group is restored whether or not the send succeeds.
+                        _corrade.Groups.ActivateGroup(effectiveGroupUUID);
+                    }
                     break;
                 case "history":
                     (success, var groupNotices) =
@@ -90,7 +95,10 @@ namespace Corrade.Commands.Groups
                             _cancellationToken);
 
                     if (!success)
+                    {
+                        _corrade.Groups.ActivateGroup(effectiveGroupUUID);
                         throw new CommandException(Error.TimeoutRetrievingGroupNotices);
+                    }
 
                     // Each notice flattens to key and value pairs in a fixed order, so callers
                     // read the output two strings at a time.
@@ -143,17 +151,35 @@ namespace Corrade.Commands.Groups
                         {
                             // commands for incoming group notices
                             case "notice":
-                                await ProcessNoticeByNotice(
-                                    args, groupUUID, action == "accept", millisecondsTimeout);
-                                _corrade.Groups.ActivateGroup(effectiveGroupUUID);
+                                try
+                                {
+                                    await ProcessNoticeByNotice(
+                                        args, groupUUID, action == "accept", millisecondsTimeout);
+                                }
+                                finally
+                                {
+                                    _corrade.Groups.ActivateGroup(effectiveGroupUUID);
+                                }
                                 yield break;
                             case "avatar":
-                                await ProcessNoticeByAvatar(args, action == "accept", millisecondsTimeout);
-                                _corrade.Groups.ActivateGroup(effectiveGroupUUID);
+                                try
+                                {
+                                    await ProcessNoticeByAvatar(args, action == "accept", millisecondsTimeout);
+                                }
+                                finally
+                                {
+                                    _corrade.Groups.ActivateGroup(effectiveGroupUUID);
+                                }
                                 yield break;
                             case "session":
-                                await ProcessNoticeBySession(args, action == "accept");
-                                _corrade.Groups.ActivateGroup(effectiveGroupUUID);
+                                try
+                                {
+                                    await ProcessNoticeBySession(args, action == "accept");
+                                }
+                                finally
+                                {
+                                    _corrade.Groups.ActivateGroup(effectiveGroupUUID);
+                                }
                                 yield break;
                             default:
                                 _corrade.Groups.ActivateGroup(effectiveGroupUUID);
@@ -224,6 +250,10 @@ namespace Corrade.Commands.Groups
                         state => { itemUpdatedSuccess.TrySetResult(state); });
 
                     // Await response from simulator.
+                    var completed = await Task.WhenAny(itemUpdatedSuccess.Task,
+                        Task.Delay(millisecondsTimeout, _cancellationToken));
+                    if (completed != itemUpdatedSuccess.Task)
+                        throw new CommandException(Error.CouldNotUpdateInventoryItem);
                     var result = await itemUpdatedSuccess.Task;
 
                     // bail if the item information could not be updated
