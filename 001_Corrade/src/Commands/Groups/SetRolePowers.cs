@@ -56,7 +56,8 @@ public class SetRolePowers : Command
         // the check comes only after the group and role are known to be valid.
         if (!await Services.HaveGroupPowers(_corrade, groupUUID, GroupPowers.ChangeActions, millisecondsTimeout, _cancellationToken))
             throw new CommandException(Error.NoGroupPowerForCommand);
-        args.GetAs("powers", out GroupPowers powers);
+        if (!args.GetAs("powers", out GroupPowers powers))
+            yield break;
         // The new powers replace the role's existing powers outright; they are not merged with
         // them.
         currentrole.Powers = powers;
