@@ -74,10 +74,11 @@ namespace Corrade.Commands.Inventory
             ConcurrentDictionary<UUID, string> attachmentsCopy =
                 new(GridInventory.GetAttachments(_corrade,
                         millisecondsTimeout)
+                    .GroupBy(attachment => attachment.Item2.UUID)
                     .ToDictionary(
-                        attachment => attachment.Item2.UUID,
-                        attachment =>
-                            attachment.Item3.ToString()));
+                        group => group.Key,
+                        group =>
+                            group.First().Item3.ToString()));
 
             // On Second Life the count includes the object being attached, so with 38 already worn
             // the request is refused before anything is sent to the grid.
