@@ -85,9 +85,11 @@ namespace Corrade.Commands.Inventory
                 var itemUpdatedSuccess = new TaskCompletionSource<bool>();
                 void InventoryOnItemUpdated(bool state) => itemUpdatedSuccess.TrySetResult(state);
                 _corrade.Inventory.RequestUpdateItem(it, InventoryOnItemUpdated);
-                // This wait has no timeout of its own, so a callback that never fires stalls the
-                // rest of the batch.
-                if (!await itemUpdatedSuccess.Task)
+                // The wait is bounded by the command timeout and cancellation, so a callback that
+                // never fires skips the item instead of stalling the rest of the batch.
+                if (await Task.WhenAny(itemUpdatedSuccess.Task,
+                        Task.Delay(millisecondsTimeout, _cancellationToken)) != itemUpdatedSuccess.Task ||
+                    !await itemUpdatedSuccess.Task)
                     continue;
 
                 // Update inventory.
