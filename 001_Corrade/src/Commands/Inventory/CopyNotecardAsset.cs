@@ -106,7 +106,9 @@ namespace Corrade.Commands.Inventory
                 void InventoryOnItemUpdated(bool state) => itemUpdatedSuccess.TrySetResult(state);
 
                 _corrade.Inventory.RequestUpdateItem(updateInventoryItem, InventoryOnItemUpdated);
-                // Unlike the copy, this wait has no timeout.
+                // Like the copy, this wait is settled with false once the timeout passes.
+                Task.Delay(millisecondsTimeout, _cancellationToken).ContinueWith(task => itemUpdatedSuccess.TrySetResult(false),
+                    CancellationToken.None);
                 if (!await itemUpdatedSuccess.Task)
                     throw new CommandException(Error.CouldNotUpdateInventoryItem);
             }
