@@ -112,7 +112,7 @@ namespace Corrade.Commands.Inventory
             }
 
             yield return "item";
-            yield return inventoryItem.Name;
+            yield return inventoryItem.UUID.ToString();
             yield return "asset";
             yield return inventoryItem.AssetUUID.ToString();
         }
