@@ -89,7 +89,10 @@ public class GetInventoryPath : Command
         Regex searchExpression;
         try
         {
-            searchExpression = new Regex(pattern, regexOptions);
+            searchExpression = new Regex(pattern, regexOptions,
+                millisecondsTimeout > 0
+                    ? TimeSpan.FromMilliseconds(millisecondsTimeout)
+                    : Regex.InfiniteMatchTimeout);
         }
         catch (Exception)
         {
