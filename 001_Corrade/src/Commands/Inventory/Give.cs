@@ -112,7 +112,9 @@ namespace Corrade.Commands.Inventory
                     _corrade.Inventory.RequestUpdateItem(it, state => itemUpdatedSuccess.TrySetResult(state));
                     // The transfer check below runs after this update, so permissions passed here
                     // can grant Transfer to an item that lacked it.
-                    if (!await itemUpdatedSuccess.Task)
+                    if (await Task.WhenAny(itemUpdatedSuccess.Task,
+                            Task.Delay(millisecondsTimeout, _cancellationToken)) != itemUpdatedSuccess.Task ||
+                        !itemUpdatedSuccess.Task.Result)
                         throw new CommandException(Error.CouldNotUpdateInventoryItem);
                 }
 
@@ -140,7 +142,9 @@ namespace Corrade.Commands.Inventory
                         TaskCompletionSource<bool> itemUpdatedSuccess = new();
                         _corrade.Inventory.RequestUpdateItem(invItem,
                             state => itemUpdatedSuccess.TrySetResult(state));
-                        if (!await itemUpdatedSuccess.Task)
+                        if (await Task.WhenAny(itemUpdatedSuccess.Task,
+                                Task.Delay(millisecondsTimeout, _cancellationToken)) != itemUpdatedSuccess.Task ||
+                            !itemUpdatedSuccess.Task.Result)
                             throw new CommandException(Error.CouldNotUpdateInventoryItem);
                     }
 
