@@ -179,7 +179,7 @@ namespace Corrade.Commands.Inventory
                                         if (success)
                                         {
                                             // Remove the inventory base from the inventory store.
-                                            _corrade.Inventory.Store.RemoveNodeFor(invFolder);
+                                            _corrade.Inventory.Store.RemoveNodeFor(node);
                                         }
                                     }).ConfigureAwait(false);
                             }
