@@ -81,7 +81,8 @@ public class SetInventoryData : Command
         // result counts.
         _corrade.Inventory.RequestUpdateItem(item, state => { itemUpdatedSuccess.TrySetResult(state); });
 
-        if (!await itemUpdatedSuccess.Task)
+        if (await Task.WhenAny(itemUpdatedSuccess.Task, Task.Delay(millisecondsTimeout, _cancellationToken)) !=
+            itemUpdatedSuccess.Task || !await itemUpdatedSuccess.Task)
         {
             throw new CommandException(Error.CouldNotUpdateInventoryItem);
         }
