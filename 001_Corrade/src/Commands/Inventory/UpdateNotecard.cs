@@ -144,7 +144,7 @@ namespace Corrade.Commands.Inventory
                     TaskCreated: true
                 } taskNotecardUpdate => await CreateTaskNotecard(notecard, taskNotecardUpdate, millisecondsTimeout),
                 "task" => await UpdateTaskNotecard(notecard,
-                    notecardUpdate as TaskNotecardUpdate),
+                    notecardUpdate as TaskNotecardUpdate, millisecondsTimeout),
                 "agent" => await UpdateAgentNotecard(notecard, notecardUpdate,
                     millisecondsTimeout),
                 _ => throw new CommandException(Error.UnknownUpdateType)
@@ -312,7 +312,8 @@ namespace Corrade.Commands.Inventory
             return notecardUpdate.InventoryItem;
         }
 
-        private async Task<InventoryItem> UpdateTaskNotecard(Asset notecard, TaskNotecardUpdate notecardUpdate)
+        private async Task<InventoryItem> UpdateTaskNotecard(Asset notecard, TaskNotecardUpdate notecardUpdate,
+            int millisecondsTimeout)
         {
             // Update the notecard with the provided task.
             TaskCompletionSource<bool> taskUpdateCompletionSource = new TaskCompletionSource<bool>();
@@ -323,8 +324,8 @@ namespace Corrade.Commands.Inventory
                     notecardUpdate.InventoryItem.AssetUUID = assetID;
                     taskUpdateCompletionSource.TrySetResult(success);
                 });
-            // Unlike the other requests, this wait has no timeout or cancellation; it completes
-            // only when the callback fires.
+            Task.Delay(millisecondsTimeout, _cancellationToken).ContinueWith(
+                _ => taskUpdateCompletionSource.TrySetResult(false), CancellationToken.None);
             bool taskUploaded = await taskUpdateCompletionSource.Task;
             if (!taskUploaded)
             {
