@@ -54,7 +54,7 @@ namespace Corrade.Commands.Movement
 
         public override string Name => "getmovementdata";
 
-        public override IEnumerable<string> Permissions => new[] {"grooming"};
+        public override IEnumerable<string> Permissions => new[] {"movement"};
 
         protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group, ScriptInput args,
             int millisecondsTimeout)
