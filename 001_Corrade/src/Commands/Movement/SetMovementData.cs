@@ -37,7 +37,7 @@ public class SetMovementData : Command
 
     public override string Name => "setmovementdata";
 
-    public override IEnumerable<string> Permissions => ["grooming"];
+    public override IEnumerable<string> Permissions => ["movement"];
 
     protected override async IAsyncEnumerable<string> ExecuteCommand(CorradeConfiguration.Group group,
         ScriptInput args, int millisecondsTimeout)
