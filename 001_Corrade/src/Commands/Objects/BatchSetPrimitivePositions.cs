@@ -91,9 +91,9 @@ namespace Corrade.Commands.Objects
                     continue;
                 }
 
-                // Each primitive may be keyed once; a repeated id that finds the same primitive
-                // makes Add throw.
-                primitivePositionMap.Add(primitive, pos);
+                // Each primitive is keyed once; a repeated id that finds the same primitive
+                // keeps the later position.
+                primitivePositionMap[primitive] = pos;
                 if (!processedUUIDs.Contains(objectUUID))
                 {
                     // Ids are reported as soon as they are found, before any object has been
