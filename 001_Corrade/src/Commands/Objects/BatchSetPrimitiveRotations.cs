@@ -91,9 +91,9 @@ namespace Corrade.Commands.Objects
                     continue;
                 }
 
-                // Each primitive may be keyed once; a repeated id that finds the same primitive
-                // makes Add throw.
-                primitiveRotationMap.Add(primitive, rotation);
+                // Each primitive is keyed once; a repeated id that finds the same primitive
+                // keeps the later rotation.
+                primitiveRotationMap[primitive] = rotation;
                 if (!processedUUIDs.Contains(objectUUID))
                 {
                     processedUUIDs.Add(objectUUID);
