@@ -95,7 +95,7 @@ namespace Corrade.Commands.Objects
                 throw new CommandException(Error.TaskInventoryCouldNotBeRetrieved);
             // Name matching is case-sensitive; with duplicates, the first item in list order wins.
             InventoryBase inventory =
-                inventoryBases.FirstOrDefault(o => o.UUID == entity || string.Equals(o.Name, entity, StringComparison.Ordinal));
+                inventoryBases.FirstOrDefault(o => (UUID.TryParse(entity, out UUID entityUUID) && o.UUID == entityUUID) || string.Equals(o.Name, entity, StringComparison.Ordinal));
 
             if (inventory is null)
             {
