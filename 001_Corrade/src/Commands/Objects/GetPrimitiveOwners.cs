@@ -97,7 +97,7 @@ namespace Corrade.Commands.Objects
             if (parcels.Any(o => o.OwnerID != _corrade.Self.AgentID))
             {
                 bool HavePowers = await global::Corrade.Grid.Services.HaveGroupPowers(_corrade,
-                        groupUUID, GroupPowers.ReturnGroupOwned | GroupPowers.ReturnNonGroup | GroupPowers.LandGardening,
+                        groupUUID, GroupPowers.ReturnGroupOwned | GroupPowers.ReturnNonGroup | GroupPowers.ReturnGroupSet,
                         millisecondsTimeout,
                         _cancellationToken);
 
