@@ -128,11 +128,12 @@ namespace Corrade.Commands.Objects
                     throw new CommandException(Error.NoPermissionsForItem);
 
                 // Uniform defaults to true and is only read once a scale has been given.
-                args.GetAs("uniform", out uniform);
+                if (args.GetAs("uniform", out bool uniformArgument))
+                    uniform = uniformArgument;
             }
 
             // If the rez position is beyond the draw distance, teleport to it.
-            if (Vector3d.Distance(Grid.Helpers.GlobalPosition(_corrade.Network.CurrentSim, position),
+            if (Vector3d.Distance(Grid.Helpers.GlobalPosition(simulator, position),
                     Grid.Helpers.GlobalPosition(_corrade.Network.CurrentSim, _corrade.Self.SimPosition)) >
                 _corrade.Self.Movement.Camera.Far)
             {
@@ -140,9 +141,9 @@ namespace Corrade.Commands.Objects
                 if (Grid.Helpers.IsSecondLife(_corrade) &&
                     _corrade.ThrottleTeleport.IsThrottled)
                     throw new CommandException(Error.TeleportThrottled);
-                // The teleport goes to the current simulator's handle, not the chosen region's,
+                // The teleport goes to the chosen region's handle,
                 // and uses the rez position as both destination and look-at point.
-                if (!_corrade.Self.Teleport(_corrade.Network.CurrentSim.Handle, position, position))
+                if (!_corrade.Self.Teleport(simulator.Handle, position, position))
                     throw new CommandException(Error.TeleportFailed, _corrade.Self.TeleportMessage);
             }
 
