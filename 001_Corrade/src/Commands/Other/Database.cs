@@ -81,9 +81,8 @@ namespace Corrade.Commands.Other
                     throw new CommandException(Error.GroupNotFound);
                 }
 
-                // The name resolved from the UUID must match the configured name, ignoring case,
-                // or the command refuses to run.
-                if (!string.Equals(groupName, group.Name, StringComparison.OrdinalIgnoreCase))
+                // A name must resolve from the UUID or the command refuses to run.
+                if (string.IsNullOrEmpty(groupName))
                 {
                     throw new CommandException(Error.GroupNotConfigured);
                 }
@@ -116,7 +115,7 @@ namespace Corrade.Commands.Other
             {
                 // On Windows this points native library lookup at the "x64" or "x86" subfolder so
                 // the SQLite native binary for the running architecture is found.
-                SetDllDirectory(Environment.Is64BitOperatingSystem ? @"x64" : @"x86");
+                SetDllDirectory(Environment.Is64BitProcess ? @"x64" : @"x86");
             }
 
             List<string> reply = new List<string>();
