@@ -118,7 +118,8 @@ namespace Corrade.Commands.Other
             }
             // The session must already be tracked, so an unknown ID fails before any notification
             // binding is touched.
-            if (!_corrade.TrackedAssemblies.TryGet(session, out MQTTSubscription _))
+            if (!_corrade.TrackedAssemblies.TryGet(session, out MQTTSubscription tracked) ||
+                !string.Equals(tracked.Group, group.Name))
             {
                 throw new CommandException(Error.SessionNotFound);
             }
@@ -140,8 +141,8 @@ namespace Corrade.Commands.Other
                     new[] { session.ToString() });
             }
 
-            // Removal by session ID is not checked against the caller's group; any group holding
-            // the command permission can remove a subscription it can name.
+            // Removal by session ID only applies to subscriptions owned by the caller's group,
+            // as checked above.
             _corrade.TrackedAssemblies.Remove<MQTTSubscription>(session);
         }
 
