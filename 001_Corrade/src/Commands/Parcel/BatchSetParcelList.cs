@@ -98,8 +98,8 @@ namespace Corrade.Commands.ParcelCommands
             {
                 throw new CommandException(Error.UnknownAccessListType);
             }
-            // If we are an estate manager but do not own the parcel, check the group powers for the parcel's group
-            if (simulator.IsEstateManager && !parcel.OwnerID.Equals(_corrade.Self.AgentID))
+            // If we are not an estate manager and do not own the parcel, check the group powers for the parcel's group
+            if (!simulator.IsEstateManager && !parcel.OwnerID.Equals(_corrade.Self.AgentID))
             {
                 // Both needs the allowed and banned powers together; any other list type skips the
                 // group check entirely.
