@@ -123,6 +123,12 @@ namespace Corrade.Commands.ParcelCommands
                     landResourcesInfo = info;
                     resourcesCompletionSource.TrySetResult(success);
                 });
+            if (await Task.WhenAny(resourcesCompletionSource.Task,
+                    Task.Delay(millisecondsTimeout, _cancellationToken)) != resourcesCompletionSource.Task)
+            {
+                _cancellationToken.ThrowIfCancellationRequested();
+                throw new CommandException(Error.CouldNotGetLandResources);
+            }
             var res = await resourcesCompletionSource.Task;
             if (!res)
             {
