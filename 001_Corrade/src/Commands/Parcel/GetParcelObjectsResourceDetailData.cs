@@ -83,7 +83,16 @@ public class GetParcelObjectsResourceDetailData : Command
         }
 
         _corrade.Parcels.GetParcelResources(parcelID, true, LandResourcesCallback);
-        var success = await resourcesCompletionSource.Task;
+        bool success;
+        try
+        {
+            success = await resourcesCompletionSource.Task.WaitAsync(
+                TimeSpan.FromMilliseconds(millisecondsTimeout), _cancellationToken);
+        }
+        catch (TimeoutException)
+        {
+            throw new CommandException(Error.CouldNotGetLandResources);
+        }
         if (!success)
             throw new CommandException(Error.CouldNotGetLandResources);
 
