@@ -116,13 +116,17 @@ namespace Corrade.Commands.Scripts
             yield return "asset";
             yield return compiledScriptUpdate.InventoryItem.AssetUUID.ToString();
             yield return "message";
-            // When there are no compiler messages the "message" key is still emitted, but with no
-            // value after it.
+            // When there are no compiler messages the "message" key is still emitted, with an
+            // empty value after it.
             if (compiledScriptUpdate.Messages != null)
             {
                 // Each message is URL-encoded before joining so embedded commas cannot split the
                 // CSV, then the whole CSV is encoded again for the key-value output.
                 yield return WebUtility.UrlEncode((string) new CSV(compiledScriptUpdate.Messages.Select(WebUtility.UrlEncode)));
+            }
+            else
+            {
+                yield return string.Empty;
             }
             yield return "compiled";
             yield return compiledScriptUpdate.Compiled.ToString();
