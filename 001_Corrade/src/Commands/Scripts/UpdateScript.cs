@@ -439,7 +439,7 @@ public partial class UpdateScript : Command
         // Races the timeout against the polling loop; whichever completes the source first decides
         // the result, and later TrySetResult calls are ignored.
         Task.Delay(TimeSpan.FromMilliseconds(millisecondsTimeout), cancellationToken).ContinueWith(
-            task => taskCompletionSource.TrySetResult(false), cancellationToken);
+            task => taskCompletionSource.TrySetResult(false), CancellationToken.None);
 
         // Move the inventory script to the task.
         _corrade.Inventory.UpdateTaskInventory(scriptUpdate.Primitive.LocalID, script);
@@ -470,7 +470,7 @@ public partial class UpdateScript : Command
                     taskCompletionSource.TrySetResult(true);
                     return;
                 }
-            } while (!cancellationToken.IsCancellationRequested);
+            } while (!cancellationToken.IsCancellationRequested && !taskCompletionSource.Task.IsCompleted);
         }, cancellationToken);
 
         // Wait until one callback has been received.
