@@ -94,7 +94,7 @@ namespace Corrade.Commands.Self
             // whose ID is UUID.Zero can still be found; the first match wins.
             var mute = _corrade.MuteCache.GetAll()
                 .FirstOrDefault(muteEntry =>
-                    (muteEntry.ID == muteRequest.TargetUUID) ||
+                    (muteRequest.TargetUUID != UUID.Zero && muteEntry.ID == muteRequest.TargetUUID) ||
                     string.Equals(muteEntry.Name, muteRequest.Name, StringComparison.OrdinalIgnoreCase));
             if (mute == null)
                 throw new CommandException(Error.MuteEntryNotFound);
