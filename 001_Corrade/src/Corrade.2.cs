@@ -25,7 +25,10 @@ namespace Corrade
                 {
                     // Only the first value is parsed, and false makes an unmatched path yield
                     // nothing rather than throw.
-                    foreach (var result in JObject.Parse(data.FirstOrDefault())
+                    var first = data.FirstOrDefault();
+                    if (first == null)
+                        yield break;
+                    foreach (var result in JToken.Parse(first)
                         .SelectTokens(param, false)
                         .Select(token => token?.Value<string>()))
                     {
