@@ -320,10 +320,10 @@ namespace Corrade
 
                     var taskCompletionSource = new TaskCompletionSource<bool>();
 
-                    // Distance is measured in global coordinates, both points taken against the
-                    // current simulator even when another region was named. The agent teleports
+                    // Distance is measured in global coordinates, the target taken against the
+                    // chosen simulator and the agent against the current one. The agent teleports
                     // only when the target lies beyond the camera's far distance.
-                    if (Vector3d.Distance(Grid.Helpers.GlobalPosition(_corrade.Network.CurrentSim, position),
+                    if (Vector3d.Distance(Grid.Helpers.GlobalPosition(simulator, position),
                             Grid.Helpers.GlobalPosition(_corrade.Network.CurrentSim, _corrade.Self.SimPosition)) >
                         _corrade.Self.Movement.Camera.Far)
                     {
@@ -333,9 +333,9 @@ namespace Corrade
                             throw new CommandException(Error.TeleportThrottled);
                         }
 
-                        // Teleports within the current region, to the target position and facing
+                        // Teleports to the chosen region, to the target position and facing
                         // that same point.
-                        if (!_corrade.Self.Teleport(_corrade.Network.CurrentSim.Handle, position, position))
+                        if (!_corrade.Self.Teleport(simulator.Handle, position, position))
                         {
                             throw new CommandException(
                                 Error.TeleportFailed,
