@@ -72,7 +72,7 @@ public class InventoryObjectOffered : Event
             _corrade.NotificationAssemblies.Execute(
                 "inventory", e).Wait(_cancellationToken);
             // Waits with no time limit; only cancellation or an answer lets it go on, and if
-            // cancellation wins, the accept branch below still runs with whatever e.Accept holds.
+            // cancellation wins, the offer is left unprocessed after tracking is cleared.
             WaitHandle.WaitAny([_cancellationToken.WaitHandle, received]);
             try
             {
@@ -84,6 +84,9 @@ public class InventoryObjectOffered : Event
             {
                 // no-op.
             }
+
+            if (_cancellationToken.IsCancellationRequested)
+                return;
 
             switch (e.Accept)
             {
@@ -104,7 +107,8 @@ public class InventoryObjectOffered : Event
                             if (folder.Data is InventoryFolder specifiedFolder && specifiedFolder.UUID != folderId)
                                 _corrade.Inventory.Move(_corrade.Inventory.Store[e.ObjectID], specifiedFolder);
                             // Fetch the contents of the default folder.
-                            listedFolder.NeedsUpdate = true;
+                            if (listedFolder is not null)
+                                listedFolder.NeedsUpdate = true;
                             // Fetch the contents of the specified folder.											
                             folder.NeedsUpdate = true;
                         }
