@@ -85,9 +85,15 @@ namespace Corrade
                 _localCancellationTokenSource?.Cancel();
                 if (_loadTask is not null)
                 {
-                    // Load rethrows after it logs a read failure, so this Wait can throw an
-                    // AggregateException and leave the two loop tasks below unwaited.
-                    _loadTask.Wait(CancellationToken.None);
+                    // Load rethrows after it logs a read failure; the failure is already logged,
+                    // so it is caught here and the two loop tasks below are still waited.
+                    try
+                    {
+                        _loadTask.Wait(CancellationToken.None);
+                    }
+                    catch (AggregateException)
+                    {
+                    }
                     _loadTask.Dispose();
                     _loadTask = null;
                 }
@@ -349,6 +355,10 @@ namespace Corrade
                         GroupSoftBansSerializer.Serialize(stateFileStream,
                             new GroupSoftBans { GroupSoftBan = _groupSoftBans.Values.ToArray() });
                     }
+                }
+                catch (Exception ex)
+                {
+                    _log.Error(new LogMessage("{0}: {1}", _stateFile, ex.Message), ex);
                 }
                 finally
                 {
