@@ -16,9 +16,10 @@ namespace Corrade.Helpers.Platform.Windows
             try
             {
                 var procInfo = new ProcessStartInfo(Files.CurrentWorkingDirectory,
-                    string.Join(" ", Environment.CommandLine.Split(' ').Skip(1)))
+                    string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(argument => $"\"{argument}\"")))
                 {
-                    Verb = "runas"
+                    Verb = "runas",
+                    UseShellExecute = true
                 };
                 var proc = new Process {EnableRaisingEvents = true, StartInfo = procInfo};
                 proc.Start();
