@@ -50,13 +50,13 @@ namespace Corrade.Helpers.Sets
         {
             using var e0 = a.GetEnumerator();
             using var e1 = b.GetEnumerator();
-            while (e0.MoveNext() && e1.MoveNext())
+            while (e0.MoveNext())
             {
-                if (e0.Current != null && !e0.Current.Equals(e1.Current))
-                    break;
+                if (!e1.MoveNext() || (e0.Current != null && !e0.Current.Equals(e1.Current)))
+                    return false;
             }
 
-            return !e0.MoveNext();
+            return true;
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace Corrade.Helpers.Sets
             where T : IEquatable<T>
         {
             // Both sequences are sorted before comparing, so the order of items does not matter.
-            return a.OrderBy(s => s).SequenceExcept(b.OrderBy(s => s)).Any();
+            return !a.OrderBy(s => s).SequenceExcept(b.OrderBy(s => s)).Any();
         }
     }
 }
