@@ -203,16 +203,32 @@ namespace Corrade.Notifications
         }
 
         /// <summary>
-        /// Reads _types without taking the lock, so it can run concurrently with Add or Set.
+        /// Reads _types under the lock, so it is safe to run alongside Add or Set.
         /// </summary>
         public bool HaveNotifications(IEnumerable<string> types)
         {
-            return _types.Overlaps(types);
+            _lock.Wait();
+            try
+            {
+                return _types.Overlaps(types);
+            }
+            finally
+            {
+                _lock.Release();
+            }
         }
 
         public bool HaveNotifications(string type)
         {
-            return _types.Contains(type);
+            _lock.Wait();
+            try
+            {
+                return _types.Contains(type);
+            }
+            finally
+            {
+                _lock.Release();
+            }
         }
     }
 }
