@@ -146,9 +146,9 @@ namespace Corrade.RLV.Inventory
             }
 
 
-            // Paths are joined with the same '/' that separates their folders. For example,
-            // "Hats/Red" and "Shoes" give "Hats/Red/Shoes".
-            _corrade.Self.Chat(string.Join("/", pathList), channel, ChatType.Normal);
+            // Paths are joined with ','. For example,
+            // "Hats/Red" and "Shoes" give "Hats/Red,Shoes".
+            _corrade.Self.Chat(string.Join(",", pathList), channel, ChatType.Normal);
         }
 
         private void Configuration_PropertyChanged(object sender, PropertyChangedEventArgs e)
