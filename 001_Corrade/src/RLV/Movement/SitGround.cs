@@ -43,10 +43,11 @@ namespace Corrade.RLV.Movement
 
         public override async Task Manifest(string message, RLVRule rule, UUID senderID)
         {
-            // The option must still parse as a number, or the request is ignored.
-            if (!rule.Param.Equals("force") || !double.TryParse(rule.Option, NumberStyles.Float, Utils.EnUsCulture,
-                    out var height))
+            // The option may hold a number; it is parsed but does not decide whether the request runs.
+            if (!rule.Param.Equals("force"))
                 return;
+            double.TryParse(rule.Option, NumberStyles.Float, Utils.EnUsCulture,
+                    out var height);
 
             // The parsed height is not used by this call.
             _corrade.Self.SitOnGround();
