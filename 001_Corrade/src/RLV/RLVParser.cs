@@ -240,7 +240,9 @@ namespace Corrade.RLV
                 return;
             }
             // Report the behaviour to the clients on the channel.
-            _corrade.Self.Chat($"/{rlvRule.Behaviour}=n", notifyChannel, OpenMetaverse.ChatType.Normal);
+            var notifyOption = string.IsNullOrEmpty(rlvRule.Option) ? string.Empty : ":" + rlvRule.Option;
+            var notifyParam = rlvRule.Param is "y" or "rem" ? "y" : "n";
+            _corrade.Self.Chat($"/{rlvRule.Behaviour}{notifyOption}={notifyParam}", notifyChannel, OpenMetaverse.ChatType.Normal);
         }
     }
 }
