@@ -11,7 +11,7 @@ using Corrade.Serialization.XML;
 
 namespace Corrade.Serialization.Configuration
 {
-    using Configuration = CorradeConfiguration.Configuration;
+    using Configuration = global::CorradeConfiguration.CorradeConfiguration;
 
     public static class Extensions
     {
