@@ -366,14 +366,14 @@ public static class ScriptInputExtensions
         // This blocks the calling thread until the lookup finishes, for at most the given timeout,
         // and the lookup cannot be cancelled.
         var item = Grid.Inventory.GetInventoryBase(corrade, x, millisecondsTimeout, CancellationToken.None).Result;
-        // Only items or folders count as found; when T is narrower than the value returned, the
-        // cast below throws instead of returning false.
-        if (item is not (InventoryItem or InventoryFolder))
+        // Only items or folders count as found; when T is narrower than the value returned, false
+        // is returned.
+        if (item is not (InventoryItem or InventoryFolder) || item is not T typed)
         {
             return false;
         }
 
-        v = (T)item;
+        v = typed;
         return true;
     }
 
