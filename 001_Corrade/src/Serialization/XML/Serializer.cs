@@ -57,7 +57,8 @@ public static class Serializer
             var outerXmlBuilder = new StringBuilder();
             await using (var outerXmlWriter = new StringWriter(outerXmlBuilder))
             {
-                while (await xmlReader.ReadAsync())
+                await xmlReader.ReadAsync();
+                while (xmlReader.ReadState == ReadState.Interactive)
                     await outerXmlWriter.WriteAsync(await xmlReader.ReadOuterXmlAsync());
             }
 
