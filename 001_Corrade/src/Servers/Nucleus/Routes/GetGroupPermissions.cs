@@ -56,7 +56,7 @@ namespace Corrade.Servers.Nucleus.Routes
                                                   {
                                                       var ctor = type.GetConstructor(Type.EmptyTypes);
                                                       if (ctor == null)
-                                                          return null;
+                                                          return Enumerable.Empty<string>();
                                                       using (var instance = (Command)ctor.Invoke(null))
                                                           return instance.Permissions;
                                                   }).Where(permission => !string.IsNullOrEmpty(permission))
