@@ -38,12 +38,12 @@ namespace Corrade.Sifts.Actions
             var count = Math.Abs(rounds);
             // Rotations work on this copy, so the incoming sequence is never modified.
             var result = data.ToList();
-            do
+            while (count-- > 0 && result.Count > 0)
             {
                 // Positive rounds rotate left; negative rounds rotate right, once per unit of
                 // magnitude.
                 result = rounds > 0 ? PermuteLeft(result) : PermuteRight(result);
-            } while (--count > 0);
+            }
 
             foreach (var item in result)
             {
