@@ -23,12 +23,13 @@ namespace Corrade.Sifts.Actions
         public override async IAsyncEnumerable<string> Execute(IEnumerable<string> data, string param)
         {
             // Duplicate keys in param make the Dictionary constructor throw, and a missing
-            // "options" or "pattern" key makes the indexer throw.
+            // "pattern" key makes the indexer throw.
             IEnumerable<KeyValuePair<string, string>> arguments = KeyValue.Decode(param);
             Dictionary<string, string> matchOptions = new Dictionary<string, string>(arguments);
 
             // Unparsable options fall back to compiled matching with no other flags.
-            if (!matchOptions["options"].GetFlagsEnumValue(out RegexOptions regexOptions))
+            if (!matchOptions.TryGetValue("options", out string options) ||
+                !options.GetFlagsEnumValue(out RegexOptions regexOptions))
             {
                 regexOptions = RegexOptions.Compiled;
             }
