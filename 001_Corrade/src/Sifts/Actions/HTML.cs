@@ -39,7 +39,7 @@ namespace Corrade.Sifts.Actions
             
             // Exactly one string is yielded per call, however many pieces came in; only the first
             // node matching the XPath in param is used.
-            yield return htmlDocument.DocumentNode.SelectSingleNode(param).InnerHtml;
+            yield return htmlDocument.DocumentNode.SelectSingleNode(param)?.InnerHtml ?? string.Empty;
         }
     }
 }
