@@ -35,7 +35,9 @@ namespace Corrade.Sifts
         /// <summary>
         ///     Get the enumerator.
         /// </summary>
-        private IEnumerator<Sift> Enumerator => _sifts.Values.GetEnumerator();
+        private IEnumerator<Sift> Enumerator => _enumerator ?? (_enumerator = _sifts.Values.GetEnumerator());
+
+        private IEnumerator<Sift> _enumerator;
 
         public SiftAssemblies(Corrade corrade, CorradeConfiguration.CorradeConfiguration configuration, Log log,
             CancellationToken cancellationToken)
@@ -59,7 +61,7 @@ namespace Corrade.Sifts
 
         public IEnumerator<Sift> GetEnumerator()
         {
-            return Enumerator;
+            return _sifts.Values.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -90,7 +92,7 @@ namespace Corrade.Sifts
         /// </summary>
         public void Reset()
         {
-            Enumerator.Reset();
+            _enumerator = null;
         }
 
         /// <summary>
