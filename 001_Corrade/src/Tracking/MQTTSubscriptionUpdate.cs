@@ -97,7 +97,14 @@ namespace Corrade.Tracking
             _localCancellationTokenSource?.Cancel();
             if (!_loadTask.IsCanceled && _loadTask != null)
             {
-                _loadTask.Wait(CancellationToken.None);
+                try
+                {
+                    _loadTask.Wait(CancellationToken.None);
+                }
+                catch (AggregateException)
+                {
+                    // Load logs its own failures before rethrowing.
+                }
                 _loadTask.Dispose();
                 _loadTask = null;
             }
