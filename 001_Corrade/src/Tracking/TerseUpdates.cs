@@ -124,10 +124,17 @@ namespace Corrade.Tracking
 
         private async Task SendNotification(TerseUpdate terse)
         {
-            await _corrade.NotificationAssemblies.Execute(@"terse", new object[]
+            try
             {
-                terse
-            });
+                await _corrade.NotificationAssemblies.Execute(@"terse", new object[]
+                {
+                    terse
+                });
+            }
+            catch (Exception)
+            {
+                // A failed notification must not stop later updates from being sent.
+            }
             // An update leaves the registry once its notification has run, so the registry holds
             // only updates still waiting to be sent; this removal raises no event.
             _updates.TryRemove(terse.ID, out var _);
