@@ -250,9 +250,10 @@ namespace Corrade.Commands.Communication
             foreach (var session in sessions.Where(session => !string.IsNullOrEmpty(session)))
             {
                 UUID selectedSession;
-                // Conference sessions are taken only as UUIDs, with no name lookup and no check
-                // that the session exists.
-                if (!UUID.TryParse(session, out selectedSession))
+                // Conference sessions are taken only as UUIDs, with no name lookup, and must be
+                // among the open group chat sessions.
+                if (!UUID.TryParse(session, out selectedSession) ||
+                    !_corrade.Self.GroupChatSessions.ContainsKey(selectedSession))
                 {
                     yield return session;
                     continue;
