@@ -69,8 +69,9 @@ namespace Corrade.Commands.Inventory
                 argAttachments.ToKeyValue().ToLookup(attachment => attachment.Key, attachment => attachment.Value);
             var currentAttachments = new ConcurrentDictionary<UUID, string>(
                 Inventory.GetAttachments(_corrade, millisecondsTimeout)
-                    .ToDictionary(attachment => attachment.Item2.UUID,
-                        attachment => attachment.Item3.ToString()));
+                    .GroupBy(attachment => attachment.Item2.UUID)
+                    .ToDictionary(group => group.Key,
+                        group => group.First().Item3.ToString()));
             // On Second Life the requested attachments plus those already worn must not exceed 38,
             // e.g. 30 worn plus 9 requested fails before anything is attached. Duplicate point
             // keys count once here because a lookup counts keys, not objects.
