@@ -29,6 +29,13 @@ public class CommunicationTests(RunningCorrade corrade)
     }
 
     [Fact]
+    public async Task TellToAConferenceNeedsAnOpenSession()
+    {
+        Assert.Equal("session not found", (await corrade.Command("tell", ("entity", "conference"), ("message", "hello"),
+            ("session", Ann)))["error"]);
+    }
+
+    [Fact]
     public async Task BatchTellReturnsTheAvatarsItCouldNotReach()
     {
         Assert.Equal("Nobody Here", (await corrade.Command("batchtell", ("entity", "avatar"), ("message", "hello"),
