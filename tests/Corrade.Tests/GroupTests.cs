@@ -264,6 +264,13 @@ public class GroupTests(RunningCorrade corrade)
     }
 
     [Fact]
+    public async Task SetRolePowersWithoutPowersLeavesTheRolesPowers()
+    {
+        Data(await corrade.Command("setrolepowers", ("role", "Greeters")));
+        Assert.Equal(["Invite"], Data(await corrade.Command("getrolepowers", ("role", "Greeters"))));
+    }
+
+    [Fact]
     public async Task GetRolesAnswersNameKeyTitleAndDescription()
     {
         var roles = Data(await corrade.Command("getroles", ("target", "PlainGroup")));
