@@ -86,7 +86,10 @@ namespace Corrade.Commands.Inventory
             Regex rx;
             try
             {
-                rx = new Regex(regex, regexOptions);
+                rx = new Regex(regex, regexOptions,
+                    millisecondsTimeout > 0
+                        ? TimeSpan.FromMilliseconds(millisecondsTimeout)
+                        : Regex.InfiniteMatchTimeout);
             }
             catch
             {
