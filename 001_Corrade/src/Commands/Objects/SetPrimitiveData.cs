@@ -72,7 +72,7 @@ namespace Corrade.Commands.Objects
             // An entry matches when its UUID equals the text or its name matches exactly, case
             // included. The first match wins, so duplicate names resolve to list order. A match
             // that is a folder rather than an item is reported as not found.
-            if (!(taskInventory.FirstOrDefault(inventory => inventory.UUID == entity || string.Equals(
+            if (!(taskInventory.FirstOrDefault(inventory => (UUID.TryParse(entity, out UUID entityUUID) && inventory.UUID == entityUUID) || string.Equals(
                     inventory.Name, entity,
                     StringComparison.Ordinal)) is InventoryItem inventoryItem))
                 throw new CommandException(Error.InventoryItemNotFound);
