@@ -69,9 +69,8 @@ public class BatchSetObjectPositions : Command
             var position = Vector3.Zero;
             if (success && Vector3.TryParse(kv.Value, ref position))
             {
-                // Add throws if two names resolve to the same primitive, aborting the whole batch
-                // before anything moves.
-                prims.Add(primitive, position);
+                // If two names resolve to the same primitive, the later position is kept.
+                prims[primitive] = position;
             }
             else
             {
