@@ -85,9 +85,8 @@ public class BatchSetObjectRotations : Command
                 continue;
             }
 
-            // Dictionary.Add throws if the same primitive is found twice, so one object named by
-            // two pairs ends the command.
-            primitives.Add(primitive, rotation);
+            // If the same primitive is found twice, the later rotation is kept.
+            primitives[primitive] = rotation;
             // Despite its name, this set holds the requested item names, so each found name is
             // returned once even if it repeats.
             if (!simulators.Contains(item))
