@@ -77,7 +77,8 @@ public class InventoryTests(RunningCorrade corrade)
     public async Task CreateLandmarkCreatesALandmarkInTheLandmarksFolder()
     {
         var landmark = await Data("createlandmark", ("name", "Here"));
-        Assert.Equal("Here", landmark[1]);
+        Assert.Equal(["My Inventory/Landmarks/Here"],
+            await Data("getinventorypath", ("type", "UUID"), ("UUID", landmark[1])));
         Assert.Equal("Landmark", (await Search("^Here$"))[0]);
         Assert.Equal("no name provided", (await corrade.Command("createlandmark"))["error"]);
     }
