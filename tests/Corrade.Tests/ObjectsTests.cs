@@ -354,6 +354,13 @@ public class ObjectsTests(RunningCorrade corrade)
     }
 
     [Fact]
+    public async Task GetPrimitiveInventoryDataFindsAnItemInsideByName()
+    {
+        Assert.Equal(["InventoryType", "Notecard"], await Data("getprimitiveinventorydata", ("item", Box),
+            ("entity", "Box Notes"), ("data", "InventoryType")));
+    }
+
+    [Fact]
     public async Task SetPrimitiveInventoryDataChangesAnItemInside()
     {
         await Data("setprimitiveinventorydata", ("item", Pad), ("entity", "f2000000-0000-4000-8000-000000000002"),
