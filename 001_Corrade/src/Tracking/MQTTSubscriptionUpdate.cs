@@ -461,6 +461,10 @@ namespace Corrade.Tracking
                     MQTTSubscription = _subscriptions.Values.ToArray()
                 });
             }
+            catch (Exception ex)
+            {
+                _log.Error(new LogMessage("{0}: {1}", StateFile, ex.Message), ex);
+            }
             finally
             {
                 try
