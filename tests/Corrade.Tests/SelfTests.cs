@@ -53,6 +53,16 @@ public class SelfTests(RunningCorrade corrade)
     }
 
     [Fact]
+    public async Task UnmuteByNameRemovesOnlyTheNamedEntry()
+    {
+        (string, string)[] spam = [("type", "ByName"), ("name", "Spam One")];
+        Assert.Equal("True", (await corrade.Command("mute", [("action", "mute"), .. spam]))["success"]);
+        Assert.Equal("mute entry not found",
+            (await corrade.Command("mute", ("action", "unmute"), ("type", "ByName"), ("name", "Spam Two")))["error"]);
+        Assert.Equal("True", (await corrade.Command("mute", [("action", "unmute"), .. spam]))["success"]);
+    }
+
+    [Fact]
     public async Task PayTakesAPositiveAmountToAKnownEntity()
     {
         Assert.Equal("True", (await corrade.Command("pay", ("entity", "avatar"), ("agent", Bob), ("amount", "10")))["success"]);
