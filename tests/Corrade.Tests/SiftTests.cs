@@ -65,6 +65,12 @@ public class SiftTests(RunningCorrade corrade)
     }
 
     [Fact]
+    public async Task JSONPathReadsADocumentThatIsAnArray()
+    {
+        Assert.Equal(["c"], await Sifted("SELECT '[{\"b\":\"c\"}]' AS j", ("Reverse", ""), ("JSONPath", "$[0].b")));
+    }
+
+    [Fact]
     public async Task AnUnknownSiftLeavesNoData()
     {
         Assert.Empty(await Sifted(Rows, ("nosuchsift", "")));
