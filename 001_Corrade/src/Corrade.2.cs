@@ -97,9 +97,10 @@ namespace Corrade
                 public override async IAsyncEnumerable<string> Execute(IEnumerable<string> data, string param)
                 {
                     var parameters = new Dictionary<string, string>(KeyValue.Decode(param));
-                    // Options that do not parse fall back to Compiled alone, and a missing options
-                    // or pattern key throws.
-                    if (!ScriptExtensions.GetFlagsEnumValue(parameters["options"], out RegexOptions options))
+                    // Options that are missing or do not parse fall back to Compiled alone, and a
+                    // missing pattern key throws.
+                    if (!parameters.TryGetValue("options", out var optionsValue) ||
+                        !ScriptExtensions.GetFlagsEnumValue(optionsValue, out RegexOptions options))
                         options = RegexOptions.Compiled;
 
                     // Values are joined into one CSV string and matched as a whole. Group 0, the
