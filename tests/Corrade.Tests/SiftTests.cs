@@ -33,6 +33,9 @@ public class SiftTests(RunningCorrade corrade)
     [InlineData("each", "3", "v,a")]
     [InlineData("count", "options=None&pattern=^v$", "3")]
     [InlineData("match", "options=None&pattern=v,(\\w)", "b,a,b")]
+    [InlineData("Permute", "0", "v,b,v,a,v,b")]
+    [InlineData("count", "pattern=^v$", "3")]
+    [InlineData("match", "pattern=v,(\\w)", "b,a,b")]
     public async Task ASiftReturnsItsPartOfTheData(string action, string seed, string sifted)
     {
         Assert.Equal(sifted.Split(','), await Sifted(Rows, (action, seed)));
