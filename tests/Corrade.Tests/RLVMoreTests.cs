@@ -156,6 +156,21 @@ public class RLVMoreTests(RunningCorrade corrade)
     }
 
     [Fact]
+    public async Task SitGroundWithNoOptionSitsTheAgentOnTheGround()
+    {
+        try
+        {
+            await Say("@sitground=force");
+            Assert.True(await Start.Until(() => corrade.Command("getmovementdata", ("data", "SitOnGround")).Result
+                .GetValueOrDefault("data") == "SitOnGround,True"));
+        }
+        finally
+        {
+            await corrade.Command("stand");
+        }
+    }
+
+    [Fact]
     public async Task GetStatusAllListsTheRulesOfEveryObject()
     {
         try
