@@ -104,4 +104,20 @@ public class CoreTests
         File.WriteAllText("CorradeConfiguration.xml", "<CorradeConfiguration>");
         Assert.False((await ConfigurationFile.LoadConfigurationFile("CorradeConfiguration.xml", Log)).Item1);
     }
+
+    [Fact]
+    public async Task ConfigurationWithNoLineBreaksLoads()
+    {
+        var directory = Path.Combine(Path.GetTempPath(), "corrade-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(directory);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "CorradeConfiguration.xsd"),
+            Path.Combine(directory, "CorradeConfiguration.xsd"));
+        Directory.SetCurrentDirectory(directory);
+
+        File.WriteAllText("CorradeConfiguration.xml", "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
+            "<CorradeConfiguration xmlns=\"urn:corrade-configuration-schema\"><FirstName>Ann</FirstName></CorradeConfiguration>");
+        var (loaded, read) = await ConfigurationFile.LoadConfigurationFile("CorradeConfiguration.xml", Log);
+        Assert.True(loaded);
+        Assert.Equal("Ann", read.FirstName);
+    }
 }
