@@ -449,7 +449,7 @@ namespace Corrade.Serialization
 
                 // Members that serialize to an empty sequence are left out completely, so no name
                 // is written without a value after it.
-                var obj = (IEnumerable<string>)fi.GetValue(structure)
+                var obj = fi.GetValue(structure)
                     .SerializeObject();
                 
                 var elements = obj as string[] ?? obj.ToArray();
@@ -470,7 +470,7 @@ namespace Corrade.Serialization
                 if (pi == null)
                     continue;
 
-                var obj = (IEnumerable<string>)pi.GetValue(structure)
+                var obj = pi.GetValue(structure)
                     .SerializeObject();
                 
                 var elements = obj as string[] ?? obj.ToArray();

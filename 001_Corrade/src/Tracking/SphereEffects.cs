@@ -133,7 +133,7 @@ namespace Corrade.Tracking
                     {
                         // The registry is swept once per EFFECT_EXPIRATION_MILLISECONDS, so an
                         // effect can outlive its Termination by up to one interval.
-                        await Task.Delay((int)VIEWER.EFFECT_EXPIRATION_MILLISECONDS, cancellationToken);
+                        await Task.Delay(VIEWER.EFFECT_EXPIRATION_MILLISECONDS, cancellationToken);
                         // Enumerating the concurrent dictionary while removing from it is allowed,
                         // so the sweep needs no copy.
                         if (_effects.Any())

@@ -39,7 +39,7 @@ namespace Corrade.Commands.Avatars
             _configuration = configuration;
             _log = log;
             _cancellationToken = cancellationToken;
-            ((CorradeConfiguration.CorradeConfiguration)_configuration).PropertyChanged += Configuration_PropertyChanged;
+            _configuration.PropertyChanged += Configuration_PropertyChanged;
         }
 
         protected override void Dispose(bool disposing)
@@ -48,7 +48,7 @@ namespace Corrade.Commands.Avatars
             // disposal.
             if (_configuration is not null)
             {
-                ((CorradeConfiguration.CorradeConfiguration)_configuration).PropertyChanged -= Configuration_PropertyChanged;
+                _configuration.PropertyChanged -= Configuration_PropertyChanged;
             }
 
             base.Dispose(disposing);

@@ -37,7 +37,7 @@ namespace Corrade.Commands.Avatars
             _configuration = configuration;
             _log = log;
             _cancellationToken = cancellationToken;
-            ((CorradeConfiguration.CorradeConfiguration)_configuration).PropertyChanged +=
+            _configuration.PropertyChanged +=
                 Configuration_PropertyChanged;
         }
 
@@ -45,7 +45,7 @@ namespace Corrade.Commands.Avatars
         {
             if (_configuration is not null)
             {
-                ((CorradeConfiguration.CorradeConfiguration)_configuration).PropertyChanged -=
+                _configuration.PropertyChanged -=
                     Configuration_PropertyChanged;
             }
 

@@ -72,7 +72,7 @@ namespace Corrade.Notifications.Simulator
                 }
                 newData.Add(fullName);
                 newData.Add((string)agent.Key);
-                newData.Add((string)agent.Value);
+                newData.Add(agent.Value);
             }
             var oldData = new List<string>();
             // Each resolved departure adds two strings, name then key. Readers must step through
