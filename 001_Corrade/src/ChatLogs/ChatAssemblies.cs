@@ -132,8 +132,7 @@ public class ChatAssemblies : IEnumerable<Chat>, IEnumerator<Chat>, IDisposable
             return null;
         }
 
-        var result = await chat.Search(group, regex, args);
-        return result;
+        return await chat.Search(group, regex, args);
     }
 
     public async Task<IEnumerable<string>> Get<T>(
@@ -150,8 +149,7 @@ public class ChatAssemblies : IEnumerable<Chat>, IEnumerator<Chat>, IDisposable
             return null;
         }
 
-        var result = await chat.Get(group, args);
-        return result;
+        return await chat.Get(group, args);
     }
 
     private void UnloadAssemblies()

@@ -203,8 +203,7 @@ namespace Corrade.Commands
             // The task is tracked before it is awaited, so it is counted even if it faults.
             ExecutingCommands.Create(executeTask);
             // A fault or cancellation in the command propagates to the caller.
-            var result = await executeTask;
-            return result;
+            return await executeTask;
         }
 
         public bool Exists(string name)

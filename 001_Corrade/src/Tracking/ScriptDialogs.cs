@@ -109,8 +109,7 @@ namespace Corrade.Tracking
         {
             // The enumerator comes from a snapshot of the values, so entries added or removed
             // meanwhile are not seen.
-            var taskQueue = _dialogs.Values.GetEnumerator();
-            return taskQueue;
+            return _dialogs.Values.GetEnumerator();
         }
     }
 }

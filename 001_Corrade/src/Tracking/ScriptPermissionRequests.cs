@@ -163,8 +163,7 @@ namespace Corrade.Tracking
         {
             // The values snapshot means callers iterate a fixed copy, unaffected by concurrent
             // adds or removes.
-            var taskQueue = _requests.Values.GetEnumerator();
-            return taskQueue;
+            return _requests.Values.GetEnumerator();
         }
     }
 }

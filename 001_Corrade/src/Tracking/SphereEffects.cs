@@ -172,8 +172,7 @@ namespace Corrade.Tracking
 
         public override IEnumerator GetEnumerator()
         {
-            var taskQueue = _effects.Values.GetEnumerator();
-            return taskQueue;
+            return _effects.Values.GetEnumerator();
         }
 
         public override void Add<T>(T tracked)

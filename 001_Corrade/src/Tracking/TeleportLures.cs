@@ -138,8 +138,7 @@ namespace Corrade.Tracking
         public override IEnumerator GetEnumerator()
         {
             // Iterates a snapshot of the current lures.
-            var taskQueue = _lures.Values.GetEnumerator();
-            return taskQueue;
+            return _lures.Values.GetEnumerator();
         }
     }
 }

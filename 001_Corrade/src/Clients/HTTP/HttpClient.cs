@@ -324,8 +324,7 @@ public class HttpClient : IDisposable
         {
             using var combinedCancellationTokenSource =
                 CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken, cancellationToken);
-            var result = await Post(url, KeyValue.Encode(message), combinedCancellationTokenSource.Token);
-            return result;
+            return await Post(url, KeyValue.Encode(message), combinedCancellationTokenSource.Token);
         }
         catch (Exception e)
         {
@@ -381,9 +380,8 @@ public class HttpClient : IDisposable
                 CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken, cancellationToken);
             // The encoded pairs are appended after a "?", so a url that already holds a query
             // would end up with a second "?".
-            var result = await Get($"{url}?{KeyValue.Encode(message)}",
+            return await Get($"{url}?{KeyValue.Encode(message)}",
                 combinedCancellationTokenSource.Token);
-            return result;
         }
         catch (Exception e)
         {
@@ -436,8 +434,7 @@ public class HttpClient : IDisposable
     {
         if (content == null)
             return Array.Empty<byte>();
-        var data = await content.ReadAsByteArrayAsync();
-        return data;
+        return await content.ReadAsByteArrayAsync();
     }
 
     /// <summary>
