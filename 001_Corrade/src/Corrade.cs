@@ -292,9 +292,11 @@ namespace Corrade
             CurrentGroupsCache =
                 new CurrentGroupsCache(this, _configuration, Files.CacheCurrentGroupFilePath, _log, _cancellationToken);
             GroupMemberCache = new GroupMemberCache(this, _configuration,
-                Files.CacheGroupMembersFilePath, 60000, 60000, _log, _cancellationToken);
+                Files.CacheGroupMembersFilePath, Constants.Corrade.groupMembersUpdateInterval,
+                Constants.Corrade.servicesTimeout, _log, _cancellationToken);
             MapFriendCache =
-                new MapFriendCache(this, Files.CacheMapFriendFilePath, 60000, 60000, _log, _cancellationToken);
+                new MapFriendCache(this, Files.CacheMapFriendFilePath, Constants.Corrade.mapFriendsUpdateInterval,
+                    Constants.Corrade.servicesTimeout, _log, _cancellationToken);
             _httpServer = new HTTPServer(this, _configuration, _log, _cancellationToken);
             MQTTServer = new MQTTServer(this, _configuration, _log, _cancellationToken);
             TCPServer = new TCPServer(this, _configuration, _log, _cancellationToken);
@@ -463,7 +465,7 @@ namespace Corrade
                     if (!_configuration.StartLocations.LocationQueue.TryDequeue(out var startLocation))
                     {
                         _log.Warn(new LogMessage(Strings.No_start_locations_queued_please_reconfigure));
-                        await Task.Delay(60000, cancellationToken);
+                        await Task.Delay(Constants.Corrade.relogDelay, cancellationToken);
                         continue;
                     }
 
@@ -475,7 +477,7 @@ namespace Corrade
                     if (string.IsNullOrEmpty(startLocation.Region))
                     {
                         _log.Warn(new LogMessage(Strings.Empty_region_name_as_start_location));
-                        await Task.Delay(60000, cancellationToken);
+                        await Task.Delay(Constants.Corrade.relogDelay, cancellationToken);
                         continue;
                     }
 
@@ -490,7 +492,7 @@ namespace Corrade
                     {
                         _log.Warn(new LogMessage(Strings.No_position_for_start_location,
                             startLocation.Region));
-                        await Task.Delay(60000, cancellationToken);
+                        await Task.Delay(Constants.Corrade.relogDelay, cancellationToken);
                         continue;
                     }
 
@@ -511,7 +513,7 @@ namespace Corrade
                     if (result is false)
                     {
                         _log.Warn(new LogMessage(Strings.Failed_to_login, startLocation.Region));
-                        await Task.Delay(60000, cancellationToken);
+                        await Task.Delay(Constants.Corrade.relogDelay, cancellationToken);
                     }
                 } while (!cancellationToken.IsCancellationRequested);
             }
