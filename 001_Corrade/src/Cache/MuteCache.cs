@@ -169,7 +169,7 @@ public class MuteCache : IDisposable
                 // Despite its name, this holds the IDs the grid currently reports; cached entries
                 // missing from it are removed below.
                 var stale = new HashSet<UUID>();
-                await foreach (var mute in GetMutes(_corrade, 60000, cancellationToken))
+                await foreach (var mute in GetMutes(_corrade, Constants.Corrade.servicesTimeout, cancellationToken))
                 {
                     fetchedMutes.Add(mute);
                     stale.Add(mute.ID);

@@ -119,7 +119,7 @@ namespace Corrade.ChatLogs
             {
                 return null;
             }
-            var (succeeded, groupUUID, error) = await Resolvers.GroupNameToUUID(_corrade, group.Name, 60000, _cancellationToken);
+            var (succeeded, groupUUID, error) = await Resolvers.GroupNameToUUID(_corrade, group.Name, Constants.Corrade.servicesTimeout, _cancellationToken);
             if (!succeeded)
             {
                 _log.Error(new LogMessage(Strings.Group_resolution_failed, group.Name, error.Message), null);
@@ -185,7 +185,7 @@ namespace Corrade.ChatLogs
             {
                 return null;
             }
-            var (succeeded, groupUUID, error) = await Resolvers.GroupNameToUUID(_corrade, group.Name, 60000, _cancellationToken);
+            var (succeeded, groupUUID, error) = await Resolvers.GroupNameToUUID(_corrade, group.Name, Constants.Corrade.servicesTimeout, _cancellationToken);
             if (!succeeded)
             {
                 _log.Error(new LogMessage(Strings.Group_resolution_failed, group.Name, error), null);

@@ -91,7 +91,7 @@ namespace Corrade.Commands
                     out UUID groupUUID))
             {
                 (bool success, string name) = await Resolvers.GroupUUIDToName(
-                    _corrade, groupUUID, 60000, _cancellationToken);
+                    _corrade, groupUUID, Constants.Corrade.servicesTimeout, _cancellationToken);
                 if (!success)
                 {
                     _log.Error(
@@ -192,7 +192,7 @@ namespace Corrade.Commands
                 // 60000 milliseconds.
                 if (!args.GetAs("timeout", out int millisecondsTimeout))
                 {
-                    millisecondsTimeout = 60000;
+                    millisecondsTimeout = Constants.Corrade.servicesTimeout;
                 }
 
                 // All output is collected before sifting, because each sift step needs the whole

@@ -48,7 +48,7 @@ namespace Corrade.Dialogs
             // For this dialog the FromAgentID field is used as the group ID. The lookup waits up
             // to 60000 ms.
             var request = await Services.RequestGroup(_corrade, e.IM.FromAgentID,
-                60000,
+                Constants.Corrade.servicesTimeout,
                 _cancellationToken);
 
             if (!request.success)
@@ -68,7 +68,7 @@ namespace Corrade.Dialogs
 
             // The inviter's UUID comes from resolving the name, not from the message sender field.
             var getAgentUUID = await Resolvers.AgentNameToUUID(_corrade, fullName.firstname, fullName.lastname,
-                60000, _cancellationToken);
+                Constants.Corrade.servicesTimeout, _cancellationToken);
 
             bool success;
             UUID agentUUID;

@@ -51,7 +51,7 @@ namespace Corrade.Dialogs
                 : e.IM.FromAgentID;
 
             var request = await Grid.Services.RequestGroup(_corrade, group,
-                60000,
+                Constants.Corrade.servicesTimeout,
                 _cancellationToken);
 
             if (!request.success)
@@ -70,7 +70,7 @@ namespace Corrade.Dialogs
             }
 
             var getAgentUUID = await Grid.Resolvers.AgentNameToUUID(_corrade,
-                fullName.firstname, fullName.lastname, 60000,
+                fullName.firstname, fullName.lastname, Constants.Corrade.servicesTimeout,
                 _cancellationToken);
 
             bool success;

@@ -36,7 +36,7 @@ public class ScriptQuestion : Event
         try
         {
             e.ObjectOwnerName.TryGetFullName(out var owner);
-            var (_, ownerID) = await _corrade.AgentNameToUUID(owner.FirstName, owner.LastName, 60000, _cancellationToken);
+            var (_, ownerID) = await _corrade.AgentNameToUUID(owner.FirstName, owner.LastName, Constants.Corrade.servicesTimeout, _cancellationToken);
             var request = new ScriptPermissionRequest
             {
                 Name = e.ObjectName, FirstName = owner.FirstName, LastName = owner.LastName, AgentID = ownerID,

@@ -75,7 +75,7 @@ public class Authentication : IDisposable
             using var linkedCancellationToken = CancellationTokenSource.CreateLinkedTokenSource(
                 CancellationToken, cancellationToken);
             var (success, groupNameResolved) =
-                await Resolvers.GroupUUIDToName(_corrade, groupUUID, 60000, linkedCancellationToken.Token);
+                await Resolvers.GroupUUIDToName(_corrade, groupUUID, Constants.Corrade.servicesTimeout, linkedCancellationToken.Token);
             if (!success)
             {
                 _log.Error(new LogMessage(Strings.Could_not_retrieve_group_name));

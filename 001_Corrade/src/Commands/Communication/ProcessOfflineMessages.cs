@@ -54,7 +54,7 @@ public class ProcessOfflineMessages : Command
         // Wait at most 60000 ms (one minute) for the event queue. The caller's millisecondsTimeout
         // is not used here.
         bool success =
-            await Grid.Services.WaitForEventQueue(_corrade, 60000, this._cancellationToken).ConfigureAwait(false);
+            await Grid.Services.WaitForEventQueue(_corrade, Constants.Corrade.servicesTimeout, this._cancellationToken).ConfigureAwait(false);
 
         // A queue that never came up is reported as a missing capability.
         if (!success)

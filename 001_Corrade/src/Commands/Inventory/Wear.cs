@@ -81,7 +81,7 @@ public class Wear : Command
 			InventoryItem resolvedItem;
 			// Links are followed to their target before the type check, with a fixed 60 second
 			// limit that ignores millisecondsTimeout.
-			if (!Grid.Inventory.ResolveItemLink(inventoryItem, _corrade, 60000,
+			if (!Grid.Inventory.ResolveItemLink(inventoryItem, _corrade, Constants.Corrade.servicesTimeout,
 				    out resolvedItem))
 			{
 				_log.Warn(new LogMessage(Strings.Unable_to_resolve_item_link, (string)inventoryItem.UUID));

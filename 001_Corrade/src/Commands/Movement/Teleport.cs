@@ -140,7 +140,7 @@ namespace Corrade.Commands.Movement
                     millisecondsTimeout, _cancellationToken);
                 if (!result)
                     throw new CommandException(Error.RegionNotFound);
-                (var success, region) = Resolvers.RegionHandleToName(_corrade, regionHandle, 60000, _cancellationToken);
+                (var success, region) = Resolvers.RegionHandleToName(_corrade, regionHandle, Constants.Corrade.servicesTimeout, _cancellationToken);
                 if (!success)
                     throw new CommandException(Error.TimeoutGettingRegion);
             }

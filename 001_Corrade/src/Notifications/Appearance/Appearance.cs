@@ -58,7 +58,7 @@ namespace Corrade.Notifications.Appearance
             // The name lookup waits up to 60000 milliseconds and also stops when the shared
             // cancellation token fires.
             var (success, data) =
-                await Grid.Resolvers.AgentUUIDToName(_corrade, appearance.AvatarID, 60000, _cancellationToken);
+                await Grid.Resolvers.AgentUUIDToName(_corrade, appearance.AvatarID, Constants.Corrade.servicesTimeout, _cancellationToken);
 
             // When the lookup fails, nothing is raised, so subscribers never see an appearance
             // without a name.

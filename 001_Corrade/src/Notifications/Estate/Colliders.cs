@@ -104,7 +104,7 @@ namespace Corrade.Notifications.Estate
 
                     // The lookup times out after 60000 ms; a failure skips this cycle only.
                     var (success, topColliders) = await Services.GetTopColliders(_corrade,
-                        60000, cancellationToken);
+                        Constants.Corrade.servicesTimeout, cancellationToken);
                     if (!success)
                         continue;
 

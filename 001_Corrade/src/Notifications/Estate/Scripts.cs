@@ -108,7 +108,7 @@ namespace Corrade.Notifications.Estate
                     }
 
                     // Get top scripts.
-                    (bool succeeded, IDictionary<UUID, EstateTask> scripts) = await Grid.Services.GetTopScripts(_corrade, 60000, cancellationToken);
+                    (bool succeeded, IDictionary<UUID, EstateTask> scripts) = await Grid.Services.GetTopScripts(_corrade, Constants.Corrade.servicesTimeout, cancellationToken);
                     if (!succeeded)
                         continue;
                     var data = new ConcurrentDictionary<UUID, CorradeEstateTask>();

@@ -132,7 +132,7 @@ namespace Corrade.Notifications.Friends
                 // Waits up to 60000 ms for the name lookup, or less if the bot's token is
                 // cancelled.
                 var (success, resolvedName) = await Resolvers.AgentUUIDToName(_corrade, e.AgentID,
-                    60000,
+                    Constants.Corrade.servicesTimeout,
                     _cancellationToken);
                 if (!success)
                 {
@@ -177,7 +177,7 @@ namespace Corrade.Notifications.Friends
             if (string.IsNullOrEmpty(agentName))
             {
                 var (success, resolvedName) = await Resolvers.AgentUUIDToName(_corrade, e.AgentID,
-                    60000,
+                    Constants.Corrade.servicesTimeout,
                     _cancellationToken);
                 if (!success)
                 {
@@ -218,7 +218,7 @@ namespace Corrade.Notifications.Friends
             if (string.IsNullOrEmpty(agentName))
             {
                 var (success, resolvedName) = await Resolvers.AgentUUIDToName(_corrade, e.AgentID,
-                    60000,
+                    Constants.Corrade.servicesTimeout,
                     _cancellationToken);
                 if (!success)
                 {
@@ -261,7 +261,7 @@ namespace Corrade.Notifications.Friends
             if (string.IsNullOrEmpty(e.Friend.Name))
             {
                 var (success, resolvedName) = await Resolvers.AgentUUIDToName(_corrade, e.Friend.UUID,
-                    60000,
+                    Constants.Corrade.servicesTimeout,
                     _cancellationToken);
                 if (!success)
                 {

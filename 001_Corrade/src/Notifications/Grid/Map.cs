@@ -54,7 +54,7 @@ namespace Corrade.Notifications.GridNotifications
 
             // Get the grid region to get the map texture.
             (bool getGridRegionSuccess, GridRegion gridRegion) =
-                await Services.GetGridRegion(_corrade, region.Name, 60000,
+                await Services.GetGridRegion(_corrade, region.Name, Constants.Corrade.servicesTimeout,
                     _cancellationToken);
             // Each failing step logs at Info and returns, so a failed map sends no partial
             // payload.
@@ -66,7 +66,7 @@ namespace Corrade.Notifications.GridNotifications
 
             (bool downloadHeightTextureSuccess, byte[] heightTexture) =
                 await Services.DownloadTexture(_corrade, gridRegion.MapImageID,
-                    60000, _cancellationToken);
+                    Constants.Corrade.servicesTimeout, _cancellationToken);
             if (!downloadHeightTextureSuccess)
             {
                 _log.Info(new LogMessage(Strings.Unable_to_download_region_texture));

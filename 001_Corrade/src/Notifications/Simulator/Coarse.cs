@@ -62,7 +62,7 @@ namespace Corrade.Notifications.Simulator
             {
                 // Each lookup may wait up to 60000 ms, and lookups run one after another, so many
                 // arrivals can delay the notification a long time.
-                var (success, fullName) = await Grid.Resolvers.AgentUUIDToName(_corrade, agent.Key, 60000, _cancellationToken);
+                var (success, fullName) = await Grid.Resolvers.AgentUUIDToName(_corrade, agent.Key, Constants.Corrade.servicesTimeout, _cancellationToken);
                 if (!success)
                 {
                     _log.Warn(new LogMessage(Strings.Could_not_retrieve_agent_name));
@@ -79,7 +79,7 @@ namespace Corrade.Notifications.Simulator
             // "old" in pairs.
             foreach (var agent in coarse.RemovedEntries)
             {
-                var (success, fullName) = await Grid.Resolvers.AgentUUIDToName(_corrade, agent, 60000, _cancellationToken);
+                var (success, fullName) = await Grid.Resolvers.AgentUUIDToName(_corrade, agent, Constants.Corrade.servicesTimeout, _cancellationToken);
                 if (!success)
                 {
                     _log.Warn(new LogMessage(Strings.Could_not_retrieve_agent_name));

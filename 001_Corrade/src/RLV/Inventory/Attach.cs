@@ -49,18 +49,18 @@ namespace Corrade.RLV.Inventory
 
             // The #RLV root folder name is matched case-sensitively, while the sub-path below is
             // matched ignoring case.
-            var RLVFolder = Grid.Inventory.FindInventory(_corrade, @"#RLV", '/', null, 60000,
+            var RLVFolder = Grid.Inventory.FindInventory(_corrade, @"#RLV", '/', null, Constants.Corrade.servicesTimeout,
                 _corrade.Inventory.Store.RootFolder, StringComparison.Ordinal);
             if (RLVFolder is not InventoryFolder folder) return;
 
-            var RLVItem = Grid.Inventory.FindInventory(_corrade, rule.Option, '/', null, 60000, folder,
+            var RLVItem = Grid.Inventory.FindInventory(_corrade, rule.Option, '/', null, Constants.Corrade.servicesTimeout, folder,
                 StringComparison.OrdinalIgnoreCase);
             // The path must name a folder, and a single item is not accepted.
             if (RLVItem is not InventoryFolder RLVfolder) return;
 
             // Only items are fetched, with no subfolders, so nested folders are not worn.
             var inventoryBaseItems = _corrade.Inventory.FolderContents(RLVfolder.UUID, RLVfolder.OwnerID, false, true,
-                InventorySortOrder.ByDate, 60000);
+                InventorySortOrder.ByDate, Constants.Corrade.servicesTimeout);
             if (inventoryBaseItems == null) return;
 
             foreach (var inventoryBase in inventoryBaseItems)
@@ -70,7 +70,7 @@ namespace Corrade.RLV.Inventory
                     case InventoryItem item:
                         // Links are resolved to their target, and a link that cannot be resolved
                         // is logged and skipped without stopping the loop.
-                        if (!Grid.Inventory.ResolveItemLink(item, _corrade, 60000, out var resolvedItem))
+                        if (!Grid.Inventory.ResolveItemLink(item, _corrade, Constants.Corrade.servicesTimeout, out var resolvedItem))
                         {
                             _log.Warn(new LogMessage(Strings.Unable_to_resolve_item_link), item.UUID.ToString());
                             continue;
@@ -83,7 +83,7 @@ namespace Corrade.RLV.Inventory
                             case InventoryWearable wearable:
                                 // Replace is true, so this wearable takes the place of whatever is
                                 // in its slot.
-                                await Grid.Inventory.Wear(_corrade, wearable, true, 60000, _cancellationToken);
+                                await Grid.Inventory.Wear(_corrade, wearable, true, Constants.Corrade.servicesTimeout, _cancellationToken);
                                 await _corrade.NotificationAssemblies.Execute(
                                     "outfit", new object[]
                                     {
@@ -107,12 +107,12 @@ namespace Corrade.RLV.Inventory
                             // over.
                             case InventoryObject or InventoryAttachment:
                                 // The item goes to its default point, replacing what is there.
-                                await Grid.Inventory.Attach(_corrade, item, AttachmentPoint.Default, true, 60000,
+                                await Grid.Inventory.Attach(_corrade, item, AttachmentPoint.Default, true, Constants.Corrade.servicesTimeout,
                                     _cancellationToken);
                                 // The attachment list is read back to report the point actually
                                 // used.
                                 var attachments =
-                                    Grid.Inventory.GetAttachments(_corrade, 60000);
+                                    Grid.Inventory.GetAttachments(_corrade, Constants.Corrade.servicesTimeout);
                                 // If the item is not found among the attachments, this default
                                 // point is what gets reported.
                                 var attachmentPoint = new AttachmentPoint();

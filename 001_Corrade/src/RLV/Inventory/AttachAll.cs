@@ -72,7 +72,7 @@ public class AttachAll : Behaviour
             "#RLV",
             '/',
             null,
-            60000,
+            Constants.Corrade.servicesTimeout,
             _corrade.Inventory.Store.RootFolder,
             StringComparison.Ordinal);
         if (!(rlvInventoryBase is InventoryFolder rlvInventoryFolder))
@@ -83,7 +83,7 @@ public class AttachAll : Behaviour
             rule.Option,
             '/',
             null,
-            60000,
+            Constants.Corrade.servicesTimeout,
             rlvInventoryFolder,
             StringComparison.OrdinalIgnoreCase);
         // A missing folder, or a path that names an item and not a folder, ends the command
@@ -92,16 +92,16 @@ public class AttachAll : Behaviour
             return;
         // Taken once before any attach, so reported slots reflect the state before this command,
         // not after it.
-        var currentAttachments = Grid.Inventory.GetAttachments(_corrade, 60000)
+        var currentAttachments = Grid.Inventory.GetAttachments(_corrade, Constants.Corrade.servicesTimeout)
             .ToDictionary(o => o.Item2.UUID, o => o.Item3.ToString());
         // Walks the whole subtree, so items in nested subfolders are included too.
-        foreach (var currentInventoryBase in Grid.Inventory.GetInventoryRecursive(_corrade, folderInventoryFolder.UUID, 60000))
+        foreach (var currentInventoryBase in Grid.Inventory.GetInventoryRecursive(_corrade, folderInventoryFolder.UUID, Constants.Corrade.servicesTimeout))
         {
             if (!(currentInventoryBase is InventoryItem inventoryItem))
                 continue;
             // Unresolvable links are logged and skipped so one broken link does not stop the rest
             // of the folder.
-            if (!Grid.Inventory.ResolveItemLink(inventoryItem, _corrade, 60000, out var resolvedInventoryItem))
+            if (!Grid.Inventory.ResolveItemLink(inventoryItem, _corrade, Constants.Corrade.servicesTimeout, out var resolvedInventoryItem))
             {
                 _log.Warn(new LogMessage(Strings.Unable_to_resolve_item_link), (string)inventoryItem.UUID);
                 continue;
@@ -118,7 +118,7 @@ public class AttachAll : Behaviour
                     await Grid.Inventory.Wear(_corrade,
                         inventoryWearable,
                         true,
-                        60000,
+                        Constants.Corrade.servicesTimeout,
                         _cancellationToken);
                     await _corrade.NotificationAssemblies.Execute("outfit",
                         new OutfitEventArgs
@@ -143,7 +143,7 @@ public class AttachAll : Behaviour
                         inventoryItem,
                         AttachmentPoint.Default,
                         true,
-                        60000,
+                        Constants.Corrade.servicesTimeout,
                         _cancellationToken);
                     // Items not attached before this command fall back to the name of the default
                     // point, e.g. "Default".

@@ -40,9 +40,9 @@ namespace Corrade.RLV.Inventory
                 point = attachment.AttachmentPoint;
             }
 
-            foreach (var (_, item, _) in Grid.Inventory.GetAttachments(_corrade, 60000)
+            foreach (var (_, item, _) in Grid.Inventory.GetAttachments(_corrade, Constants.Corrade.servicesTimeout)
                          .Where(attached => point is null || attached.point == point).ToList())
-                await Grid.Inventory.Detach(_corrade, item, 60000, _cancellationToken);
+                await Grid.Inventory.Detach(_corrade, item, Constants.Corrade.servicesTimeout, _cancellationToken);
         }
     }
 }

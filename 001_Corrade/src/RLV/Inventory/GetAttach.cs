@@ -55,7 +55,7 @@ namespace Corrade.RLV.Inventory
             // integer gets no reply at all.
             if (!int.TryParse(rule.Param, NumberStyles.Integer, Utils.EnUsCulture, out var channel) || channel < 1)
                 return;
-            var attachments = Grid.Inventory.GetAttachments(_corrade, 60000);
+            var attachments = Grid.Inventory.GetAttachments(_corrade, Constants.Corrade.servicesTimeout);
             var enumerable = attachments.ToList();
             // No attachments still gets an answer, an empty message, so the requester is not left
             // waiting.

@@ -57,7 +57,7 @@ namespace Corrade.RLV.Inventory
                 return;
             // The shared root name is matched case-sensitively, while the option path below it is
             // matched ignoring case.
-            var attachments = Grid.Inventory.FindInventory(_corrade, "#RLV", '/', null, 60000,
+            var attachments = Grid.Inventory.FindInventory(_corrade, "#RLV", '/', null, Constants.Corrade.servicesTimeout,
                 _corrade.Inventory.Store.RootFolder, StringComparison.Ordinal);
             // A missing #RLV folder, or an item with that name that is not a folder, answers with
             // an empty message.
@@ -78,7 +78,7 @@ namespace Corrade.RLV.Inventory
                 // from the inventory root.
                 var item = Grid.Inventory.FindInventory(_corrade, rule.Option,
                     '/',
-                    null, 60000,
+                    null, Constants.Corrade.servicesTimeout,
                     attachmentsFolder,
                     StringComparison.OrdinalIgnoreCase);
                 if (!(item is InventoryFolder itemFolder))
@@ -92,7 +92,7 @@ namespace Corrade.RLV.Inventory
             }
             // Only folders are fetched, not items, so the reply lists subfolders alone.
             var folderContents = _corrade.Inventory.FolderContents(folder.UUID, folder.OwnerID,
-                true, false, InventorySortOrder.ByDate, 60000);
+                true, false, InventorySortOrder.ByDate, Constants.Corrade.servicesTimeout);
             // A null result, as when the fetch fails, is answered like an empty folder.
             if (folderContents == null)
             {

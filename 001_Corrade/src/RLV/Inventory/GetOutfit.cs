@@ -79,7 +79,7 @@ namespace Corrade.RLV.Inventory
 
             // The set keeps each worn wearable once. Fetching the worn list waits up to 60000 ms.
             var wornWearables =
-                new HashSet<InventoryWearable>(global::Corrade.Grid.Inventory.GetWearables(_corrade, 60000));
+                new HashSet<InventoryWearable>(global::Corrade.Grid.Inventory.GetWearables(_corrade, Constants.Corrade.servicesTimeout));
 
             // If no wearables are available, send an empty answer.
             if (!wornWearables.Any())

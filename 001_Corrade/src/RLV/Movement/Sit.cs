@@ -48,7 +48,7 @@ namespace Corrade.RLV.Movement
 
             // Find target primitive.
             (bool succeeded, Primitive targetPrimitive) = await Grid.Services.FindPrimitive(_corrade,
-                targetID.ToString(), 96f, 60000, _cancellationToken);
+                targetID.ToString(), 96f, Constants.Corrade.servicesTimeout, _cancellationToken);
             // The search looks up to 96 metres away and waits up to 60 seconds, and a target that
             // is not found ends the request.
             if (!succeeded) return;
