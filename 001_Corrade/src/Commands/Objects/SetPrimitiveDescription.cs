@@ -69,9 +69,8 @@ public class SetPrimitiveDescription : Command
         if (!args.GetAs("item", out string primitiveKey))
             throw new CommandException(Error.NoItemSpecified);
 
-        var primittiveResult =
+        (var found, Primitive primitive) =
             await Grid.Services.FindPrimitive(_corrade, primitiveKey, range, millisecondsTimeout, _cancellationToken);
-        (var found, Primitive primitive) = primittiveResult;
         if (!found) throw new CommandException(Error.PrimitiveNotFound);
 
         // Only connected simulators are searched; a primitive whose region is not among them gives
