@@ -4,7 +4,6 @@ using System.Threading;
 using Corrade.Serialization;
 using CorradeConfiguration;
 using Group = CorradeConfiguration.Group;
-using Logging = Corrade.Logging.Log;
 
 namespace Corrade.Commands.SimulatorCommands;
 

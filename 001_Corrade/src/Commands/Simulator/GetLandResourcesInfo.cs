@@ -8,7 +8,6 @@ using Corrade.Serialization;
 using CorradeConfiguration;
 using OpenMetaverse.Messages;
 using Group = CorradeConfiguration.Group;
-using Logging = Corrade.Logging.Log;
 
 namespace Corrade.Commands.SimulatorCommands;
 
