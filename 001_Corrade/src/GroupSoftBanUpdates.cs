@@ -152,7 +152,7 @@ namespace Corrade
                         {
                             // The delay comes before the check, so the first eject pass runs one
                             // minute after start and not at once.
-                            await Task.Delay(60000,
+                            await Task.Delay(Constants.Corrade.groupSoftBanEjectInterval,
                                 cancellationToken);
                             var network = _corrade.Network;
                             // Ejection needs a live connection to a simulator; while disconnected
@@ -194,7 +194,7 @@ namespace Corrade
             {
                 var (succeeded, rolesMembersEnumeration) = await Grid.Services.GetGroupRolesMembers(_corrade,
                     groupUUID,
-                    60000, cancellationToken);
+                    Constants.Corrade.servicesTimeout, cancellationToken);
                 if (!succeeded)
                 {
                     _log.Error(
@@ -209,14 +209,14 @@ namespace Corrade
                 if (rolesMembersEnumerated.Where(roleMember => roleMember.Value.Equals(agentUUID))
                         .Any(roleMember => !roleMember.Key.Equals(UUID.Zero)) &&
                     !await Grid.Services.HaveGroupPowers(_corrade, groupUUID, GroupPowers.RemoveMember,
-                        60000, cancellationToken))
+                        Constants.Corrade.servicesTimeout, cancellationToken))
                 {
                     _log.Warn(new LogMessage(Strings.Unable_to_enforce_softban,
                         Strings.eject_needs_demote));
                     return;
                 }
                 var (groupRequest, group) = await Grid.Services.RequestGroup(_corrade, groupUUID,
-                    60000, cancellationToken);
+                    Constants.Corrade.servicesTimeout, cancellationToken);
                 if (!groupRequest)
                 {
                     _log.Warn(new LogMessage(Strings.Unable_to_enforce_softban,
@@ -231,7 +231,7 @@ namespace Corrade
                     return;
                 }
                 if (!await Grid.Services.EjectGroupMember(_corrade, groupUUID, agentUUID,
-                        60000, cancellationToken))
+                        Constants.Corrade.servicesTimeout, cancellationToken))
                 {
                     _log.Warn(new LogMessage(Strings.Unable_to_enforce_softban,
                         Strings.could_not_eject_agent));
@@ -252,7 +252,7 @@ namespace Corrade
                         CancellationToken cancellationToken = cancellationTokenSource.Token;
                         do
                         {
-                            await Task.Delay(60000,
+                            await Task.Delay(Constants.Corrade.groupSoftBanExpireInterval,
                                 cancellationToken);
                             // ConcurrentDictionary allows TryRemove while enumerating Values.
                             // Expired bans are not written back here, so the state file still

@@ -149,7 +149,7 @@ namespace Corrade.Cache
         /// </summary>
         public async Task Add(UUID groupUUID, IDictionary<UUID, OpenMetaverse.GroupMember> members, CancellationToken cancellationToken)
         {
-            (bool success, string group) = await Grid.Resolvers.GroupUUIDToName(_corrade, groupUUID, 60000, cancellationToken);
+            (bool success, string group) = await Grid.Resolvers.GroupUUIDToName(_corrade, groupUUID, _servicesTimeout, cancellationToken);
             if (!success)
             {
                 _log.Error(new LogMessage(Strings.Could_not_retrieve_group_name, groupUUID));
@@ -170,7 +170,7 @@ namespace Corrade.Cache
             CancellationToken cancellationToken)
         {
             ConcurrentDictionary<UUID, string> agents =
-                await Grid.Resolvers.AgentUUIDToName(_corrade, 60000, members.Keys, cancellationToken);
+                await Grid.Resolvers.AgentUUIDToName(_corrade, _servicesTimeout, members.Keys, cancellationToken);
 
             // Members already registered in this group, and members whose names cannot be
             // resolved, are skipped. Each new member raises GroupMemberJoined once.
@@ -307,7 +307,7 @@ namespace Corrade.Cache
                 return;
 
             (bool success, IDictionary<UUID, OpenMetaverse.GroupMember> members) =
-                await Grid.Services.GetGroupMembers(_corrade, group.Key, 60000, cancellationToken);
+                await Grid.Services.GetGroupMembers(_corrade, group.Key, _servicesTimeout, cancellationToken);
             if (!success)
             {
                 _log.Warn(new LogMessage(Strings.Could_not_retrieve_current_group_members, group.Value));
@@ -315,7 +315,7 @@ namespace Corrade.Cache
             }
 
             (bool retrieveSuccess, OpenMetaverse.Group currentGroup) =
-                await Grid.Services.RequestGroup(_corrade, group.Key, 60000, cancellationToken);
+                await Grid.Services.RequestGroup(_corrade, group.Key, _servicesTimeout, cancellationToken);
             if (!retrieveSuccess)
             {
                 _log.Warn(new LogMessage(Strings.Could_not_retrieve_group, group.Value));
@@ -392,7 +392,7 @@ namespace Corrade.Cache
                     CancellationToken = cancellationToken,
                     BoundedCapacity = 100
                 });
-            var agents = await Grid.Resolvers.AgentUUIDToName(_corrade, 60000,
+            var agents = await Grid.Resolvers.AgentUUIDToName(_corrade, _servicesTimeout,
                 groupMembers.Values.Select((member) => member.ID), cancellationToken);
             var (groupUUID, groupName) = group;
             // MaxDegreeOfParallelism 1 means batches are handled one at a time. Adds to the list

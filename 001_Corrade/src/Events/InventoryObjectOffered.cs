@@ -144,7 +144,7 @@ public class InventoryObjectOffered : Event
                             // The contents are fetched first, waiting up to 60000 ms, so the
                             // offered object is in the local store before the lookup.
                             _corrade.Inventory.FolderContents(e.FolderID, _corrade.Self.AgentID,
-                                true, true, InventorySortOrder.ByDate, 60000);
+                                true, true, InventorySortOrder.ByDate, Constants.Corrade.servicesTimeout);
                             var item = _corrade.Inventory.Store[e.ObjectID];
                             if (item is InventoryFolder inventoryFolder)
                             {

@@ -198,7 +198,7 @@ namespace Corrade.Tracking
                 {
                     // Waits a minute before each pass, so the first reconcile runs one minute
                     // after construction.
-                    await Task.Delay(60000, cancellationTokenSource.Token);
+                    await Task.Delay(Constants.Corrade.mqttSubscriptionConnectInterval, cancellationTokenSource.Token);
                     // Create clients that are in the set of subscriptions, but do not have a corresponding active client.
                     await Task.WhenAll(_subscriptions.Values.Select(client => AddActiveClient(client, cancellationToken)));
                     // Remove clients that are in the set of active clients, but do not have a corresponding subscription entry.
@@ -260,7 +260,7 @@ namespace Corrade.Tracking
                 {
                     // Waits one minute before reconnecting so a down broker is not retried in a
                     // tight loop.
-                    await Task.Delay(60000, token);
+                    await Task.Delay(Constants.Corrade.mqttSubscriptionReconnectInterval, token);
                     await mqttClient.ConnectAsync(activeClient.Options, token);
                 }
                 catch (Exception ex)

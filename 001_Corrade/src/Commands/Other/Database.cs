@@ -75,7 +75,7 @@ namespace Corrade.Commands.Other
             // Resolve group.
             if (UUID.TryParse(group.Name, out UUID groupUUID))
             {
-                var (groupFound, groupName) = await Grid.Resolvers.GroupUUIDToName(_corrade, groupUUID, 60000, _cancellationToken);
+                var (groupFound, groupName) = await Grid.Resolvers.GroupUUIDToName(_corrade, groupUUID, Constants.Corrade.servicesTimeout, _cancellationToken);
                 if (!groupFound)
                 {
                     throw new CommandException(Error.GroupNotFound);
@@ -89,7 +89,7 @@ namespace Corrade.Commands.Other
             }
             else
             {
-                var (groupResolved, resolvedGroupUUID, _) = await Grid.Resolvers.GroupNameToUUID(_corrade, group.Name, 60000, _cancellationToken);
+                var (groupResolved, resolvedGroupUUID, _) = await Grid.Resolvers.GroupNameToUUID(_corrade, group.Name, Constants.Corrade.servicesTimeout, _cancellationToken);
                 if (!groupResolved)
                 {
                     _log.Error(new LogMessage(Strings.Could_not_retrieve_group_ID));

@@ -84,7 +84,7 @@ namespace Corrade.RLV.Inventory
                 "#RLV",
                 '/',
                 null,
-                60000,
+                Constants.Corrade.servicesTimeout,
                 _corrade.Inventory.Store.RootFolder,
                 StringComparison.Ordinal
             );
@@ -168,7 +168,7 @@ namespace Corrade.RLV.Inventory
         )
         {
             foreach (var (attachment, attachedItem, attachmentPoint) in
-                     global::Corrade.Grid.Inventory.GetAttachments(corrade, 60000))
+                     global::Corrade.Grid.Inventory.GetAttachments(corrade, Constants.Corrade.servicesTimeout))
             {
                 if (attachment.ID != senderID)
                 {
@@ -183,7 +183,7 @@ namespace Corrade.RLV.Inventory
                 var attachedItemData = corrade.Inventory.FetchItem(
                     attachedItem.UUID,
                     corrade.Self.AgentID,
-                    60000);
+                    Constants.Corrade.servicesTimeout);
 
                 yield return attachedItemData;
             }
@@ -201,7 +201,7 @@ namespace Corrade.RLV.Inventory
             if (UUID.TryParse(rule.Option, out var itemUUID))
             {
                 foreach (var (attachment, attachmentInventoryItem, _) in
-                         global::Corrade.Grid.Inventory.GetAttachments(corrade, 60000))
+                         global::Corrade.Grid.Inventory.GetAttachments(corrade, Constants.Corrade.servicesTimeout))
                 {
                     if (attachment.ID != itemUUID)
                     {
@@ -211,7 +211,7 @@ namespace Corrade.RLV.Inventory
                     yield return attachmentInventoryItem;
                 }
 
-                foreach (var wearable in global::Corrade.Grid.Inventory.GetWearables(corrade, 60000))
+                foreach (var wearable in global::Corrade.Grid.Inventory.GetWearables(corrade, Constants.Corrade.servicesTimeout))
                 {
                     if (wearable.UUID != itemUUID)
                     {
@@ -229,7 +229,7 @@ namespace Corrade.RLV.Inventory
             if (Constants.RLV.RLVAttachmentsByName.TryGetValue(rule.Option, out var RLVattachment))
             {
                 foreach (var (_, attachmentInventoryItem, attachmentPoint) in
-                         global::Corrade.Grid.Inventory.GetAttachments(corrade, 60000))
+                         global::Corrade.Grid.Inventory.GetAttachments(corrade, Constants.Corrade.servicesTimeout))
                 {
                     if (attachmentPoint != RLVattachment.AttachmentPoint)
                     {
@@ -244,7 +244,7 @@ namespace Corrade.RLV.Inventory
                     var attachedItemData = corrade.Inventory.FetchItem(
                         attachmentInventoryItem.UUID,
                         corrade.Self.AgentID,
-                        60000);
+                        Constants.Corrade.servicesTimeout);
 
                     yield return attachedItemData;
                 }
@@ -262,7 +262,7 @@ namespace Corrade.RLV.Inventory
             // Every wearable of the named type anywhere under #RLV is returned, whether or not it
             // is worn.
             foreach (var item in global::Corrade.Grid.Inventory.GetInventoryRecursive(corrade, RLVFolder.UUID,
-                         60000))
+                         Constants.Corrade.servicesTimeout))
             {
                 if (!(item is InventoryWearable wearable))
                 {
