@@ -147,8 +147,7 @@ namespace Corrade.Tracking
 
         public override IEnumerator GetEnumerator()
         {
-            var taskQueue = _updates.Values.GetEnumerator();
-            return taskQueue;
+            return _updates.Values.GetEnumerator();
         }
 
         public override void Add<T>(T tracked)

@@ -80,9 +80,8 @@ public class SetObjectScale : Command
         if (!args.GetAs("item", out string objectKey))
             throw new CommandException(Error.NoItemSpecified);
 
-        var primittiveResult =
+        (var found, Primitive primitive) =
             await Grid.Services.FindObject(_corrade, objectKey, range, millisecondsTimeout, _cancellationToken);
-        (var found, Primitive primitive) = primittiveResult;
         if (!found) throw new CommandException(Error.ObjectNotFound);
 
         // The change must go to the simulator that owns the object's region; an object in a region
