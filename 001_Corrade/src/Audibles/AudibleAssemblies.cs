@@ -51,7 +51,9 @@ namespace Corrade.Audibles
         /// <summary>
         ///     The enumerator for the assemblies.
         /// </summary>
-        private IEnumerator<Audible> Enumerator => _audibles.Values.GetEnumerator();
+        private IEnumerator<Audible> Enumerator => _enumerator ?? (_enumerator = _audibles.Values.GetEnumerator());
+
+        private IEnumerator<Audible> _enumerator;
 
         public void Dispose()
         {
@@ -74,7 +76,7 @@ namespace Corrade.Audibles
         /// <returns>the assemblies</returns>
         public IEnumerator<Audible> GetEnumerator()
         {
-            return Enumerator;
+            return _audibles.Values.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -105,7 +107,7 @@ namespace Corrade.Audibles
         /// </summary>
         public void Reset()
         {
-            Enumerator.Reset();
+            _enumerator = null;
         }
 
         /// <summary>
