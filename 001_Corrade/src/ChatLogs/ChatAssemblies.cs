@@ -47,11 +47,12 @@ public class ChatAssemblies : IEnumerable<Chat>, IEnumerator<Chat>, IDisposable
     public int Count => _count;
 
     /// <summary>
-    /// Every access creates a new enumerator, so MoveNext, Current and Reset each act on a fresh
-    /// enumerator and do not share position.
+    /// Made on first use and shared by MoveNext and Current; Reset discards it.
     /// </summary>
     private IEnumerator<Chat> Enumerator =>
-        _chats.Values.GetEnumerator();
+        _enumerator ?? (_enumerator = _chats.Values.GetEnumerator());
+
+    private IEnumerator<Chat> _enumerator;
 
     public void Dispose()
     {
@@ -66,7 +67,7 @@ public class ChatAssemblies : IEnumerable<Chat>, IEnumerator<Chat>, IDisposable
 
     public IEnumerator<Chat> GetEnumerator()
     {
-        return Enumerator;
+        return _chats.Values.GetEnumerator();
     }
 
     IEnumerator IEnumerable.GetEnumerator()
@@ -85,7 +86,7 @@ public class ChatAssemblies : IEnumerable<Chat>, IEnumerator<Chat>, IDisposable
 
     public void Reset()
     {
-        Enumerator.Reset();
+        _enumerator = null;
     }
 
     private void Configuration_PropertyChanged(object sender, PropertyChangedEventArgs e)
