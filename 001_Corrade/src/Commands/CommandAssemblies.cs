@@ -15,8 +15,7 @@ namespace Corrade.Commands
 {
     /// <summary>
     /// Registry of every Command subclass in the executing assembly, keyed by command name. It acts
-    /// as both the sequence and its own enumerator, and every enumerator member fetches a fresh
-    /// values enumerator.
+    /// as both the sequence and its own enumerator.
     /// </summary>
     public class CommandAssemblies : IEnumerable<Command>, IEnumerator<Command>
     {
@@ -49,10 +48,10 @@ namespace Corrade.Commands
         }
 
         /// <summary>
-        /// Each read returns a new enumerator, so MoveNext, Current and Reset each act on a
-        /// different one and do not walk the collection together.
+        /// Made on first use and shared by MoveNext and Current; Reset discards it.
         /// </summary>
-        private IEnumerator<Command> Enumerator => _commands.Values.GetEnumerator();
+        private IEnumerator<Command> Enumerator => _enumerator ?? (_enumerator = _commands.Values.GetEnumerator());
+        private IEnumerator<Command> _enumerator;
         public int Count => _count;
         public AwaitableTaskCollection ExecutingCommands { get; set; }
 
@@ -71,7 +70,7 @@ namespace Corrade.Commands
 
         public IEnumerator<Command> GetEnumerator()
         {
-            return Enumerator;
+            return _commands.Values.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -92,7 +91,7 @@ namespace Corrade.Commands
 
         public void Reset()
         {
-            Enumerator.Reset();
+            _enumerator = null;
         }
 
         private void Configuration_PropertyChanged(object sender, PropertyChangedEventArgs e)
