@@ -39,9 +39,11 @@ namespace Corrade.Dialogs
         public int Count => _count;
 
         /// <summary>
-        /// Every read returns a new enumerator over a snapshot of the values.
+        /// Made on first use over a snapshot of the values; Reset discards it.
         /// </summary>
-        private IEnumerator<Dialog> Enumerator => _dialogs.Values.GetEnumerator();
+        private IEnumerator<Dialog> Enumerator => _enumerator ?? (_enumerator = _dialogs.Values.GetEnumerator());
+
+        private IEnumerator<Dialog> _enumerator;
 
         public DialogAssemblies(Corrade corrade, CorradeConfiguration.CorradeConfiguration configuration, Log log,
             CancellationToken cancellationToken)
@@ -71,7 +73,7 @@ namespace Corrade.Dialogs
 
         public IEnumerator<Dialog> GetEnumerator()
         {
-            return Enumerator;
+            return _dialogs.Values.GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
@@ -80,7 +82,7 @@ namespace Corrade.Dialogs
         }
 
         /// <summary>
-        /// Each access goes through a new enumerator, so Current and MoveNext never share a cursor.
+        /// Current and MoveNext share one enumerator.
         /// </summary>
         public Dialog Current => Enumerator.Current;
 
@@ -93,7 +95,7 @@ namespace Corrade.Dialogs
 
         public void Reset()
         {
-            Enumerator.Reset();
+            _enumerator = null;
         }
 
         private void Configuration_PropertyChanged(object sender, PropertyChangedEventArgs e)
