@@ -47,10 +47,11 @@ namespace Corrade.Events
         public int Count => _count;
 
         /// <summary>
-        /// Each access builds a fresh enumerator over the set, so Current, MoveNext and Reset here
-        /// never share one enumerator's state.
+        /// Made on first use and shared by Current and MoveNext; Reset discards it.
         /// </summary>
-        private IEnumerator<Event> Enumerator => _events.GetEnumerator();
+        private IEnumerator<Event> Enumerator => _enumerator ?? (_enumerator = _events.GetEnumerator());
+
+        private IEnumerator<Event> _enumerator;
 
         public void Dispose()
         {
@@ -69,7 +70,7 @@ namespace Corrade.Events
         /// <returns>the assemblies</returns>
         public IEnumerator<Event> GetEnumerator()
         {
-            return Enumerator;
+            return _events.GetEnumerator();
         }
 
         /// <summary>
@@ -92,7 +93,7 @@ namespace Corrade.Events
 
         public void Reset()
         {
-            Enumerator.Reset();
+            _enumerator = null;
         }
 
         /// <summary>
