@@ -28,7 +28,9 @@ public class GroupHTTPClients : IEnumerable<GroupHTTPClient>, IEnumerator<GroupH
 
     public CancellationToken CancellationToken { get; set; }
 
-    private IEnumerator<GroupHTTPClient> Enumerator => _clients.Values.GetEnumerator();
+    private IEnumerator<GroupHTTPClient> Enumerator => _enumerator ?? (_enumerator = _clients.Values.GetEnumerator());
+
+    private IEnumerator<GroupHTTPClient> _enumerator;
 
     public HttpClient this[string groupName] => _clients[groupName].Client;
 
@@ -42,7 +44,7 @@ public class GroupHTTPClients : IEnumerable<GroupHTTPClient>, IEnumerator<GroupH
 
     public IEnumerator<GroupHTTPClient> GetEnumerator()
     {
-        return Enumerator;
+        return _clients.Values.GetEnumerator();
     }
 
     IEnumerator IEnumerable.GetEnumerator()
@@ -61,7 +63,7 @@ public class GroupHTTPClients : IEnumerable<GroupHTTPClient>, IEnumerator<GroupH
 
     public void Reset()
     {
-        Enumerator.Reset();
+        _enumerator = null;
     }
 
     private void Groups_PropertyChanged(object sender, PropertyChangedEventArgs e)
