@@ -37,10 +37,11 @@ namespace Corrade.Notifications
         public AwaitableTaskCollection ExecutingNotifications { get; set; }
 
         /// <summary>
-        /// Each access returns a new enumerator, so MoveNext, Current and Reset here never share
-        /// state with each other.
+        /// Made on first use and shared by MoveNext and Current; Reset discards it.
         /// </summary>
-        private IEnumerator<Notification> Enumerator => _notifications.Values.GetEnumerator();
+        private IEnumerator<Notification> Enumerator => _enumerator ?? (_enumerator = _notifications.Values.GetEnumerator());
+
+        private IEnumerator<Notification> _enumerator;
 
         public NotificationAssemblies()
         {
@@ -76,7 +77,7 @@ namespace Corrade.Notifications
 
         public IEnumerator<Notification> GetEnumerator()
         {
-            return Enumerator;
+            return _notifications.Values.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -94,7 +95,7 @@ namespace Corrade.Notifications
 
         public void Reset()
         {
-            Enumerator.Reset();
+            _enumerator = null;
         }
 
         private void Configuration_PropertyChanged(object sender, PropertyChangedEventArgs e)
