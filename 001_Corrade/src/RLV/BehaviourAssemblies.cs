@@ -47,13 +47,14 @@ public class BehaviourAssemblies : IEnumerable<Behaviour>, IEnumerator<Behaviour
     }
 
     /// <summary>
-    /// Each access returns a fresh enumerator, so MoveNext, Current and Reset called directly on
-    /// this class each act on a new one.
+    /// Made on first use and shared by MoveNext and Current; Reset discards it.
     /// </summary>
     private IEnumerator<Behaviour> Enumerator
     {
-        get { return _behaviours.Values.GetEnumerator(); }
+        get { return _enumerator ?? (_enumerator = _behaviours.Values.GetEnumerator()); }
     }
+
+    private IEnumerator<Behaviour> _enumerator;
 
     public void Dispose()
     {
@@ -65,7 +66,7 @@ public class BehaviourAssemblies : IEnumerable<Behaviour>, IEnumerator<Behaviour
 
     public IEnumerator<Behaviour> GetEnumerator()
     {
-        return Enumerator;
+        return _behaviours.Values.GetEnumerator();
     }
 
     IEnumerator IEnumerable.GetEnumerator()
@@ -90,7 +91,7 @@ public class BehaviourAssemblies : IEnumerable<Behaviour>, IEnumerator<Behaviour
 
     public void Reset()
     {
-        Enumerator.Reset();
+        _enumerator = null;
     }
 
     private void Configuration_PropertyChanged(object sender, PropertyChangedEventArgs e)
