@@ -76,9 +76,8 @@ namespace Corrade.Tracking
         /// <returns>An enumerator with the collection of tracked assemblies.</returns>
         public IEnumerator<Tracked> GetEnumerator()
         {
-            // Each call returns a fresh enumerator, so the MoveNext, Current and Reset members
-            // below each act on a new one and do not step through the collection.
-            return Enumerator;
+            // Each call returns a fresh enumerator, apart from the one MoveNext and Current share.
+            return _tracked.Values.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -101,7 +100,7 @@ namespace Corrade.Tracking
 
         public void Reset()
         {
-            Enumerator.Reset();
+            _enumerator = null;
         }
 
         #endregion
@@ -119,7 +118,9 @@ namespace Corrade.Tracking
         /// <summary>
         /// The enumerator for the collection of tracked assemblies.
         /// </summary>
-        private IEnumerator<Tracked> Enumerator => _tracked.Values.GetEnumerator();
+        private IEnumerator<Tracked> Enumerator => _enumerator ?? (_enumerator = _tracked.Values.GetEnumerator());
+
+        private IEnumerator<Tracked> _enumerator;
 
         /// <summary>
         /// The collection of tracked assemblies.
