@@ -181,12 +181,15 @@ namespace OpenMetaverse
         /// <summary>
         /// Answers a request about a group the agent is in.
         /// </summary>
-        private void ReplyIn(UUID groupID, Action<WorldGroup> reply)
+        private void ReplyIn(UUID groupID, Action<WorldGroup> reply, bool later = false)
         {
-            Reply(() =>
+            void Answer()
             {
                 if (World.FindGroup(groupID) is { } group && group.Member(Agent.Key) is not null) reply(group);
-            });
+            }
+
+            if (later) ReplyLater(Answer);
+            else Reply(Answer);
         }
 
         public void ActivateGroup(UUID groupID)
@@ -337,7 +340,7 @@ namespace OpenMetaverse
                 {
                     ID = role.Key, GroupID = groupID, Name = role.Name, Title = role.Title,
                     Description = role.Description, Powers = role.Powers
-                }))));
+                }))), later: true);
             return requestID;
         }
 
@@ -349,7 +352,7 @@ namespace OpenMetaverse
             var requestID = UUID.Random();
             ReplyIn(groupID, group => GroupRoleMembersReply?.Invoke(this, new GroupRolesMembersReplyEventArgs(
                 requestID, groupID, group.Members.SelectMany(member => group.RolesOf(member.Key)
-                    .Select(role => new KeyValuePair<UUID, UUID>(role.Key, member.Key))).ToList())));
+                    .Select(role => new KeyValuePair<UUID, UUID>(role.Key, member.Key))).ToList())), later: true);
             return requestID;
         }
 
@@ -366,7 +369,7 @@ namespace OpenMetaverse
                 GroupTitlesReply?.Invoke(this, new GroupTitlesReplyEventArgs(requestID, groupID,
                     group.RolesOf(Agent.Key).ToDictionary(role => role.Key,
                         role => new GroupTitle { Title = role.Title, RoleID = role.Key, Selected = role == selected })));
-            });
+            }, later: true);
             return requestID;
         }
 

@@ -33,6 +33,12 @@ namespace OpenMetaverse
         }
 
         /// <summary>
+        /// Answers a request whose reply carries the request's key a moment later, as a grid's reply
+        /// would, so that the caller has stored the key its handler compares by then.
+        /// </summary>
+        protected void ReplyLater(Action reply) => Task.Delay(10).ContinueWith(_ => Reply(reply));
+
+        /// <summary>
         /// Raises an event from another thread without holding the world, for the events whose
         /// handlers go on to ask the grid and wait for its answers.
         /// </summary>
@@ -83,7 +89,7 @@ namespace OpenMetaverse
         public UUID RequestGroupMembers(UUID groupID)
         {
             var requestID = UUID.Random();
-            Reply(() =>
+            ReplyLater(() =>
             {
                 if (World.FindGroup(groupID) is not { } group) return;
                 GroupMembersReply?.Invoke(this, new GroupMembersReplyEventArgs(requestID, groupID,
