@@ -123,15 +123,11 @@ namespace Corrade.Commands.ParcelCommands
                     landResourcesInfo = info;
                     resourcesCompletionSource.TrySetResult(success);
                 });
-            if (await Task.WhenAny(resourcesCompletionSource.Task,
-                    Task.Delay(millisecondsTimeout, _cancellationToken)) != resourcesCompletionSource.Task)
+            _ = Task.Delay(millisecondsTimeout, _cancellationToken).ContinueWith(
+                _ => resourcesCompletionSource.TrySetResult(false), CancellationToken.None);
+            if (!await resourcesCompletionSource.Task)
             {
                 _cancellationToken.ThrowIfCancellationRequested();
-                throw new CommandException(Error.CouldNotGetLandResources);
-            }
-            var res = await resourcesCompletionSource.Task;
-            if (!res)
-            {
                 throw new CommandException(Error.CouldNotGetLandResources);
             }
             // The resource reply can list several parcels, so the one found at the position is

@@ -83,18 +83,13 @@ public class GetParcelObjectsResourceDetailData : Command
         }
 
         _corrade.Parcels.GetParcelResources(parcelID, true, LandResourcesCallback);
-        bool success;
-        try
+        _ = Task.Delay(millisecondsTimeout, _cancellationToken).ContinueWith(
+            _ => resourcesCompletionSource.TrySetResult(false), CancellationToken.None);
+        if (!await resourcesCompletionSource.Task)
         {
-            success = await resourcesCompletionSource.Task.WaitAsync(
-                TimeSpan.FromMilliseconds(millisecondsTimeout), _cancellationToken);
-        }
-        catch (TimeoutException)
-        {
+            _cancellationToken.ThrowIfCancellationRequested();
             throw new CommandException(Error.CouldNotGetLandResources);
         }
-        if (!success)
-            throw new CommandException(Error.CouldNotGetLandResources);
 
         // The reply can describe more than one parcel, so only the entry whose local ID matches
         // the parcel at the position is kept.
