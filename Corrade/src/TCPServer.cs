@@ -181,7 +181,6 @@ namespace Corrade
 
                 private async Task ProcessTCPClients(params CancellationToken[] cancellationTokens)
                 {
-                    _listener.Start();
                     try
                     {
                         using var combinedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationTokens);
@@ -403,6 +402,7 @@ namespace Corrade
 
                     ClientConnected += OnClientConnected;
                     _listener = new TcpListener(ipAddress, _configuration.Servers.TCPServer.Port);
+                    _listener.Start();
                     _serverCancellationTokenSource = new CancellationTokenSource();
                     _processTCPClientsTask = ProcessTCPClients(_serverCancellationTokenSource.Token, _corradeCancellationToken);
                     _processMessageQueueTask = ProcessMessageQueue(_messageQueue, _serverCancellationTokenSource.Token,
@@ -493,7 +493,7 @@ namespace Corrade
                     {
                         Group = group,
                         Notifications = notifications,
-                        Stream = stream,
+                        Stream = stream is DeflateStream deflateStream ? deflateStream.BaseStream : stream,
                         TCPClient = e.TCPClient
                     };
                     _clients.TryAdd(e.TCPClient.Client.Handle, tcpClientBinding);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -228,5 +229,72 @@ public class ServerTests(RunningCorrade corrade)
         var posted = Parse(await body.ReadToEndAsync());
         callback.Response.Close();
         Assert.Equal(("version", "True", (await reply)["time"]), (posted["command"], posted["success"], posted["time"]));
+    }
+}
+
+/// <summary>
+/// The TCP server of a program of its own, outside the shared one's collection, as its start
+/// empties the folder that the shared program runs in.
+/// </summary>
+public class TcpServerTests
+{
+    /// <summary>
+    /// A program of its own, whose TCP server has the given setting and port (a free one by
+    /// default), logged in and running the test.
+    /// </summary>
+    private static async Task TcpRun(string setting, Func<int, Task> test, int? port = null)
+    {
+        var directory = Start.Configure("secret", out var ports);
+        var file = Path.Combine(directory, "CorradeConfiguration.xml");
+        File.WriteAllText(file, File.ReadAllText(file).Replace($"<Port>{ports.TCP}</Port>",
+            $"<Port>{port ?? ports.TCP}</Port>{setting}"));
+        System.IO.Directory.SetCurrentDirectory(directory);
+        using var cancellation = new CancellationTokenSource();
+        var run = Program.Run(cancellation.Token);
+        try
+        {
+            Assert.True(await Start.Until(() =>
+                Start.Lines("OpenMetaverseSlidingAppender").Any(l => l.Contains("Logged in Corrade Resident"))));
+            await test(port ?? ports.TCP);
+        }
+        finally
+        {
+            cancellation.Cancel();
+            await run;
+        }
+    }
+
+    [Fact]
+    public async Task TcpWithDeflateAnswersCompressed()
+    {
+        await TcpRun("<Compression>Deflate</Compression>", async port =>
+        {
+            using var tcp = new TcpClient();
+            await tcp.ConnectAsync(IPAddress.Loopback, port);
+            var stream = tcp.GetStream();
+            await using var deflate = new DeflateStream(stream, CompressionLevel.Optimal, true);
+            await deflate.WriteAsync(
+                Encoding.UTF8.GetBytes("group=MyGroup&password=mypassword\ncommand=version&group=MyGroup&password=mypassword\n"));
+            await deflate.FlushAsync();
+            using var reader = new StreamReader(new DeflateStream(stream, CompressionMode.Decompress, true));
+            using var timeout = new CancellationTokenSource(10000);
+            var reply = await reader.ReadLineAsync(timeout.Token);
+            Assert.Contains("command=version&", reply);
+            Assert.Contains("&success=True", reply);
+        });
+    }
+
+    [Fact]
+    public async Task ATcpPortInUseIsToldAsNotStarted()
+    {
+        var taken = new TcpListener(IPAddress.Loopback, Start.FreePort());
+        taken.Start();
+        await TcpRun("", async _ =>
+        {
+            Assert.True(await Start.Until(() => Start.Lines("CorradeSlidingAppender")
+                .Any(l => l.Contains("Could not start TCP server"))));
+            Assert.DoesNotContain(Start.Lines("CorradeSlidingAppender"), l => l.Contains("TCP server started"));
+        }, ((IPEndPoint)taken.LocalEndpoint).Port);
+        taken.Stop();
     }
 }
