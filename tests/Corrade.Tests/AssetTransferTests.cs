@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Net.Http;
 using System.Threading.Tasks;
 using SkiaSharp;
 using Xunit;
@@ -54,5 +56,11 @@ public class AssetTransferTests(RunningCorrade corrade)
         Assert.Equal("unknown asset type", (await corrade.Command("download",
             ("item", "e1000000-0000-4000-8000-000000000004"), ("type", "Notecard")))["error"]);
         Assert.Equal("no item specified", (await corrade.Command("download", ("type", "Texture")))["error"]);
+        // OtherGroup holds no interact permission, so it may not fetch assets
+        using var http = new HttpClient();
+        using var refused = await http.PostAsync($"http://127.0.0.1:{corrade.Ports.HTTP}/", new FormUrlEncodedContent(
+            new Dictionary<string, string> { ["command"] = "download", ["group"] = "OtherGroup",
+                ["password"] = "otherpassword", ["item"] = item, ["type"] = "Texture" }));
+        Assert.Contains("error=No+Corrade+permissions", await refused.Content.ReadAsStringAsync());
     }
 }

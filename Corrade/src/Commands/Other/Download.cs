@@ -45,10 +45,10 @@ namespace Corrade.Commands.Other
         public override string Name => nameof (Download).ToLowerInvariant();
 
         /// <summary>
-        /// No permission is needed to run this, but writing to a file still requires the system
-        /// permission.
+        /// Fetching an asset needs the interact permission, as getassetdata does; writing to a
+        /// file also requires the system permission.
         /// </summary>
-        public override IEnumerable<string> Permissions => [];
+        public override IEnumerable<string> Permissions => ["interact"];
 
         protected override async IAsyncEnumerable<string> ExecuteCommand(Group group, ScriptInput args,
             int millisecondsTimeout)
