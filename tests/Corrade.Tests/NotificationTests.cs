@@ -243,8 +243,9 @@ public class NotificationTests(RunningCorrade corrade)
     {
         await Subscribed("softban", async listener =>
         {
-            await corrade.Command("ban", ("action", "ban"), ("avatars", "Pat Listener"), ("soft", "True"),
-                ("note", "too loud"));
+            // the note at Pat's place in the list is Pat's, though the name before it is not found
+            await corrade.Command("ban", ("action", "ban"), ("avatars", "No Body,Pat Listener"), ("soft", "True"),
+                ("note", "unheard,too loud"));
             var banned = await listener.Next(n => n["firstname"] == "Pat");
             Assert.Equal(("added", "MyGroup", "too loud"), (banned["action"], banned["group"], banned["note"]));
         });

@@ -100,6 +100,9 @@ namespace Corrade.Commands.Groups
 
         private async Task<CSV> BanAgent(ScriptInput args, UUID groupUUID, int millisecondsTimeout)
         {
+            // The avatars as given, kept since the resolver takes them from the input: soft-ban
+            // notes and times follow their order.
+            args.TryGetValue("avatars", out var avatars);
             var (resolved, rejected) =
                 await Grid.Helpers.ResolveAvatarList(args, _corrade, millisecondsTimeout, _cancellationToken);
 
@@ -172,13 +175,15 @@ namespace Corrade.Commands.Groups
                 }
                 var notesList = notes.ToList();
                 var timesList = times.ToList();
+                var avatarsList = ((IEnumerable<string>)(avatars as string[]) ?? new CSV((string)avatars)).ToList();
 
-                // Notes and times are matched by position: the i-th note and time belong to the
-                // i-th agent that was actually banned. Missing entries fall back to no note and no
-                // expiry.
+                // Notes and times are matched by position: the note and time at an avatar's place
+                // in the avatars list belong to that avatar. Missing entries fall back to no note
+                // and no expiry.
                 Parallel.For(0, agentsToBan.Count, i =>
                 {
-                    var time = i < timesList.Count ? timesList[i] : null;
+                    var position = avatarsList.IndexOf(agentsToBan[i].Input);
+                    var time = position < timesList.Count ? timesList[position] : null;
                     var trackId = UUID.Combine(agentsToBan[i].AgentID, groupUUID);
 
                     // The tracking key combines agent and group, so banning the same agent again
@@ -200,9 +205,9 @@ namespace Corrade.Commands.Groups
                     softban.LastName = agentsToBan[i].LastName;
                     // A note is only written when one was given, so re-banning without a note
                     // keeps the earlier note on a reused entry.
-                    if (i < notesList.Count)
+                    if (position < notesList.Count)
                     {
-                        softban.Note = notesList[i];
+                        softban.Note = notesList[position];
                     }
                     softban.Group = groupName;
                     softban.GroupID = groupUUID;
