@@ -117,16 +117,19 @@ public class OtherTests(RunningCorrade corrade)
         var served = Task.Run(async () =>
         {
             var context = await listener.GetContextAsync();
-            var body = Encoding.UTF8.GetBytes($"{context.Request.HttpMethod} {context.Request.Url!.AbsolutePath}");
+            var credentials = Convert.FromBase64String(context.Request.Headers["Authorization"]!.Split(' ')[1]);
+            var body = Encoding.UTF8.GetBytes(
+                $"{context.Request.HttpMethod} {context.Request.Url!.AbsolutePath} {Encoding.UTF8.GetString(credentials)}");
             context.Response.StatusCode = 201;
             await context.Response.OutputStream.WriteAsync(body);
             context.Response.Close();
         });
 
         var reply = await corrade.Command("HTTP", ("action", "get"), ("type", "text"),
-            ("URL", $"http://127.0.0.1:{port}/page"));
+            ("URL", $"http://an%20user:p%40ss@127.0.0.1:{port}/page"));
         await served;
-        Assert.Equal(["status", "201", "body", "GET /page"], new CSV(reply["data"]).ToArray());
+        // the credentials of the address reach the server unescaped
+        Assert.Equal(["status", "201", "body", "GET /page an user:p@ss"], new CSV(reply["data"]).ToArray());
 
         Assert.Equal("no type provided", (await corrade.Command("HTTP", ("action", "get")))["error"]);
         Assert.Equal("unknown action",

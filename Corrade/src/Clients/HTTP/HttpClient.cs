@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Corrade.Logging;
 using Corrade.Serialization;
+using Newtonsoft.Json;
 using Encoding = System.Text.Encoding;
 using Properties = Corrade.Properties;
 
@@ -123,15 +124,14 @@ public class HttpClient : IDisposable
         try
         {
             // Credentials written in the address, such as user:pass@host, become a Basic
-            // Authorization header below; the user-info text is Base64-encoded exactly as it
-            // appears in the URI.
+            // Authorization header below; the user-info text is unescaped, then Base64-encoded.
             var uri = new Uri(url, UriKind.RelativeOrAbsolute);
             using var content = new ByteArrayContent(data);
             using var httpRequestMessage = new HttpRequestMessage(HttpMethod.Put, uri) { Content = content };
             if (!string.IsNullOrEmpty(uri.UserInfo))
                 httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(
                     @"Basic",
-                    Convert.ToBase64String(Encoding.UTF8.GetBytes(uri.UserInfo)));
+                    Convert.ToBase64String(Encoding.UTF8.GetBytes(Uri.UnescapeDataString(uri.UserInfo))));
             // This reads the request body into memory and discards the bytes; it is null-safe,
             // since requests without content yield an empty array.
             await GetHttpContent(httpRequestMessage.Content);
@@ -175,7 +175,7 @@ public class HttpClient : IDisposable
             if (!string.IsNullOrEmpty(uri.UserInfo))
                 httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(
                     @"Basic",
-                    Convert.ToBase64String(Encoding.UTF8.GetBytes(uri.UserInfo)));
+                    Convert.ToBase64String(Encoding.UTF8.GetBytes(Uri.UnescapeDataString(uri.UserInfo))));
             await GetHttpContent(httpRequestMessage.Content);
             using var combinedCancellationTokenSource =
                 CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken, cancellationToken);
@@ -213,7 +213,7 @@ public class HttpClient : IDisposable
             if (!string.IsNullOrEmpty(uri.UserInfo))
                 httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(
                     @"Basic",
-                    Convert.ToBase64String(Encoding.UTF8.GetBytes(uri.UserInfo)));
+                    Convert.ToBase64String(Encoding.UTF8.GetBytes(Uri.UnescapeDataString(uri.UserInfo))));
             await GetHttpContent(httpRequestMessage.Content);
             using var combinedCancellationTokenSource =
                 CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken, cancellationToken);
@@ -249,7 +249,7 @@ public class HttpClient : IDisposable
             if (!string.IsNullOrEmpty(uri.UserInfo))
                 httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(
                     @"Basic",
-                    Convert.ToBase64String(Encoding.UTF8.GetBytes(uri.UserInfo)));
+                    Convert.ToBase64String(Encoding.UTF8.GetBytes(Uri.UnescapeDataString(uri.UserInfo))));
             await GetHttpContent(httpRequestMessage.Content);
             using var combinedCancellationTokenSource =
                 CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken, cancellationToken);
@@ -286,7 +286,7 @@ public class HttpClient : IDisposable
             if (!string.IsNullOrEmpty(uri.UserInfo))
                 httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(
                     @"Basic",
-                    Convert.ToBase64String(Encoding.UTF8.GetBytes(uri.UserInfo)));
+                    Convert.ToBase64String(Encoding.UTF8.GetBytes(Uri.UnescapeDataString(uri.UserInfo))));
             await GetHttpContent(httpRequestMessage.Content);
             using var combinedCancellationTokenSource =
                 CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken, cancellationToken);
@@ -313,8 +313,8 @@ public class HttpClient : IDisposable
     }
 
     /// <summary>
-    /// The dictionary is form-encoded by KeyValue.Encode and sent as the body regardless of the
-    /// configured media type. The linked token is passed on and linked again with the client token
+    /// The dictionary is sent as JSON when the configured media type is JSON, else form-encoded by
+    /// KeyValue.Encode. The linked token is passed on and linked again with the client token
     /// inside.
     /// </summary>
     public async Task<PostResult> Post(string url, Dictionary<string, string> message,
@@ -324,7 +324,9 @@ public class HttpClient : IDisposable
         {
             using var combinedCancellationTokenSource =
                 CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken, cancellationToken);
-            return await Post(url, KeyValue.Encode(message), combinedCancellationTokenSource.Token);
+            return await Post(url,
+                _mediaType == @"application/json" ? JsonConvert.SerializeObject(message) : KeyValue.Encode(message),
+                combinedCancellationTokenSource.Token);
         }
         catch (Exception e)
         {
@@ -345,7 +347,7 @@ public class HttpClient : IDisposable
             if (!string.IsNullOrEmpty(uri.UserInfo))
                 httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(
                     @"Basic",
-                    Convert.ToBase64String(Encoding.UTF8.GetBytes(uri.UserInfo)));
+                    Convert.ToBase64String(Encoding.UTF8.GetBytes(Uri.UnescapeDataString(uri.UserInfo))));
             await GetHttpContent(httpRequestMessage.Content);
             using var combinedCancellationTokenSource =
                 CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken, cancellationToken);
@@ -401,7 +403,7 @@ public class HttpClient : IDisposable
             if (!string.IsNullOrEmpty(uri.UserInfo))
                 httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(
                     @"Basic",
-                    Convert.ToBase64String(Encoding.UTF8.GetBytes(uri.UserInfo)));
+                    Convert.ToBase64String(Encoding.UTF8.GetBytes(Uri.UnescapeDataString(uri.UserInfo))));
             await GetHttpContent(httpRequestMessage.Content);
             using var combinedCancellationTokenSource =
                 CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken, cancellationToken);
