@@ -67,59 +67,68 @@ public class GetEstateBanList : Command
 
         _taskCompletionSource = new TaskCompletionSource<(bool success, List<string>)>();
 
-        // async void is needed because the callback awaits name resolution; the result is reported
-        // only through _taskCompletionSource, never as a returned task.
+        // async void is needed because the callback awaits name resolution; the result, a failure
+        // included, is reported only through _taskCompletionSource, never as a returned task.
         async void RequestEstateAccessCallback(bool success, EstateAccessMessage estateAccess)
         {
-            if (!success)
+            try
             {
-                _taskCompletionSource.TrySetResult((false, null));
-                return;
-            }
+                if (!success)
+                {
+                    _taskCompletionSource.TrySetResult((false, null));
+                    return;
+                }
 
-            var result = new List<string>();
+                var result = new List<string>();
 
-            // An empty ban list succeeds with no rows and skips both name lookups.
-            if (!estateAccess.BannedAgentsBlock.Any())
-            {
+                // An empty ban list succeeds with no rows and skips both name lookups.
+                if (!estateAccess.BannedAgentsBlock.Any())
+                {
+                    _taskCompletionSource.TrySetResult((true, result));
+                    return;
+                }
+
+                var resolvedBannedAgents = new Dictionary<UUID, string>();
+                var bannedAgents = await Resolvers.AgentUUIDToName(
+                    _corrade, millisecondsTimeout,
+                    estateAccess.BannedAgentsBlock.Select(agent => agent.AgentID),
+                    _cancellationToken);
+                foreach (var agent in bannedAgents)
+                    resolvedBannedAgents.Add(agent.Key, agent.Value);
+                var resolvedBanningAgents = new Dictionary<UUID, string>();
+                var banningAgents = await Resolvers.AgentUUIDToName(
+                    _corrade, millisecondsTimeout,
+                    estateAccess.BannedAgentsBlock.Select(agent => agent.BanningID),
+                    _cancellationToken);
+                foreach (var agent in banningAgents)
+                    resolvedBanningAgents.Add(agent.Key, agent.Value);
+
+                // Each ban yields six consecutive strings: banned id, banned name, banning id, banning
+                // name, ban date, last login.
+                foreach (var blockedAgent in estateAccess.BannedAgentsBlock)
+                {
+                    result.Add((string)blockedAgent.AgentID);
+                    if (!resolvedBannedAgents.TryGetValue(blockedAgent.AgentID, out var blockedAgentName) ||
+                        !Grid.Helpers.TryGetFullName(blockedAgentName, out var blockedAgentFirstLast))
+                        blockedAgentFirstLast = (string.Empty, string.Empty);
+                    result.Add($"{blockedAgentFirstLast.Item1} {blockedAgentFirstLast.Item2}");
+                    result.Add((string)blockedAgent.BanningID);
+                    if (!resolvedBanningAgents.TryGetValue(blockedAgent.BanningID, out var banningAgentName) ||
+                        !Grid.Helpers.TryGetFullName(banningAgentName, out var banningAgentFirstLast))
+                        banningAgentFirstLast = (string.Empty, string.Empty);
+                    result.Add($"{banningAgentFirstLast.Item1} {banningAgentFirstLast.Item2}");
+                    result.Add(blockedAgent.BanDate.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ"));
+                    result.Add(blockedAgent.LastLoginDate.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ"));
+                }
+
                 _taskCompletionSource.TrySetResult((true, result));
-                return;
             }
-
-            var resolvedBannedAgents = new Dictionary<UUID, string>();
-            var bannedAgents = await Resolvers.AgentUUIDToName(
-                _corrade, millisecondsTimeout,
-                estateAccess.BannedAgentsBlock.Select(agent => agent.AgentID),
-                _cancellationToken);
-            foreach (var agent in bannedAgents)
-                resolvedBannedAgents.Add(agent.Key, agent.Value);
-            var resolvedBanningAgents = new Dictionary<UUID, string>();
-            var banningAgents = await Resolvers.AgentUUIDToName(
-                _corrade, millisecondsTimeout,
-                estateAccess.BannedAgentsBlock.Select(agent => agent.BanningID),
-                _cancellationToken);
-            foreach (var agent in banningAgents)
-                resolvedBanningAgents.Add(agent.Key, agent.Value);
-
-            // Each ban yields six consecutive strings: banned id, banned name, banning id, banning
-            // name, ban date, last login.
-            foreach (var blockedAgent in estateAccess.BannedAgentsBlock)
+            catch (Exception)
             {
-                result.Add((string)blockedAgent.AgentID);
-                if (!resolvedBannedAgents.TryGetValue(blockedAgent.AgentID, out var blockedAgentName) ||
-                    !Grid.Helpers.TryGetFullName(blockedAgentName, out var blockedAgentFirstLast))
-                    blockedAgentFirstLast = (string.Empty, string.Empty);
-                result.Add($"{blockedAgentFirstLast.Item1} {blockedAgentFirstLast.Item2}");
-                result.Add((string)blockedAgent.BanningID);
-                if (!resolvedBanningAgents.TryGetValue(blockedAgent.BanningID, out var banningAgentName) ||
-                    !Grid.Helpers.TryGetFullName(banningAgentName, out var banningAgentFirstLast))
-                    banningAgentFirstLast = (string.Empty, string.Empty);
-                result.Add($"{banningAgentFirstLast.Item1} {banningAgentFirstLast.Item2}");
-                result.Add(blockedAgent.BanDate.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ"));
-                result.Add(blockedAgent.LastLoginDate.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ"));
+                // A cancelled or failed name lookup fails the request, as nothing awaits this
+                // callback to see the exception.
+                _taskCompletionSource.TrySetResult((false, null));
             }
-
-            _taskCompletionSource.TrySetResult((true, result));
         }
 
         try
