@@ -175,6 +175,10 @@ public class Eject : Command
                 throw new CommandException(Error.EjectNeedsDemote);
         }
 
+        // Deprive the agent of roles before ejecting.
+        foreach (var (role, _) in rolesMembersArray.Where(o => o.Value == agentUUID))
+            _corrade.Groups.RemoveFromRole(groupUUID, role, agentUUID);
+
         // Eject the user from the group.
         if (!await Grid.Services.EjectGroupMember(
                 _corrade,
