@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Corrade.Logging;
@@ -74,9 +75,14 @@ namespace Corrade.Commands.Objects
             if (!FindPrimitiveResult.success)
                 throw new CommandException(Error.PrimitiveNotFound);
 
-            // The touch is sent by the primitive's local ID within its region, not by its global
-            // UUID.
-            _corrade.Self.Touch(FindPrimitiveResult.data.LocalID);
+            // The touch is sent by the primitive's local ID to the simulator of its region, as a
+            // click with no surface data.
+            var simulator = _corrade.Network.Simulators.FirstOrDefault(o =>
+                o.Handle.Equals(FindPrimitiveResult.data.RegionHandle));
+            if (simulator == null)
+                throw new CommandException(Error.RegionNotFound);
+            _corrade.Objects.ClickObject(simulator, FindPrimitiveResult.data.LocalID, Vector3.Zero, Vector3.Zero, 0,
+                Vector3.Zero, Vector3.Zero, Vector3.Zero);
             yield break;
         }
 
