@@ -167,7 +167,7 @@ namespace Corrade.Commands.Other
             // Resolve the destination port.
             if (!ScriptInputExtensions.GetAs(args, "port", out int port))
             {
-                // Subscriptions default to 1883 while publishing defaults to 8883.
+                // Subscriptions default to 1883, the plain port.
                 port = 1883;
             }
 
@@ -285,8 +285,8 @@ namespace Corrade.Commands.Other
             // Resolve the destination port.
             if (!ScriptInputExtensions.GetAs(args, "port", out int port))
             {
-                // Publishing defaults to 8883, unlike the 1883 used for subscriptions.
-                port = 8883;
+                // Publishing defaults to 1883, the plain port, as subscriptions do.
+                port = 1883;
             }
 
             mqttClientOptionsBuilder.WithTcpServer(host, port, AddressFamily.Unspecified);
