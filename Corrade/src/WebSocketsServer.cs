@@ -160,23 +160,36 @@ namespace Corrade
                                             StringComparison.Ordinal))
                                         continue;
 
-                                    var webSocketMessageWriter =
-                                        client.WebSocket.CreateMessageWriter(
-                                            WebSocketMessageType.Binary);
-                                    await using (webSocketMessageWriter)
+                                    // A client that fails is logged and skipped, so the rest
+                                    // still get the notification.
+                                    try
                                     {
-                                        await _webSocketWriteLock.WaitAsync(
-                                            cancellationToken);
-                                        try
+                                        var webSocketMessageWriter =
+                                            client.WebSocket.CreateMessageWriter(
+                                                WebSocketMessageType.Binary);
+                                        await using (webSocketMessageWriter)
                                         {
-                                            await webSocketMessageWriter.WriteAsync(
-                                                compressedBytes.AsMemory(0, compressedBytes.Length),
+                                            await _webSocketWriteLock.WaitAsync(
                                                 cancellationToken);
+                                            try
+                                            {
+                                                await webSocketMessageWriter.WriteAsync(
+                                                    compressedBytes.AsMemory(0, compressedBytes.Length),
+                                                    cancellationToken);
+                                            }
+                                            finally
+                                            {
+                                                _webSocketWriteLock.Release();
+                                            }
                                         }
-                                        finally
+                                    }
+                                    catch (Exception ex) when (ex is not OperationCanceledException)
+                                    {
+                                        _log.Info(new LogMessage(new object[]
                                         {
-                                            _webSocketWriteLock.Release();
-                                        }
+                                            Strings.Could_not_deliver_websockets_message,
+                                            ex.Message
+                                        }));
                                     }
                                 }
                             }
@@ -219,6 +232,16 @@ namespace Corrade
                                     {
                                         await client.WebSocket.WriteStringAsync(message,
                                             cancellationToken);
+                                    }
+                                    // A client that fails is logged and skipped, so the rest
+                                    // still get the notification.
+                                    catch (Exception ex) when (ex is not OperationCanceledException)
+                                    {
+                                        _log.Info(new LogMessage(new object[]
+                                        {
+                                            Strings.Could_not_deliver_websockets_message,
+                                            ex.Message
+                                        }));
                                     }
                                     finally
                                     {
